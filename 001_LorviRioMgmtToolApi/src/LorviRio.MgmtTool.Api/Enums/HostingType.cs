@@ -1,0 +1,10 @@
+namespace LorviRio.MgmtTool.Api.Enums
+{
+    public enum HostingType
+    {
+        MacOS,
+        Linux,
+        WindowsService,
+        IIS,
+    }
+}

@@ -1,0 +1,6 @@
+namespace LorviRio.MgmtTool.Api.Helpers;
+
+public enum QueryAggregation {
+    AndAlso,
+    OrElse
+}

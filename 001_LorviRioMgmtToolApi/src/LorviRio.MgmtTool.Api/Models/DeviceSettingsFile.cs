@@ -1,0 +1,13 @@
+using System.Diagnostics;
+
+namespace LorviRio.MgmtTool.Api.Models
+{
+    [DebuggerDisplay("{Name, nq}")]
+    public class DeviceSettingsFile
+    {
+        public string Name { get; set; }
+
+        public byte[] Content { get; set; }
+    }
+
+}

@@ -1,0 +1,17 @@
+using LorviRio.MgmtTool.Api.Models.Internal;
+using LorviRio.MgmtTool.Dal.Enums;
+
+namespace LorviRio.MgmtTool.Api.Models.Meta;
+
+public delegate bool GroupNodeTraversed(SettingsGroup group);
+
+public enum SettingsFileType
+{
+    None,
+    XmlSettings,
+    JsonSettings,
+    Text,
+    Certificate,
+    Image,
+    LanguageFile,
+}

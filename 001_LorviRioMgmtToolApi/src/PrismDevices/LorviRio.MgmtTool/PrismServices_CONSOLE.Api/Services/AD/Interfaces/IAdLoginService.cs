@@ -1,0 +1,6 @@
+namespace LorviRio.MgmtTool.Api.Services.AD;
+
+public interface IAdLoginService
+{
+    bool TryLogin(string username, string password);
+}

@@ -1,0 +1,8 @@
+namespace LorviRio.MgmtTool.Api.Services;
+
+public enum DisconnectEventHandling
+{
+    Ignore,
+    Exit,
+    ExitWithError,
+}

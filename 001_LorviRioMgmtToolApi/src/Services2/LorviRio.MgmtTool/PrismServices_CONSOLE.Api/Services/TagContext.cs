@@ -1,0 +1,7 @@
+namespace LorviRio.MgmtTool.Api.Services;
+
+public enum TagContext : byte
+{
+    Default,
+    WebUi,
+}

@@ -1,0 +1,8 @@
+using LorviRio.MgmtTool.Dal.Models;
+
+namespace LorviRio.MgmtTool.Api.Services.ActionProcessing.FwUpdate;
+
+public interface IFwUpdateFactory
+{
+    FWUpdateBase Create(DeviceType deviceType);
+}

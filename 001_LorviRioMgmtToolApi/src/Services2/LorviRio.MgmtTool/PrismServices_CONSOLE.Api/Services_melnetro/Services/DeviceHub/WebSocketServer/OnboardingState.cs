@@ -1,0 +1,8 @@
+namespace LorviRio.MgmtTool.Api.Services.DeviceHub.WebSocketServer;
+
+public enum OnboardingState
+{
+    Pending,
+    Onboarding,
+    Onboarded,
+}

@@ -1,0 +1,7 @@
+namespace LorviRio.MgmtTool.Api.Services.DeviceHub.WebSocketServer;
+
+public enum WebSocketType
+{
+    CB,
+    UI,
+}

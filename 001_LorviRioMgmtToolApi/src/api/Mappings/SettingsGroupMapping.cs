@@ -1,0 +1,16 @@
+using LorviRio.MgmtTool.Api.Dto;
+using LorviRio.MgmtTool.Api.Models.Meta;
+using AutoMapper;
+
+namespace LorviRio.MgmtTool.Api.Mappings;
+
+public class SettingsGroupMapping(IMapperConfigurationExpression mapper) : MapperBase(mapper)
+{
+    protected override void CreateMaps(IMapperConfigurationExpression mapper)
+    {
+        mapper.CreateMap<SettingsGroup, DeviceSettingsGroupDto>(MemberList.None)
+        .ForMember(dto => dto.Type, otp => otp.MapFrom(model => model.Name))
+        .ForMember(dto => dto.ChildGroups, otp => otp.MapFrom(model => model.Groups))
+        .ForMember(dto => dto.Expanded, otp => otp.MapFrom(model => model.Name == "All"));
+    }
+}

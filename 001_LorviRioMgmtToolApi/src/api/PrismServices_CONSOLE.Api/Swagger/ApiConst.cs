@@ -1,0 +1,6 @@
+namespace LorviRio.MgmtTool.Api.Swagger;
+
+public static class ApiConst
+{
+    public const bool IgnoreApi = true;
+}

@@ -1,0 +1,11 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace LorviRio.MgmtTool.Dal.Models
+{
+    public class SettingsTemplateContent
+    {
+        [Key]
+        public int Id { get; set; }
+        public byte[] Content { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace LorviRio.MgmtTool.Dal.Enums;
+
+public enum DeviceAccessPermission
+{
+    Undefined,
+
+    Granted,
+    Denied,
+    Reconnected
+}

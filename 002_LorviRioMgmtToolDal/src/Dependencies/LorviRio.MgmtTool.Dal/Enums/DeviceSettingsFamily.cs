@@ -1,0 +1,9 @@
+namespace LorviRio.MgmtTool.Dal.Enums;
+
+public enum DeviceSettingsFamily
+{
+    None,
+    Cynap,
+    PF4,
+    PF1
+}

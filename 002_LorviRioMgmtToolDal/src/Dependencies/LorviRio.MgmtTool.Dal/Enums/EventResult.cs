@@ -1,0 +1,8 @@
+namespace LorviRio.MgmtTool.Dal.Enums;
+
+public enum EventResult
+{
+    Succeeded,
+    PartiallySucceeded,
+    Failed
+}

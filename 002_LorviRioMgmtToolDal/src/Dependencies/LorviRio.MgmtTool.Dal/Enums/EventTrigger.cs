@@ -1,0 +1,9 @@
+namespace LorviRio.MgmtTool.Dal.Enums;
+
+public enum EventTrigger
+{
+    Manual,
+    ScheduledTask,
+    Automatic,
+    StateTransition
+}

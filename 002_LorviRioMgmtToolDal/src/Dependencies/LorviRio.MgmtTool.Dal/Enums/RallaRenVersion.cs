@@ -1,0 +1,9 @@
+namespace LorviRio.MgmtTool.Dal.Enums;
+
+public enum RallaRenVersion
+{
+    None,
+    VZ1,
+    CB,
+    VZ2
+}

@@ -1,0 +1,6 @@
+namespace LorviRio.MgmtTool.Dal.Enums;
+
+public enum SettingsTemplateTaskAction
+{
+    Export
+}

@@ -1,0 +1,11 @@
+namespace LorviRio.MgmtTool.Dal.Enums;
+
+public enum TaskAction
+{
+    Reboot,
+    PowerDown,
+    PowerUp,
+    Backup,
+    FirmwareUpdate,
+    UploadSettingsTemplate
+}

@@ -1,0 +1,40 @@
+namespace LorviRio.MgmtTool.Dal.Enums;
+
+public enum UserAction
+{
+    PowerUp,
+    PowerDown,
+    UpdateFirmware,
+    UpdateFirmwareConnectedDevice,
+    BackupSettings,
+    RestoreSettings,
+    CreateSettingsTemplate,
+    UploadSettingsTemplate,
+    DownloadLogfile,
+    Reboot,
+    SetRegionSelection,
+    WakeOnLan,
+    TriggerTask,
+    ReplaceDeviceRequest,
+    ReplaceDevice,
+    RenameDevice,
+    TransferFeaturePackKey,
+    BulkRegistration,
+    GetWebUrl,
+    SetTenant,
+    AddTags,
+    SetDescription,
+    SendAdminMessage,
+    ResetAdminMessage,
+    SetPassword,
+    CreateDevice,
+    DeleteDevice,
+
+    StateTransitionOnline = 1000,
+    StateTransitionOffline,
+    StateTransitionPresenting,
+    StateTransitionScreenOff,
+    StateTransitionAdminMessage,
+    StateTransitionStandby,
+    StateTransitionRestarting
+}

@@ -1,0 +1,6 @@
+namespace LorviRio.MgmtTool.Dal.Interfaces;
+
+public interface ILogicKey
+{
+    string Key { get; }
+}

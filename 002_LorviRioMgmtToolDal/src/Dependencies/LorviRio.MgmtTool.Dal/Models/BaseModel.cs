@@ -1,0 +1,3 @@
+namespace LorviRio.MgmtTool.Dal.Models;
+
+public delegate bool GroupNodeTraversed(DeviceSettingsGroup group);

@@ -1,0 +1,10 @@
+using System;
+
+namespace LorviRio.MgmtTool.Dal.Shared.Enums;
+
+[Flags]
+public enum DeviceActionRequirement
+{
+    None = 0,
+    SetRegionalSettings = 1,
+}

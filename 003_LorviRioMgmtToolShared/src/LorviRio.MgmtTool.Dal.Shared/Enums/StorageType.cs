@@ -1,0 +1,7 @@
+namespace LorviRio.MgmtTool.Dal.Shared.Enums;
+
+public enum StorageType
+{
+    SQLite,
+    SqlServer
+}

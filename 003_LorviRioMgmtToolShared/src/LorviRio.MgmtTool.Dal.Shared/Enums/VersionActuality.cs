@@ -1,0 +1,9 @@
+namespace LorviRio.MgmtTool.Dal.Shared.Enums;
+
+public enum VersionActuality
+{
+    NotAvailable = -2,
+    Behind = -1,
+    Current = 0,
+    Ahead = 1
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace LorviRio.MgmtTool.Shared.Enums;
+
+[Flags]
+public enum AppSettingVisibility
+{
+    Always = 0,
+    IISHosted = 1,
+    ServiceHosted = 2,
+	SQLite = 4,
+	SQLServer = 8
+}

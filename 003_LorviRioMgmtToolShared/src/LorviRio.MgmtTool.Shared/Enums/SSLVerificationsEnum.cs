@@ -1,0 +1,6 @@
+namespace LorviRio.MgmtTool.Shared.Enums;
+public enum SSLVerifications
+{
+	OperatingSystemsStore,
+	NONE
+}

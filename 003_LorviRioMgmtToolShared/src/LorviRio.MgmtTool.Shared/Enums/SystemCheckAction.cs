@@ -1,0 +1,7 @@
+namespace LorviRio.MgmtTool.Shared.Enums;
+
+public enum SystemCheckAction
+{
+    None,
+    ResetCertificate
+}

@@ -1,0 +1,8 @@
+namespace LorviRio.MgmtTool.Shared.Enums;
+
+public enum TenantAccessLevel
+{
+	AccessDenied,
+	AccessRestricted,
+	AccessGranted
+}

@@ -1,0 +1,10 @@
+namespace LorviRio.MgmtTool.Shared.Services;
+
+public enum EncryptionTarget
+{
+	Database,
+	Key,
+	MgmtHub,
+	Settingsfile,
+	Settingsfile_Legacy
+}

@@ -1,0 +1,6 @@
+namespace LorviRio.MgmtTool.Shared.Services;
+
+public interface IDataMigrationService
+{
+	void Migrate();
+}

@@ -1,0 +1,9 @@
+namespace LorviRio.MgmtTool.Shared.RallaRen;
+
+public enum CBSystemRestoreStatus
+{
+    None,
+    Pending,
+    Success,
+    Failed
+}

@@ -1,0 +1,7 @@
+namespace LorviRio.MgmtTool.Shared.RallaRen;
+
+public enum CBUsbMode : byte
+{
+    Off = 0,
+    On = 1,
+}

@@ -1,0 +1,7 @@
+namespace LorviRio.MgmtTool.Shared.RallaRen;
+
+public enum CBVZState : byte
+{
+    NotConnected = 0,
+    ConnectedWithFullSupport = 1
+}

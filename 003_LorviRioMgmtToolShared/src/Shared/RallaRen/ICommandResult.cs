@@ -1,0 +1,6 @@
+namespace LorviRio.MgmtTool.Shared.RallaRen;
+
+public interface ICommandResult
+{
+    CommResults CommResult { get; }
+}

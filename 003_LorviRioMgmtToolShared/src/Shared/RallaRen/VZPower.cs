@@ -1,0 +1,7 @@
+namespace LorviRio.MgmtTool.Shared.RallaRen;
+
+public enum VZPower : byte
+{
+    Off = 0,
+    On = 1
+}

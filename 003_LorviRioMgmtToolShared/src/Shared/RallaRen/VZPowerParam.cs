@@ -1,0 +1,8 @@
+namespace LorviRio.MgmtTool.Shared.RallaRen;
+
+public enum VZPowerParam : byte
+{
+    Off = 0,
+    On,
+    Toggle
+}

@@ -1,0 +1,8 @@
+namespace LorviRio.MgmtTool.Shared.RallaRen;
+
+public enum VZSIPAccessLevel : byte
+{
+    ActiveForSomeDevice,
+    NotActive,
+    ActiveForCurrentDevice
+}

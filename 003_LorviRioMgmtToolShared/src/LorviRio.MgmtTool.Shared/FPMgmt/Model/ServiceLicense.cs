@@ -5,11 +5,6 @@ using System.Text.Json;
 
 namespace LorviRio.MgmtTool.Shared.FPMgmt.Model;
 
-public enum ServiceType
-{
-	vLinkPro,
-}
-
 public class ServiceLicense
 {
 	[JsonPropertyName("id")]

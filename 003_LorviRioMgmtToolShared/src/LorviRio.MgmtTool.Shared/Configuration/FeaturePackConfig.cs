@@ -1,0 +1,7 @@
+namespace LorviRio.MgmtTool.Shared.Configuration;
+
+public class FeaturePackConfig
+{
+	public string ManagementServiceURL { get; set; } = "https://fpmgmt.lorvirio.com/";
+	public bool CBPFPActivation { get; set; }
+}

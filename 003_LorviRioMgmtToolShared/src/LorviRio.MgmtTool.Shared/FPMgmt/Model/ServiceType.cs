@@ -1,0 +1,7 @@
+namespace LorviRio.MgmtTool.Shared.FPMgmt.Model;
+
+public enum ServiceType
+{
+	vLinkPro,
+	AlarmManagement,
+}

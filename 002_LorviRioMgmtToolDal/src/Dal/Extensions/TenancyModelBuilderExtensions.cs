@@ -10,9 +10,10 @@ public static class TenancyModelBuilderExtensions
         typeof(TenancyModelBuilderExtensions).GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
             .Single(t => t.IsGenericMethod && t.Name == nameof(AddGlobalQueryForTenant));
 
-    private static void AddGlobalQueryForTenant<T>(ModelBuilder builder, List<int> tenantIds, bool applyTenantFilter) where T : class, ITenantEntity
+    private static void AddGlobalQueryForTenant<T>(ModelBuilder builder, MgmtToolDbContext context) where T : class, ITenantEntity
     {
-        builder.Entity<T>().HasQueryFilter(item => !applyTenantFilter || tenantIds.Contains(item.TenantId));
+        // reads the tenants of the context that runs the query (the model with this filter is cached across contexts)
+        builder.Entity<T>().HasQueryFilter(item => !context.ApplyTenantFilter || context.TenantIds.Contains(item.TenantId));
     }
     /// <summary>
     /// Adds a global query filter to a <see cref="ModelBuilder"/> that ensures
@@ -28,7 +29,7 @@ public static class TenancyModelBuilderExtensions
             var type = entityType.ClrType;
             if (typeof(ITenantEntity).IsAssignableFrom(type))
             {
-                AddGlobalQueryForTenantMethodInfo.MakeGenericMethod(type).Invoke(null, [modelBuilder, context.TenantIds, context.ApplyTenantFilter]);
+                AddGlobalQueryForTenantMethodInfo.MakeGenericMethod(type).Invoke(null, [modelBuilder, context]);
             }
         }
     }

@@ -135,6 +135,8 @@ public interface IGenericRepository<TEntity> where TEntity : class, new()
     /// <returns></returns>
     void AddRange(IEnumerable<TEntity> entities);
 
+    void AddRange(params TEntity[] entities);
+
     /// <summary>
     /// Generic statement for update
     /// </summary>

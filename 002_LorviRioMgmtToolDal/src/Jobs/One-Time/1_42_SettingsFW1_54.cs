@@ -23,7 +23,7 @@ public class SettingsFW1_54 : OneTimeJob
         IGenericRepository<DeviceType> dTRepo = unitOfWork.GetRepository<DeviceType>();
 
         System.Collections.Generic.ICollection<DeviceSettingsGroup> allGroups = repo.GetAll(
-            retrieveDeleted: false,
+            disableChangeTracking: false,
             src => src.Include(s => s.ChildGroups).Include(t => t.SupportedDeviceTypes));
 
         int nextId = allGroups.Max(x => x.Id);

@@ -31,7 +31,7 @@ public class DeviceSettingRegardingFwVersions : OneTimeJob
             DeviceSettingType.dynamic_mirroring_pin_reset_time_min
         };
 
-        System.Collections.Generic.IEnumerable<DeviceSetting> obsoleteSettingsInstances = settingsRepo.FindAll(x => obsoleteSettings.Contains(x.Type), retrieveDeleted: false, t => t.Include(v => v.Group));
+        System.Collections.Generic.IEnumerable<DeviceSetting> obsoleteSettingsInstances = settingsRepo.FindAll(x => obsoleteSettings.Contains(x.Type), disableChangeTracking: false, t => t.Include(v => v.Group));
 
         foreach (DeviceSetting item in obsoleteSettingsInstances)
         {

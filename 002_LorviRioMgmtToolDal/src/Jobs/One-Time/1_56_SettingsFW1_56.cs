@@ -23,7 +23,7 @@ public class SettingsFW1_56 : OneTimeJob
         IGenericRepository<DeviceType> dTRepo = unitOfWork.GetRepository<DeviceType>();
 
         System.Collections.Generic.ICollection<DeviceSettingsGroup> allGroups = repo.GetAll(
-            retrieveDeleted: false,
+            disableChangeTracking: false,
             src => src.Include(s => s.ChildGroups).Include(t => t.SupportedDeviceTypes));
 
         int nextId = allGroups.Max(x => x.Id);
@@ -65,7 +65,7 @@ public class SettingsFW1_56 : OneTimeJob
             DeviceSettingType.microsoft365_local_account_user
         };
 
-        System.Collections.Generic.IEnumerable<DeviceSetting> wrongOffic365Settings = settingsRepo.FindAll(x => wrongOffice365Types.Contains(x.Type), retrieveDeleted: false, null);
+        System.Collections.Generic.IEnumerable<DeviceSetting> wrongOffic365Settings = settingsRepo.FindAll(x => wrongOffice365Types.Contains(x.Type), disableChangeTracking: false, null);
         foreach (DeviceSetting toReplace in wrongOffic365Settings)
         {
             toReplace.Key = toReplace.Key.Replace("microsoft365", "office365");

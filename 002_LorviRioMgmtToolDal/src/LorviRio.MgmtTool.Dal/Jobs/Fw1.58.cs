@@ -20,7 +20,7 @@ internal class SettingsFW1_58 : OneTimeJob
         var settingsGroupRepo = unitOfWork.GetRepository<DeviceSettingsGroup>();
         var deviceSettingsRepo = unitOfWork.GetRepository<DeviceSetting>();
 
-        var groups = settingsGroupRepo.GetAll(useTracking: false, include: src => src.Include(t => t.SupportedDeviceTypes)).ToList();
+        var groups = settingsGroupRepo.GetAll(disableChangeTracking: true, include: src => src.Include(t => t.SupportedDeviceTypes)).ToList();
 
         var statusBarSettings = groups.First(x => x.Type == DeviceSettingsGroupType.General_StatusBar);
         var viewerSettings = groups.First(x => x.Type == DeviceSettingsGroupType.Login_Viewer);

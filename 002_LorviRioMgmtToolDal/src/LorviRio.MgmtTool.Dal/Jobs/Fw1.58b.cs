@@ -23,7 +23,7 @@ public class SettingsFW1_58b : OneTimeJob
 
         DeviceSettingsGroup mirrorVcastSettings =
             settingsGroupRepository.GetAll(
-                    useTracking: false,
+                    disableChangeTracking: true,
                     include: src => src.Include(t => t.SupportedDeviceTypes))
                 .First(x => x.Type == DeviceSettingsGroupType.Mirror_vCast);
 

@@ -18,7 +18,7 @@ public static class JobRegistration
         services.AddTransient<OneTimeJob, SettingTLSConnection>();
         services.AddTransient<OneTimeJob, AddVZUHDandCynapPureProDeviceTypes>();
         services.AddTransient<OneTimeJob, AddPureProSelectableTemplatesSupport>();
-        services.AddTransient<OneTimeJob, RallaRenVersion>();
+        services.AddTransient<OneTimeJob, RallaRenVersionJob>();
         services.AddTransient<OneTimeJob, SettingsFW1_36>();
         services.AddTransient<OneTimeJob, SettingsFW1_36j>();
         services.AddTransient<OneTimeJob, ScheduledTaskWeekdayFix>();

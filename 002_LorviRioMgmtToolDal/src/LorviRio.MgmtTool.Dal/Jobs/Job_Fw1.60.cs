@@ -24,7 +24,7 @@ public class SettingsFW1_60c : OneTimeJob
 
         ICollection<DeviceSettingsGroup> groups =
             settingsGroupRepository.GetAll(
-                useTracking: false,
+                disableChangeTracking: false,
                 include: src => src.Include(t => t.SupportedDeviceTypes));
 
         int maxBeforeGroupId = groups.Max(x => x.Id);

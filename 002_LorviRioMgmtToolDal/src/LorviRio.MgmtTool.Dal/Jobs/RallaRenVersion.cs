@@ -6,12 +6,12 @@ using LorviRio.MgmtTool.Dal.Models;
 
 namespace LorviRio.MgmtTool.Dal.Jobs
 {
-    public class RallaRenVersion : OneTimeJob
+    public class RallaRenVersionJob : OneTimeJob
     {
         public override Guid JobId => Guid.Parse("3E8742BE-78FA-4FC4-BC79-A291E402FD55");
         public override DateTime DateOfCoding => new DateTime(2020, 1, 21, 14, 09, 00);
 
-        public RallaRenVersion(ILogger<RallaRenVersion> logger) : base(logger) { }
+        public RallaRenVersionJob(ILogger<RallaRenVersionJob> logger) : base(logger) { }
 
         protected override void DoWork(IUnitOfWork unitOfWork)
         {

@@ -4,5 +4,6 @@ public enum TenantAccessLevel
 {
 	AccessDenied,
 	AccessRestricted,
-	AccessGranted
+	AccessGranted,
+	AdministrationCollecting
 }

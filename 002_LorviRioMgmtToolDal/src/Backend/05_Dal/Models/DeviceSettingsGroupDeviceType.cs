@@ -59,7 +59,7 @@ namespace LorviRio.MgmtTool.Dal.Models
             if (!IsSupportedByModel(model)) return false;
 
             // no feature pack required -> is supported
-            if (RequiredFeaturePack == CBFeaturePack.NONE) return true;
+            if (RequiredFeaturePack == CBFeaturePack.None) return true;
 
             if (cBFeaturePack.HasFlag(RequiredFeaturePack)) return true;
 

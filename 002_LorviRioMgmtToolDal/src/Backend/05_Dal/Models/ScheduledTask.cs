@@ -5,7 +5,6 @@ using LorviRio.MgmtTool.Dal.Enums;
 using LorviRio.MgmtTool.Dal.Interfaces;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.ComponentModel.DataAnnotations;
-using LorviRio.MgmtTool.Shared.Helpers.StructuralEquality;
 
 namespace LorviRio.MgmtTool.Dal.Models
 {

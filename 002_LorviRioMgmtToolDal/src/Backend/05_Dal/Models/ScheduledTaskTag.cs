@@ -1,4 +1,3 @@
-using LorviRio.MgmtTool.Shared.Helpers.Json;
 
 namespace LorviRio.MgmtTool.Dal.Models
 {

@@ -15,7 +15,7 @@ public class SupportCPM : OneTimeJob
     {
         IGenericRepository<DeviceType> repo = unitOfWork.GetRepository<DeviceType>();
 
-        DeviceType dt = repo.Find(d => d.Type == "CBP", retrieveDeleted: false);
+        DeviceType dt = repo.Find(d => d.Type == "CBP", disableChangeTracking: false);
 
         DeviceType newDt = new DeviceType()
         {

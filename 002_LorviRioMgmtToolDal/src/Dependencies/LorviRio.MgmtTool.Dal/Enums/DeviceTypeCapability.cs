@@ -26,5 +26,8 @@ public enum DeviceTypeCapability
     Reboot = 524288,
     WakeOnLan = 1048576,
     BoxReplacement = 2097152,
-    FeaturePackHandling = 4194304
+    FeaturePackHandling = 4194304,
+    BackupReplace = 8388608,
+    TemplateActivation = 16777216,
+    TemplateConfiguration = 33554432
 }

@@ -49,9 +49,9 @@ public class SettingsFW1_62Fix : OneTimeJob
     {
         var groupRepo = unitOfWork.GetRepository<DeviceSettingsGroup>();
         var settingRepo = unitOfWork.GetRepository<DeviceSetting>();
-        var destGroup = groupRepo.Find(x => x.Type == tgtSettingsGroupType, includeProperties: q => q.Include(x => x.Settings).Include(t => t.SupportedDeviceTypes));
+        var destGroup = groupRepo.Find(x => x.Type == tgtSettingsGroupType, include: q => q.Include(x => x.Settings).Include(t => t.SupportedDeviceTypes));
         var setting = settingRepo.Find(x => x.Type == settingType);
-        var oldGroup = groupRepo.Find(x => x.Id == setting.GroupId, includeProperties: q => q.Include(x => x.Settings).Include(t => t.SupportedDeviceTypes))!;
+        var oldGroup = groupRepo.Find(x => x.Id == setting.GroupId, include: q => q.Include(x => x.Settings).Include(t => t.SupportedDeviceTypes))!;
         if (oldGroup.Type == destGroup.Type) return;
         
         oldGroup.Settings.Remove(setting);
@@ -69,15 +69,15 @@ public class SettingsFW1_62Fix : OneTimeJob
         var cbr = allDeviceTypes.First(x => x.Type == "CBR");
         var cb1 = allDeviceTypes.First(x => x.Type == "CB1");
 
-        var oldGroup = groupRepo.Find(x => x.Type == DeviceSettingsGroupType.Audio_HDMIOutVolume, includeProperties: q => q.Include(x => x.Settings).Include(t => t.SupportedDeviceTypes))!;
+        var oldGroup = groupRepo.Find(x => x.Type == DeviceSettingsGroupType.Audio_HDMIOutVolume, include: q => q.Include(x => x.Settings).Include(t => t.SupportedDeviceTypes))!;
         
         var offendingDeviceTypes = oldGroup.SupportedDeviceTypes
                                            .Where(x => x.TypeId == cbr.Id || x.TypeId == cb1.Id)
                                            .ToList();
         if (!offendingDeviceTypes.Any()) return;
         
-        var audioOut1Group = groupRepo.Find(x => x.Type == DeviceSettingsGroupType.Audio_HDMIOut1Volume, includeProperties: q => q.Include(x => x.Settings).Include(t => t.SupportedDeviceTypes));
-        var audioOut2Group = groupRepo.Find(x => x.Type == DeviceSettingsGroupType.Audio_HDMIOut2Volume, includeProperties: q => q.Include(x => x.Settings).Include(t => t.SupportedDeviceTypes));
+        var audioOut1Group = groupRepo.Find(x => x.Type == DeviceSettingsGroupType.Audio_HDMIOut1Volume, include: q => q.Include(x => x.Settings).Include(t => t.SupportedDeviceTypes));
+        var audioOut2Group = groupRepo.Find(x => x.Type == DeviceSettingsGroupType.Audio_HDMIOut2Volume, include: q => q.Include(x => x.Settings).Include(t => t.SupportedDeviceTypes));
 
         foreach (var deviceType in offendingDeviceTypes)
         {

@@ -22,7 +22,7 @@ namespace LorviRio.MgmtTool.Dal.Jobs
             var deviceSettingRepo = unitOfWork.GetRepository<DeviceSetting>();
 
             var mirrorAirsettingsGroup = deviceSettingsGroupRepo.GetAll(
-                noTracking: false,
+                disableChangeTracking: false,
                 include: src => src
                     .Include(s => s.ChildGroups)
             ).FirstOrDefault(x => x.Type == DeviceSettingsGroupType.Mirror_Airplay);

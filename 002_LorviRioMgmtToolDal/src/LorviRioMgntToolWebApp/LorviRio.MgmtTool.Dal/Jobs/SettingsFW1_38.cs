@@ -23,7 +23,7 @@ namespace LorviRio.MgmtTool.Dal.Jobs
             var deviceSettingRepo = unitOfWork.GetRepository<DeviceSetting>();
 
             var deviceSettingsGroups = deviceSettingsGroupRepo.GetAll(
-                noTracking: false,
+                disableChangeTracking: false,
                 include: src => src
                     .Include(s => s.ChildGroups));
             
@@ -31,7 +31,7 @@ namespace LorviRio.MgmtTool.Dal.Jobs
 
 
             var cbTypes = unitOfWork.GetRepository<DeviceType>()
-                .GetAll(noTracking: true, useCache: true)
+                .GetAll(disableChangeTracking: true)
                 .Where(x => x.Type.Equals("CB1") || x.Type.Equals("CBC") || x.Type.Equals("CPP"));
             
             var maxExistingSettingsGroupId =

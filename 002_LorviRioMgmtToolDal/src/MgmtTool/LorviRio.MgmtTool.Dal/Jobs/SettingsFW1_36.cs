@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
 using LorviRio.MgmtTool.Dal.Enums;
-using LorviRio.MgmtTool.Dal.Helper;
+using LorviRio.MgmtTool.Dal.Helpers;
 using LorviRio.MgmtTool.Dal.Models;
 
 namespace LorviRio.MgmtTool.Dal.Jobs

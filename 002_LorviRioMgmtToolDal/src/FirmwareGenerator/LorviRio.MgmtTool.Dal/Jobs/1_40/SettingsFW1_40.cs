@@ -34,7 +34,7 @@ namespace LorviRio.MgmtTool.Dal.Jobs
 
             var videoOutputGroup = groups.First(x => DeviceSettingsGroupType.Output_Windows == x.Type);
 
-            var allDeviceTypes = unitOfWork.GetRepository<DeviceType>().GetAll(ignoreQueryFilters: true, asNoTracking: true);
+            var allDeviceTypes = unitOfWork.GetRepository<DeviceType>().GetAll(disableChangeTracking: true);
             string[] types = { "CBP", "CBC", "CB1", "CPP" };
 
             var cbTypes4ZoomVSolPro = allDeviceTypes.Where(x => types.Contains(x.Type));

@@ -33,7 +33,7 @@ namespace LorviRio.MgmtTool.Dal.Jobs
 
             int maxId = groups.Max(x => x.Id);
 
-            var allDeviceTypes = unitOfWork.GetRepository<DeviceType>().GetAll(ignoreQueryFilters:true, asNoTracking: true);
+            var allDeviceTypes = unitOfWork.GetRepository<DeviceType>().GetAll(disableChangeTracking: true);
             string[] cbTypes4InputStreamStr = { "CBC", "CB1", "CPP" };
 
             var cbTypes4InputStream = allDeviceTypes.Where(x => cbTypes4InputStreamStr.Contains(x.Type));

@@ -17,7 +17,7 @@ public class DeleteTemplates : OneTimeJob
 
     protected override void DoWork(IUnitOfWork unitOfWork)
     {
-        var allTemplates = unitOfWork.GetRepository<SettingsTemplate>().GetAll(includeDeleted:false);
+        var allTemplates = unitOfWork.GetRepository<SettingsTemplate>().GetAll();
         foreach(var template in allTemplates)
         {
             try

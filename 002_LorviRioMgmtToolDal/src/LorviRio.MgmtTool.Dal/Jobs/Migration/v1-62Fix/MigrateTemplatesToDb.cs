@@ -17,7 +17,7 @@ public class MigrateTemplatesToDb : OneTimeJob
 
     protected override void DoWork(IUnitOfWork unitOfWork)
     {
-        var allTemplates = unitOfWork.GetRepository<SettingsTemplate>().GetAll(includeDeleted:false);
+        var allTemplates = unitOfWork.GetRepository<SettingsTemplate>().GetAll();
         foreach(var template in allTemplates)
         {
             _logger.LogInformation("Migrating template {templateName} to DB", template.Name);

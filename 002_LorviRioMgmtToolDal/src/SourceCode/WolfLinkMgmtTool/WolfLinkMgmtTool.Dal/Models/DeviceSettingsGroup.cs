@@ -86,7 +86,7 @@ namespace LorviRio.MgmtTool.Dal.Models
             }
         }
 
-        public DeviceSettingsGroupDeviceType AddSupportedDeviceType(DeviceType deviceType, string fwVersion, CBFeaturePack requiredFeaturePack, IEnumerable<string> requiredModels = null)
+        public DeviceSettingsGroupDeviceType AddSupportedDeviceType(DeviceType deviceType, string fwVersion, CBFeaturePack requiredFeaturePack = CBFeaturePack.None, IEnumerable<string> requiredModels = null)
         {
 
             if (SupportedDeviceTypes == null)

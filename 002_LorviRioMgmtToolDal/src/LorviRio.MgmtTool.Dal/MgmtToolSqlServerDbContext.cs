@@ -1,0 +1,18 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using LorviRio.MgmtTool.Dal.Interfaces;
+using LorviRio.MgmtTool.Dal.Shared.Interfaces;
+using LorviRio.MgmtTool.Shared.Configuration;
+
+namespace LorviRio.MgmtTool.Dal;
+
+public class MgmtToolSqlServerDbContext : MgmtToolDbContext
+{
+    public MgmtToolSqlServerDbContext(DbContextOptions<MgmtToolSqlServerDbContext> options, ITenantService tenantService,
+        ILogger<MgmtToolSqlServerDbContext> logger, IOptions<ConnectionStringsConfig> connectionStringConfig,
+        IEntityChangedBroker entityChangedBroker, IOptionsSnapshot<DeviceManagementConfig> deviceManagementConfig, ILoggerFactory loggerFactory)
+        : base(options, tenantService, logger, connectionStringConfig, entityChangedBroker, deviceManagementConfig, loggerFactory)
+    {
+    }
+}

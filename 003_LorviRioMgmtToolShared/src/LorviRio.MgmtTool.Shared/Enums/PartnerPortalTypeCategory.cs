@@ -1,0 +1,12 @@
+namespace LorviRio.MgmtTool.Shared.Enums;
+
+public enum PartnerPortalTypeCategory
+{
+	CYNAP_PURE_BYOD,
+	CYNAP_PRO_TEAM_BYOD,
+	CYNAP_PRO_BYOD,
+	CYNAP_PRO_CHALLENGE_BYOD,
+	CYNAP_PRO,
+	CYNAP_PURE_RECEIVER_BYOD,
+	CYNAP_PRO_RECEIVER_BYOD,
+}

@@ -3,5 +3,7 @@ namespace LorviRio.MgmtTool.Dal.Shared.Enums;
 public enum StorageType
 {
     SQLite,
-    SqlServer
+    SqlServer,
+    Postgres,
+    Sqlite = SQLite
 }

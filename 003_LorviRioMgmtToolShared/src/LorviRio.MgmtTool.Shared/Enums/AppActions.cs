@@ -2,5 +2,6 @@ namespace LorviRio.MgmtTool.Shared.Enums;
 
 public enum AppSettingAction
 {
-	TestEmailSettings
+	TestEmailSettings,
+	SystemEmailTest = TestEmailSettings
 }

@@ -9,5 +9,10 @@ public enum AppSettingVisibility
     IISHosted = 1,
     ServiceHosted = 2,
 	SQLite = 4,
-	SQLServer = 8
+	SQLServer = 8,
+	IsPostgres = 16,
+	None = Always,
+	Windows = IISHosted,
+	ContainerBased = ServiceHosted,
+	IsSQLite = SQLite
 }

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using LorviRio.MgmtTool.Dal.Helpers;
 using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Dal.Shared;
-using LorviRio.MgmtTool.Shared.Extensions;
 
 namespace LorviRio.MgmtTool.Dal.Jobs
 {

@@ -4,7 +4,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 using System.Diagnostics;
 using System.Security.Cryptography.X509Certificates;
 using LorviRio.MgmtTool.Dal.Enums;
-using LorviRio.MgmtTool.Shared.Extensions;
 using LorviRio.MgmtTool.Shared.Helpers.Extensions;
 
 namespace LorviRio.MgmtTool.Dal.Models

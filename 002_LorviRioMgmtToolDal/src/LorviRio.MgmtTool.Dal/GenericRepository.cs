@@ -86,11 +86,26 @@ public class GenericRepository<TEntity> : IGenericRepository<TEntity> where TEnt
         return await query.ToListAsync();
     }
 
+    /// <param name="useLocal">Loads the entities into the context and returns its local view (including added, not yet saved ones)</param>
     public ICollection<TEntity> GetAll(bool disableChangeTracking = false, Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? include = null, bool useLocal = false)
-        => useLocal ? _dbSet.Local.ToList() : Query(disableChangeTracking, include).ToList();
+    {
+        if (useLocal)
+        {
+            Query(false, include).Load();
+            return _dbSet.Local.ToList();
+        }
+        return Query(disableChangeTracking, include).ToList();
+    }
 
     public async Task<ICollection<TEntity>> GetAllAsync(bool disableChangeTracking = false, Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? include = null, bool useLocal = false)
-        => useLocal ? _dbSet.Local.ToList() : await Query(disableChangeTracking, include).ToListAsync();
+    {
+        if (useLocal)
+        {
+            await Query(false, include).LoadAsync();
+            return _dbSet.Local.ToList();
+        }
+        return await Query(disableChangeTracking, include).ToListAsync();
+    }
 
     public TEntity? GetById(long id, Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? include = null, bool disableChangeTracking = false)
         => Query(disableChangeTracking, include).FirstOrDefault(x => x.Id == id);

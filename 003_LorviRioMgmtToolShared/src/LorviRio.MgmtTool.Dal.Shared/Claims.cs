@@ -8,4 +8,7 @@ public static class Claims
 	public const string Role = "role";
 	public const string Name = "name";
 	public const string StrongPassword = "strongPassword";
+	public const string DeviceRegistration = "deviceRegistration";
+	public const string EventlogManagement = "eventlogManagement";
+	public const string SettingsManagement = "settingsManagement";
 }

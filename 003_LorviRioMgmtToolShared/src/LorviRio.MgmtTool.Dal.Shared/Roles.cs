@@ -17,6 +17,9 @@ public static class Roles
 				{
 					new Claim(Claims.SystemAdministration, "true"),
 					new Claim(Claims.OrganizationAdministration, "true"),
+					new Claim(Claims.DeviceRegistration, "true"),
+					new Claim(Claims.EventlogManagement, "true"),
+					new Claim(Claims.SettingsManagement, "true"),
 				}
 			},
 			{

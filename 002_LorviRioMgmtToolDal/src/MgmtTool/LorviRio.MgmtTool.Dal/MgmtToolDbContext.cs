@@ -267,7 +267,7 @@ public class MgmtToolDbContext:IdentityDbContext<ApplicationUser,ApplicationRole
     {
         var entityType = Model.FindEntityType(typeof(T));
         var value = enable ? "ON" : "OFF";
-        var sqlCommand = $"SET IDENTITY_INSERT {entityType.GetSchema()}.{entityType.GetTableName()} {value}";
+        var sqlCommand = $"SET IDENTITY_INSERT {entityType.GetSchemaQualifiedTableName()} {value}";
         Database.ExecuteSqlRaw(sqlCommand);
     }
 

@@ -7,6 +7,7 @@ using Microsoft.Extensions.Options;
 using LorviRio.MgmtTool.Dal.Enums;
 using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Shared.Configuration;
+using LorviRio.MgmtTool.Shared.Const;
 using LorviRio.MgmtTool.Shared.Enums;
 
 namespace LorviRio.MgmtTool.Dal.Jobs
@@ -39,6 +40,13 @@ namespace LorviRio.MgmtTool.Dal.Jobs
                 ? _roleManager.Roles.Select(r => r.Id).ToList()
                 : _roleManager.Roles.Where(r => r.Name!.StartsWith("Administrator")).Select(r => r.Id).ToList()
             ;
+
+            if (!_dbContext.Tenants.Any(t => t.Id == TenantConst.UNASSIGNED_TENANT_ID))
+            {
+                // the tenant that DeviceMeta.TenantId and the role connections below refer to
+                _dbContext.Tenants.Add(new Tenant { Id = TenantConst.UNASSIGNED_TENANT_ID, Name = "Unassigned" });
+                if (_dbContext.Database.IsSqlServer()) _dbContext.SaveChangesWithIdentityInsert<Tenant>(); else _dbContext.SaveChanges();
+            }
 
             if (!applicationRoleIds.Any())
             {

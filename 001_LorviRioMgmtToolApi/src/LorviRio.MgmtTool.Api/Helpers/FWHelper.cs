@@ -52,7 +52,7 @@ namespace LorviRio.MgmtTool.Api.Helpers
             return "1.64a".IsLessEqualThan(device.FWVersion);
         }
 
-        internal static bool HasSSL(Device device)
+        internal static bool HasSSL(this Device device)
         {
             return "1.10".CompareTo(device.FWVersion) < 0;
         }
@@ -88,7 +88,7 @@ namespace LorviRio.MgmtTool.Api.Helpers
             return "1.50a".IsLessEqualThan(version);
         }
 
-        public static bool SupportsHdmiAutoOff(Device device)
+        public static bool SupportsHdmiAutoOff(this Device device)
         {
             if(!device.IsCB)
             {

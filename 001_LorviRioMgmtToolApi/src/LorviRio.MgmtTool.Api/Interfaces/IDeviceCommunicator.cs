@@ -43,6 +43,10 @@ public interface IDeviceCommunicator {
     /// <typeparam name="R">The expected type of the response.</typeparam>
     Task<WPResult<R>> SendCmdAsync<P, R>(CancellationToken cancellationToken, ushort header, ushort command, string cmdName, P param, int? timeout = null, byte[] tag = null);
 
+    /// <inheritdoc cref="SendCmdAsync{P, R}(CancellationToken, ushort, ushort, string, P, int?, byte[])"/>
+    /// <typeparam name="V">The expected type of the response after its first byte.</typeparam>
+    Task<WPResult<R, V>> SendCmdAsync<P, R, V>(CancellationToken cancellationToken, ushort header, ushort command, string cmdName, P param, int? timeout = null, byte[] tag = null);
+
     Task<AccessPermittedResult> EnsureAccessPermitted(CancellationToken cancellationToken, LoginCredentials credentials, bool includeTag = false, bool deviceInStandby = false);
     Task<bool> IsAdminPinRequired(CancellationToken cancellationToken, bool includeTag = false);
     bool ShouldFireAndForget(ushort header, ushort command);

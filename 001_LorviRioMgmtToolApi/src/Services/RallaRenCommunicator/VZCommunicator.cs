@@ -9,7 +9,6 @@ using System.Text;
 using LorviRio.MgmtTool.Api.Extensions;
 using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Shared.Configuration;
-using LorviRio.MgmtTool.Shared.Extensions;
 using LorviRio.MgmtTool.Shared.RallaRen;
 
 namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator;
@@ -57,7 +56,7 @@ public class VZCommunicator : DeviceCommunicatorBase<Socket>
 
         try
         {
-            await _connection.ConnectAsync(DeviceData.Address, 50915, cancellationToken);
+            await _connection.ConnectAsync(DeviceData.Address, _rallaRenConfig.VZPort, cancellationToken);
         }
         catch (Exception ex)
         {
@@ -274,7 +273,7 @@ public class VZCommunicator : DeviceCommunicatorBase<Socket>
         {
             case CommResults.Success:
                 {
-                    _loginCmd = _rallaRenCmdFactory.Create(1, (ushort)Cmd.SetSIPPasswordAndLogin, paramBytes);
+                    _loginCmd = _rallaRenCmdFactory.Create(1, (ushort)Cmd.SetSIPPasswordAndLogin, paramBytes, null);
                     _logger.LogInformation($"{functionName}: Login successful");
                     break;
                 }

@@ -187,7 +187,7 @@ namespace LorviRio.MgmtTool.Api.Services.Settings
                 {
                     //cross 4/5 platform version remain to be compatible
                     ret = repo.FindAll(x =>
-                        (x.DeviceType.Platform == HardwarePlatform.Pf5_TaskRunner || x.DeviceType.Platform == HardwarePlatform.Pf4_LinuxInternal)).ToList();
+                        (x.DeviceType.Platform == HardwarePlatform.PF5 || x.DeviceType.Platform == HardwarePlatform.PF4)).ToList();
                 }
                 else if (devices.All(x => x.IsPF1 && x.FWVersion == firstDevice.FWVersion && x.DeviceTypeId == firstDevice.DeviceTypeId))
                 {

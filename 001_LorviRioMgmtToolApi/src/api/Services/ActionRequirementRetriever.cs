@@ -47,7 +47,7 @@ public class ActionRequirementRetriever : StaticInfoRetriever.InfoRetrieverBase,
                 {
                     if (entry.Device.IsCB)
                     {
-                        var dev = entry.Device.ClonePrimitives();
+                        var dev = entry.Device.ClonePrimitives<Device>();
                         var requirementsChanged = false;
                         var regionalSettingsRequirementTask =
                             DetectSetRegionalSettingsRequirement(cts.Token, dev);

@@ -49,7 +49,7 @@ public class HdmiAutoOffRetriever : StaticInfoRetriever.InfoRetrieverBase, IStat
                         var org = entry.Device;
                         if (org.IsCB && org.SupportsHdmiAutoOff())
                         {
-                            var dev = org.ClonePrimitives();
+                            var dev = org.ClonePrimitives<Device>();
 
                             var hdmiAutoOff = await DetectHdmiAutoOff(cts.Token, dev);
 

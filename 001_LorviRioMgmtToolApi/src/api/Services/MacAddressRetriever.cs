@@ -31,7 +31,7 @@ public class MacAddressRetriever : StaticInfoRetriever.InfoRetrieverBase, IStati
 
     private void Handle_DeviceChanged(IEnumerable<Models.DeviceChangedModel> changedModels)
     {
-        var modifiedStateDevices = GetTransisted2Online(changedModels, isModeSwitch:true);
+        var modifiedStateDevices = GetTransisted2Online(changedModels);
         if (!modifiedStateDevices.Any()) return;
 
         _ = Task.Run(async () =>

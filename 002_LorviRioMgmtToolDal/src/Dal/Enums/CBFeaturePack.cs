@@ -15,5 +15,6 @@ public enum CBFeaturePack
     /// <summary>
     /// Internal value used for situations where ALL features are required
     /// </summary>
-    ALL         = 0b1111_1111
+    ALL         = 0b1111_1111,
+    FullFeaturedPack = ALL
 }

@@ -5,7 +5,8 @@ public enum CBAccessLevel : byte
     User = 0x01,
     Admin = 0x02,
     Viewer = 0x04,
-    Apps = 0x05
+    Apps = 0x05,
+    KioskMode = 0x03
 }
 public enum CBRequestAction : byte
 {
@@ -30,12 +31,18 @@ public enum CBPresentingState : byte
 {
     Inactive = 0x00,
     Active = 0x01,
+    None = Inactive,
+    Presenting = Active,
+    Started = Active
 }
 
 public enum CBPower : byte
 {
     Off = 0x00,
     On = 0x01,
+    Standby = Off,
+    TurnOff = Off,
+    unknown = 0xFF
 }
 
 public enum CBAdminPinStatus : byte
@@ -47,7 +54,9 @@ public enum CBAdminPinStatus : byte
 public enum CBAdminPinRequirement : byte
 {
     Optional = 0x00,
-    Required = 0x01
+    Required = 0x01,
+    DEACTIVATED = Optional,
+    ACTIVATED = Required
 }
 
 public enum CBGenerateLogfileAction : byte
@@ -178,14 +187,20 @@ public enum CBCountrySelection : byte
 public enum CBReqionSelection : byte
 {
     Region1 = 0x01,
-    Region2 = 0x02
+    Region2 = 0x02,
+    FCC = Region1,
+    CE = Region2
 }
 
 public enum CBInterfaceType : byte
 {
     LAN1 = 0x00,
     LAN2 = 0x01,
-    WLAN = 0x02
+    WLAN = 0x02,
+    PrimaryLan = LAN1,
+    SecondaryLan = LAN2,
+    WLan = WLAN,
+    Wlan = WLAN
 }
 
 public enum CBLANStatus : byte
@@ -194,14 +209,18 @@ public enum CBLANStatus : byte
     Connected = 0x01,
     Scanning = 0x02,
     Authenticating = 0x03,
-    Failed = 0x04
+    Failed = 0x04,
+    NoLink = Disconnected
 }
 
 public enum CBPowerDownMode : byte
 {
     Standby = 0,
     Shutdown = 1,
-    PowerSaving = 2
+    PowerSaving = 2,
+    Automatic = PowerSaving,
+    FullPowerDown = PowerSaving,
+    unknown = 0xFF
 }
 
 public enum CBPowerOffMode : byte
@@ -209,13 +228,17 @@ public enum CBPowerOffMode : byte
     NewPresentation = 0,
     Standby = 1,
     ScreenOff = 2,
-    Screensaver = 3
+    Screensaver = 3,
+    Quiet = Standby
 }
 
 public enum CBHdmiAutoOff : byte
 {
     No = 0,
-    Yes = 1
+    Yes = 1,
+    CBHdmiAutoOff_off = No,
+    CBHdmiAutoOff_on = Yes,
+    Unsupported = 0xFF
 }
 
 public enum CBAdminMessageAction : int
@@ -284,5 +307,6 @@ public enum CBFWWebUpdateState : byte
 public enum CBRebootAction : byte
 {
     Delayed = 0,
-    Immediate = 1
+    Immediate = 1,
+    Boot = Immediate
 }

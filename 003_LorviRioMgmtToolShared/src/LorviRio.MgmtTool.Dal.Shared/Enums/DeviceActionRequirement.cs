@@ -7,4 +7,5 @@ public enum DeviceActionRequirement
 {
     None = 0,
     SetRegionalSettings = 1,
+    RegionalSettings = SetRegionalSettings,
 }

@@ -16,4 +16,12 @@ public static class BinaryHelper
 		var dump = string.Join(" ", data.Take(maxBytes).Select(b => b.ToString("X2")));
 		return data.Length > maxBytes ? dump + " ..." : dump;
 	}
+
+	/// <summary>
+	/// 4 bytes, big-endian
+	/// </summary>
+	public static byte[] Int2Be(int value)
+	{
+		return [(byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value];
+	}
 }

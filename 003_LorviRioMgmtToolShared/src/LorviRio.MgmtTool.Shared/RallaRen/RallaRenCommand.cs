@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using System;
 using System.Text;
+using System.Text.Json;
 
 namespace LorviRio.MgmtTool.Shared.RallaRen
 {
@@ -411,6 +412,56 @@ namespace LorviRio.MgmtTool.Shared.RallaRen
             _logger.LogError($"{signature}: Unsupported parameter type '{typeof(R)}'");
             return default;
         }
+
+        /// <summary>
+        /// Converts the parameter to the type the caller expects: numbers and enums big-endian,
+        /// strings ASCII, byte arrays as they are, other types from JSON
+        /// </summary>
+        public R ConvertTo<R>()
+        {
+            return (R)ConvertParam(typeof(R), Param);
+        }
+
+        /// <summary>
+        /// Converts the first parameter byte to <typeparamref name="R"/> and the remaining bytes to <typeparamref name="V"/>
+        /// </summary>
+        public (R, V) ConvertTo<R, V>()
+        {
+            var param = Param ?? [];
+            return ((R)ConvertParam(typeof(R), param[..Math.Min(1, param.Length)]), (V)ConvertParam(typeof(V), param[Math.Min(1, param.Length)..]));
+        }
+
+        private static object ConvertParam(Type type, byte[] param)
+        {
+            type = Nullable.GetUnderlyingType(type) ?? type;
+            if (type == typeof(byte[]))
+                return param;
+            if (type == typeof(string))
+                return param == null ? string.Empty : Encoding.ASCII.GetString(param);
+            if (type.IsEnum || type.IsPrimitive)
+            {
+                ulong number = 0;
+                foreach (var b in param ?? [])
+                    number = (number << 8) | b;
+
+                object value = Type.GetTypeCode(type.IsEnum ? Enum.GetUnderlyingType(type) : type) switch
+                {
+                    TypeCode.Boolean => number != 0,
+                    TypeCode.Byte => (byte)number,
+                    TypeCode.SByte => (sbyte)number,
+                    TypeCode.Int16 => (short)number,
+                    TypeCode.UInt16 => (ushort)number,
+                    TypeCode.Int32 => (int)number,
+                    TypeCode.UInt32 => (uint)number,
+                    TypeCode.Int64 => (long)number,
+                    _ => number
+                };
+                return type.IsEnum ? Enum.ToObject(type, value) : value;
+            }
+            return param == null ? null : JsonSerializer.Deserialize(param, type, _jsonOptions);
+        }
+
+        private static readonly JsonSerializerOptions _jsonOptions = new() { PropertyNameCaseInsensitive = true };
 
         private uint GetParamAsUInt()
         {

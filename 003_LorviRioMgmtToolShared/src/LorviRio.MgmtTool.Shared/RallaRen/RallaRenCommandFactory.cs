@@ -1,5 +1,7 @@
 using Microsoft.Extensions.Logging;
 using System;
+using System.Text;
+using LorviRio.MgmtTool.Shared.Helpers;
 
 namespace LorviRio.MgmtTool.Shared.RallaRen
 {
@@ -54,6 +56,32 @@ namespace LorviRio.MgmtTool.Shared.RallaRen
         public RallaRenCommand Create(ushort header, ushort command, byte[] param, byte[] tag = null)
         {
             return new RallaRenCommand(_rallaRenCmdLogger, header, command, param, tag);
+        }
+
+        /// <summary>
+        /// Creates a full RallaRen message with a parameter of any type: numbers and enums big-endian
+        /// in their own size, strings ASCII, byte arrays as they are
+        /// </summary>
+        public RallaRenCommand Create<P>(ushort header, ushort command, P param, byte[] tag = null)
+        {
+            return Create(header, command, ToBytes(param), tag);
+        }
+
+        private static byte[] ToBytes(object value)
+        {
+            return value switch
+            {
+                null => null,
+                byte[] bytes => bytes,
+                string text => Encoding.ASCII.GetBytes(text),
+                Enum e => ToBytes(Convert.ChangeType(e, Enum.GetUnderlyingType(e.GetType()))),
+                bool b => [(byte)(b ? 1 : 0)],
+                byte b => [b],
+                sbyte b => [(byte)b],
+                short or ushort => [(byte)(Convert.ToInt32(value) >> 8), (byte)Convert.ToInt32(value)],
+                int or uint => BinaryHelper.Int2Be(unchecked((int)Convert.ToInt64(value))),
+                _ => throw new NotSupportedException($"Parameter type '{value.GetType()}' is not supported")
+            };
         }
 
         /// <summary>

@@ -6,6 +6,12 @@ namespace LorviRio.MgmtTool.Shared.RallaRen
     {
         public CommResults CommResult { get; set; }
         public R Result { get; set; }
+        public RallaRenErrors Reply { get; set; }
+    }
+
+    public class WPResult<R, V> : WPResult<R>
+    {
+        public V ExtraResult { get; set; }
     }
 
     public class WPResultRallaRen

@@ -6,5 +6,7 @@ public enum EncryptionTarget
 	Key,
 	MgmtHub,
 	Settingsfile,
-	Settingsfile_Legacy
+	Settingsfile_Legacy,
+	RallaRen = MgmtHub,
+	Customer
 }

@@ -4,4 +4,6 @@ public enum CBUsbMode : byte
 {
     Off = 0,
     On = 1,
+    None = Off,
+    Usb = On
 }

@@ -60,5 +60,17 @@ public enum RallaRenErrors : byte
     /// <summary>
     /// Command denied, device in powersave mode
     /// </summary>
-    PowerOff
+    PowerOff,
+
+    // Names used by the callers
+    WPE_uC_TIMEOUT = Timeout,
+    WPE_NOT_ALLOWED = AccessDenied,
+    WPE_NO_AUTH = AuthRequired,
+    WPE_OPERATION_FAILED = Busy,
+    WPE_CMD_UNREACHABLE = SIPAuthRequired,
+
+    /// <summary>
+    /// No reply received, the command was not executed
+    /// </summary>
+    WPE_NOT_EXECUTED = 0xFF
 }

@@ -5,5 +5,7 @@ public enum VZ2StandbyMode : byte
     Standby,
     Deep_WOL,
     Deep,
-    HdmiPassThrough
+    HdmiPassThrough,
+    Basic = Standby,
+    ConfigurationAssistantOff = Deep
 }

@@ -9,5 +9,6 @@ public enum VZEthernetModeFlags
     Image = 1,
     Control = 2,
     FWUpdate=4,
-    Auth = 8
+    Auth = 8,
+    RS232Transparent = Control
 }

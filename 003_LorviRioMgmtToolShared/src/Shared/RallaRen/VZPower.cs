@@ -3,5 +3,8 @@ namespace LorviRio.MgmtTool.Shared.RallaRen;
 public enum VZPower : byte
 {
     Off = 0,
-    On = 1
+    On = 1,
+    PowerOff = Off,
+    PowerOn = On,
+    Online = On
 }

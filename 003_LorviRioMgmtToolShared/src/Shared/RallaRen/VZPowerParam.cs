@@ -4,5 +4,7 @@ public enum VZPowerParam : byte
 {
     Off = 0,
     On,
-    Toggle
+    Toggle,
+    PowerOff = Off,
+    PowerToggle = Toggle
 }

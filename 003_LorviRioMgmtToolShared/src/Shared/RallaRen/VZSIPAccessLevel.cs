@@ -4,5 +4,7 @@ public enum VZSIPAccessLevel : byte
 {
     ActiveForSomeDevice,
     NotActive,
-    ActiveForCurrentDevice
+    ActiveForCurrentDevice,
+    Full = NotActive,
+    Undefined = 3
 }

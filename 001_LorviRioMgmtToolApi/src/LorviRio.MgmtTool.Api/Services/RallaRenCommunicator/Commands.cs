@@ -5,27 +5,21 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using LorviRio.MgmtTool.Api.Services.DetectDevices;
 using Microsoft.EntityFrameworkCore;
 using LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen;
 using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Shared.RallaRen;
 using Microsoft.AspNetCore.Routing;
 using LorviRio.MgmtTool.Shared.Helpers;
-using LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen.Protocol;
 using static LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRenCommunicator;
 using Microsoft.AspNetCore.SignalR;
-using LorviRio.MgmtTool.Api.Helpers.Hubs;
 using Microsoft.OpenApi.Any;
 using Microsoft.AspNetCore.StaticFiles;
-using LorviRio.MgmtTool.Dal.Repository;
 using System.Security.Cryptography;
 using System.Threading;
 using Microsoft.OpenApi.Extensions;
 using Newtonsoft.Json;
 using System.Reactive.Linq;
-using LorviRio.MgmtTool.Api.Helpers.Backups;
-using LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.Helper;
 using Microsoft.Extensions.Logging;
 
 namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen

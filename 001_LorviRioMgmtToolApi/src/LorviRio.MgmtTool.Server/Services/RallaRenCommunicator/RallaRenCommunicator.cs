@@ -13,10 +13,7 @@ using LorviRio.MgmtTool.Api.Services.DeviceHub;
 using LorviRio.MgmtTool.Api.Services.DeviceHub.WebSocketServer;
 using LorviRio.MgmtTool.Dal.Enums;
 using LorviRio.MgmtTool.Dal.Models;
-using LorviRio.MgmtTool.Shared.RallaRen.Device;
-using LorviRio.MgmtTool.Shared.Extensions;
 using LorviRio.MgmtTool.Shared.RallaRen;
-using LorviRio.MgmtTool.Shared.Logs;
 using LorviRio.MgmtTool.Shared.Configuration;
 using System.Linq;
 using System.Collections.Generic;
@@ -220,6 +217,17 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator
                 return await communicator.SendCmdAsync<P, R>(cancellationToken, header, command, cmdName, param, timeout, tag); 
             } 
             return new WPResult<R>() { CommResult = CommResults.ProcessingError }; 
+        }
+
+        public async Task<WPResult<R, V>> SendCmdAsync<P, R, V>(CancellationToken cancellationToken, Device dev, ushort header, ushort command, string cmdName, P param, int? timeout = null)
+        {
+            if (await GetConnectedDeviceCommunicatorAsync(cancellationToken, dev) is IDeviceCommunicator communicator)
+            {
+                byte[] tag = null;
+                ApplyHeaderTag(dev, ref header, command, communicator, ref tag);
+                return await communicator.SendCmdAsync<P, R, V>(cancellationToken, header, command, cmdName, param, timeout, tag);
+            }
+            return new WPResult<R, V>() { CommResult = CommResults.ProcessingError };
         }
         public async Task<AccessPermittedResult> EnsureAccessPermitted(CancellationToken cancellationToken, Device dev, LoginCredentials credentials)
         {

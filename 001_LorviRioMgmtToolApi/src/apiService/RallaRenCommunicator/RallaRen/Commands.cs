@@ -6,12 +6,9 @@ using LorviRio.MgmtTool.Dal.Models;
 using System.Net;
 using Microsoft.Extensions.Logging;
 using LorviRio.MgmtTool.Shared;
-using LorviRio.MgmtTool.Shared.RallaRen.Schedule;
 using System.IO.Compression;
 using SharpCompress.Compressors.BZip2;
 using System.Threading;
-using LorviRio.MgmtTool.Shared.DTO.Device;
-using LorviRio.MgmtTool.Shared.WPHistory;
 
 namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 {
@@ -195,7 +192,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 		public async Task<CommResults> SendCBAdminMessage(CancellationToken cancellationToken, Device dev, CBAdminMessageType type, CBAdminMessageAction action, string messageContent)
 		{
 			var cmdNr = dev.IsPF4OrPF5 ? Cmd.AdminPanelMsgPF4PF5 : Cmd.AdminPanelMsg;
-			return await _rallaRenComm.SendCmdAsync(cancellationToken, dev, (ushort)OperCodeFuncNet.oCSet, (ushort)cmdNr, $"Set_{cmdNr}", (byte)type, (byte)action, messageContent);
+			return await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken, dev, (ushort)OperCodeFuncNet.oCSet, (ushort)cmdNr, $"Set_{cmdNr}", [(byte)type, (byte)action, .. System.Text.Encoding.UTF8.GetBytes(messageContent)]);
 		}
 		#endregion
     }

@@ -5,5 +5,8 @@ public enum RallaRenVersion
     None,
     VZ1,
     CB,
-    VZ2
+    VZ2,
+    V2 = CB,
+    RallaRen3 = CB,
+    IPC
 }

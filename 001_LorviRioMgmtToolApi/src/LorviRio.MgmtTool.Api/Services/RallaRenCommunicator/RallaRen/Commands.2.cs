@@ -5,6 +5,7 @@ using LorviRio.MgmtTool.Api.Interfaces;
 using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Shared.RallaRen;
 using LorviRio.MgmtTool.Shared.RallaRen.Results;
+using LorviRio.MgmtTool.Shared.Helpers;
 
 namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 {
@@ -12,7 +13,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
     {
         public async Task<CommandResult<CBLANStatus>> GetCBLANStatus(CancellationToken cancellationToken, Device dev)
         {
-            var result = await _rallaRenComm.SendCmdAsync<byte?>(cancellationToken, dev, 0, (ushort)Cmd.CBLANGetState, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBLANGetState)}");
+            var result = await _rallaRenComm.SendCmdAsync<byte?>(cancellationToken, dev, 0x08, (ushort)Cmd.CBLANGetState, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBLANGetState)}");
             return result.CommResult == CommResults.NoError && result.Result.HasValue
                 ? new CommandResult<CBLANStatus>(result.CommResult, (CBLANStatus)result.Result.Value)
                 : new CommandResult<CBLANStatus>(result.CommResult, CBLANStatus.NoLink);
@@ -20,7 +21,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 
         public async Task<CommandResult<CBLANStatus>> GetCBLAN2Status(CancellationToken cancellationToken, Device dev)
         {
-            var result = await _rallaRenComm.SendCmdAsync<byte?>(cancellationToken, dev, 0, (ushort)Cmd.CBLANGetState2, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBLANGetState2)}");
+            var result = await _rallaRenComm.SendCmdAsync<byte?>(cancellationToken, dev, 0x08, (ushort)Cmd.CBLANGetState2, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBLANGetState2)}");
             return result.CommResult == CommResults.NoError && result.Result.HasValue
                 ? new CommandResult<CBLANStatus>(result.CommResult, (CBLANStatus)result.Result.Value)
                 : new CommandResult<CBLANStatus>(result.CommResult, CBLANStatus.NoLink);
@@ -28,7 +29,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 
         public async Task<CommandResult<CBWLANStatus>> GetCBWLANStatus(CancellationToken cancellationToken, Device dev)
         {
-            var result = await _rallaRenComm.SendCmdAsync<string>(cancellationToken, dev, 0, (ushort)Cmd.CBWLANGetState, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBWLANGetState)}", false);
+            var result = await _rallaRenComm.SendCmdAsync<string>(cancellationToken, dev, 0x08, (ushort)Cmd.CBWLANGetState, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBWLANGetState)}");
             return result.CommResult == CommResults.NoError && result.Result != null
                 ? new CommandResult<CBWLANStatus>(result.CommResult, (CBWLANStatus)result.Result[0])
                 : new CommandResult<CBWLANStatus>(CommResults.NoError, default);
@@ -36,7 +37,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 
         public async Task<CommandResult<CbWlanMode>> GetCBWlanMode(CancellationToken cancellationToken, Device dev)
         {
-            var result = await _rallaRenComm.SendCmdAsync<byte?>(cancellationToken, dev, 0, (ushort)Cmd.CBWlanMode, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBWlanMode)}");
+            var result = await _rallaRenComm.SendCmdAsync<byte?>(cancellationToken, dev, 0x08, (ushort)Cmd.CBWlanMode, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBWlanMode)}");
             return result.CommResult == CommResults.NoError && result.Result != null
                 ? new CommandResult<CbWlanMode>(result.CommResult, (CbWlanMode)result.Result)
                 : new CommandResult<CbWlanMode>(CommResults.NoError, default);
@@ -50,7 +51,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 
         private async Task<CommandResult<FwVersionInfoContainer>> GetFwVersion(Device dev, Cmd cmd, CancellationToken cancellationToken)
         {
-            var result = await _rallaRenComm.SendCmdAsync<FwVersionInfoContainer>(cancellationToken, dev, 0, (ushort)cmd, $"Get_{Enum.GetName(typeof(Cmd), cmd)}");
+            var result = await _rallaRenComm.SendCmdAsync<FwVersionInfoContainer>(cancellationToken, dev, 0x08, (ushort)cmd, $"Get_{Enum.GetName(typeof(Cmd), cmd)}");
             return new CommandResult<FwVersionInfoContainer>(result.CommResult, result.Result);
         }
 
@@ -71,7 +72,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 
         public async Task<CommandResult<string>> GetCBMACAddress(CancellationToken cancellationToken, Device dev, CBInterfaceType desiredMac = 0)
         {
-            var result = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken, dev, 9, (ushort)Cmd.CBMacAddress, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBMacAddress)}", [(byte)desiredMac]);
+            var result = await _rallaRenComm.SendCmdAsync<byte[], byte[]>(cancellationToken, dev, 9, (ushort)Cmd.CBMacAddress, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBMacAddress)}", [(byte)desiredMac]);
             return result.CommResult == CommResults.NoError && result.Result is { Length: 6 }
                 ? new CommandResult<string>(result.CommResult, string.Join(':', result.Result.Select(b => b.ToString("X2"))))
                 : new CommandResult<string>(result.CommResult, string.Empty);
@@ -100,16 +101,19 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
             };
             payload.AddRange(System.Text.Encoding.UTF8.GetBytes(messageContent));
 
-            var res = await _rallaRenComm.SendCmdAsync(cancellationToken, dev, payloadLength, (ushort)Cmd.CBAdminMessage, $"Set_{Enum.GetName(typeof(Cmd), Cmd.CBAdminMessage)}", [..payload]);
+            var res = await _rallaRenComm.SendCmdAsync(cancellationToken, dev, 0x0B01, (ushort)Cmd.CBAdminMessage, $"Set_{Enum.GetName(typeof(Cmd), Cmd.CBAdminMessage)}", payload.ToArray());
             return res;
         }
 
         public async Task<CommandResult<CBAdminMessageState>> GetCBAdminMessageState(CancellationToken cancellationToken, Device dev, bool addToHistory = true)
         {
-            var result = await _rallaRenComm.SendCmdAsync<byte?>(cancellationToken, dev, 0, (ushort)Cmd.CBAdminMessageState, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBAdminMessageState)}", addToHistory);
-            return result.CommResult == CommResults.NoError && result.Result.HasValue
+            var result = await _rallaRenComm.SendCmdAsync<byte?>(cancellationToken, dev, 0x08, (ushort)Cmd.CBAdminMessageState, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBAdminMessageState)}");
+            var ret = result.CommResult == CommResults.NoError && result.Result.HasValue
                 ? new CommandResult<CBAdminMessageState>(result.CommResult, (CBAdminMessageState)result.Result.Value)
                 : new CommandResult<CBAdminMessageState>(result.CommResult, CBAdminMessageState.None);
+            if (addToHistory)
+                AddToHistory(dev, ret.GetType(), ret);
+            return ret;
         }
 
         public async Task<CommResults> GetCBWebUI(CancellationToken cancellationToken, Device dev, Stream stream)
@@ -149,7 +153,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 
         public async Task<CommResults> CBFirmwareDownload(Device dev, CancellationToken cancellationToken, string url, string fwVersion)
         {
-            var result = await _rallaRenComm.SendCmdAsync(cancellationToken, dev, 5, (ushort)Cmd.CBDownloadFirmware, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBDownloadFirmware)}", "Downloading Firmware"u8.ToArray());
+            var result = await _rallaRenComm.SendCmdAsync(cancellationToken, dev, 0x0D, (ushort)Cmd.CBDownloadFirmware, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBDownloadFirmware)}", Encoding.UTF8.GetBytes(url));
 
             if (result == CommResults.NoError)
             {
@@ -162,17 +166,17 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
         public async Task<CommResults> CBRaucFirmwareDownload(Device dev, CancellationToken cancellationToken, string url)
         {
             const string eventType = "Downloading Firmware";
-            var result = await _rallaRenComm.SendCmdAsync(cancellationToken, dev, 5, (ushort)Cmd.CBRaucDownloadFirmware, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBRaucDownloadFirmware)}", Encoding.UTF8.GetBytes(eventType));
+            var result = await _rallaRenComm.SendCmdAsync(cancellationToken, dev, 0x0D, (ushort)Cmd.CBRaucDownloadFirmware, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBRaucDownloadFirmware)}", Encoding.UTF8.GetBytes(eventType));
             return result;
         }
 
         private async Task<CommResults> DownloadByteArray(Device dev, Cmd cmdStart, Cmd cmdChunk, Cmd cmdStop, string logName, CancellationToken cancellationToken, Stream stream)
         {
-            var result = await _rallaRenComm.SendQueryAsync(dev, cancellationToken, $"Get_{Enum.GetName(typeof(Cmd), cmdStart)}", 1, (byte)CBFileType.Log);
+            var result = await _rallaRenComm.SendCmdAsync<byte[], byte[]>(cancellationToken, dev, 0x08, (ushort)cmdStart, $"Get_{Enum.GetName(typeof(Cmd), cmdStart)}", [(byte)CBFileType.Log]);
 
             if (result.CommResult == CommResults.NoError)
             {
-                var size = (uint)(result.Response[2] << 24 | result.Response[3] << 16 | result.Response[4] << 8 | result.Response[5]);
+                var size = (uint)(result.Result[2] << 24 | result.Result[3] << 16 | result.Result[4] << 8 | result.Result[5]);
 
                 List<uint> chunkSize = [];
                 uint percentDone = 0;
@@ -188,11 +192,11 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
                     }
 
                     ushort cl = (ushort)(size - offset < 32768 ? size - offset : 32768);
-                    result = await _rallaRenComm.SendQueryAsync(dev, cancellationToken, $"Get_{Enum.GetName(typeof(Cmd), cmdChunk)}", 6, offset, cl);
+                    result = await _rallaRenComm.SendCmdAsync<byte[], byte[]>(cancellationToken, dev, 0x08, (ushort)cmdChunk, $"Get_{Enum.GetName(typeof(Cmd), cmdChunk)}", [.. BinaryHelper.Int2Be((int)offset), (byte)(cl >> 8), (byte)cl]);
                     if (result.CommResult == CommResults.NoError)
                     {
                         chunkSize.Add(cl);
-                        await stream.WriteAsync(result.Response.ToArray(), cancellationToken);
+                        await stream.WriteAsync(result.Result, cancellationToken);
 
                         offset += cl;
                     }
@@ -204,7 +208,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 
                 if (chunkSize.Sum(v => v) == size)
                 {
-                    result = await _rallaRenComm.SendQueryAsync(dev, cancellationToken, $"Get_{Enum.GetName(typeof(Cmd), cmdStop)}", 0);
+                    await _rallaRenComm.SendCmdAsync(cancellationToken, dev, 0x08, (ushort)cmdStop, $"Get_{Enum.GetName(typeof(Cmd), cmdStop)}");
                     _logger.LogDebug("{chunkSize}", string.Join(';', chunkSize));
                     return CommResults.NoError;
                 }
@@ -215,23 +219,29 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 
         public async Task<CommandResult<CBPresentingState>> GetCBPresentingState(CancellationToken cancellationToken, Device dev, bool addToHistory = true)
         {
-            var result = await _rallaRenComm.SendCmdAsync<byte?>(cancellationToken, dev, 0, (ushort)Cmd.CBPresentingState, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBPresentingState)}", addToHistory);
-            return result.CommResult == CommResults.NoError && result.Result.HasValue
+            var result = await _rallaRenComm.SendCmdAsync<byte?>(cancellationToken, dev, 0x08, (ushort)Cmd.CBPresentingState, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBPresentingState)}");
+            var ret = result.CommResult == CommResults.NoError && result.Result.HasValue
                 ? new CommandResult<CBPresentingState>(result.CommResult, (CBPresentingState)result.Result.Value)
                 : new CommandResult<CBPresentingState>(result.CommResult, CBPresentingState.None);
+            if (addToHistory)
+                AddToHistory(dev, ret.GetType(), ret);
+            return ret;
         }
 
         public async Task<CommandResult<CBUsbMode>> GetCBUsbMode(CancellationToken cancellationToken, Device dev, bool addToHistory = true)
         {
-            var result = await _rallaRenComm.SendCmdAsync<byte?>(cancellationToken, dev, 0, (ushort)Cmd.CBUsbMode, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBUsbMode)}", addToHistory);
-            return result.CommResult == CommResults.NoError && result.Result.HasValue
+            var result = await _rallaRenComm.SendCmdAsync<byte?>(cancellationToken, dev, 0x08, (ushort)Cmd.CBUsbMode, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBUsbMode)}");
+            var ret = result.CommResult == CommResults.NoError && result.Result.HasValue
                 ? new CommandResult<CBUsbMode>(result.CommResult, (CBUsbMode)result.Result.Value)
                 : new CommandResult<CBUsbMode>(result.CommResult, CBUsbMode.None);
+            if (addToHistory)
+                AddToHistory(dev, ret.GetType(), ret);
+            return ret;
         }
 
         public async Task<CommandResult<System.Net.IPAddress>> GetCBIpAddress(CancellationToken cancellationToken, Device dev, CBInterfaceType interfaceType = 0)
         {
-            var result = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken, dev, 1, (ushort)Cmd.CBInterfaceType, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBInterfaceType)}", [(byte)interfaceType]);
+            var result = await _rallaRenComm.SendCmdAsync<byte[], byte[]>(cancellationToken, dev, 0x08, (ushort)Cmd.CBInterfaceType, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBInterfaceType)}", [(byte)interfaceType]);
             return result.CommResult == CommResults.NoError && result.Result?.Length == 4
                 ? new CommandResult<System.Net.IPAddress>(result.CommResult, new System.Net.IPAddress(result.Result))
                 : new CommandResult<System.Net.IPAddress>(result.CommResult, default);
@@ -252,14 +262,14 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
                 payload.AddRange(command.ToByteArray());
             }
 
-            var result = await _rallaRenComm.SendCmdAsync(cancellationToken, dev, 13, (ushort)Cmd.SetAdminMessagePushSubscription, $"Set_{Enum.GetName(typeof(Cmd), Cmd.SetAdminMessagePushSubscription)}", [.. payload]);
+            var result = await _rallaRenComm.SendCmdAsync(cancellationToken, dev, 13, (ushort)Cmd.SetAdminMessagePushSubscription, $"Set_{Enum.GetName(typeof(Cmd), Cmd.SetAdminMessagePushSubscription)}", payload.ToArray());
 
             return new CommandResult<bool>(result, result == CommResults.NoError);
         }
 
         public async Task<CommandResult<CBHdmiAutoOff>> GetCBHdmiAutoOff(CancellationToken cancellationToken, Device dev, bool addToHistory = true)
         {
-            var result = await _rallaRenComm.SendCmdAsync<byte?>(cancellationToken, dev, 0, (ushort)Cmd.CBHdmiAutoOff, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBHdmiAutoOff)}");
+            var result = await _rallaRenComm.SendCmdAsync<byte?>(cancellationToken, dev, 0x08, (ushort)Cmd.CBHdmiAutoOff, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBHdmiAutoOff)}");
             return result.CommResult == CommResults.NoError && result.Result.HasValue
                 ? new CommandResult<CBHdmiAutoOff>(result.CommResult, (CBHdmiAutoOff)result.Result.Value)
                 : new CommandResult<CBHdmiAutoOff>(result.CommResult, CBHdmiAutoOff.Unsupported);
@@ -300,7 +310,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
                     (byte)waitTime
                 ];
             }
-            var result = await _rallaRenComm.SendCmdAsync(cancellationToken, dev, payloadCount, (ushort)Cmd.ERRORS, $"Set_{Enum.GetName(typeof(Cmd), Cmd.ERRORS)}", payload);
+            var result = await _rallaRenComm.SendCmdAsync(cancellationToken, dev, 9, (ushort)Cmd.ERRORS, $"Set_{Enum.GetName(typeof(Cmd), Cmd.ERRORS)}", payload);
 
             return new CommandResult<bool>(result, result == CommResults.NoError);
         }
@@ -357,7 +367,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 
         public async Task<string> GetAccessToken(CancellationToken cancellationToken, Device dev)
         {
-            var result = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken, dev, payloadOut: "Get reverseLoginHash"u8.ToArray(), cmd: (ushort)Cmd.ReverseLoginHash, description: "ReverseLoginHash");
+            var result = await _rallaRenComm.SendCmdAsync<byte[], byte[]>(cancellationToken, dev, 0x08, (ushort)Cmd.ReverseLoginHash, "ReverseLoginHash", "Get reverseLoginHash"u8.ToArray());
 
             if (result.CommResult == CommResults.NoError && result.Result != null)
             {

@@ -2,10 +2,8 @@ using System.Buffers.Binary;
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using System.Text;
-using LorviRio.Helpers;
 using LorviRio.MgmtTool.Api.Interfaces;
 using LorviRio.MgmtTool.Dal.Models;
-using LorviRio.MgmtTool.Shared.Exceptions;
 using LorviRio.MgmtTool.Shared.RallaRen;
 
 namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen;
@@ -34,22 +32,6 @@ public partial class Commands
 		}
 
 		return new CommandResult<int>(result.CommResult, progress);
-	}
-
-
-	/// <summary>
-	/// Gets the FW update status.
-	/// </summary>
-	/// <param name="cancellationToken">The cancellation token.</param>
-	/// <param name="dev">The dev.</param>
-	/// <returns></returns>
-	public async Task<CommandResult<VZ2FWUpdateState>> GetVZ2FWUpdateState(
-		CancellationToken cancellationToken, Device dev)
-	{
-		WPResult<VZ2FWUpdateState> result = await _rallaRenComm.SendCmdAsync<VZ2FWUpdateState>(cancellationToken: cancellationToken, dev: dev,
-			destAddr: (ushort)DeviceAddress.VZ2FW, cmd: (ushort)Cmd.GetVZ2FWUpdateState, "Get_" + Enum.GetName(typeof(Cmd), Cmd.GetVZ2FWUpdateState));
-
-		return new CommandResult<VZ2FWUpdateState>(result.CommResult, result.Result);
 	}
 
 
@@ -126,28 +108,6 @@ public partial class Commands
 		return new CommandResult<IPAddress>(result.CommResult, IPAddress.None);
 	}
 	
-	/// <summary>
-	/// Gets the mac address.
-	/// </summary>
-	/// <param name="cancellationToken">The cancellation token.</param>
-	/// <param name="dev">The dev.</param>
-	/// <returns></returns>
-	public async Task<CommandResult<string>> GetVZ2MACAddress(CancellationToken cancellationToken, Device dev,
-		VZ2InterfaceType desiredMac = VZ2InterfaceType.LAN)
-	{
-		var strMac = string.Empty;
-
-		var result = await _rallaRenComm.SendCmdAsync<VZ2InterfaceType, byte[]>(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)DeviceAddress.VZ2MACAddress,
-			cmd: (ushort)Cmd.GetVZ2MACAddress, "Get_" + Enum.GetName(typeof(Cmd), Cmd.GetVZ2MACAddress), desiredMac);
-
-		if(result.CommResult == CommResults.Successful)
-		{
-			strMac = @$"{result.Result[0].ToHex()}{result.Result[1].ToHex()}{result.Result[2].ToHex()}{result.Result[3].ToHex()}{result.Result[4].ToHex()}{result.Result[5].ToHex()}";
-		}
-
-		return new CommandResult<string>(result.CommResult, strMac);
-	}
-
 	/// <summary>
 	/// Gets the name of the display.
 	/// </summary>
@@ -320,7 +280,7 @@ public partial class Commands
 			pinBytes.CopyTo(loginData, 2 + passwordBytes.Length + 1);
 		}
 
-		var loginCmd = _rallaRenCmdFactory.Create(9, (ushort)Cmd.CBLogin, loginData);
+		var loginCmd = _rallaRenCmdFactory.Create(9, (ushort)Cmd.CBLogin, loginData, null);
 
 		var result = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken: cancellationToken, dev: dev, destAddr: 9, cmd: (ushort)Cmd.CBLogin, "Set_" + Enum.GetName(typeof(Cmd), Cmd.CBLogin),
 			loginData);

@@ -7,7 +7,6 @@ using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Shared.RallaRen;
 using System;
 using System.Text;
-using LorviRio.MgmtTool.Api.Helpers.Extensions;
 using System.Threading;
 using System.Threading.Tasks;
 using LorviRio.MgmtTool.Shared;
@@ -17,7 +16,6 @@ using System.Net.Sockets;
 using LorviRio.MgmtTool.Api.Helpers;
 using System.Reactive;
 using Newtonsoft.Json;
-using LorviRio.MgmtTool.Shared.Models.MRU;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.SignalR;
 using System.Data;
@@ -194,7 +192,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
                 cancellationToken, dev,
                 0x0009, (ushort)Cmd.Features, 
                 "Set_" + Cmd.Features.ToString(),
-                data: cmdBytes);
+                cmdBytes);
 
             return result;
         }
@@ -252,7 +250,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
                 cancellationToken, dev,
                 0x0009, (ushort)Cmd.Supportyear, 
                 "Set_" + Cmd.Supportyear.ToString(),
-                data: cmdBytes);
+                cmdBytes);
             return result;
         }
 
@@ -363,9 +361,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
             var resultSub = await _rallaRenComm.SendCmdAsync<byte>(
                 cancellationToken, dev,
                 0x0008, (ushort)Cmd.ScreensaverState,
-                "Get_" + Cmd.ScreensaverState.ToString(),
-                null,
-                _ => AsyncCommandsExceptionSlim.AsyncCommandTaskLabel.GetScreensaver, addToHistory);
+                "Get_" + Cmd.ScreensaverState.ToString());
 
             if (resultSub.CommResult == CommResults.OK)
             {
@@ -387,7 +383,10 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
                 }
             }
 
-            return new CommandResult<CBScreensaverState>(resultSub.CommResult, result);
+            var ret = new CommandResult<CBScreensaverState>(resultSub.CommResult, result);
+            if (addToHistory)
+                AddToHistory(dev, ret.GetType(), ret);
+            return ret;
         }
 
         public async Task<CommandResult<bool>> GetCBFirmwareSignatureCheck(
@@ -441,42 +440,9 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
                 cancellationToken, dev,
                 0x0009, (ushort)Cmd.ScreensaverState,
                 "Set_" + Cmd.ScreensaverState.ToString(),
-                0x00,
-                _ => AsyncCommandsExceptionSlim.AsyncCommandTaskLabel.SetScreensaver, addToHistory);
-            return result;
-        }
-
-        public virtual async Task<CommandResult<byte[]>> GetSystemSettingsBackup(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev)
-        {
-            var result = await _rallaRenComm.SendCmdAsync<byte[]>(
-                cancellationToken, dev,
-                0x0008, (ushort)Cmd.Restore,
-                "Get_" + Cmd.Restore.ToString(),
-                default, _ => AsyncCommandsExceptionSlim.AsyncCommandTaskLabel.SystemBackup, false);
-
-            return result;
-        }
-
-        public async Task<CommResults> RestoreSystemSettings(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev,
-            byte[] param,
-            CBSystemRestoreAction action = CBSystemRestoreAction.StartRestore)
-        {
-            byte[] parameters = new byte[1 + param.Length];
-            parameters[0] = (byte)action;
-            Array.Copy(param, 0, parameters, 1, param.Length);
-
-            var result = await _rallaRenComm.SendCmdAsync<byte[]>(
-                cancellationToken, dev,
-                0x0009, (ushort)Cmd.Restore,
-                "Set_" + Cmd.Restore.ToString(),
-                parameters, _ => AsyncCommandsExceptionSlim.AsyncCommandTaskLabel.SystemRestore, false);
-
+                0x00);
+            if (result == CommResults.OK && addToHistory)
+                AddToHistory(dev, typeof(CommandResult<CBScreensaverState>), new CommandResult<CBScreensaverState>(result, CBScreensaverState.Off));
             return result;
         }
 
@@ -489,8 +455,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
             var result = await _rallaRenComm.SendCmdAsync<byte>(
                 cancellationToken, dev,
                 0x0008, (ushort)Cmd.RestoreStatus,
-                "Get_" + Cmd.RestoreStatus.ToString(),
-                default, _ => AsyncCommandsExceptionSlim.AsyncCommandTaskLabel.SystemRestoreStatus, false);
+                "Get_" + Cmd.RestoreStatus.ToString());
 
             if (result.CommResult == CommResults.OK)
             {
@@ -526,8 +491,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
                 cancellationToken, dev,
                 0x0009, (ushort)Cmd.GenerateLogfile,
                 "Set_" + Cmd.GenerateLogfile.ToString(),
-                param,
-                _ => AsyncCommandsExceptionSlim.AsyncCommandTaskLabel.SystemGenerateLogfile, false);
+                param);
 
             return result;
 
@@ -544,8 +508,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
                 cancellationToken, dev,
                 0x0009, (ushort)Cmd.VZ2GenerateLogfile,
                 "Set_" + Cmd.VZ2GenerateLogfile.ToString(),
-                param,
-                _ => AsyncCommandsExceptionSlim.AsyncCommandTaskLabel.SystemGenerateLogfile, false);
+                param);
 
             return result;
 
@@ -581,8 +544,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
             var resultStatus = CBGenerateLogfileStatus.ERROR;
             var result = await _rallaRenComm.SendCmdAsync<byte>(cancellationToken, dev,
                 0x0008, (ushort)cmd,
-                "Get_" + cmd.ToString(),
-                default, _ => AsyncCommandsExceptionSlim.AsyncCommandTaskLabel.SystemGenerateLogfile, false);
+                "Get_" + cmd.ToString());
 
             if (result.CommResult == CommResults.OK)
             {
@@ -616,8 +578,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
             var result = await _rallaRenComm.SendCmdAsync<byte>(cancellationToken, dev,
                 0x0009, (ushort)Cmd.Reboot,
                 "Set_" + Cmd.Reboot.ToString(),
-                (byte)action,
-                _ => AsyncCommandsExceptionSlim.AsyncCommandTaskLabel.SystemReboot);
+                (byte)action);
 
             return result;
         }
@@ -632,9 +593,10 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
             var result = await _rallaRenComm.SendCmdAsync<byte>(cancellationToken, dev,
                 0x0009, (ushort)Cmd.Power,
                 "Set_" + Cmd.Power.ToString(),
-                (byte)power,
-                _ => AsyncCommandsExceptionSlim.AsyncCommandTaskLabel.SetPower, addToHistory);
+                (byte)power);
 
+            if (result == CommResults.OK && addToHistory)
+                AddToHistory(dev, typeof(CommandResult<CBPower>), new CommandResult<CBPower>(result, power));
             return result;
         }
 
@@ -648,9 +610,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 
             var resultSub = await _rallaRenComm.SendCmdAsync<byte>(cancellationToken, dev,
                 0x0008, (ushort)Cmd.Power,
-                "Get_" + Cmd.Power.ToString(),
-                null,
-                _ => AsyncCommandsExceptionSlim.AsyncCommandTaskLabel.GetPower, addToHistory);
+                "Get_" + Cmd.Power.ToString());
 
             if (resultSub.CommResult == CommResults.OK)
             {
@@ -672,7 +632,10 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 
             }
 
-            return new CommandResult<CBPower>(resultSub.CommResult, result);
+            var ret = new CommandResult<CBPower>(resultSub.CommResult, result);
+            if (addToHistory)
+                AddToHistory(dev, ret.GetType(), ret);
+            return ret;
 
         }
 
@@ -687,9 +650,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 
             var resultSub = await _rallaRenComm.SendCmdAsync<byte>(cancellationToken, dev,
                 0x0008, (ushort)Cmd.PowerDown,
-                "Get_" + Cmd.PowerDown.ToString(),
-                null,
-                _ => AsyncCommandsExceptionSlim.AsyncCommandTaskLabel.GetPower, addToHistory);
+                "Get_" + Cmd.PowerDown.ToString());
 
             if (resultSub.CommResult == CommResults.OK)
             {
@@ -711,7 +672,10 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 
             }
 
-            return new CommandResult<CBPowerDownMode>(resultSub.CommResult, result);
+            var ret = new CommandResult<CBPowerDownMode>(resultSub.CommResult, result);
+            if (addToHistory)
+                AddToHistory(dev, ret.GetType(), ret);
+            return ret;
         }
     }
 }

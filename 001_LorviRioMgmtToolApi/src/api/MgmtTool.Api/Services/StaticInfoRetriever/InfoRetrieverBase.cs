@@ -23,7 +23,7 @@ public abstract class InfoRetrieverBase : MtBaseService
     protected List<DeviceChangedModel> GetTransisted2Online(IEnumerable<DeviceChangedModel> changedModels, bool ignoreHubDevices = false, bool ignoreStandbyDevices = false)
     {
         var modifiedStateDevices = changedModels.Where(x =>
-            (x.MutationCode & (MutationCode.Added | MutationCode.StateChanged)) > 0 && x.Device.CurrentStates.ConnectionState == ConnectionState.Online)
+            (x.MutationCode & (DeviceMutationCode.Added | DeviceMutationCode.StateChanged)) > 0 && x.Device.CurrentStates.ConnectionState == ConnectionState.Online)
             .Where(x => !ignoreHubDevices || !_deviceService.IsConnectedToHub(x.Device.DeviceId))
             .Where(x => !ignoreStandbyDevices || x.Device.CurrentStates.OperatingState != OperatingState.Standby)
             .ToList();

@@ -13,7 +13,7 @@ using System.Collections.Concurrent;
 
 namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 {
-    public class Commands
+    public partial class Commands
     {
         private readonly ILogger<Commands> _logger;
         private readonly IRallaRenCommunicator _rallaRenComm;
@@ -178,32 +178,6 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
             return retVal;
         }
 
-        public async Task<CommResults> SetVZPower(CancellationToken cancellationToken, Dal.Models.Device dev, VZPowerParam param, bool addToHistory = true)
-        {
-            return await _rallaRenComm.SendCmdAsync<byte>(cancellationToken, dev, RallaRenConstants.VZHeader, (ushort)Cmd.VZPower, $"Set_{Enum.GetName(typeof(Cmd), Cmd.VZPower)}", (byte)param);
-        }
-
-        public async Task<CommandResult<VZPowerDownMode>> GetVZPowerDownMode(CancellationToken cancellationToken, Dal.Models.Device dev)
-        {
-            VZPowerDownMode result = VZPowerDownMode.None;
-            WPResult<byte> cmdResult = await _rallaRenComm.SendCmdAsync<byte>(cancellationToken, dev, RallaRenConstants.VZHeader, (ushort)Cmd.VZPowerDown, $"Get_{Enum.GetName(typeof(Cmd), Cmd.VZPowerDown)}");
-
-            if (cmdResult.CommResult == CommResults.Success)
-            {
-                if (Enum.IsDefined(typeof(VZPowerDownMode), (int)cmdResult.Result))
-                {
-                    result = (VZPowerDownMode)cmdResult.Result;
-                }
-                else
-                {
-                    _logger.LogWarning("/S={serial} {method} Received unexpected response-value '{response}'", dev.SerialNumber, "GetVZPowerDownMode", cmdResult.Result);
-                    cmdResult.CommResult = CommResults.QueryFailed;
-                }
-            }
-
-            return new CommandResult<VZPowerDownMode>(cmdResult.CommResult, result);
-        }
-
         public async Task<CommandResult<uint>> GetVZEthernetMode(CancellationToken cancellationToken, Dal.Models.Device dev)
         {
             uint result = 0;
@@ -335,7 +309,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
             CommResults commResult = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken, dev, 0x01, (ushort)Cmd.VZLogin, $"Set_{Enum.GetName(typeof(Cmd), Cmd.VZLogin)}", param);
             if (commResult == CommResults.Success)
             {
-                loginCmd = _rallaRenCmdFactory.Create(0x01, (ushort)Cmd.VZLogin, param);
+                loginCmd = _rallaRenCmdFactory.Create(0x01, (ushort)Cmd.VZLogin, param, null);
                 _logger.LogInformation(functionName + ": Login successful");
             }
             else
@@ -352,31 +326,6 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
             }
 
             return new CommandResult<RallaRenCommand>(commResult, loginCmd);
-        }
-
-        public async Task<CommandResult<LorviRio.MgmtTool.Shared.RallaRen.VZ2StandbyMode>> GetVZ2StandbyMode(CancellationToken cancellationToken, Dal.Models.Device dev, bool addToHistory = true)
-        {
-            WPResult<byte[]> cmdResult = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken, dev, RallaRenConstants.VZ2Header, (ushort)Cmd.VZ2StandbyMode, $"Get_{Enum.GetName(typeof(Cmd), Cmd.VZ2StandbyMode)}");
-            CommandResult<VZ2StandbyMode> retVal;
-
-            if (cmdResult.CommResult == CommResults.Success)
-            {
-                ushort valueFlags = (ushort)(cmdResult.Result[0] << 8 | cmdResult.Result[1]);
-                VZ2StandbyMode isStandByOn = (valueFlags & 0x0001) == 1 ? VZ2StandbyMode.On : VZ2StandbyMode.Off;
-
-                retVal = new CommandResult<VZ2StandbyMode>(cmdResult.CommResult, isStandByOn);
-            }
-            else
-            {
-                retVal = new CommandResult<VZ2StandbyMode>(cmdResult.CommResult, VZ2StandbyMode.Off);
-            }
-
-            if (addToHistory)
-            {
-                AddToHistory(dev, typeof(CommandResult<VZ2StandbyMode>), retVal);
-            }
-
-            return retVal;
         }
 
         public async Task<CommResults> SetVZ2Power(CancellationToken cancellationToken, Dal.Models.Device dev, VZPowerParam param)

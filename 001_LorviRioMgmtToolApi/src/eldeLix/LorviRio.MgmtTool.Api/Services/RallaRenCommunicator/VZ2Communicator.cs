@@ -6,7 +6,6 @@ using LorviRio.MgmtTool.Api.Services.DeviceHub.CommandProcessing;
 using LorviRio.MgmtTool.Api.Services.DeviceHub.WebSocketServer;
 using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Shared.Configuration;
-using LorviRio.MgmtTool.Shared.Extensions;
 using LorviRio.MgmtTool.Shared.RallaRen;
 
 namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator
@@ -57,14 +56,14 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator
 
             CommResults result = await SendCmdAsync(
                 cancellationToken: cancellationToken,
-                tx: (ushort)CommTxRxTypes.WT_0009,
-                id: (ushort)CommIDs.SYS_LOGIN_LEVEL,
-                name: "Set_VZ2_LoginLevel",
-                data: byteArray);
+                header: (ushort)CommTxRxTypes.WT_0009,
+                command: (ushort)CommIDs.SYS_LOGIN_LEVEL,
+                cmdName: "Set_VZ2_LoginLevel",
+                param: byteArray);
 
             if (result == CommResults.Success)
             {
-                _loginCmd = _rallaRenCmdFactory.Create((ushort)CommTxRxTypes.WT_0009, (ushort)CommIDs.SYS_LOGIN_LEVEL, byteArray);
+                _loginCmd = _rallaRenCmdFactory.Create((ushort)CommTxRxTypes.WT_0009, (ushort)CommIDs.SYS_LOGIN_LEVEL, byteArray, null);
                 _logger.LogDebug("{functionName}: Login successful", functionName);
             }
             else

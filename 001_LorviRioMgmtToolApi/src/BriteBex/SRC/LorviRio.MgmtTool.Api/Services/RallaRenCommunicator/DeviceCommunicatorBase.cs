@@ -1,11 +1,10 @@
 using LorviRio.MgmtTool.Api.Extensions;
 using LorviRio.MgmtTool.Api.Interfaces;
-using LorviRio.MgmtTool.Api.Zoom;
 using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Shared.Helpers;
 using LorviRio.MgmtTool.Shared.Interfaces;
 using LorviRio.MgmtTool.Shared.RallaRen;
-using LorviRio.MgmtTool.Shared.RallaRen.Log;
+using LorviRio.MgmtTool.Shared.Configuration;
 using LorviRio.MgmtTool.Api.Services.DeviceHub.WebSocketServer;
 using LorviRio.MgmtTool.Dal.Interfaces;
 using System.Net.WebSockets;
@@ -32,6 +31,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator
 			_rallaRenCmdFactory = scope.ServiceProvider.GetRequiredService<IRallaRenCommandFactory>();
 			_deviceService = scope.ServiceProvider.GetRequiredService<IDeviceService>();
 			_cryptoService = scope.ServiceProvider.GetRequiredService<ICryptoService>();
+			_rallaRenConfig = scope.ServiceProvider.GetRequiredService<Microsoft.Extensions.Options.IOptions<RallaRenCommunicatorConfig>>().Value;
 
 			_logger = logger;
 			_timeout = timeout;
@@ -85,6 +85,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator
 		protected readonly string _deviceAddress;
 		protected readonly Device _deviceSnapshot;
 		protected readonly int _timeout;
+		protected readonly RallaRenCommunicatorConfig _rallaRenConfig;
 		private readonly ICryptoService _cryptoService;
 
 		protected RallaRenCommand? _loginCmd;
@@ -430,16 +431,16 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator
 				_logger.LogError($"{functionName}: {cmdName} failed, invalid parameter length received ({result.Reply.ParamLength})");
 				return new WPResult<R>()
 				{
-					Reply = default!,
-					Result = result.Reply?.ErrorCode ?? RallaRenErrors.WPE_NOT_EXECUTED,
+					Result = default!,
+					Reply = result.Reply?.ErrorCode ?? RallaRenErrors.WPE_NOT_EXECUTED,
 					CommResult = CommResults.CommunicationError
 				};
 			}
 
 			return new WPResult<R>()
 			{
-				Reply = result.CommResult == CommResults.Success ? result.Reply!.ConvertTo<R>()! : default!,
-				Result = result.Reply?.ErrorCode ?? RallaRenErrors.WPE_NOT_EXECUTED,
+				Result = result.CommResult == CommResults.Success ? result.Reply!.ConvertTo<R>()! : default!,
+				Reply = result.Reply?.ErrorCode ?? RallaRenErrors.WPE_NOT_EXECUTED,
 				CommResult = result.CommResult
 			};
 		}
@@ -486,17 +487,37 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator
 				_logger.LogError($"{functionName}: {cmdName} failed, invalid parameter length received ({result.Reply.ParamLength})");
 				return new WPResult<R>()
 				{
-					Reply = default!,
-					Result = result.Reply?.ErrorCode ?? RallaRenErrors.WPE_NOT_EXECUTED,
+					Result = default!,
+					Reply = result.Reply?.ErrorCode ?? RallaRenErrors.WPE_NOT_EXECUTED,
 					CommResult = CommResults.CommunicationError
 				};
 			}
 
 			return new WPResult<R>()
 			{
-				Reply = result.CommResult == CommResults.Success ? result.Reply!.ConvertTo<R>()! : default!,
-				Result = result.Reply?.ErrorCode ?? RallaRenErrors.WPE_NOT_EXECUTED,
+				Result = result.CommResult == CommResults.Success ? result.Reply!.ConvertTo<R>()! : default!,
+				Reply = result.Reply?.ErrorCode ?? RallaRenErrors.WPE_NOT_EXECUTED,
 				CommResult = result.CommResult
+			};
+		}
+
+		/// <summary>
+		/// Sends a command to the device with parameters and expects a reply of two values: the first byte and the rest.
+		/// </summary>
+		public async Task<WPResult<R, V>> SendCmdAsync<P, R, V>(CancellationToken cancellationToken, ushort header, ushort command, string cmdName, P param, int? timeout = null, byte[]? tag = null)
+		{
+			var cmd = _rallaRenCmdFactory.Create(header, command, param, tag);
+
+			var result = await SendCmdToDeviceAsync(cancellationToken, cmdName, cmd, timeout ?? _timeout, isRetry: false);
+			var commResult = result.CommResult == CommResults.Success && result.Reply!.ParamLength == 0 ? CommResults.CommunicationError : result.CommResult;
+			var (value, extraValue) = commResult == CommResults.Success ? result.Reply!.ConvertTo<R, V>() : default;
+
+			return new WPResult<R, V>()
+			{
+				Result = value,
+				ExtraResult = extraValue,
+				Reply = result.Reply?.ErrorCode ?? RallaRenErrors.WPE_NOT_EXECUTED,
+				CommResult = commResult
 			};
 		}
 

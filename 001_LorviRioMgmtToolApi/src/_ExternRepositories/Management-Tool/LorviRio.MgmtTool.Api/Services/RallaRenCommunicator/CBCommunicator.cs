@@ -24,9 +24,7 @@ using LorviRio.MgmtTool.Api.Services.DeviceHub.WebSocketServer;
 using LorviRio.MgmtTool.Dal.Interfaces;
 using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Shared.Configuration;
-using LorviRio.MgmtTool.Shared.DTOs;
 using LorviRio.MgmtTool.Shared.Helpers;
-using LorviRio.MgmtTool.Shared.Logs;
 using LorviRio.MgmtTool.Shared.RallaRen;
 
 namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator;
@@ -94,7 +92,7 @@ public class CBCommunicator : DeviceCommunicatorBase<WebSocket>
                         }
                     }
                     _clientWebSocket.Options.SetRequestHeader("Origin", "https://" + _deviceAddress);
-                    _uri = _deviceSnapshot.IsConnectedVZ ? new Uri("wss://" + _deviceAddress + "/vz") : new Uri("wss://" + _deviceAddress + "/xxx");
+                    _uri = new UriBuilder(_rallaRenConfig.CBWebSocketSecureScheme, _deviceAddress, _rallaRenConfig.CBWebSocketSecurePort, _deviceSnapshot.IsConnectedVZ ? "/vz" : _rallaRenConfig.CBWebSocketPath).Uri;
                 }
                 else
                 {
@@ -109,7 +107,7 @@ public class CBCommunicator : DeviceCommunicatorBase<WebSocket>
                         }
                     }
                     _clientWebSocket.Options.SetRequestHeader("Origin", "http://" + _deviceAddress);
-                    _uri = _deviceSnapshot.IsConnectedVZ ? new Uri("ws://" + _deviceAddress + "/vz") : new Uri("ws://" + _deviceAddress + "/xxx");
+                    _uri = new UriBuilder(_rallaRenConfig.CBWebSocketScheme, _deviceAddress, _rallaRenConfig.CBWebSocketPort, _deviceSnapshot.IsConnectedVZ ? "/vz" : _rallaRenConfig.CBWebSocketPath).Uri;
                 }
             }
         }

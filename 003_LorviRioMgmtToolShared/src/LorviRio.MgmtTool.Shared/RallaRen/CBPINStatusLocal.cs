@@ -1,0 +1,7 @@
+namespace LorviRio.MgmtTool.Shared.RallaRen
+{
+    public enum CBPINStatusLocal : byte
+    {
+        PinEnabled = 1
+    }
+}

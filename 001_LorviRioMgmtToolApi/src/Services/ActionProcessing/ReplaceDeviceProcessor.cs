@@ -38,8 +38,8 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing
         protected override async Task<List<ProcessorResult>> Start()
         {
             var replaceDeviceRequest = GetPayload<ReplaceDeviceActionPayloadDto>();
-            var devSource = _deviceService.GetUnfiltered(replaceDeviceRequest.DeviceIdSource, options: DeviceReadOptions.AllProperties);
-            var targetDevice = _deviceService.GetUnfiltered(replaceDeviceRequest.DeviceIdTarget, options: DeviceReadOptions.AllProperties);
+            var devSource = _deviceService.GetUnfiltered(replaceDeviceRequest.DeviceIdSource, props: DeviceReadOptions.AllProperties);
+            var targetDevice = _deviceService.GetUnfiltered(replaceDeviceRequest.DeviceIdTarget, props: DeviceReadOptions.AllProperties);
             try
             {
                 if (devSource != null && targetDevice != null)

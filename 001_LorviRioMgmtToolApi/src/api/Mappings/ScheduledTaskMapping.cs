@@ -1,5 +1,6 @@
 using LorviRio.MgmtTool.Api.Dto;
 using AutoMapper;
+using LorviRio.MgmtTool.Dal.Enums;
 using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Api.Services.TaskScheduler.Payload;
 
@@ -23,7 +24,7 @@ public class ScheduledTaskMapping(IMapperConfigurationExpression mapper) : Mappe
                                                                             })))
 
         .ForMember(dto => dto.ExecutionReport, opt => opt.MapFrom(model => model.ExecutionReport != null
-                                                                    ? Newtonsoft.Json.JsonConvert.SerializeObject(model.ExecutionReport)
+                                                                    ? Newtonsoft.Json.JsonConvert.DeserializeObject<ScheduledTaskExecutionReportDto>(model.ExecutionReport)
                                                                     : null))
         
         .ForMember(dto => dto.SettingsTemplateId, opt =>MapSettingsTemplatePayload(opt))
@@ -44,7 +45,7 @@ public class ScheduledTaskMapping(IMapperConfigurationExpression mapper) : Mappe
                                                                     ? Newtonsoft.Json.JsonConvert.SerializeObject(model.ExecutionReport)
                                                                     : null))
 
-        .ForMember(x => x.Payload, opt => opt.MapFrom(model => model.Action == ScheduledTaskAction.UploadSettingsTemplate
+        .ForMember(x => x.Payload, opt => opt.MapFrom(model => model.Action == TaskAction.UploadSettingsTemplate
                                                                     ? Newtonsoft.Json.JsonConvert.SerializeObject(new UploadSettingsTemplatePayload
                                                                     {
                                                                         SettingsTemplateId = model.SettingsTemplateId.Value
@@ -53,5 +54,12 @@ public class ScheduledTaskMapping(IMapperConfigurationExpression mapper) : Mappe
 
         // This member is for ensuring that mapping is not overridden by properties of same name as is in remainder of Inbuilt Mapping
         .ForMember(x => x.Password, opt => opt.Ignore());
+    }
+
+    private static void MapSettingsTemplatePayload(IMemberConfigurationExpression<ScheduledTask, ScheduledTaskDto, int?> opt)
+    {
+        opt.MapFrom(model => model.Action == TaskAction.UploadSettingsTemplate && !string.IsNullOrEmpty(model.Payload)
+                                ? Newtonsoft.Json.JsonConvert.DeserializeObject<UploadSettingsTemplatePayload>(model.Payload).SettingsTemplateId
+                                : (int?)null);
     }
 }

@@ -38,6 +38,10 @@ public class DeviceManagementConfig
 
 	public bool WakeOnLanActive { get; set; } = true;
 	public int WakeOnLanPort { get; set; } = 9;
+	/// <summary>
+	/// Address the Wake-on-LAN magic packet is sent to; the broadcast address sends it on every interface
+	/// </summary>
+	public string WakeOnLanAddress { get; set; } = "255.255.255.255";
 	public int WakeOnLanWaitSeconds { get; set; } = 120;
 
 	[AppSetting("Use management hub")]

@@ -17,7 +17,7 @@ public class PowerOnProcessor : ActionProcessorBase, IPowerOnProcessor
 
     #endregion
 
-    public PowerOnProcessor(ILogger<PowerOnProcessor> logger, IDeviceService deviceService, RallaRen.Commands cmds, IOptions<DeviceManagementConfig> options, IDeviceStateService deviceStateService) 
+    public PowerOnProcessor(ILogger<PowerOnProcessor> logger, IDeviceService deviceService, Commands cmds, IOptions<DeviceManagementConfig> options, IDeviceStateService deviceStateService) 
         : base(logger, deviceService, cmds, options)
     {
         _deviceStateService = deviceStateService;

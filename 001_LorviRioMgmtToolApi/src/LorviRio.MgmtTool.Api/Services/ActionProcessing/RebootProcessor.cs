@@ -21,7 +21,7 @@ public class RebootProcessor : ActionProcessorBase, IRebootProcessor
 
     public override int TotalTimeoutMilliseconds => TimeoutConst.REBOOT_TIMEOUT_SECONDS * 1000;
 
-    public RebootProcessor(ILogger<RebootProcessor> logger, IDeviceService deviceService, RallaRen.Commands cmds, IOptions<DeviceManagementConfig> options, IDeviceStateService deviceStateService,
+    public RebootProcessor(ILogger<RebootProcessor> logger, IDeviceService deviceService, Commands cmds, IOptions<DeviceManagementConfig> options, IDeviceStateService deviceStateService,
         IRallaRenCommunicator rallaRenCommunicator)
         : base(logger, deviceService, cmds, options)
     {

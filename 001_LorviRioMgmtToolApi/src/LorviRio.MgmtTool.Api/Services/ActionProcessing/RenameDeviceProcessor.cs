@@ -18,7 +18,7 @@ public class RenameDeviceProcessor : ActionProcessorBase, IRenameDeviceProcessor
 
     #endregion
 
-    public RenameDeviceProcessor(ILogger<RenameDeviceProcessor> logger, IDeviceService deviceService, RallaRen.Commands cmds, IOptions<DeviceManagementConfig> options,
+    public RenameDeviceProcessor(ILogger<RenameDeviceProcessor> logger, IDeviceService deviceService, Commands cmds, IOptions<DeviceManagementConfig> options,
         IDeviceStateService deviceStateService)
         : base(logger, deviceService, cmds, options)
     {

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.OpenApi.Extensions;
 using LorviRio.MgmtTool.Api.Dto;
-using LorviRio.MgmtTool.Api.Dto.Result;
 using LorviRio.MgmtTool.Api.Enums;
 using LorviRio.MgmtTool.Api.Interfaces;
 using LorviRio.MgmtTool.Dal;

@@ -144,7 +144,7 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing
 
             foreach (var device in devices)
             {
-                if (_deviceStateService.RequestStateTransition(Trigger.Busy, device, action, forceExecution: forceExecution) != OperatingState.Busy)
+                if (_deviceStateService.RequestStateTransition(Trigger.Busy, device, action, force: forceExecution) != OperatingState.Busy)
                 {
                     _logger.LogWarning(device.LOG_FORMAT + "{Action} Failed to set device state to Busy", action);
                 }
@@ -153,7 +153,7 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing
 
         private List<ProcessorResult> CreateAggregatedFailureResults(IEnumerable<string> deviceIds, Exception ex, UserAction action)
         {
-            _eventLogger.AddBulk(deviceIds.ToArray(), action, EventTrigger.User, deviceIds.Select(_ => EventResult.Error).ToArray(), responseMessages: deviceIds.Select(x => ex.Message).ToArray());
+            _eventLogger.AddBulk(deviceIds.ToArray(), action, EventTrigger.User, deviceIds.Select(_ => EventResult.Error).ToArray(), errorMessages: deviceIds.Select(x => ex.Message).ToArray(), actionContext: null);
 
             return deviceIds.Select(id => new ProcessorResult(id, false)
             {
@@ -248,8 +248,8 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing
                     action: action,
                     trigger: string.IsNullOrEmpty(actionContext?.ConnectionId) ? EventTrigger.System : EventTrigger.User,
                     results: eventLoggableResults.Select(r => r.Success ? EventResult.Success : EventResult.Error).ToArray(),
-                    logInfo: eventLogInfo,
-                    responseMessages: eventLoggableResults.Select(r => r.ResponseMessage).ToArray(),
+                    infoMessage: eventLogInfo,
+                    errorMessages: eventLoggableResults.Select(r => r.ResponseMessage).ToArray(),
                     actionContext: actionContext
                 );
             }

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using LorviRio.MgmtTool.Api.Dto;
 using LorviRio.MgmtTool.Api.Exceptions;
 using LorviRio.MgmtTool.Api.Interfaces;
-using LorviRio.MgmtTool.Api.Interfaces.StateMachine;
 using LorviRio.MgmtTool.Api.Models;
 using LorviRio.MgmtTool.Api.Services.ActionProcessing.Models;
 using LorviRio.MgmtTool.Api.Services.RallaRenCommunicator;
@@ -14,7 +13,6 @@ using LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen;
 using LorviRio.MgmtTool.Dal.Enums;
 using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Shared.Configuration;
-using LorviRio.MgmtTool.Shared.Exceptions;
 using LorviRio.MgmtTool.Shared.RallaRen;
 
 using Microsoft.Extensions.Logging;

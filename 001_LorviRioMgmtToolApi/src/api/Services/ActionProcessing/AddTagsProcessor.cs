@@ -9,16 +9,11 @@ using LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen;
 
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using LorviRio.MgmtTool.Api.Models.StateMachine;
 using LorviRio.MgmtTool.Dal.Enums;
 using System.Linq;
 using LorviRio.MgmtTool.Shared.Configuration;
-using LorviRio.MgmtTool.Api.Interfaces.StateMachine;
 using LorviRio.MgmtTool.Api.Exceptions;
-using LorviRio.MgmtTool.Api.Services.StateMachine;
 using LorviRio.MgmtTool.Dal.Models;
-using LorviRio.MgmtTool.Api.Interfaces.Messaging;
-using LorviRio.MgmtTool.Api.Constants;
 using LorviRio.MgmtTool.Shared.RallaRen;
 
 namespace LorviRio.MgmtTool.Api.Services.ActionProcessing

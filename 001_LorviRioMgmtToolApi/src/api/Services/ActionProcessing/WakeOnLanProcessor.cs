@@ -26,7 +26,7 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing
         public WakeOnLanProcessor(
             ILogger<WakeOnLanProcessor> logger,
             IDeviceService deviceService,
-            RallaRen.Commands cmds,
+            Commands cmds,
             IOptions<DeviceManagementConfig> options,
             IDeviceStateService deviceStateService)
             : base(logger, deviceService, cmds, options)
@@ -65,7 +65,7 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing
                 List<string?> knownMacs = new() { dev.Mac1, dev.Mac2, dev.MacWlan };
                 foreach (var m in knownMacs)
                 {
-                    if (!string.IsNullOrEmpty(m)) sendTaskList.Add(SendMagicPacket(dev.SerialNumber, m.Mac2Array(), _config.WakeOnLanPort));
+                    if (!string.IsNullOrEmpty(m)) sendTaskList.Add(SendMagicPacket(dev.SerialNumber, NetworkHelper.Mac2Array(m), _config.WakeOnLanPort));
                 }
 
                 if (!sendTaskList.Any()) // no mac known
@@ -78,7 +78,7 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing
 
                 if (payload.WaitForOnline)
                 {
-                    var isOnline = await _deviceStateService.WaitUntilOnline(dev, _totalCancToken, waithttp: false, timeoutSec: _config.WakeOnLanWaitSeconds);
+                    var isOnline = await _deviceStateService.WaitUntilOnline(dev, _totalCancToken, isConnectedVZ: false, timeout: _config.WakeOnLanWaitSeconds);
                     return (isOnline) ? ProcessorResult.Succeded(dev.DeviceId) : ProcessorResult.Failed(dev.DeviceId, "Timeout expired", ApiResponseCode.None);
                 }
 
@@ -98,6 +98,14 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing
         private async Task SendMagicPacket(string serial, byte[] mac, int port)
         {
             var packet = NetworkHelper.CreateMagicPacket(mac);
+            var target = IPAddress.Parse(_config.WakeOnLanAddress);
+            if (!target.Equals(IPAddress.Broadcast))
+            {
+                // a configured (directed or unicast) address: send once, routed by the system
+                using var directClient = new UdpClient { EnableBroadcast = true };
+                await directClient.SendAsync(packet, packet.Length, new IPEndPoint(target, port));
+                return;
+            }
             var interfaces = NetworkHelper.GetInterfaces();
             if (interfaces == null) return;
 

@@ -7,5 +7,8 @@ public enum TaskAction
     PowerUp,
     Backup,
     FirmwareUpdate,
-    UploadSettingsTemplate
+    UploadSettingsTemplate,
+
+    SettingsBackup = Backup,
+    ApplySettingsTemplate = UploadSettingsTemplate
 }

@@ -12,5 +12,15 @@ public enum TaskExecutionResult
     DeviceStandby = 6,
     TriggeredAlthoughPresenting = 7,
     Success = 99,
-    SuccessAlthoughPresenting = 100
+    SuccessAlthoughPresenting = 100,
+
+    None = NotYetExecuted,
+    SuccessTriggered = Triggered,
+    ForceExecutionTriggered = TriggeredAlthoughPresenting,
+    ForceExecution = SuccessAlthoughPresenting,
+    Exception = Failed,
+    CommunicationIssue = Offline,
+    UnexpectedState = DeviceBusy,
+    PublishingMode = DeviceStandby,
+    Access = LoginFailed
 }

@@ -7,5 +7,13 @@ public enum TaskInterval
     Month,
     Year,
     Once,
-    Onboarding
+    Onboarding,
+    LocalAdmin,
+
+    Daily = Day,
+    Weekly = Week,
+    Monthly = Month,
+    Annually = Year,
+    NoRepeat = Once,
+    OnOnboarding = Onboarding
 }

@@ -55,7 +55,7 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing
                                           "NZ",
                                           "MY"
                                          };
-                var regionSelection = fccCountries.Contains(countryCode.ToUpper()) ? CBReqionSelection.FCC : CBReqionSelection.CE;
+                var regionSelection = fccCountries.Contains(countryCode.ToUpper()) ? CBReqionSelection.Region1 : CBReqionSelection.Region2;
                 if(Enum.TryParse<CBCountrySelection>(countryCode.ToUpper(), out var countrySelection))
                 {
                     if(await _cmds.SetCBRegionSelection(_totalCancToken, dev, regionSelection, countrySelection) == CommResults.Ok)

@@ -420,6 +420,7 @@ public abstract class TaskRunner : ITaskRunner
         {
             _logger.LogInformation("Executing " + GetTaskDescription() + "...");
             actionResult = await TriggerActionDelegator(actionDelegator, deviceIds);
+            actionResult.Results ??= []; // the delegator returns null when the devices are offline or busy
             _logger.LogInformation("Executed " + GetTaskDescription());
         }
         else

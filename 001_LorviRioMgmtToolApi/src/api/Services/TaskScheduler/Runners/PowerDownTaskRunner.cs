@@ -6,7 +6,6 @@ using LorviRio.MgmtTool.Api.Extensions;
 using LorviRio.MgmtTool.Api.Hubs.DeviceState;
 using LorviRio.MgmtTool.Api.Interfaces;
 using LorviRio.MgmtTool.Api.Models;
-using LorviRio.MgmtTool.Api.Services.Common;
 using LorviRio.MgmtTool.Dal.Enums;
 using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Shared.Configuration;

@@ -6,7 +6,6 @@ using LorviRio.MgmtTool.Api.Dto;
 using LorviRio.MgmtTool.Api.Hubs.DeviceState;
 using LorviRio.MgmtTool.Api.Interfaces;
 using LorviRio.MgmtTool.Api.Models;
-using LorviRio.MgmtTool.Api.Services.Common;
 using LorviRio.MgmtTool.Api.Services.RallaRenCommunicator;
 using LorviRio.MgmtTool.Dal.Enums;
 using LorviRio.MgmtTool.Dal.Models;
@@ -18,7 +17,7 @@ namespace LorviRio.MgmtTool.Api.Services.TaskScheduler.Runners
     {
         protected override Dal.Enums.TaskAction TaskAction { get; set; } = Dal.Enums.TaskAction.PowerUp;
 
-        protected override UserAction UserAction { get; set; }
+        protected override UserAction UserAction { get; set; } = UserAction.PowerUp;
 
         protected override bool IsActionAllowed(OperatingState operatingState, ConnectionState connectionState)
             => (connectionState == ConnectionState.Offline && operatingState != OperatingState.PotentiallyOffline)
@@ -83,7 +82,7 @@ namespace LorviRio.MgmtTool.Api.Services.TaskScheduler.Runners
             //powerup standby devices
             if (standByDeviceIds.Count > 0)
             {
-                results.AddRange(await actionDelegator.Run(UserAction, new(Payload: new PayloadBaseDto { DeviceIds = standByDeviceIds }), false));
+                results.AddRange(await actionDelegator.Run(UserAction, new(Payload: new PayloadBaseDto { DeviceIds = standByDeviceIds }), false) ?? []);
             }
 
             var offlineDeviceIds = devices.Where(d => d.CurrentStates.ConnectionState == ConnectionState.Offline).Select(d => d.DeviceId).ToList();
@@ -91,7 +90,7 @@ namespace LorviRio.MgmtTool.Api.Services.TaskScheduler.Runners
             //wol offline devices
             if (offlineDeviceIds.Count > 0)
             {
-                results.AddRange(await actionDelegator.Run(UserAction.WakeOnLan, new(Payload: new WakeOnLanActionPayloadDto { DeviceIds = offlineDeviceIds, WaitForOnline = false }), ForceExecution));
+                results.AddRange(await actionDelegator.Run(UserAction.WakeOnLan, new(Payload: new WakeOnLanActionPayloadDto { DeviceIds = offlineDeviceIds, WaitForOnline = false }), ForceExecution) ?? []);
             }
             return new()
             {

@@ -5,7 +5,6 @@ using Microsoft.Extensions.Options;
 using LorviRio.MgmtTool.Api.Hubs.DeviceState;
 using LorviRio.MgmtTool.Api.Interfaces;
 using LorviRio.MgmtTool.Api.Models;
-using LorviRio.MgmtTool.Api.Services.Common;
 using LorviRio.MgmtTool.Dal.Enums;
 using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Shared.Configuration;
@@ -14,7 +13,7 @@ namespace LorviRio.MgmtTool.Api.Services.TaskScheduler.Runners
 {
     public class RebootTaskRunner : TaskRunner
     {
-        protected override Dal.Enums.TaskAction TaskAction { get; set; }
+        protected override Dal.Enums.TaskAction TaskAction { get; set; } = Dal.Enums.TaskAction.Reboot;
 
         protected override UserAction UserAction { get; set; } = UserAction.Reboot;
 

@@ -1,0 +1,7 @@
+namespace LorviRio.MgmtTool.Api.Dto
+{
+    public class SetTenantActionPayloadDto : PayloadBaseDto
+    {
+        public int? TenantId { get; set; }
+    }
+}

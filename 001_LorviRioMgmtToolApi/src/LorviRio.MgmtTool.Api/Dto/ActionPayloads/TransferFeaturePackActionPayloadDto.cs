@@ -1,0 +1,9 @@
+namespace LorviRio.MgmtTool.Api.Dto
+{
+    public class TransferFeaturePackActionPayloadDto : PayloadBaseDto
+    {
+        public string FeaturePackKey { get; set; }
+
+        public string WarrantyPackKey { get; set; }
+    }
+}

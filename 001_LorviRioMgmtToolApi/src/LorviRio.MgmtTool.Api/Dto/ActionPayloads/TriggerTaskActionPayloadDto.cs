@@ -1,0 +1,7 @@
+namespace LorviRio.MgmtTool.Api.Dto
+{
+    public class TriggerTaskActionPayloadDto : PayloadBaseDto
+    {
+        public int TaskId { get; set; }
+    }
+}

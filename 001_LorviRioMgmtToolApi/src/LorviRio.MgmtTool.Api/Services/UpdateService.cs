@@ -4,7 +4,6 @@ using Microsoft.Extensions.Options;
 using LorviRio.MgmtTool.Api.Interfaces;
 using LorviRio.MgmtTool.Api.Models;
 using LorviRio.MgmtTool.Shared.Configuration;
-using LorviRio.MgmtTool.Shared.Enumerations;
 using LorviRio.MgmtTool.Shared.Interfaces;
 using LorviRio.MgmtTool.Shared.Helpers;
 

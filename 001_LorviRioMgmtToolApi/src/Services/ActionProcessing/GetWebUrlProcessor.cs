@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Options;
 using Microsoft.AspNetCore.SignalR;
 using LorviRio.MgmtTool.Api.Dto;
 using LorviRio.MgmtTool.Api.Hubs.DeviceState;

@@ -1,11 +1,11 @@
 using Microsoft.Extensions.Logging;
 using System.IO.Compression;
-using LorviRio.MgmtTool.Api.DTOs;
 using LorviRio.MgmtTool.Api.Interfaces;
 using LorviRio.MgmtTool.Api.Models;
 using LorviRio.MgmtTool.Api.Services.Firmware.Cache;
 using LorviRio.MgmtTool.Api.Services.Firmware.Common;
 using LorviRio.MgmtTool.Api.Services.Firmware.Compatibility;
+using LorviRio.MgmtTool.Api.Services.Firmware.Download;
 using LorviRio.MgmtTool.Api.Services.Firmware.Event;
 using LorviRio.MgmtTool.Api.Services.Firmware.Metadata;
 using LorviRio.MgmtTool.Api.Services.Firmware.Storage;
@@ -24,6 +24,8 @@ public class FwFileService : IFWFileService, ITriggeredService
     private readonly IFirmwareMetadataProvider _metadata;
     private readonly FirmwareCompatibilityService _compatibility;
     private readonly IFirmwareEventHub _eventHub;
+    private readonly IFirmwareDownloader _downloader;
+    private Task _sync = Task.CompletedTask;
     private readonly ILogger<FWFileServiceObsolete> _logger;
 
     private readonly Dictionary<string, IDisposable> _subscriptions = new();
@@ -35,6 +37,7 @@ public class FwFileService : IFWFileService, ITriggeredService
         IFirmwareMetadataProvider metadata,
         FirmwareCompatibilityService compatibility,
         IFirmwareEventHub eventHub,
+        IFirmwareDownloader downloader,
         ILogger<FWFileServiceObsolete> logger)
     {
         _wgzCache = wgzCache;
@@ -43,6 +46,7 @@ public class FwFileService : IFWFileService, ITriggeredService
         _metadata = metadata;
         _compatibility = compatibility;
         _eventHub = eventHub;
+        _downloader = downloader;
         _logger = logger;
     }
 
@@ -51,6 +55,7 @@ public class FwFileService : IFWFileService, ITriggeredService
         await _metadata.RefreshAsync();
         await _storage.ScanLocalFirmwareFiles(CancellationToken.None);
         _eventHub.PublishVersionUpdate(0, "");
+        _sync = _downloader.SyncDownloadsAsync();
     }
 
     public void Trigger()
@@ -58,6 +63,8 @@ public class FwFileService : IFWFileService, ITriggeredService
         // Refresh metadata
         _metadata.RefreshAsync().GetAwaiter().GetResult();
         _eventHub.PublishVersionUpdate(0, "");
+        if (_sync.IsCompleted)
+            _sync = _downloader.SyncDownloadsAsync();
     }
 
     public List<FWFile> GetAll() => [.. _wgzCache.All, .. _raucbCache.All];
@@ -162,10 +169,10 @@ public class FwFileService : IFWFileService, ITriggeredService
 
         IDisposable subscription = onCompleted == null
             ? _eventHub.SubscribeVersionUpdates(
-                onNext: (v) => callback([v])
+                handler: (v) => callback([v])
             )
             : _eventHub.SubscribeVersionUpdates(
-                onNext: (v) => callback([v]),
+                handler: (v) => callback([v]),
                 onCompleted: onCompleted
             );
 

@@ -54,6 +54,7 @@ public enum CBGenerateLogfileAction : byte
 {
     SaveToUSB = 0x00,
     GenerateDownloadLink = 0x01,
+    Start = GenerateDownloadLink,
 }
 
 public enum CBGenerateLogfileStatus : byte
@@ -62,6 +63,10 @@ public enum CBGenerateLogfileStatus : byte
     Busy = 0x01,
     Ok = 0x02,
     Failed = 0x03,
+    Running = Busy,
+    Ready = Ok,
+    ERROR = Failed,
+    ReadyToRetrieve = 0x04,
 }
 /// <summary>
 ///     1 = united states
@@ -242,7 +247,11 @@ public enum CBFWUpdateState : byte
     Updating = 2,
     Finished = 3,
     Failed = 4,
-    Verify = 5
+    Verify = 5,
+    Undefined = Idle,
+    Programming = Updating,
+    FirmwareUpdated = Finished,
+    ValidationFailed = Failed
 }
 
 public enum CBFWSourceStatus : byte
@@ -258,8 +267,11 @@ public enum CBRaucFWUpdateState : byte
     Finished = 2,
     Failed = 3,
     Uploading = 4,
-    UpdatingSubComponents = 5
-
+    UpdatingSubComponents = 5,
+    Programming = Updating,
+    Installing = UpdatingSubComponents,
+    Succeeded = Finished,
+    Exception = Failed
 }
 
 public enum CBRaucFWSourceStatus : byte
@@ -278,7 +290,10 @@ public enum CBFWWebUpdateState : byte
     UpToDate = 4,
     OutOfDate = 5,
     Downloading = 6,
-    Updating = 7
+    Updating = 7,
+    UPDFW_WEBSTATE_FAILED = Failed,
+    UPDFW_WEBSTATE_PROGRESS_DOWNLOAD = Downloading,
+    UPDFW_WEBSTATE_PROGRESS_VERIFY = Updating
 }
 
 public enum CBRebootAction : byte

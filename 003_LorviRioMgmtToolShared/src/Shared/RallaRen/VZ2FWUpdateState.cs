@@ -7,5 +7,10 @@ public enum VZ2FWUpdateState : byte
     Updating,
     Finished,
     Failed,
-    Reboot
+    Reboot,
+    Undefined = Idle,
+    FW_UPDATE_IDLE = Idle,
+    PackageInstalled = Finished,
+    AbortIntegrityCheck = Failed,
+    Error = Failed
 }

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Options;
 using AutoMapper;
 using LorviRio.MgmtTool.Api.Dto;
 using LorviRio.MgmtTool.Api.Interfaces;

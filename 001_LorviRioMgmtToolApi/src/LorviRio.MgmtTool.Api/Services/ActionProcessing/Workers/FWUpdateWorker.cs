@@ -12,7 +12,6 @@ using LorviRio.MgmtTool.Api.Services.ActionProcessing.Models;
 using LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen;
 using LorviRio.MgmtTool.Dal.Enums;
 using LorviRio.MgmtTool.Shared.Configuration;
-using LorviRio.MgmtTool.Shared.Extensions;
 using LorviRio.MgmtTool.Shared.Helpers;
 using LorviRio.MgmtTool.Shared.RallaRen;
 using BaseDevice = LorviRio.MgmtTool.Dal.Models.Device;
@@ -171,7 +170,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
         CommResults result;
         int currentPercentage = 0;
 
-        _deviceStateService.RequestStateTransition(Trigger.UploadingFW, dev, progressValue: 0);
+        _deviceStateService.RequestStateTransition(Trigger.UploadingFW, dev, progress: 0);
 
         try
         {
@@ -223,10 +222,10 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
                     if (currentPercentage > progress)
                     {
                         progress = currentPercentage;
-                        _deviceStateService.RequestStateTransition(Trigger.UploadingFW, dev, progressValue: progress);
+                        _deviceStateService.RequestStateTransition(Trigger.UploadingFW, dev, progress: progress);
                     }
                 }
-                _deviceStateService.RequestStateTransition(Trigger.UploadingFW, dev, progressValue: 100);
+                _deviceStateService.RequestStateTransition(Trigger.UploadingFW, dev, progress: 100);
                 _logger.LogDebug($"{functionName}: Finished FW file upload in {sw.ElapsedMilliseconds / 1000.0}s ({actFilePosition} bytes uploaded)");
             }
         }
@@ -257,7 +256,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
             url = _hostManager.GetHost(dev);
             url = $"{(!isRauc ? $"{url}/api/fw/download/{file.FWType}/{file.Version}.wgz" : $"{url}/api/fw/download/{dev.Model}/{file.Version}.raucb?serialNumber={dev.SerialNumber}")}";
             _logger.LogDebug($"/S={{serial}} Start downloading firmware <{file.Version}> from <{url}> for <{(isRauc ? "rauc" : "wgz")}", dev.SerialNumber);
-            _deviceStateService.RequestStateTransition(Trigger.FirmwareDownloading, dev, progressValue: 0);
+            _deviceStateService.RequestStateTransition(Trigger.FirmwareDownloading, dev, progress: 0);
 
             await _fwUpdateSemaphore.WaitAsync();
             _logger.LogInformation($"/S={{serial}} Download firmware <{{fw}}> ...", dev.SerialNumber, file.Version);
@@ -287,7 +286,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
 
                 var downloadSuccess = await _deviceStateService.WaitForStateLeave(dev,
                     OperatingState.DownloadingFW,
-                    timeout: 0,
+                    initialDelay: 0,
                     DisconnectEventHandling.ExitWithError,
                     cancellationTokenSource.Token,
                     OperatingState.ProgrammingFW);
@@ -366,21 +365,21 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
 
             using (var shortCTS = NewCancellationToken())
             {
-                var cmdResultState = await _cmds.GetCBFWUpdateState(shortCTS.Token, dev);
-                if (cmdResultState.CommResult != CommResults.OK)
+                var startResultState = await _cmds.GetCBFWUpdateState(shortCTS.Token, dev);
+                if (startResultState.CommResult != CommResults.OK)
                 {
-                    _logger.LogError($"{functionName}: Failed to get FW update state ({cmdResultState.CommResult})");
+                    _logger.LogError($"{functionName}: Failed to get FW update state ({startResultState.CommResult})");
                     return false;
                 }
 
-                cbState = cmdResultState.Value;
-                progressLastProgrammer = cmdResultState.Value2;
+                cbState = startResultState.Value;
+                progressLastProgrammer = startResultState.Value2;
             }
 
             await Task.Delay(500);
         }
 
-        _deviceStateService.RequestStateTransition(Trigger.ProgrammingFW, dev, progressValue: progress);
+        _deviceStateService.RequestStateTransition(Trigger.ProgrammingFW, dev, progress: progress);
         swProgrammingFW.Start();
 
         // Wait for programming to finish (target 100%)
@@ -413,7 +412,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
                 if (progress < progressLastProgrammer)
                 {
                     progress = progressLastProgrammer;
-                    _deviceStateService.RequestStateTransition(Trigger.ProgrammingFW, dev, progressValue: progress);
+                    _deviceStateService.RequestStateTransition(Trigger.ProgrammingFW, dev, progress: progress);
                 }
             }
             await Task.Delay(500);
@@ -471,7 +470,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
                     if (lastProgress < status.Progress)
                     {
                         lastProgress = status.Progress;
-                        _deviceStateService.RequestStateTransition(Trigger.ProgrammingFW, dev, progressValue: lastProgress);
+                        _deviceStateService.RequestStateTransition(Trigger.ProgrammingFW, dev, progress: lastProgress);
                     }
                 }
             }
@@ -565,7 +564,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
     /// <param name="device"></param>
     public ProcessorResult CancelFwUpdate(BaseDevice device, ApiResponseCode responseCode, string err)
     {
-        _deviceStateService.RequestStateTransition(Trigger.Cancel, device, progressValue: 0);
+        _deviceStateService.RequestStateTransition(Trigger.Cancel, device, progress: 0);
 
         return ProcessorResult.Failed(device.Key, err, responseCode);
     }
@@ -573,7 +572,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
 
     public void CancelFwUpdate(BaseDevice device)
     {
-        _deviceStateService.RequestStateTransition(Trigger.Cancel, device, progressValue: 0);
+        _deviceStateService.RequestStateTransition(Trigger.Cancel, device, progress: 0);
     }
 
     private static ProcessorResult GetResponse(bool rs, BaseDevice targetDevice)
@@ -666,7 +665,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
             {
                 var uploadingTrigger = isConnectedVZ ? Trigger.UploadingHubFW : Trigger.UploadingFW;
 
-                _deviceStateService.RequestStateTransition(uploadingTrigger, dev, progressValue: 0);
+                _deviceStateService.RequestStateTransition(uploadingTrigger, dev, progress: 0);
 
                 var fwFileLength = (int) fwFileStream.Length;
 
@@ -714,11 +713,11 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
                     if (currentPercentage > progress)
                     {
                         progress = currentPercentage;
-                        _deviceStateService.RequestStateTransition(uploadingTrigger, dev, progressValue: progress);
+                        _deviceStateService.RequestStateTransition(uploadingTrigger, dev, progress: progress);
                     }
                 }
 
-                _deviceStateService.RequestStateTransition(uploadingTrigger, dev, progressValue: 100);
+                _deviceStateService.RequestStateTransition(uploadingTrigger, dev, progress: 100);
                 _logger.LogDebug($"{functionName}: Finished FW file upload in {sw.ElapsedMilliseconds / 1000.0}s ({actFilePosition} bytes uploaded)");
             }
 
@@ -761,7 +760,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
 
             var stateTrigger = isConnectedVZ ? Trigger.ProgrammingHub : Trigger.ProgrammingFW;
 
-            _deviceStateService.RequestStateTransition(stateTrigger, dev, progressValue: progress);
+            _deviceStateService.RequestStateTransition(stateTrigger, dev, progress: progress);
 
             swProgrammingFW.Start();
 
@@ -810,7 +809,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
                         if (progress < currentPercentage)
                         {
                             progress = currentPercentage;
-                            _deviceStateService.RequestStateTransition(stateTrigger, dev, progressValue: progress);
+                            _deviceStateService.RequestStateTransition(stateTrigger, dev, progress: progress);
                         }
                     }
                 }
@@ -904,7 +903,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
         }
         catch (Exception exc)
         {
-            _deviceStateService.RequestStateTransition(Trigger.Evaluate, dev, progressValue: 0);
+            _deviceStateService.RequestStateTransition(Trigger.Evaluate, dev, progress: 0);
 
             _logger.LogError(exc, functionName + ": Unexpected exception occurred");
 
@@ -918,12 +917,12 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
                 // S3D-376: Fallback ... and now?
 
                 if (powerOn)
-                    _deviceStateService.RequestStateTransition(Trigger.Evaluate, dev, progressValue: 0);
+                    _deviceStateService.RequestStateTransition(Trigger.Evaluate, dev, progress: 0);
                 else
                 {
                     var stateTrigger = isConnectedVZ ? Trigger.Disconnected : Trigger.Shutdown;
 
-                    _deviceStateService.RequestStateTransition(stateTrigger, dev, progressValue: 0);
+                    _deviceStateService.RequestStateTransition(stateTrigger, dev, progress: 0);
                 }
             }
 
@@ -1070,10 +1069,10 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
                 // S3D-376: Fallback ... and now?
 
                 if (powerOn)
-                    _deviceStateService.RequestStateTransition(Trigger.Evaluate, stateUpdateDevice, progressValue: 0);
+                    _deviceStateService.RequestStateTransition(Trigger.Evaluate, stateUpdateDevice, progress: 0);
                 else
                 {
-                    _deviceStateService.RequestStateTransition(restartTrigger, stateUpdateDevice, progressValue: 0);
+                    _deviceStateService.RequestStateTransition(restartTrigger, stateUpdateDevice, progress: 0);
                 }
             }
             else
@@ -1100,7 +1099,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
 
         var uploadingTrigger = dev.IsConnectedVZ ? Trigger.UploadingHubFW : Trigger.UploadingFW;
 
-        _deviceStateService.RequestStateTransition(uploadingTrigger, stateUpdateDevice, progressValue: 0);
+        _deviceStateService.RequestStateTransition(uploadingTrigger, stateUpdateDevice, progress: 0);
 
         var sw = Stopwatch.StartNew();
         using (var fwFileStream = File.Open(Path.Combine(file.Path, file.FileName), FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -1150,7 +1149,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
                 if (currentPercentage > progress)
                 {
                     progress = currentPercentage;
-                    _deviceStateService.RequestStateTransition(uploadingTrigger, stateUpdateDevice, progressValue: progress);
+                    _deviceStateService.RequestStateTransition(uploadingTrigger, stateUpdateDevice, progress: progress);
                 }
             }
             #endregion
@@ -1190,7 +1189,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
 
         var programmingTrigger = dev.IsConnectedVZ ? Trigger.ProgrammingHub : Trigger.ProgrammingFW;
 
-        _deviceStateService.RequestStateTransition(programmingTrigger, stateUpdateDevice, progressValue: progress);
+        _deviceStateService.RequestStateTransition(programmingTrigger, stateUpdateDevice, progress: progress);
 
         var sw = Stopwatch.StartNew();
 
@@ -1240,7 +1239,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
             if (currentPercentage > progress)
             {
                 progress = currentPercentage;
-                _deviceStateService.RequestStateTransition(programmingTrigger, stateUpdateDevice, progressValue: progress);
+                _deviceStateService.RequestStateTransition(programmingTrigger, stateUpdateDevice, progress: progress);
             }
 
             await Task.Delay(500);

@@ -84,7 +84,7 @@ namespace LorviRio.MgmtTool.Api.Services.Firmware.Metadata
                         FWGroup = f.FWGroup,
                         FWType = f.FWType,
                         Version = Versioning.FirmwareVersion.Parse(f.Version),
-                        DownloadUrl = Path.Combine(xml.BaseUrl, f.FileName)
+                        DownloadUrl = xml.BaseUrl + f.FileName
                     })];
 
                     _logger.LogInformation("Parsed {Count} WGZ firmware entries.", MetaStoreWGZ.Count);

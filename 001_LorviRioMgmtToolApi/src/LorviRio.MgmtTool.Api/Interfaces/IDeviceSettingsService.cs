@@ -5,7 +5,6 @@ using LorviRio.MgmtTool.Api.Models;
 using LorviRio.MgmtTool.Api.Models.Meta;
 using LorviRio.MgmtTool.Dal.Enums;
 using LorviRio.MgmtTool.Dal.Models;
-using LorviRio.MgmtTool.Shared.CryptEx;
 using LorviRio.MgmtTool.Shared.RallaRen;
 
 namespace LorviRio.MgmtTool.Api.Interfaces;

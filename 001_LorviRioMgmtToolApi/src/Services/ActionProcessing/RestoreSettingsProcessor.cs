@@ -16,7 +16,8 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing
     IDeviceService deviceService,
     Commands cmds,
     IOptions<DeviceManagementConfig> options,
-    IDeviceStateService deviceStateService) : ActionProcessorBase(logger, deviceService, cmds, options), IRestoreSettingsProcessor
+    IDeviceStateService deviceStateService,
+    ISettingsFileService settingsFileService) : ActionProcessorBase(logger, deviceService, cmds, options), IRestoreSettingsProcessor
     {
         private readonly IDeviceStateService _deviceStateService = deviceStateService;
 
@@ -32,7 +33,10 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing
 
             try
             {
-                settingsData = await File.ReadAllBytesAsync(payload.SettingsFile.Path);
+                // only a backup this service holds is restored, never a path sent by the client
+                var backup = settingsFileService.GetBackups(payload.SettingsFile.DeviceId)
+                    .First(b => b.FWVersion == payload.SettingsFile.FWVersion && b.Created == payload.SettingsFile.Created);
+                settingsData = await File.ReadAllBytesAsync(backup.Path);
             }
             catch (Exception e)
             {

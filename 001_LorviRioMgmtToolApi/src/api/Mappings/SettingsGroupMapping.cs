@@ -1,6 +1,7 @@
 using LorviRio.MgmtTool.Api.Dto;
 using LorviRio.MgmtTool.Api.Models.Meta;
 using AutoMapper;
+using LorviRio.MgmtTool.Dal.Models;
 
 namespace LorviRio.MgmtTool.Api.Mappings;
 
@@ -12,5 +13,8 @@ public class SettingsGroupMapping(IMapperConfigurationExpression mapper) : Mappe
         .ForMember(dto => dto.Type, otp => otp.MapFrom(model => model.Name))
         .ForMember(dto => dto.ChildGroups, otp => otp.MapFrom(model => model.Groups))
         .ForMember(dto => dto.Expanded, otp => otp.MapFrom(model => model.Name == "All"));
+
+        mapper.CreateMap<DeviceSettingsGroup, DeviceSettingsGroupDto>(MemberList.None)
+        .ForMember(dto => dto.Translation, otp => otp.MapFrom(model => model.TypeStringValueTranslated));
     }
 }

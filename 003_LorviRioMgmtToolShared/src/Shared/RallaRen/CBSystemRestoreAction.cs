@@ -3,5 +3,10 @@ namespace LorviRio.MgmtTool.Shared.RallaRen;
 public enum CBSystemRestoreAction
 {
     RestoreSettings = 0,
-    RestoreSettingsWithRollback
+    RestoreSettingsWithRollback,
+
+    StartRestore = RestoreSettings,
+    SettingsRestore = RestoreSettings,
+    RestoreWithoutRollback = RestoreSettings,
+    RestoreWithRollback = RestoreSettingsWithRollback
 }

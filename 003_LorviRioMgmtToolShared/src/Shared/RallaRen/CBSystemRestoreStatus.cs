@@ -5,5 +5,9 @@ public enum CBSystemRestoreStatus
     None,
     Pending,
     Success,
-    Failed
+    Failed,
+
+    Undefined = None,
+    OK = Success,
+    ERROR = Failed
 }

@@ -3,7 +3,6 @@ using LorviRio.MgmtTool.Api.Dto;
 using LorviRio.MgmtTool.Api.Helpers;
 using LorviRio.MgmtTool.Api.Interfaces;
 using LorviRio.MgmtTool.Api.Interfaces.ActionProcessing;
-using LorviRio.MgmtTool.Api.Interfaces.DS;
 using LorviRio.MgmtTool.Api.Models;
 using LorviRio.MgmtTool.Api.Models.Meta;
 using LorviRio.MgmtTool.Api.Services.ActionProcessing.Models;
@@ -13,6 +12,7 @@ using LorviRio.MgmtTool.Dal.Enums;
 using LorviRio.MgmtTool.Dal.Helpers;
 using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Shared.Configuration;
+using Microsoft.Extensions.Options;
 
 namespace LorviRio.MgmtTool.Api.Services.ActionProcessing;
 

@@ -15,7 +15,6 @@ using Microsoft.Extensions.Options;
 using LorviRio.MgmtTool.Shared.Configuration;
 using LorviRio.MgmtTool.Api.Enums;
 using LorviRio.MgmtTool.Shared.RallaRen;
-using LorviRio.MgmtTool.Api.Interfaces.StateMachine;
 
 
 namespace LorviRio.MgmtTool.Api.Services.ActionProcessing

@@ -5,5 +5,8 @@ public enum DeviceSettingsFamily
     None,
     Cynap,
     PF4,
-    PF1
+    PF1,
+
+    Unknown = None,
+    CB13_EU = Cynap
 }

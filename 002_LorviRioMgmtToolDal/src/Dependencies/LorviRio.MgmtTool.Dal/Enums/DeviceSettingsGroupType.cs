@@ -41,6 +41,10 @@ public enum DeviceSettingsGroupType
     General_vSolutionComposer,
     Streaming_RTP_Stream_HDMI2,
     General_AdvancedLogging_SaveCoreDumps,
-    Recording_Camera, Streaming_Camera
+    Recording_Camera, Streaming_Camera,
+    Capture, Lecture,
+    IpcNetwork, VzNetwork, VzAdvancedNetwork, IpcCertificate, VzSecurity, NetworkWifi, NetworkWifiManualConfig, NetworkMobile,
+    NetworkMobileManualConfig, NetworkLan1, NetworkLan2, SecurityHttps, NetworkWireless, Lan2Network, IpcUSBNetwork, IpcVNC,
+    IpcUSBNCM, CCPExtDisplay
 
 }

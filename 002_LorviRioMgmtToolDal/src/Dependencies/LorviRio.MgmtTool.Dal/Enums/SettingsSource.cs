@@ -4,5 +4,9 @@ public enum SettingSource
 {
     Backend,
     Frontend,
-    CustomUI
+    CustomUI,
+
+    unknown = Backend,
+    general = Frontend,
+    sipacket = CustomUI
 }

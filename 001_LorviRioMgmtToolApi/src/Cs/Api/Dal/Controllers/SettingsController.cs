@@ -102,7 +102,7 @@ public class SettingsController : MtBaseController
     private bool CanDeleteSettingsTemplate(long id)
     {
         var repo = _unitOfWork.GetRepository<ScheduledTask>();
-        var tasks = repo.Where(x => x.Action == ScheduledTaskAction.UploadSettingsTemplate);
+        var tasks = repo.Where(x => x.Action == Dal.Enums.TaskAction.UploadSettingsTemplate);
         foreach (var task in tasks)
         {
             var payload = JsonConvert.DeserializeObject<UploadSettingsTemplatePayload>(task!.Payload);

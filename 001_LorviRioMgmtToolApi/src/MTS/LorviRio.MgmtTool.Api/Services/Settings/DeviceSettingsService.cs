@@ -825,7 +825,7 @@ public class DeviceSettingsService : MtBaseService, IDeviceSettingsService
                 LookForHeader = true
             };
 
-            var reader = ReaderFactory.Open(decrypted, options);
+            var reader = ReaderFactory.OpenReader(decrypted, options);
 
             while (reader.MoveToNextEntry())
             {

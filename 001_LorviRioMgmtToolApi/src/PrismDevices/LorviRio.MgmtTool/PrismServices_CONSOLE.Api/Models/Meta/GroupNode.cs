@@ -1,4 +1,3 @@
-using LorviRio.MgmtTool.Api.Models.Internal;
 using LorviRio.MgmtTool.Dal.Enums;
 
 namespace LorviRio.MgmtTool.Api.Models.Meta;

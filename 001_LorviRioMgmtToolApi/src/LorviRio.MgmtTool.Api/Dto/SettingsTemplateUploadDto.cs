@@ -1,0 +1,9 @@
+using Microsoft.AspNetCore.Http;
+
+namespace LorviRio.MgmtTool.Api.Dto
+{
+    public class SettingsTemplateUploadDto
+    {
+        public IFormFile File { get; set; }
+    }
+}

@@ -19,6 +19,10 @@ namespace LorviRio.MgmtTool.Api.Mappings
             mapper.CreateMap<ApplicationRoleTenant, TenantAccessDto>(MemberList.None).ReverseMap();
 
             mapper.CreateMap<Tenant, TenantDto>().ReverseMap();
+            mapper.CreateMap<Tag, TagDto>(MemberList.None).ReverseMap();
+
+            mapper.CreateMap<TableSetting, TableSettingDto>(MemberList.None);
+            mapper.CreateMap<TableFilter, TableFilterDto>(MemberList.None).ReverseMap();
         }
     }
 }

@@ -106,7 +106,7 @@ public class MonitoringController : MtBaseController
                 contentType = "text/plain";
                 downloadFileName = $"logfile-{DateTime.Now:yyyy-MM-dd-HH-mm-ss}.log";
                 string logfilename = Path.Combine(logFilePath, $"server{DateTime.Today:yyyyMMdd}.log");
-                if (File.Exists(logfilename))
+                if (System.IO.File.Exists(logfilename))
                 {
                     using (FileStream fs = new FileStream(logfilename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using LorviRio.MgmtTool.Shared.Attributes;
 
 namespace LorviRio.MgmtTool.Api.Enums
 {

@@ -7,13 +7,10 @@ using System.Text.Json;
 using LorviRio.MgmtTool.Api.Dto;
 using LorviRio.MgmtTool.Api.Enums;
 using LorviRio.MgmtTool.Api.Helpers.Log;
-using LorviRio.MgmtTool.Api.Jobs;
 using LorviRio.MgmtTool.Api.Services;
 using LorviRio.MgmtTool.Api.Services.Licensing;
-using LorviRio.MgmtTool.Api.Services.Updates;
 using LorviRio.MgmtTool.Dal.Jobs;
 using LorviRio.MgmtTool.Dal.Shared.Attributes;
-using LorviRio.MgmtTool.Dal.Shared.Contracts;
 using LorviRio.MgmtTool.Dal.Shared.Enums;
 using LorviRio.MgmtTool.Shared.Configuration;
 using LorviRio.MgmtTool.Shared.Enums;
@@ -58,7 +55,7 @@ namespace LorviRio.MgmtTool.Api.Helpers
                         var oldSmtpMailServerConfig = JsonConvert.DeserializeObject<MailServerConfig>(oldMailSettingsToken.ToString());
                         if (oldSmtpMailServerConfig.SmtpSettingsValid)
                         {
-                            newSettings["MailServer"]["ProviderType"] = (int)eMailProvider.Smtp;
+                            newSettings["MailServer"]["ProviderType"] = (int)EmailProviderType.Smtp;
                             logger.LogInformation("Automatic settings-migration initialized value for 'MailServer.ProviderType' with 'Smtp'");
                         }
                     }
@@ -90,13 +87,13 @@ namespace LorviRio.MgmtTool.Api.Helpers
 
                 #region Hosting Migration
 
-                var oldPath_HostingDomain = $"{nameof(AppSettings.DeviceManagement)}.ManagementHub.EmailNotification.{nameof(EmailNotificationSettings.HostingDomain)}";
+                var oldPath_HostingDomain = $"{nameof(AppSettings.DeviceManagement)}.ManagementHub.EmailNotification.{nameof(HostingConfig.HostingDomain)}";
                 var oldHostingDomain = ((JToken)previousSettings).SelectToken(oldPath_HostingDomain)?.Value<string>();
 
                 if (!string.IsNullOrEmpty(oldHostingDomain))
                 {
-                    newSettings["Hosting"][nameof(HostingSettings.HostingDomain)] = oldHostingDomain;
-                    logger.LogInformation($"Automatic settings-migration initialized value for 'Hosting.{nameof(HostingSettings.HostingDomain)}' with value '{oldHostingDomain}'");
+                    newSettings["Hosting"][nameof(HostingConfig.HostingDomain)] = oldHostingDomain;
+                    logger.LogInformation($"Automatic settings-migration initialized value for 'Hosting.{nameof(HostingConfig.HostingDomain)}' with value '{oldHostingDomain}'");
                 }
 
                 #endregion
@@ -107,10 +104,10 @@ namespace LorviRio.MgmtTool.Api.Helpers
                 {
                     var oldEventLogSettings = (oldEventLogToken as JObject);
 
-                    if(oldEventLogSettings.TryGetValue(nameof(EventLogSettings.EmailNotifications), StringComparison.InvariantCultureIgnoreCase, out var oldEventLogEmailNotificationToken))
+                    if(oldEventLogSettings.TryGetValue("EmailNotifications", StringComparison.InvariantCultureIgnoreCase, out var oldEventLogEmailNotificationToken))
                     {
                         var enabled = oldEventLogEmailNotificationToken.Value<bool>();
-                        if(enabled && oldEventLogSettings.TryGetValue(nameof(EventLogSettings.NotificationReceivers), StringComparison.InvariantCultureIgnoreCase, out var oldEventLogNotificationReceiversToken))
+                        if(enabled && oldEventLogSettings.TryGetValue("NotificationReceivers", StringComparison.InvariantCultureIgnoreCase, out var oldEventLogNotificationReceiversToken))
                         {
                             try
                             {
@@ -461,14 +458,14 @@ namespace LorviRio.MgmtTool.Api.Helpers
         private static void UseDynamicDefaultValues(JObject newSettings, ISimpleLogger logger)
         {
             // MaxConcurrentHashValidations below -1 means to use the number of processors
-            var maxConcurrentTasksToken = ((JToken)newSettings).SelectToken($"{nameof(AppSettings.DeviceManagement)}.ManagementHub.{nameof(ManagementHubSettings.MaxConcurrentHashValidations)}");
+            var maxConcurrentTasksToken = ((JToken)newSettings).SelectToken($"{nameof(AppSettings.DeviceManagement)}.ManagementHub.{nameof(ManagementHubConfig.MaxConcurrentHashValidations)}");
             if(maxConcurrentTasksToken is not null)
             {
                 var maxConcurrentTasks = maxConcurrentTasksToken.Value<int>();
                 if(maxConcurrentTasks < -1)
                 {
-                    newSettings[nameof(AppSettings.DeviceManagement)]["ManagementHub"][nameof(ManagementHubSettings.MaxConcurrentHashValidations)] = Environment.ProcessorCount;
-                    logger.LogInformation($"Use amount of CPUs ({Environment.ProcessorCount}) as {nameof(ManagementHubSettings.MaxConcurrentHashValidations)}");
+                    newSettings[nameof(AppSettings.DeviceManagement)]["ManagementHub"][nameof(ManagementHubConfig.MaxConcurrentHashValidations)] = Environment.ProcessorCount;
+                    logger.LogInformation($"Use amount of CPUs ({Environment.ProcessorCount}) as {nameof(ManagementHubConfig.MaxConcurrentHashValidations)}");
                 }
             }
         }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace LorviRio.MgmtTool.Api.Helpers
 {
@@ -18,6 +19,7 @@ namespace LorviRio.MgmtTool.Api.Helpers
         static readonly MethodInfo ListContainsLongMethod = typeof(List<long>).GetMethod("Contains", new Type[] { typeof(long) });
         static readonly MethodInfo ListContainsByteMethod = typeof(List<byte>).GetMethod("Contains", new Type[] { typeof(byte) });
         static readonly MethodInfo ListContainsStringMethod = typeof(List<string>).GetMethod("Contains", new[] { typeof(string) });
+        static readonly MethodInfo RegexIsMatchMethod = typeof(Regex).GetMethod("IsMatch", new[] { typeof(string), typeof(string) });
 
         public static Expression<Func<T, bool>> GetExpression<T>(IEnumerable<QueryFilter> filters)
         {
@@ -32,7 +34,7 @@ namespace LorviRio.MgmtTool.Api.Helpers
                 }
                 else
                 {
-                    exp = f.Aggregation == QueryAggregation.And ? Expression.AndAlso(exp, expression) : Expression.OrElse(exp, expression);
+                    exp = f.Aggregation == QueryAggregation.AndAlso ? Expression.AndAlso(exp, expression) : Expression.OrElse(exp, expression);
                 }
 
             }
@@ -209,6 +211,15 @@ namespace LorviRio.MgmtTool.Api.Helpers
                     return Expression.Call(IsNullOrEmptyMethod, member);
                 case QueryOperation.IsNull:
                     return Expression.Equal(member, Expression.Constant(null, typeof(object)));
+                case QueryOperation.RegEx:
+                    if (nameparts.Length == 1)
+                        return Expression.Call(RegexIsMatchMethod, member, constant);
+                    // property of the elements of a child collection ("DeviceLogs.SerialNumber")
+                    Type regexChildType = member.Type.GetGenericArguments().First();
+                    ParameterExpression regexChildParameter = Expression.Parameter(regexChildType, "t");
+                    var regexChildProp = Expression.Property(regexChildParameter, nameparts[1]);
+                    return Expression.Call(typeof(Enumerable), "Any", new[] { regexChildType }, member,
+                        Expression.Lambda(Expression.Call(RegexIsMatchMethod, regexChildProp, constant), regexChildParameter));
                 default:
                     return null;
             }

@@ -14,5 +14,6 @@ public enum QueryOperation {
     ListContaines,
     ListExcludes,
     ChildCollectionPropertyContains,
-    IsNull
+    IsNull,
+    RegEx
 }

@@ -59,7 +59,7 @@ namespace LorviRio.MgmtTool.Api.Controllers
                 {
                     "macos" => Enums.HostingType.MacOS,
                     "linux" => Enums.HostingType.Linux,
-                    _ => EnvironmentHelper.IISHosted ? Enums.HostingType.IIS : Enums.HostingType.Windows
+                    _ => EnvironmentHelper.IISHosted ? Enums.HostingType.IIS : Enums.HostingType.WindowsService
                 };
                 Dal.Shared.Enums.UserProvisioningType userProvisioningType = default;
                 var userProvisioningConfig = _userProvisioningConfigOptions.Value;

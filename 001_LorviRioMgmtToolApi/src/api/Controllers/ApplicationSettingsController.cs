@@ -73,13 +73,13 @@ namespace LorviRio.MgmtTool.Api.Controllers
 
                 switch (appSettings.MailServer.ProviderType)
                 {
-                    case EmailProviderType.None:
+                    case EmailProviderType.Default:
                         if (appSettings.Hosting.Enable2FA || appSettings.DeviceManagement.UseManagementHub)
                         {
                             return BadRequest(CreateApiResponse(ApiResponseCode.EmailSettingRequired));
                         }
                         break;
-                    case EmailProviderType.SMTP:
+                    case EmailProviderType.Smtp:
                         if (!appSettings.MailServer.SmtpSettingsValid)
                         {
                             return BadRequest(CreateApiResponse(ApiResponseCode.EmailSettingInvalid));
@@ -159,7 +159,7 @@ namespace LorviRio.MgmtTool.Api.Controllers
                 switch (trigger.Action)
                 {
                     case AppSettingAction.SystemEmailTest:
-                        if (_mailServerConfig.ProviderType == EmailProviderType.None)
+                        if (_mailServerConfig.ProviderType == EmailProviderType.Default)
                         {
                             var httpFactory = _scopeFactory.CreateScope().ServiceProvider.GetRequiredService<ICommunicationFactory>();
                             var httpClient = httpFactory.CreateHttpClient();

@@ -61,6 +61,7 @@ public class AuthController : MtBaseController
         _authService = authService;
         _licenseProvider = licenseProvider;
         _userProvConfig = userProvConfig;
+        _adAuthService = serviceProvider.GetService<IAdAuthService>();
     }
 
     private async Task<ApplicationUser> FindUserByNameAsync(string userName) =>

@@ -8,14 +8,13 @@ using System.Reflection;
 using LorviRio.MgmtTool.Api.Dto;
 using LorviRio.MgmtTool.Api.Enums;
 using LorviRio.MgmtTool.Api.Interfaces;
-using LorviRio.MgmtTool.Api.Policies;
 using LorviRio.MgmtTool.Dal;
 using LorviRio.MgmtTool.Dal.Interfaces;
 using LorviRio.MgmtTool.Dal.Models;
-using LorviRio.MgmtTool.Dal.Models.Data;
 using LorviRio.MgmtTool.Dal.Shared.Interfaces;
 using LorviRio.MgmtTool.Shared.Configuration;
 using LorviRio.MgmtTool.Shared.Const;
+using LorviRio.MgmtTool.Shared.Enums;
 
 namespace LorviRio.MgmtTool.Api.Controllers;
 
@@ -174,7 +173,7 @@ public class TenantController : MtBaseController
 
         bool exist = await _roleManager.Roles
                                        .Include(u => u.ApplicationRoleTenants)
-                                        .AnyAsync(u => u.ApplicationRoleTenants.Any(aut => aut.TenantId == id && aut.AccessLevel != TenantRestrictionType.Mute));
+                                        .AnyAsync(u => u.ApplicationRoleTenants.Any(aut => aut.TenantId == id && aut.AccessLevel != TenantAccessLevel.AccessDenied));
         
         if (exist)
         {

@@ -51,7 +51,7 @@ public class TableController : MtBaseController
         IGenericRepository<TableSetting> tableSettingRepo = _unitOfWork.GetRepository<TableSetting>();
         ICollection<TableSetting> tableSettings = await tableSettingRepo.GetAllAsync(
           true,
-          includeProperties: source => source.Include(ts => ts.TableFilters.Where(f => !string.IsNullOrEmpty(f.Name) || f.ApplicationUserId.HasValue && f.ApplicationUserId.Value == userId)),
+          include: source => source.Include(ts => ts.TableFilters.Where(f => !string.IsNullOrEmpty(f.Name) || f.ApplicationUserId.HasValue && f.ApplicationUserId.Value == userId)),
           false
         );
 
@@ -101,7 +101,7 @@ public class TableController : MtBaseController
         IGenericRepository<TableFilter> tableFilterRepo = _unitOfWork.GetRepository<TableFilter>();
         IGenericRepository<TableSetting> tableSettingRepo = _unitOfWork.GetRepository<TableSetting>();
 
-        TableSetting? tableSetting = await tableSettingRepo.FindAsync(s => s.TableKey == tableKey, false, includeProperties: source => source.Include(s => s.TableFilters));
+        TableSetting? tableSetting = await tableSettingRepo.FindAsync(s => s.TableKey == tableKey, false, include: source => source.Include(s => s.TableFilters));
 
         if (tableSetting is null)
         {

@@ -4,7 +4,6 @@ using LorviRio.MgmtTool.Api.Services.Jobs;
 using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Dal.Shared.Enums;
 using LorviRio.MgmtTool.Shared.Configuration;
-using LorviRio.MgmtTool.Shared.Shared.Consts;
 
 namespace LorviRio.MgmtTool.Api.Services.AD;
 

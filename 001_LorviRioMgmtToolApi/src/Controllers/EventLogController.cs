@@ -27,7 +27,6 @@ using LorviRio.MgmtTool.Dal.Enums;
 using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Dal.Shared.Interfaces;
 using LorviRio.MgmtTool.Shared.Configuration;
-using LorviRio.MgmtTool.Shared.Extensions;
 
 namespace LorviRio.MgmtTool.Api.Controllers
 {
@@ -234,7 +233,7 @@ namespace LorviRio.MgmtTool.Api.Controllers
                 entity = await eventLogRepo.GetByIdAsync(id, src =>
                 {
                     return src.Include(e => e.DeviceLogs);
-                }, asNoTracking: false);
+                }, disableChangeTracking: false);
             }
             else
             {
@@ -242,7 +241,7 @@ namespace LorviRio.MgmtTool.Api.Controllers
                 entity = await eventLogRepo.GetByIdAsync(id, src =>
                 {
                     return src.Include(e => e.DeviceLogs.Where(dl => permittedTenantIds.Contains(dl.TenantId)));
-                }, asNoTracking: false);
+                }, disableChangeTracking: false);
             }
             var response = _mapper.Map<EventLogDto>(entity);
             return Ok(response);
@@ -323,6 +322,7 @@ namespace LorviRio.MgmtTool.Api.Controllers
                 var itemsCount = (await _eventCounter.GetSummary(true)).TotalCount;
                 var repo = _unitOfWork.GetRepository<EventLog>();
                 await repo.DeleteBulkAsync(null);
+                await _unitOfWork.SaveChangesAsync();
                 await _eventCounter.Update();
                 _logger.LogInformation("{itemsCount} event-log items deleted.", itemsCount);
                 return Ok(itemsCount);

@@ -22,7 +22,7 @@ public class AdminMessageMapping : MapperBase
                 Id = x.TagId,
                 Name = x.Tag == null ? string.Empty : x.Tag.Name,
             })))
-            .ForMember(dto => dto.BroadcastReport, opt => opt.MapFrom(model => JsonConvert.SerializeObject(model.BroadcastReport)));
+            .ForMember(dto => dto.BroadcastReport, opt => opt.MapFrom(model => model.BroadcastReport == null ? null : JsonConvert.DeserializeObject<AdminMessageBroadcastReportDto>(model.BroadcastReport)));
 
         mapper.CreateMap<AdminMessageDto, AdminMessage>(MemberList.None)
             .ForMember(x => x.AdminMessageTags, opt => opt.Ignore())

@@ -31,4 +31,8 @@ public enum AdminMessageBroadcastState
     /// The Admin Message feature was cancelled or is disabled on the device
     /// </summary>
     AdminMessageDisabled,
+
+    Sent = Success,
+    FirmwareVersionInvalid = FwVersionInvalid,
+    Disabled = AdminMessageDisabled,
 }

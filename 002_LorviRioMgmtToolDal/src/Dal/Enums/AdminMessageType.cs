@@ -10,5 +10,6 @@ public enum AdminMessageType
     /// Identifies a message that contains a text string. 
     /// The desired text string must fit into a single line (no CRLF, no tabs and no page breaks, not longer than 2048 characters)
     /// </summary>
-    Text
+    Text,
+    Static = Text
 }

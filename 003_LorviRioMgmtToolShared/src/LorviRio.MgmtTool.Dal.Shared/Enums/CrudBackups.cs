@@ -221,18 +221,24 @@ public enum CBHdmiAutoOff : byte
 public enum CBAdminMessageAction : int
 {
     Stop = 0,
-    Start = 1
+    Start = 1,
+    CB_ADMIN_MSG_ACTION_OFF = Stop,
+    CB_ADMIN_MSG_ACTION_ON = Start
 }
 public enum CBAdminMessageType : int
 {
     Url = 0,
     Template = 1,
+    CB_ADMIN_MSG_TYPE_PIP = Url,
+    CB_ADMIN_MSG_TYPE_LINE_1 = Template
 }
 
 public enum CBAdminMessageState : byte
 {
     Stopped = 0,
-    Started = 1
+    Started = 1,
+    Off = Stopped,
+    Active = Started
 }
 
 public enum CBFWUpdateState : byte

@@ -31,6 +31,11 @@ public class MailServerConfig
 	[AppSetting("API key", true), AppSettingVisibility("MailServer", nameof(ProviderType), EmailProviderType.SendGrid)]
 	public string SendGridApiKey { get; set; } = "";
 
+	/// <summary>
+	/// SendGrid API host
+	/// </summary>
+	public string SendGridHost { get; set; } = "https://api.sendgrid.com";
+
 	[AppSetting("Sender", validation: AppSettingValidation.Email)]
 	public string Sender { get; set; } = "";
 

@@ -4,5 +4,12 @@ public enum EventResult
 {
     Succeeded,
     PartiallySucceeded,
-    Failed
+    Failed,
+    Success = Succeeded,
+    Successful = Succeeded,
+    Ok = Succeeded,
+    OK = Succeeded,
+    PartialSuccess = PartiallySucceeded,
+    Error = Failed,
+    Failure = Failed
 }

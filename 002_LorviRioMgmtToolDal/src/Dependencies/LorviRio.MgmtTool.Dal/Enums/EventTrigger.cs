@@ -5,5 +5,10 @@ public enum EventTrigger
     Manual,
     ScheduledTask,
     Automatic,
-    StateTransition
+    StateTransition,
+    User = Manual,
+    Frontend = Manual,
+    Scheduler = ScheduledTask,
+    System = Automatic,
+    CallingHome = Automatic
 }

@@ -972,7 +972,7 @@ public class DeviceStateService : MtBaseService, IDeviceStateService
             {
                 using var scope = _serviceScopeFactory.CreateScope();
                 var eventLogger = scope.ServiceProvider.GetRequiredService<IEventLogger>();
-                eventLogger.Add(device.DeviceId, userAction, EventTrigger.LOCALMAINTENANCETOOL, EventResult.OK, "Previous state: " + lastState, string.Empty);
+                eventLogger.Add(device.DeviceId, userAction, EventTrigger.StateTransition, EventResult.OK, "Previous state: " + lastState, string.Empty);
             }
 
             bool update = true; // avoid log OFFLINE twice

@@ -67,12 +67,13 @@ namespace LorviRio.MgmtTool.Api.Services.AdminMessages
                 do
                 {
                     var currentRunMessageIds = new List<int>();
+                    var userTrigger = Interlocked.Exchange(ref _userTrigger, null);
                     try
                     {
                         // handle trigger from web-application
-                        if (_userTrigger != null)
+                        if (userTrigger != null)
                         {
-                            currentRunMessageIds.Add(_userTrigger.MessageId);
+                            currentRunMessageIds.Add(userTrigger.MessageId);
                         }
 
                         // handle messages in <active> state
@@ -83,7 +84,7 @@ namespace LorviRio.MgmtTool.Api.Services.AdminMessages
 
                         foreach (var messageId in currentRunMessageIds)
                         {
-                            AdminMessage message = await SendMessage(messageId, _userTrigger);
+                            AdminMessage message = await SendMessage(messageId, userTrigger);
                             if (message == null)
                             {
                                 _logger.LogInformation($"No reset required for inactive (deleted) message: {messageId}");
@@ -100,10 +101,6 @@ namespace LorviRio.MgmtTool.Api.Services.AdminMessages
                     catch (Exception ex)
                     {
                         _logger.LogError(ex, $"Failed to deliver active messages {string.Join(",", currentRunMessageIds)}");
-                    }
-                    finally
-                    {
-                        _userTrigger = null;
                     }
 
                     await _trigger.WaitOneAsync(MESSAGE_SEND_INTERVAL, cancellationToken);

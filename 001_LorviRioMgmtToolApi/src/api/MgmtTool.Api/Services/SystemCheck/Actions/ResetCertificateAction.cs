@@ -47,7 +47,7 @@ public class ResetCertificateAction : ISystemCheckAction
             _logger.LogInformation("Certificate recreated");
 
             string newHostingUrl = GetNewHostingUrl(bestIP);
-            if (!newHostingUrl.Equals(_hostingConfig.HostingUrl))
+            if (!newHostingUrl.Equals(_hostingConfig.HostingDomain))
             {
                 _logger.LogInformation("Hosting Domain change from {OldHostingDomain} to {NewHostingDomain}", _hostingConfig.HostingDomain, newHostingUrl);
                 ConfigHelper.UpdateAppsettings("Hosting:HostingDomain", newHostingUrl);

@@ -1,0 +1,6 @@
+namespace LorviRio.MgmtTool.Api.Interfaces
+{
+    public interface ISmtpEmailClient : IEmailClient
+    {
+    }
+}

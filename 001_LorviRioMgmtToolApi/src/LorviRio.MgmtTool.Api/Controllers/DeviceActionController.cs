@@ -7,6 +7,7 @@ using LorviRio.MgmtTool.Api.Enums;
 using LorviRio.MgmtTool.Api.Interfaces;
 using LorviRio.MgmtTool.Api.Models;
 using LorviRio.MgmtTool.Api.Services.ActionProcessing.Models;
+using LorviRio.MgmtTool.Api.Services.TaskScheduler.Payload;
 using LorviRio.MgmtTool.Dal.Enums;
 
 namespace LorviRio.MgmtTool.Api.Controllers;
@@ -41,6 +42,7 @@ public class DeviceActionController : MtBaseController
         { UserAction.BackupSettings, typeof(PayloadBaseDto) },
         { UserAction.RestoreSettings, typeof(RestoreSettingsActionPayloadDto) },
         { UserAction.CreateSettingsTemplate, typeof(CreateSettingsTemplateActionPayloadDto) },
+        { UserAction.UploadSettingsTemplate, typeof(UploadSettingsTemplatePayload) },
     };
 
     private readonly IActionDelegator _actionDelegator;

@@ -31,6 +31,7 @@ public static class ActionProcessorRegistration
         services.TryAddTransient<IBackupSettingsProcessor, BackupSettingsProcessor>();
         services.TryAddTransient<IRestoreSettingsProcessor, RestoreSettingsProcessor>();
         services.TryAddTransient<ICreateSettingsTemplateProcessor, CreateSettingsTemplateProcessor>();
+        services.TryAddTransient<IUploadSettingsTemplateProcessor, UploadSettingsTemplateProcessor>();
 
         services.TryAddScoped<ProcessorResolver>(provider => action => action switch
         {
@@ -51,7 +52,8 @@ public static class ActionProcessorRegistration
             UserAction.DownloadLogfile => provider.GetRequiredService<IDownloadLogfileProcessor>(),
             UserAction.GetWebUrl => provider.GetRequiredService<IGetWebUrlProcessor>(),
             UserAction.BackupSettings => provider.GetRequiredService<IBackupSettingsProcessor>(),
-            UserAction.RestoreSettings or UserAction.UploadSettingsTemplate => provider.GetRequiredService<IRestoreSettingsProcessor>(),
+            UserAction.RestoreSettings => provider.GetRequiredService<IRestoreSettingsProcessor>(),
+            UserAction.UploadSettingsTemplate => provider.GetRequiredService<IUploadSettingsTemplateProcessor>(),
             UserAction.CreateSettingsTemplate => provider.GetRequiredService<ICreateSettingsTemplateProcessor>(),
             _ => throw new NotSupportedException($"No processor for user action {action}"),
         });

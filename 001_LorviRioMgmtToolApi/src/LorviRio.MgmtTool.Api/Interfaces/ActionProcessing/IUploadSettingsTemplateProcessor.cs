@@ -1,0 +1,5 @@
+namespace LorviRio.MgmtTool.Api.Interfaces.ActionProcessing;
+
+public interface IUploadSettingsTemplateProcessor : IActionProcessor
+{
+}

@@ -33,7 +33,7 @@ namespace LorviRio.MgmtTool.Api.Helpers
             {
                 if(typeName == "CBP" || (typeName == "CPR" && EnvironmentHelper.Environment == "Development"))
                 {
-                    ret |= DeviceTypeCapability.CBPFeaturepack;
+                    ret |= DeviceTypeCapability.FeaturePackHandling;
                 }
             }
             return ret;

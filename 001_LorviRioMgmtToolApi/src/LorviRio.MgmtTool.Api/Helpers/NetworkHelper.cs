@@ -158,7 +158,8 @@ namespace LorviRio.MgmtTool.Api.Helpers
             return result;
         }
 
-        public static List<UDPInterfaceItem> GetInterfaces()
+        /// <param name="interfaceAddress">Only the interface with this IPv4 address (loopback allowed); empty: the first IPv4 address of every interface that is up, except loopback</param>
+        public static List<UDPInterfaceItem> GetInterfaces(string interfaceAddress = null)
         {
             var interfaces = new Dictionary<IPAddress, UDPInterfaceItem>();
 
@@ -178,6 +179,12 @@ namespace LorviRio.MgmtTool.Api.Helpers
                         {
                             if (ip.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                             {
+                                if (!string.IsNullOrEmpty(interfaceAddress))
+                                {
+                                    if (ip.Address.ToString() == interfaceAddress)
+                                        interfaces.TryAdd(ip.Address, new UDPInterfaceItem(ip, inf));
+                                    continue;
+                                }
                                 if (ip.Address.Equals(IPAddress.Parse("127.0.0.1")))
                                 {
                                     break; //skip loopback address

@@ -4,8 +4,9 @@ using Microsoft.EntityFrameworkCore;
 using LorviRio.MgmtTool.Api.Dto;
 using LorviRio.MgmtTool.Api.Dto.Public;
 using LorviRio.MgmtTool.Api.Helpers;
+using LorviRio.MgmtTool.Api.Services.DeviceHub.Onboarding;
 using LorviRio.MgmtTool.Dal.Models;
-using LorviRio.MgmtTool.Version;
+using LorviRio.MgmtTool.Shared.Const;
 
 namespace LorviRio.MgmtTool.Api.Mappings;
 public class DeviceMapping : MapperBase
@@ -31,6 +32,9 @@ public class DeviceMapping : MapperBase
             return null;
         }
     }
+
+    private static TagDto[] RegistrationTags(DeviceRegistration registration) =>
+        registration.DeviceMeta?.DeviceMetaTags?.Select(x => new TagDto { Id = x.TagId, Name = x.Tag?.Name }).ToArray() ?? [];
 
     protected override void CreateMaps(IMapperConfigurationExpression mapper)
     {
@@ -76,13 +80,35 @@ public class DeviceMapping : MapperBase
         mapper.CreateMap<Device, DeviceInfo>()
             .ForMember(dto => dto.DeviceName, opt => opt.MapFrom(device => device.Description))
             .ForMember(dto => dto.DeviceType, opt => opt.MapFrom(device => device.DeviceType != null ? (device.DeviceType.DisplayName ?? string.Empty) : string.Empty))
-            .ForMember(dto => dto.IsOnline, opt => opt.MapFrom(device => device.CurrentStates != null && device.CurrentStates.ConnectionState == Acc.Enums.ACCConnectionState.Connected))
+            .ForMember(dto => dto.IsOnline, opt => opt.MapFrom(device => device.CurrentStates != null && device.CurrentStates.ConnectionState == Dal.Enums.ConnectionState.Connected))
             .ForMember(dto => dto.SerialNumber, opt => opt.MapFrom(device => long.Parse(device.SerialNumber)))
             .ForMember(dto => dto.Version, opt => opt.MapFrom(device => device.FWVersion ?? string.Empty))
             .ForMember(dto => dto.BuildNumber, opt => opt.MapFrom(device => device.BuildNumber ?? string.Empty))
             .ForMember(dto => dto.Description, opt => opt.MapFrom(device => device.Content ?? string.Empty))
             .ForMember(dto => dto.Tenant, opt => opt.MapFrom(device => device.DeviceMeta.Tenant != null ? (device.DeviceMeta.Tenant.Name ?? string.Empty) : string.Empty))
             .ForMember(dto => dto.Tags, opt => opt.MapFrom(device => device.DeviceMeta.DeviceMetaTags != null ? (device.DeviceMeta.DeviceMetaTags.Where(t => t.Tag != null).Select(dmt => dmt.Tag!.Name)) : null));
+
+        mapper.CreateMap<Dal.Models.Unmapped.ConnectionInfo, DeviceStateDto>(MemberList.None)
+            .ForMember(dto => dto.DeviceId, opt => opt.MapFrom(states => states.Device.DeviceId))
+            .ForMember(dto => dto.Payload, opt => opt.MapFrom(states => states.CurrentAction));
+
+        mapper.CreateMap<DeviceRegistration, DeviceRegistrationDto>()
+            .ForMember(dto => dto.TenantId, opt => opt.MapFrom(model => model.DeviceMeta == null ? TenantConst.UNASSIGNED_TENANT_ID : model.DeviceMeta.TenantId))
+            .ForMember(dto => dto.TenantName, opt => opt.MapFrom(model => model.DeviceMeta == null || model.DeviceMeta.Tenant == null ? "" : model.DeviceMeta.Tenant.Name))
+            .ForMember(dto => dto.OnboardingCompleted, opt => opt.Ignore())
+            .ForMember(dto => dto.Tags, opt => opt.MapFrom(model => RegistrationTags(model)));
+
+        mapper.CreateMap<DeviceRegistrationDto, DeviceRegistration>(MemberList.None)
+            .ForMember(model => model.CreatedAt, opt => opt.Ignore())
+            .ForMember(model => model.DeviceMeta, opt => opt.Ignore());
+
+        mapper.CreateMap<DeviceRegistration, DeviceRegistrationInfo>()
+            .ForMember(info => info.TenantId, opt => opt.MapFrom(model => model.DeviceMeta == null ? TenantConst.UNASSIGNED_TENANT_ID : model.DeviceMeta.TenantId))
+            .ForMember(info => info.Tags, opt => opt.MapFrom(model => RegistrationTags(model)));
+
+        mapper.CreateMap<DeviceRegistrationInfo, DeviceRegistration>(MemberList.None)
+            .ForMember(model => model.Id, opt => opt.Ignore())
+            .ForMember(model => model.DeviceMeta, opt => opt.Ignore());
 
     }
 }

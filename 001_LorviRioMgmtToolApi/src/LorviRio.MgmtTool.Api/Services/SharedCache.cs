@@ -49,8 +49,8 @@ namespace LorviRio.MgmtTool.Api.Services
             var tenantRepo = unitOfWork.GetRepository<Tenant>();
 
             var devices = deviceRepo.GetAll(
-                withTracking: false,
-                includeFunc: x =>
+                disableChangeTracking: true,
+                include: x =>
                 x.Include(t => t.DeviceMeta.DeviceMetaTags)).ToList();
             var deviceTypes = deviceTypeRepo.GetAll().ToList();
             var tags = tagsRepo.GetAll().ToList();

@@ -76,8 +76,8 @@ public class DeviceCleanupService(ILogger<DeviceCleanupService> logger, IOptions
 			IGenericRepository<EventLogDevice> repo = unitOfWork.GetRepository<EventLogDevice>();
 			IEnumerable<EventLogDevice> eventLogDevices = repo
 				.FindAll(
-					filter: x => offlineCandidates.Contains(x.SerialNumber) && x.EventLog.ExecutionDate >= threshDate,
-					disableTracking: true,
+					match: x => offlineCandidates.Contains(x.SerialNumber) && x.EventLog.ExecutionDate >= threshDate,
+					disableChangeTracking: true,
 					include: t => t.Include(x => x.EventLog)
 				);
 			List<string> noEvents = eventLogDevices.Select(x => x.SerialNumber).Distinct().ToList();

@@ -10,6 +10,7 @@ using LorviRio.MgmtTool.Dal.Enums;
 using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Shared.Configuration;
 using LorviRio.MgmtTool.Api.Extensions;
+using LorviRio.MgmtTool.Api.Helpers;
 
 namespace LorviRio.MgmtTool.Api.Services.Discovery
 {
@@ -123,7 +124,7 @@ namespace LorviRio.MgmtTool.Api.Services.Discovery
         public void Init(List<Device> knownDevices)
         {
             //find proper network-interfaces
-            _networkInterfaces = GetInterfaces();
+            _networkInterfaces = NetworkHelper.GetInterfaces(_communicationOptions.InterfaceIPAddress);
             DiscoveryBytes = Encoding.UTF8.GetBytes(DISCOVERY_STRING);
 
             foreach (var device in knownDevices)
@@ -241,7 +242,7 @@ namespace LorviRio.MgmtTool.Api.Services.Discovery
             List<UdpClientWrapper> udpClientWrappers = null;
             try
             {
-                _networkInterfaces = GetInterfaces();
+                _networkInterfaces = NetworkHelper.GetInterfaces(_communicationOptions.InterfaceIPAddress);
 
                 List<Task> tasks = [];
                 using (var cts = new CancellationTokenSource(DiscoveryTimeout))

@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System;
 using Microsoft.Extensions.Options;
 using LorviRio.MgmtTool.Shared.Configuration;
+using LorviRio.MgmtTool.Shared.Enums;
 using LorviRio.MgmtTool.Shared.Models;
 
 namespace LorviRio.MgmtTool.Api.Services;
@@ -63,7 +64,7 @@ public class TokenTenantService : ITenantService
             return System.Array.Empty<UserTenant>();
         }
     }
-    public List<int> VisibleTenantIds => ApplyTenantFilter ? Tenants.Where(t => t.AccessLevel != TenantAcessLevel.None).Select(t => t.TenantId).ToList() : Tenants.Select(t => t.TenantId).ToList();
+    public List<int> VisibleTenantIds => ApplyTenantFilter ? Tenants.Where(t => t.AccessLevel != TenantAccessLevel.AccessDenied).Select(t => t.TenantId).ToList() : Tenants.Select(t => t.TenantId).ToList();
 
     public bool ApplyTenantFilter => IsUserToken;
     public bool OrganizationManagement

@@ -14,4 +14,14 @@ public enum ConnectionState
     /// Connection has been established
     /// </summary>
     Online,
+
+    // names used by the services (same values)
+    Connected = Online,
+    Established = Online,
+    Available = Online,
+    On = Online,
+    Disconnected = Offline,
+    OFFLINE = Offline,
+    Unavailable = Offline,
+    Off = Offline,
 }

@@ -6,5 +6,13 @@ public enum DeviceAccessPermission
 
     Granted,
     Denied,
-    Reconnected
+    Reconnected,
+
+    // names used by the services (same values)
+    None = Undefined,
+    Unknown = Undefined,
+    Allow = Granted,
+    Full = Granted,
+    Permitted = Granted,
+    Restricted = Denied,
 }

@@ -23,4 +23,28 @@ public enum DeviceMutationCode : uint {
     ChangedEventMask = PersistentMask | InMemoryEventMask,
 
     Any = 0xFFFFFFFFu,
+
+    // names used by the services (same values)
+    NONE = None,
+    DeviceAdded = Add,
+    Added = Add,
+    Created = Add,
+    DeviceMainChanged = Update,
+    Modified = Update,
+    DeviceDeleted = Deleted,
+    Removed = Deleted,
+    Remove = Deleted,
+    DeviceMetaChanged = UpdatedTransientProperty,
+    Link = UpdatedTransientProperty,
+    TransientMain = OperatingState,
+    TransientDevCon = ConnectionState,
+    TransientDevConHub = ConnectionState,
+    TransientManaged = CurrentAction,
+    Action = CurrentAction,
+    TransientHealthMonitorState = NowRespondingState,
+    State = ConnectionState | OperatingState,
+
+    Log = 1u << 10,
+    VzConnectionChanged = 1u << 11,
+    Onboarded = 1u << 12,
 }

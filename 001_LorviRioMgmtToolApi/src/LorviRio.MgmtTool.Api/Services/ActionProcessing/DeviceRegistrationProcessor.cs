@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Options;
 using LorviRio.MgmtTool.Api.Dto;
 using LorviRio.MgmtTool.Api.Interfaces;
 using LorviRio.MgmtTool.Api.Interfaces.ActionProcessing;

@@ -144,7 +144,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator
 				if (wasSuccessfull)
                     return communicator;
 
-                DisposeConnection(device.SerialNumber, communicator, "Wait for device to reconnect again");
+                DisposeConnection(communicatorId, communicator, "Wait for device to reconnect again");
 			}
 			else
 			{

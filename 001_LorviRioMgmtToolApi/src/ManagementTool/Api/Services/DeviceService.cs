@@ -10,6 +10,7 @@ using System.Linq.Expressions;
 using System.Reactive.Subjects;
 using System.Threading;
 using System.Threading.Tasks;
+using LorviRio.MgmtTool.Api.Dto;
 using LorviRio.MgmtTool.Api.Interfaces;
 using LorviRio.MgmtTool.Api.Models;
 using LorviRio.MgmtTool.Api.Services.DeviceHub.WebSocketServer;
@@ -219,7 +220,7 @@ public class DeviceService : MtBaseService, IDeviceService, IDisposable
 				var id = clone.DeviceMeta.TenantId;
 				if (!tenants.ContainsKey(id))
 				{
-					tenants.Add(id, _sharedCache.Tenants[id].ClonePrimitives());
+					tenants.Add(id, _sharedCache.Tenants[id].ClonePrimitives<Tenant>());
 				}
 				clone.DeviceMeta.Tenant = tenants[id];
 			}
@@ -232,7 +233,7 @@ public class DeviceService : MtBaseService, IDeviceService, IDisposable
 			if (props.HasFlag(DeviceReadOptions.DeviceType))
 			{
 				if (!devTypes.ContainsKey(clone.DeviceTypeId))
-					devTypes.Add(clone.DeviceTypeId, _sharedCache.DeviceTypes.Values.First(x => x.Id == clone.DeviceTypeId).ClonePrimitives());
+					devTypes.Add(clone.DeviceTypeId, _sharedCache.DeviceTypes.Values.First(x => x.Id == clone.DeviceTypeId).ClonePrimitives<DeviceType>());
 
 				clone.DeviceType = devTypes[clone.DeviceTypeId];
 			}
@@ -249,7 +250,7 @@ public class DeviceService : MtBaseService, IDeviceService, IDisposable
 				{
 					if (!tags.ContainsKey(link.TagId))
 					{
-						tags.Add(link.TagId, _sharedCache.Tags[link.TagId].ClonePrimitives());
+						tags.Add(link.TagId, _sharedCache.Tags[link.TagId].ClonePrimitives<Tag>());
 					}
 					link.Tag = tags[link.TagId];
 				}
@@ -660,12 +661,12 @@ public class DeviceService : MtBaseService, IDeviceService, IDisposable
 
 	public Tag GetTag(int tagId)
 	{
-		return _tags.FirstOrDefault(x => x.Id == tagId)?.ClonePrimitives();
+		return _tags.FirstOrDefault(x => x.Id == tagId)?.ClonePrimitives<Tag>();
 	}
 
 	public Tag GetTag(string name)
 	{
-		return _tags.FirstOrDefault(x => x.Name == name)?.ClonePrimitives();
+		return _tags.FirstOrDefault(x => x.Name == name)?.ClonePrimitives<Tag>();
 	}
 
 	public void UpdateStates()
@@ -835,7 +836,7 @@ public class DeviceService : MtBaseService, IDeviceService, IDisposable
 
 	private ConnectionState GetConnectionState(Device cachedDevice, Device updatedDevice)
 	{
-		if (cachedDevice.CurrentStates.OperatingState == OperatingState.FactoryReset)
+		if (cachedDevice.CurrentStates.OperatingState == OperatingState.Restarting)
 			return ConnectionState.Disconnected;
 
 		if (IsConnectedToHub(updatedDevice?.DeviceId))
@@ -894,32 +895,34 @@ public class DeviceService : MtBaseService, IDeviceService, IDisposable
 
 		switch (desiredState)
 		{
-			case OperatingState.Intern:
-			case OperatingState.ConfirmOpenDialog:
-			case OperatingState.NotResponding:
-			case OperatingState.Bricked:
-			case OperatingState.Unauthorized:
-			case OperatingState.UpdateCheck:
-			case OperatingState.Responding:
+			case OperatingState.None:
+			case OperatingState.Idle:
+			case OperatingState.Busy:
+			case OperatingState.ScreenOff:
+			case OperatingState.Standby:
+			case OperatingState.OfflinePending:
+			case OperatingState.Presenting:
+			case OperatingState.AdminMessageDisplay:
 				device.CurrentStates.CurrentAction = null;
 				break;
-			case OperatingState.FactoryReset:
-			case OperatingState.SoftwareUpdate:
-			case OperatingState.DateTimeUpdate:
-			case OperatingState.NetworkCheck:
-			case OperatingState.CollectLog:
-			case OperatingState.LicenseCheck:
-			case OperatingState.LicenseWriting:
-			case OperatingState.LicenseRemoval:
-			case OperatingState.HardwareKeyChanging:
-			case OperatingState.SoftwareDownload:
+			case OperatingState.Restarting:
+			case OperatingState.RestartPending:
+			case OperatingState.DownloadingFW:
+			case OperatingState.ProgrammingFW:
+			case OperatingState.ErasingOldFW:
+			case OperatingState.CBVZRestarting:
+			case OperatingState.CBVZDownloadingFW:
+			case OperatingState.CBVZProgrammingFW:
+			case OperatingState.CBVZErasingOldFW:
+			case OperatingState.UpdatingSubComponentFW:
+			case OperatingState.PendingDownload:
 
 				if (device.CurrentStates.CurrentAction == null)
 				{
 					device.CurrentStates.CurrentAction = new ActionInfo();
 				}
 
-				if (desiredState == OperatingState.FactoryReset)
+				if (desiredState == OperatingState.Restarting)
 				{
 					// Set connection-Info to false to prevent caching before
 					// device is really offline (can be up to 1 min s. specification)

@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using System.Text.RegularExpressions;
 using LorviRio.MgmtTool.Api.Interfaces;
-using LorviRio.MgmtTool.Dal.Dtos;
 using LorviRio.MgmtTool.Dal.Models;
 
 namespace LorviRio.MgmtTool.Api.Services;

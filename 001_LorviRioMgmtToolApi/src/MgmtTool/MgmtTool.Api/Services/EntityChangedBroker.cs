@@ -1,5 +1,6 @@
 using LorviRio.MgmtTool.Dal;
 using LorviRio.MgmtTool.Dal.Interfaces;
+using LorviRio.MgmtTool.Dal.Models;
 
 namespace LorviRio.MgmtTool.Api.Services;
 

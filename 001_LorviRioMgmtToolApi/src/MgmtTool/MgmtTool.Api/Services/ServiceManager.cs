@@ -83,7 +83,6 @@ public class ServiceManager : MtBaseService, IHostedService, IDisposable
             _deviceService.Init();
             _fwFileService.Init();
             _settingsFileService.Init();
-            _appSettingsWatcher.Init();
             _fwDownloadReporter.Init();
             _logfileService.Init(_lifetimeService.CancellationToken);
 

@@ -23,6 +23,28 @@ public enum OperatingState
     UpdatingSubComponentFW          = 1 <<  17,
     PendingDownload                 = 1 <<  18, 
     
+    // names used by the services and state machine (same values)
+    UninitializedState = None,
+    Unknown = None,
+    Online = Idle,
+    Ready = Idle,
+    Running = Idle,
+    Active = Idle,
+    InfotainmentMode = Idle,
+    Off = ScreenOff,
+    Kiosk = Standby,
+    Restart = RestartPending,
+    PotentiallyOffline = OfflinePending,
+    FirmwareDownloading = DownloadingFW,
+    FirmwareProgramming = ProgrammingFW,
+    ConnectedDeviceRestarting = CBVZRestarting,
+    ConnectedDeviceFirmwareUploading = CBVZDownloadingFW,
+    ConnectedDeviceFirmwareProgramming = CBVZProgrammingFW,
+    Publishing = Presenting,
+    AdminMessageShowing = AdminMessageDisplay,
+    FirmwareUpdateSubComponent = UpdatingSubComponentFW,
+    WaitingForFirmwareDownload = PendingDownload,
+
     //COMPOUND STATES
     Mask_SkipStateFromDeviceDiscovery = Busy | RestartPending | DownloadingFW | ProgrammingFW | ErasingOldFW | CBVZRestarting | CBVZDownloadingFW | CBVZProgrammingFW | CBVZErasingOldFW,
     Mask_Responding = Idle | Busy | ScreenOff | RestartPending | OfflinePending | DownloadingFW | ProgrammingFW | ErasingOldFW | CBVZRestarting | CBVZDownloadingFW | CBVZProgrammingFW | CBVZErasingOldFW | UpdatingSubComponentFW

@@ -17,7 +17,6 @@ using LorviRio.MgmtTool.Api.Helpers;
 using LorviRio.MgmtTool.Api.Interfaces;
 using LorviRio.MgmtTool.Api.Services.DeviceHub.WebSocketServer;
 using LorviRio.MgmtTool.Api.Services.EventLogging;
-using LorviRio.MgmtTool.Api.Services.UdpMessages;
 using LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen;
 using LorviRio.MgmtTool.Dal.Enums;
 using LorviRio.MgmtTool.Dal.Models;

@@ -15,10 +15,7 @@ using ExcelDataReader;
 using Microsoft.AspNetCore.Http;
 using LorviRio.MgmtTool.Shared.Const;
 using LorviRio.MgmtTool.Api.Dto;
-using LorviRio.MgmtTool.Api.Dto.Arguments;
-using LorviRio.MgmtTool.Api.Dto.Mapping;
 using LorviRio.MgmtTool.Api.Services.Firmware;
-using LorviRio.MgmtTool.Shared.Dto;
 
 namespace LorviRio.MgmtTool.Api.Services.DeviceHub.Onboarding;
 

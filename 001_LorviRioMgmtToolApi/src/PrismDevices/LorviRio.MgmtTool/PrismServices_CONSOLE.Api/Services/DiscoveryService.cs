@@ -6,7 +6,6 @@ using LorviRio.MgmtTool.Api.Services;
 using LorviRio.MgmtTool.Api.Services.DeviceHub.Onboarding;
 using LorviRio.MgmtTool.Api.Services.Discovery;
 using LorviRio.MgmtTool.Dal.Models;
-using LorviRio.MgmtTool.Shared.Extensions;
 
 namespace LorviRio.MgmtTool.Api.Services;
 
@@ -31,4 +30,22 @@ public enum Trigger
     Cancel,
     EvaluateByPush,
     WaitingForFirmwareDownload,
+
+    // names used by the callers (same values)
+    AdmMsgOn = AdminMessageShowing,
+    AdmMsgOff = EvaluateByPush,
+    Start = Presenting,
+    ScreenOn = Evaluate,
+    PowerTurningOff = Restart,
+    Shutdown = Restart,
+    ShuttedDown = Restarting,
+    VZConnectedOff = ConnectedDeviceRestarting,
+    Disconnected = ConnectedDeviceRestarting,
+    FirmwareUploading = FirmwareDownloading,
+    UploadingFW = FirmwareDownloading,
+    FirmwareUploadingVZ = ConnectedDeviceFirmwareUpload,
+    UploadingHubFW = ConnectedDeviceFirmwareUpload,
+    ProgrammingFW = FirmwareProgramming,
+    FirmwareProgrammingVZ = ConnectedDeviceFirmwareProgramming,
+    ProgrammingHub = ConnectedDeviceFirmwareProgramming,
 }

@@ -4,8 +4,6 @@ using LorviRio.MgmtTool.Api.Dto;
 using LorviRio.MgmtTool.Api.Models;
 using LorviRio.MgmtTool.Dal;
 using LorviRio.MgmtTool.Dal.Models;
-using LorviRio.MgmtTool.Dal.Repositories;
-using LorviRio.MgmtTool.Shared.Extensions;
 
 namespace LorviRio.MgmtTool.Api.Services;
 

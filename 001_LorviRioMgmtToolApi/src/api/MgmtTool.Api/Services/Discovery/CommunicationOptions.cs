@@ -4,10 +4,10 @@ namespace LorviRio.MgmtTool.Api.Services.Discovery
 {
     public class CommunicationOptions
     {
-        public string BroadcastIPAddress { get => "255.255.255.255"; }
+        public string BroadcastIPAddress { get; set; } = "255.255.255.255";
 
         // Default ip for all multicast services
-        public string MulticastIPAddress { get => "239.255.255.250"; }
+        public string MulticastIPAddress { get; set; } = "239.255.255.250";
 
         public IPAddress MulticastIP { get => IPAddress.Parse(MulticastIPAddress); }
 
@@ -16,5 +16,11 @@ namespace LorviRio.MgmtTool.Api.Services.Discovery
         public int MulticastPort { get; set; } = 50000;
 
         public int DeviceDiscoveryTimeout { get; set; } = 2000;
+
+        // Local IPv4 address (loopback allowed) to discover on; empty: every IPv4 interface that is up, loopback excluded
+        public string InterfaceIPAddress { get; set; } = "";
+
+        // Port on which DHCP messages of devices are observed
+        public int DhcpServerPort { get; set; } = 67;
     }
 }

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using LorviRio.MgmtTool.Api.Interfaces;
 using LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen;
 using LorviRio.MgmtTool.Shared.RallaRen;
-using static LorviRio.MgmtTool.Dal.Enums.DbEnums;
 
 namespace LorviRio.MgmtTool.Api.Services.DeviceHub.CommandProcessing
 {

@@ -18,7 +18,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using LorviRio.MgmtTool.Api.Attributes;
 using LorviRio.MgmtTool.Api.Dto;
 using LorviRio.MgmtTool.Api.Enums;
 using LorviRio.MgmtTool.Api.Exceptions;
@@ -31,7 +30,6 @@ using LorviRio.MgmtTool.Api.Services.ActionProcessing.Models;
 using LorviRio.MgmtTool.Api.Services.DeviceHub.Onboarding;
 using LorviRio.MgmtTool.Api.Services.DeviceHub.WebSocketServer;
 using LorviRio.MgmtTool.Api.Services.EventLogging;
-using LorviRio.MgmtTool.Api.Services.Export;
 using LorviRio.MgmtTool.Api.Services.RallaRenCommunicator;
 using LorviRio.MgmtTool.Dal;
 using LorviRio.MgmtTool.Dal.Enums;
@@ -41,6 +39,7 @@ using LorviRio.MgmtTool.Shared.Configuration;
 using LorviRio.MgmtTool.Shared.Const;
 using LorviRio.MgmtTool.Shared.Interfaces;
 using LorviRio.MgmtTool.Shared.RallaRen;
+using RallaRen = LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen;
 
 namespace LorviRio.MgmtTool.Api.Controllers
 {
@@ -193,7 +192,7 @@ namespace LorviRio.MgmtTool.Api.Controllers
                     throw new WvApiException(ApiResponseCode.CommunicationFailed, HttpStatusCode.BadRequest);
                 }
 
-                var deviceType = _deviceTypeService.GetDeviceTypeForDiscovery(modelNameResult.Value, TenantContacted: true);
+                var deviceType = _deviceTypeService.GetDeviceTypeForDiscovery(modelNameResult.Value, useFallback: true);
                 if(deviceType == null)
                 {
                     throw new WvApiException(ApiResponseCode.DeviceModelUnknown, HttpStatusCode.BadRequest);
@@ -313,7 +312,7 @@ namespace LorviRio.MgmtTool.Api.Controllers
 
                 var deviceRepository = _unitOfWork.GetRepository<Device>();
 
-                deviceRepository.UpdateRange(discoveredDevice);
+                deviceRepository.UpdateRange([discoveredDevice]);
 
                 _unitOfWork.SaveChanges();
 
@@ -866,7 +865,7 @@ namespace LorviRio.MgmtTool.Api.Controllers
             try
             {
                 var featurePackRequestTasks = _deviceService.Get(request.DeviceIds, DeviceReadOptions.AllProperties)
-                                                            .Select(dev => _featurePackService.TryGetFeaturePackInfoAsync(dev.DeviceId));
+                                                            .Select(dev => _featurePackService.TryGetFeaturePackInfoAsync(dev.DeviceId)).ToList();
 
                 await Task.WhenAll(featurePackRequestTasks);
 

@@ -4,7 +4,6 @@ using System.Reactive.Linq;
 using LorviRio.MgmtTool.Api.Interfaces;
 using LorviRio.MgmtTool.Api.Models;
 using LorviRio.MgmtTool.Dal.Models;
-using LorviRio.MgmtTool.Shared.Extensions;
 
 namespace LorviRio.MgmtTool.Api.Services.Discovery;
 

@@ -1,5 +1,6 @@
 using LorviRio.MgmtTool.Api.Dto;
 using LorviRio.MgmtTool.Dal.Enums;
+using LorviRio.MgmtTool.Shared.Const;
 
 namespace LorviRio.MgmtTool.Api.Services.DeviceHub.Onboarding;
 
@@ -12,7 +13,7 @@ public class DeviceRegistrationInfo
 
   public string SerialNumber { get; set; }
 
-  public int TenantId { get; set; }
+  public int TenantId { get; set; } = TenantConst.UNASSIGNED_TENANT_ID;
 
   public DeviceAccessPermission AccessPermission { get; set; }
 
@@ -20,5 +21,5 @@ public class DeviceRegistrationInfo
 
   public string? PendingSecret { get; set; }
 
-  public TagDto[] Tags { get; set; }
+  public TagDto[] Tags { get; set; } = [];
 }

@@ -8,5 +8,9 @@ public enum AccessPermittedResult : byte
     Granted,
     Denied_SIPActive,
     Denied_EthernetModeOff,
-    Denied_AdminPINRequired
+    Denied_AdminPINRequired,
+    Offline,
+
+    // name used by the callers (same value)
+    IPUnreachable = ConnectionFailed,
 }

@@ -5,7 +5,8 @@ public enum CBAccessLevel : byte
     User = 0x01,
     Admin = 0x02,
     Viewer = 0x04,
-    Apps = 0x05
+    Apps = 0x05,
+    KioskMode = 0x03
 }
 public enum CBRequestAction : byte
 {
@@ -30,12 +31,18 @@ public enum CBPresentingState : byte
 {
     Inactive = 0x00,
     Active = 0x01,
+    None = Inactive,
+    Presenting = Active,
+    Started = Active
 }
 
 public enum CBPower : byte
 {
     Off = 0x00,
     On = 0x01,
+    Standby = Off,
+    TurnOff = Off,
+    unknown = 0xFF
 }
 
 public enum CBAdminPinStatus : byte
@@ -47,13 +54,16 @@ public enum CBAdminPinStatus : byte
 public enum CBAdminPinRequirement : byte
 {
     Optional = 0x00,
-    Required = 0x01
+    Required = 0x01,
+    DEACTIVATED = Optional,
+    ACTIVATED = Required
 }
 
 public enum CBGenerateLogfileAction : byte
 {
     SaveToUSB = 0x00,
     GenerateDownloadLink = 0x01,
+    Start = GenerateDownloadLink,
 }
 
 public enum CBGenerateLogfileStatus : byte
@@ -62,6 +72,10 @@ public enum CBGenerateLogfileStatus : byte
     Busy = 0x01,
     Ok = 0x02,
     Failed = 0x03,
+    Running = Busy,
+    Ready = Ok,
+    ERROR = Failed,
+    ReadyToRetrieve = 0x04,
 }
 /// <summary>
 ///     1 = united states
@@ -178,14 +192,20 @@ public enum CBCountrySelection : byte
 public enum CBReqionSelection : byte
 {
     Region1 = 0x01,
-    Region2 = 0x02
+    Region2 = 0x02,
+    FCC = Region1,
+    CE = Region2
 }
 
 public enum CBInterfaceType : byte
 {
     LAN1 = 0x00,
     LAN2 = 0x01,
-    WLAN = 0x02
+    WLAN = 0x02,
+    PrimaryLan = LAN1,
+    SecondaryLan = LAN2,
+    WLan = WLAN,
+    Wlan = WLAN
 }
 
 public enum CBLANStatus : byte
@@ -194,14 +214,18 @@ public enum CBLANStatus : byte
     Connected = 0x01,
     Scanning = 0x02,
     Authenticating = 0x03,
-    Failed = 0x04
+    Failed = 0x04,
+    NoLink = Disconnected
 }
 
 public enum CBPowerDownMode : byte
 {
     Standby = 0,
     Shutdown = 1,
-    PowerSaving = 2
+    PowerSaving = 2,
+    Automatic = PowerSaving,
+    FullPowerDown = PowerSaving,
+    unknown = 0xFF
 }
 
 public enum CBPowerOffMode : byte
@@ -209,30 +233,40 @@ public enum CBPowerOffMode : byte
     NewPresentation = 0,
     Standby = 1,
     ScreenOff = 2,
-    Screensaver = 3
+    Screensaver = 3,
+    Quiet = Standby
 }
 
 public enum CBHdmiAutoOff : byte
 {
     No = 0,
-    Yes = 1
+    Yes = 1,
+    CBHdmiAutoOff_off = No,
+    CBHdmiAutoOff_on = Yes,
+    Unsupported = 0xFF
 }
 
 public enum CBAdminMessageAction : int
 {
     Stop = 0,
-    Start = 1
+    Start = 1,
+    CB_ADMIN_MSG_ACTION_OFF = Stop,
+    CB_ADMIN_MSG_ACTION_ON = Start
 }
 public enum CBAdminMessageType : int
 {
     Url = 0,
     Template = 1,
+    CB_ADMIN_MSG_TYPE_PIP = Url,
+    CB_ADMIN_MSG_TYPE_LINE_1 = Template
 }
 
 public enum CBAdminMessageState : byte
 {
     Stopped = 0,
-    Started = 1
+    Started = 1,
+    Off = Stopped,
+    Active = Started
 }
 
 public enum CBFWUpdateState : byte
@@ -242,7 +276,11 @@ public enum CBFWUpdateState : byte
     Updating = 2,
     Finished = 3,
     Failed = 4,
-    Verify = 5
+    Verify = 5,
+    Undefined = Idle,
+    Programming = Updating,
+    FirmwareUpdated = Finished,
+    ValidationFailed = Failed
 }
 
 public enum CBFWSourceStatus : byte
@@ -258,8 +296,11 @@ public enum CBRaucFWUpdateState : byte
     Finished = 2,
     Failed = 3,
     Uploading = 4,
-    UpdatingSubComponents = 5
-
+    UpdatingSubComponents = 5,
+    Programming = Updating,
+    Installing = UpdatingSubComponents,
+    Succeeded = Finished,
+    Exception = Failed
 }
 
 public enum CBRaucFWSourceStatus : byte
@@ -278,11 +319,15 @@ public enum CBFWWebUpdateState : byte
     UpToDate = 4,
     OutOfDate = 5,
     Downloading = 6,
-    Updating = 7
+    Updating = 7,
+    UPDFW_WEBSTATE_FAILED = Failed,
+    UPDFW_WEBSTATE_PROGRESS_DOWNLOAD = Downloading,
+    UPDFW_WEBSTATE_PROGRESS_VERIFY = Updating
 }
 
 public enum CBRebootAction : byte
 {
     Delayed = 0,
-    Immediate = 1
+    Immediate = 1,
+    Boot = Immediate
 }

@@ -39,6 +39,7 @@ public enum DeviceMutationCode : uint {
     TransientMain = OperatingState,
     TransientDevCon = ConnectionState,
     TransientDevConHub = ConnectionState,
+    StateChanged = ConnectionState,
     TransientManaged = CurrentAction,
     Action = CurrentAction,
     TransientHealthMonitorState = NowRespondingState,

@@ -116,7 +116,7 @@ public abstract class WebSocketHubBase
 			return null;
 
 		context.Type = WebSocketType.UI;
-		context.DeviceId = context.Token.SerialNumber;
+		context.DeviceId = context.Token.DeviceId;
 		return context;
 	}
 

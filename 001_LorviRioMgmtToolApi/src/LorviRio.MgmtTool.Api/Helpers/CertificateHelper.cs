@@ -25,6 +25,8 @@ public static class CertificateHelper
         public string CN { get; set; }
 
         public DateTime NotAfter { get; set; }
+
+        public string ValidationError { get; set; }
     }
 
     /// <summary>
@@ -39,12 +41,15 @@ public static class CertificateHelper
             ?? throw new FileNotFoundException("No HTTPS development certificate found");
 
         var now = DateTime.Now;
-        return new CertValidationResult
+        var result = new CertValidationResult
         {
             CN = certificate.GetNameInfo(X509NameType.SimpleName, false),
             IsValid = certificate.HasPrivateKey && certificate.NotBefore <= now && now < certificate.NotAfter,
             NotAfter = certificate.NotAfter
         };
+        if (!result.IsValid)
+            result.ValidationError = certificate.HasPrivateKey ? $"Certificate {result.CN} is not valid at {now} (valid until {certificate.NotAfter})" : $"Certificate {result.CN} has no private key";
+        return result;
     }
 
     /// <summary>

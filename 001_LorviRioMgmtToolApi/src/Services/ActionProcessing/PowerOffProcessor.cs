@@ -75,7 +75,7 @@ public class PowerOffProcessor : ActionProcessorBase, IPowerDownProcessor
             else
             {
                 // all other screensaver states result in presentation-ending
-                var result = await _cmds.SetCBEndPresentation(_totalCancToken, dev, force: true, powerOff: true, 
+                var result = await _cmds.SetCBEndPresentation(_totalCancToken, dev, deleteRecordings: true, deleteSnapshots: true, 
                     powerOffMode: CBPowerOffMode.Quiet);
                 if (result == CommResults.CommResultOk)
                 {

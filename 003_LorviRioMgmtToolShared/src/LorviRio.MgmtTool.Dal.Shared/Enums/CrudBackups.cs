@@ -258,7 +258,8 @@ public enum CBAdminMessageType : int
     Url = 0,
     Template = 1,
     CB_ADMIN_MSG_TYPE_PIP = Url,
-    CB_ADMIN_MSG_TYPE_LINE_1 = Template
+    CB_ADMIN_MSG_TYPE_LINE_1 = Template,
+    CustomContent = Template
 }
 
 public enum CBAdminMessageState : byte
@@ -266,7 +267,8 @@ public enum CBAdminMessageState : byte
     Stopped = 0,
     Started = 1,
     Off = Stopped,
-    Active = Started
+    Active = Started,
+    None = 255
 }
 
 public enum CBFWUpdateState : byte

@@ -219,7 +219,7 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing
                 else
                 {
                     adr.Success = true;
-                    adr.ResponseCode = ApiResponseCode.Success;
+                    adr.ResponseCode = ApiResponseCode.OK;
                 }
                 return adr;
             }).ToArray();

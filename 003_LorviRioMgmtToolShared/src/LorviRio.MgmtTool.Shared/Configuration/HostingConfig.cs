@@ -12,6 +12,11 @@ public class HostingConfig
 	[AppSetting("Hosting domain"), AppSettingValueHint("URL the devices and emails use to reach this server, e.g. https://server.domain:443")]
 	public string HostingDomain { get; set; } = "";
 
+	/// <summary>
+	/// Address the web server listens on ("*": every interface)
+	/// </summary>
+	public string BindAddress { get; set; } = "*";
+
 	[AppSetting("HTTP port", visibility: AppSettingVisibility.ServiceHosted), AppSettingValueRange(1, 65535)]
 	public int Port { get; set; } = 80;
 

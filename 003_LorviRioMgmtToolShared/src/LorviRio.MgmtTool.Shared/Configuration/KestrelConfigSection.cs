@@ -20,9 +20,9 @@ public class KestrelConfigSection : IConfiguration
 		get
 		{
 			var config = _hosting.Get<HostingConfig>() ?? new HostingConfig();
-			var values = new Dictionary<string, string> { ["Endpoints:Http:Url"] = $"http://*:{config.Port}" };
+			var values = new Dictionary<string, string> { ["Endpoints:Http:Url"] = $"http://{config.BindAddress}:{config.Port}" };
 			if (config.UseHttps)
-				values["Endpoints:Https:Url"] = $"https://*:{config.HttpsPort}";
+				values["Endpoints:Https:Url"] = $"https://{config.BindAddress}:{config.HttpsPort}";
 
 			return new ConfigurationBuilder().AddInMemoryCollection(values).Build();
 		}

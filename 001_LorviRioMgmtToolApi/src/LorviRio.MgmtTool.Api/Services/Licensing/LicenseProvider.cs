@@ -50,7 +50,7 @@ public class LicenseProvider : ILicenseProvider
         {
             using var scope = _scopeFactory.CreateScope();
             var license = scope.ServiceProvider.GetRequiredService<ILicenseService>().GetLicenseFromDB().GetAwaiter().GetResult();
-            Apply(license == null ? null : Validate(license));
+            Apply(license == null ? null : Validate(license, _logger));
         }
         catch (Exception ex)
         {
@@ -65,25 +65,28 @@ public class LicenseProvider : ILicenseProvider
         }
     }
 
-    private LicenseBundle Validate(ServiceLicense license)
+    /// <summary>
+    /// The licence's content if its signature verifies and it is issued for this machine, else null
+    /// </summary>
+    public static LicenseBundle Validate(ServiceLicense license, ILogger logger)
     {
-        if (!VerifySignature(license))
+        if (!VerifySignature(license, logger))
         {
-            _logger.LogWarning("License {key}: invalid signature", license.Key);
+            logger.LogWarning("License {key}: invalid signature", license.Key);
             return null;
         }
 
         var bundle = JsonConvert.DeserializeObject<LicenseBundle>(license.Data);
         if (bundle == null || bundle.LicenseKey != license.Key || bundle.HardwareId != HardwareUtils.GetHardwareId())
         {
-            _logger.LogWarning("License {key} is not issued for this machine", license.Key);
+            logger.LogWarning("License {key} is not issued for this machine", license.Key);
             return null;
         }
 
         return bundle;
     }
 
-    private bool VerifySignature(ServiceLicense license)
+    private static bool VerifySignature(ServiceLicense license, ILogger logger)
     {
         if (string.IsNullOrEmpty(license.Data) || string.IsNullOrEmpty(license.Signature))
             return false;
@@ -97,7 +100,7 @@ public class LicenseProvider : ILicenseProvider
         }
         catch (Exception ex)
         {
-            _logger.LogWarning("License {key}: signature cannot be verified ({message})", license.Key, ex.Message);
+            logger.LogWarning("License {key}: signature cannot be verified ({message})", license.Key, ex.Message);
             return false;
         }
     }

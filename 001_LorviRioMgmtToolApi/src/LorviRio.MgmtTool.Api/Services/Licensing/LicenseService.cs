@@ -18,10 +18,16 @@ public class LicenseService : ILicenseService
         _logger = logger;
     }
 
+    /// <summary>
+    /// Stores the licence in place of the stored one if it verifies (<see cref="LicenseProvider.Validate"/>); false otherwise
+    /// </summary>
     public async Task<bool> PersistLicenseInfo(ServiceLicense license)
     {
         try
         {
+            if (LicenseProvider.Validate(license, _logger) == null)
+                return false;
+
             var repo = _unitOfWork.GetRepository<ApplicationLicense>();
             await repo.DeleteBulkAsync();
             repo.Insert(new ApplicationLicense { Key = license.Key, Data = license.Data, Signature = license.Signature });

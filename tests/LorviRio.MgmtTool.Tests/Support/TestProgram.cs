@@ -33,6 +33,7 @@ public sealed class TestProgram : IAsyncDisposable
 	public string DataPath { get; private set; }
 	public string Url { get; private set; }
 	public HttpClient Client { get; private set; }
+	private bool _ownsDataPath;
 
 	public static int FreePort()
 	{
@@ -44,10 +45,11 @@ public sealed class TestProgram : IAsyncDisposable
 	}
 
 	/// <param name="settings">Settings merged over the loopback defaults (anonymous object or JObject, as appsettings.json)</param>
-	/// <param name="dataPath">An existing data folder to start on again, or null for a new one</param>
+	/// <param name="dataPath">A data folder to start on (kept at the end), or null for a new one (deleted at the end)</param>
 	public static async Task<TestProgram> StartAsync(object settings = null, string dataPath = null)
 	{
 		var port = FreePort();
+		var ownsDataPath = dataPath == null;
 		dataPath ??= Path.Combine(Path.GetTempPath(), "lorvirio-test-" + Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(dataPath);
 
@@ -65,7 +67,7 @@ public sealed class TestProgram : IAsyncDisposable
 			json.Merge(settings as JObject ?? JObject.FromObject(settings), new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
 		File.WriteAllText(Path.Combine(dataPath, "appsettings.linux.json"), json.ToString());
 
-		var program = new TestProgram { DataPath = dataPath, Url = $"http://127.0.0.1:{port}" };
+		var program = new TestProgram { DataPath = dataPath, Url = $"http://127.0.0.1:{port}", _ownsDataPath = ownsDataPath };
 		program.App = Program.CreateWebApiApplication(["--DataPath", dataPath]);
 		await program.App.StartAsync();
 		program.Client = new HttpClient { BaseAddress = new Uri(program.Url) };
@@ -94,6 +96,7 @@ public sealed class TestProgram : IAsyncDisposable
 			await App.StopAsync();
 			await App.DisposeAsync();
 		}
-		try { Directory.Delete(DataPath, true); } catch (IOException) { }
+		if (_ownsDataPath)
+			try { Directory.Delete(DataPath, true); } catch (IOException) { }
 	}
 }

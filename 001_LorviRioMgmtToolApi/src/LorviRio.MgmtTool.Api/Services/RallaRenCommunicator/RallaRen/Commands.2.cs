@@ -165,8 +165,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 
         public async Task<CommResults> CBRaucFirmwareDownload(Device dev, CancellationToken cancellationToken, string url)
         {
-            const string eventType = "Downloading Firmware";
-            var result = await _rallaRenComm.SendCmdAsync(cancellationToken, dev, 0x0D, (ushort)Cmd.CBRaucDownloadFirmware, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBRaucDownloadFirmware)}", Encoding.UTF8.GetBytes(eventType));
+            var result = await _rallaRenComm.SendCmdAsync(cancellationToken, dev, 0x0D, (ushort)Cmd.CBRaucDownloadFirmware, $"Get_{Enum.GetName(typeof(Cmd), Cmd.CBRaucDownloadFirmware)}", Encoding.UTF8.GetBytes(url));
             return result;
         }
 

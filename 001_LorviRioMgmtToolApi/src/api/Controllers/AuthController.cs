@@ -104,6 +104,12 @@ public class AuthController : MtBaseController
             return BadRequest();
         }
         var user = await FindUserByNameAsync(model.UserName);
+        if (user == null && _userProvConfig.Value.ProvisioningType == UserProvisioningType.AD && _adAuthService != null)
+        {
+            // first login of an AD user: registered with the roles of its AD groups
+            user = await _adAuthService.TryRegisterAsync(model.UserName, model.Password);
+            pwCheckedOK = user != null;
+        }
         if (user == null)
         {
             return BadRequest();

@@ -65,11 +65,15 @@ public sealed class TestProgram : IAsyncDisposable
 		});
 		if (settings != null)
 			json.Merge(settings as JObject ?? JObject.FromObject(settings), new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
+		// the one-time job UpdateConfigXmlUrl sets ConfigXmlURL to this at a first start
+		json["FirmwareManagement"]["UpdatedConfigXmlURL"] ??= json["FirmwareManagement"]["ConfigXmlURL"];
 		File.WriteAllText(Path.Combine(dataPath, "appsettings.linux.json"), json.ToString());
 
-		var program = new TestProgram { DataPath = dataPath, Url = $"http://127.0.0.1:{port}", _ownsDataPath = ownsDataPath };
+		var program = new TestProgram { DataPath = dataPath, _ownsDataPath = ownsDataPath };
 		program.App = Program.CreateWebApiApplication(["--DataPath", dataPath]);
 		await program.App.StartAsync();
+		// on a data folder started before, the port of its appsettings.json wins over the one given here
+		program.Url = program.App.Urls.First();
 		program.Client = new HttpClient { BaseAddress = new Uri(program.Url) };
 		return program;
 	}

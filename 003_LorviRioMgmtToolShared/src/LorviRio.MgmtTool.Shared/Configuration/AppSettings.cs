@@ -1,3 +1,5 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using LorviRio.MgmtTool.Dal.Shared.Attributes;
 using LorviRio.MgmtTool.Shared.Enums;
 
@@ -40,4 +42,8 @@ public class AppSettings
 
 	[AppSettingGroup("User provisioning")]
 	public UserProvisioningConfig UserProvisioning { get; set; } = new();
+
+	// sections this class does not hold (e.g. CommunicationOptions), kept when the file is written back
+	[JsonExtensionData]
+	private IDictionary<string, JToken> _otherSections = new Dictionary<string, JToken>();
 }

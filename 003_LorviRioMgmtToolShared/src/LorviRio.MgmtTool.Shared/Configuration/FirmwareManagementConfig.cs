@@ -7,6 +7,11 @@ public class FirmwareManagementConfig
 	public string ConfigXmlURL { get; set; } = "https://updates.example/fw/FirmwareVersions3.xml";
 
 	/// <summary>
+	/// Address the one-time job UpdateConfigXmlUrl sets as ConfigXmlURL
+	/// </summary>
+	public string UpdatedConfigXmlURL { get; set; } = "https://updates.example/fw/FirmwareVersions3.xml";
+
+	/// <summary>
 	/// Last downloaded copy of ConfigXmlURL
 	/// </summary>
 	public string ConfigXmlLocal { get; set; } = Path.Combine(EnvironmentHelper.DataPath, "FirmwareVersions3.xml");

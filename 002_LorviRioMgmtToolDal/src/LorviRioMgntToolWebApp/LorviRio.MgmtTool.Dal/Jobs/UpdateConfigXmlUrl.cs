@@ -49,7 +49,7 @@ namespace LorviRio.MgmtTool.Dal.Jobs
                 else
                 {
                     appSettings.FirmwareManagement.ConfigXmlURL =
-                        "https://updates.example/fw/FirmwareVersions3.xml";
+                        appSettings.FirmwareManagement.UpdatedConfigXmlURL;
                 }
                 
                 File.WriteAllText(jsonFilePath, JsonConvert.SerializeObject(appSettings, Formatting.Indented));

@@ -82,8 +82,8 @@ public class AdTests : IAsyncLifetime
 	[Fact]
 	public async Task AdUserLogsInWithItsGroupsRoleAndTheSyncJobsBringTheDirectoryChanges()
 	{
-		var program = await TestProgram.StartAsync(Settings);
-		var dataPath = program.DataPath;
+		var dataPath = Path.Combine(_folder, "data");
+		var program = await TestProgram.StartAsync(Settings, dataPath);
 		using (var scope = program.CreateScope())
 		{
 			// the role of the AD group, written as an administrator would type it
@@ -98,9 +98,7 @@ public class AdTests : IAsyncLifetime
 		Assert.Equal(HttpStatusCode.OK, response.StatusCode);
 		var token = new JwtSecurityTokenHandler().ReadJwtToken(JObject.Parse(await response.Content.ReadAsStringAsync())["accessToken"].ToString());
 		Assert.Equal("Operator", token.Claims.Single(c => c.Type == "role").Value);
-		await program.App.StopAsync();
-		await program.App.DisposeAsync();
-		program.Client.Dispose();
+		await program.DisposeAsync();
 
 		// in the directory alice is disabled, gets a new mail address and leaves the group
 		using (var ldap = new LdapConnection(new LdapDirectoryIdentifier("127.0.0.1", _port)) { AuthType = AuthType.Basic })

@@ -178,6 +178,7 @@ namespace LorviRio.MgmtTool.Api.Services.Discovery
                         udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                         udpClient.Client.Bind(new IPEndPoint(adapter.Address, _communicationOptions.DeviceDiscoveryPort));
                         udpClient.MulticastLoopback = false;
+                        udpClient.EnableBroadcast = true;
 
                         var node = new UdpClientWrapper(udpClient, adapter.Address, DiscoveryMethod.Broadcast);
                         result.Add(node);

@@ -8,7 +8,19 @@
 // This file is the core: options, state, listeners, framing, login check, the table of command handlers, replies, reboot.
 // A feature goes into a file of its own, DeviceStandIn.<Feature>.cs: a method there marked [Feature] registers the feature's
 // handlers with On(command, handler) or Value(command, get, set); the constructor calls every [Feature] method. State the
-// feature needs goes into a partial DeviceState in that file.
+// feature needs goes into a partial DeviceState in that file. E.g.:
+//   public partial class DeviceState { public byte FWUpdateState { get; set; } }
+//   public partial class DeviceStandIn
+//   {
+//       [Feature]
+//       private void RegisterFirmware()
+//       {
+//           Value(Cmd.CB_FWUpdateStatus, () => [State.FWUpdateState]);
+//           On(Cmd.CB_FWUpdateData, (session, cmd) => { /* keep cmd.Param */ return Ack(cmd); });
+//       }
+//   }
+// A handler returns Reply(cmd, bytes) to a GET, Ack(cmd) to a SET, Error(cmd, RallaRenErrors.x), or null for no reply;
+// pushes go out with Session.SendAsync (open sessions: _sessions); AddLog writes the device log (State.Log).
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Net;
@@ -132,7 +144,7 @@ public partial class DeviceStandIn : IAsyncDisposable
 	public bool Online => _cts != null;
 
 	/// <summary>
-	/// Every command received, in order: what the program sent
+	/// The commands received (the last 1000), in order: what the program sent
 	/// </summary>
 	public ConcurrentQueue<RallaRenCommand> Received { get; } = new();
 
@@ -140,6 +152,11 @@ public partial class DeviceStandIn : IAsyncDisposable
 	/// Raised for every line written to the device log
 	/// </summary>
 	public event Action<string> Logged;
+
+	/// <summary>
+	/// Raised when the listeners are open, at the start and after a reboot
+	/// </summary>
+	public event Action Started;
 
 	public DeviceStandIn(DeviceStandInOptions options)
 	{
@@ -225,6 +242,7 @@ public partial class DeviceStandIn : IAsyncDisposable
 		}
 		_cts = cts;
 		AddLog($"{Options.Type} {State.Model} {State.Serial} up on {Options.Address}");
+		Started?.Invoke();
 	}
 
 	/// <summary>
@@ -330,14 +348,17 @@ public partial class DeviceStandIn : IAsyncDisposable
 
 	/// <summary>
 	/// Serves one websocket connection: one command per message, its reply as one message.
-	/// A feature that opens a websocket itself (e.g. calling in to the management hub) serves it with this too.
+	/// A feature that opens a websocket itself (e.g. calling in to the management hub) serves it with this too;
+	/// opened runs first (e.g. to send a request of the device's own or to take the session as logged in).
 	/// </summary>
-	public async Task ServeAsync(WebSocket socket, string remote, CancellationToken ct)
+	public async Task ServeAsync(WebSocket socket, string remote, CancellationToken ct, Func<Session, Task> opened = null)
 	{
 		var session = new Session(remote, bytes => socket.SendAsync(bytes, WebSocketMessageType.Binary, true, ct), socket.Abort);
 		_sessions[session] = true;
 		try
 		{
+			if (opened != null)
+				await opened(session);
 			var buffer = new byte[65536];
 			while (socket.State == WebSocketState.Open)
 			{
@@ -421,6 +442,8 @@ public partial class DeviceStandIn : IAsyncDisposable
 		if (command == null)
 			return;
 		Received.Enqueue(command);
+		while (Received.Count > 1000)
+			Received.TryDequeue(out _);
 
 		RallaRenCommand reply;
 		if (!_handlers.TryGetValue(command.Command, out var handler))

@@ -46,4 +46,17 @@ public class RallaRenCodecTests
 		Assert.True(error.IsErrorReply);
 		Assert.Equal(RallaRenErrors.AuthRequired, error.ErrorCode);
 	}
+
+	[Fact]
+	public void LongParametersTakeTheLengthFieldsOfTheirHeaders()
+	{
+		// firmware data: SET with a 2-byte length
+		var chunk = _factory.Create(0x0D, 0xCB30, new byte[300], null).ToByteArray();
+		Assert.Equal(new byte[] { 0x0D, 0xCB, 0x30, 0x01, 0x2C }, chunk[..5]);
+		Assert.Equal(300u, _factory.TryParse(chunk).ParamLength);
+		// settings archive: 2-byte header with a 4-byte length
+		var archive = _factory.Create(0x0B01, 0xCD02, new byte[70000], null).ToByteArray();
+		Assert.Equal(new byte[] { 0x0B, 0x01, 0xCD, 0x02, 0x00, 0x01, 0x11, 0x70 }, archive[..8]);
+		Assert.Equal(70000u, _factory.TryParse(archive).ParamLength);
+	}
 }

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using LorviRio.MgmtTool.Api.Enums;
 using LorviRio.MgmtTool.Api.Services.Licensing;
 using LorviRio.MgmtTool.Dal;
 using LorviRio.MgmtTool.Dal.Models;
@@ -15,18 +16,20 @@ using Xunit;
 namespace LorviRio.MgmtTool.Tests.Licensing;
 
 /// <summary>
-/// Licence jobs of the started program with the FPMgmt stand-in (which refuses every licence request) and no vendor key
+/// Licence and feature-pack jobs of the started program with the FPMgmt stand-in (which refuses every licence and
+/// feature-pack request) and no vendor key
 /// </summary>
 [Collection(ProgramCollection.Name)]
 public class LicenseTests(LicenseTests.Fixture fixture) : IClassFixture<LicenseTests.Fixture>
 {
 	/// <summary>
-	/// The FPMgmt stand-in and the program pointed at it, shared by the tests of this class
+	/// The FPMgmt stand-in, a CB stand-in and the program pointed at both (the CB added by address), shared by the tests
 	/// </summary>
 	public sealed class Fixture : IAsyncLifetime
 	{
 		private readonly string _fpMgmtRoot = Path.Combine(Path.GetTempPath(), "fpmgmt-" + Guid.NewGuid().ToString("N"));
 		private WebApplication _fpMgmt;
+		private DeviceStandIn _cb;
 		public TestProgram Program { get; private set; }
 
 		public async Task InitializeAsync()
@@ -34,17 +37,27 @@ public class LicenseTests(LicenseTests.Fixture fixture) : IClassFixture<LicenseT
 			var url = $"http://127.0.0.1:{TestProgram.FreePort()}";
 			_fpMgmt = FpMgmtStandIn.Create(["--urls", url, "--Root", _fpMgmtRoot]);
 			await _fpMgmt.StartAsync();
-			Program = await TestProgram.StartAsync(new { FeaturePack = new { ManagementServiceURL = url } });
+			_cb = await DeviceStandIn.StartAsync(new DeviceStandInOptions { Address = "127.0.0.161", Serial = CBSerial, Port = TestProgram.FreePort(), SecurePort = TestProgram.FreePort(), VZPort = 0 });
+			Program = await TestProgram.StartAsync(new
+			{
+				FeaturePack = new { ManagementServiceURL = url },
+				RallaRenCommunicator = new { CBWebSocketPort = _cb.Options.Port, CBWebSocketSecurePort = _cb.Options.SecurePort }
+			});
 			await Program.LoginAsync();
+			var added = await Program.Client.PostAsJsonAsync("api/device", new { address = _cb.Options.Address, password = _cb.State.Password });
+			Assert.True(added.StatusCode == HttpStatusCode.Created, await added.Content.ReadAsStringAsync());
 		}
 
 		public async Task DisposeAsync()
 		{
 			await Program.DisposeAsync();
+			await _cb.DisposeAsync();
 			await _fpMgmt.DisposeAsync();
 			Directory.Delete(_fpMgmtRoot, true);
 		}
 	}
+
+	private const string CBSerial = "1600161";
 
 	private readonly TestProgram _program = fixture.Program;
 
@@ -136,5 +149,17 @@ public class LicenseTests(LicenseTests.Fixture fixture) : IClassFixture<LicenseT
 
 		using (var scope = _program.CreateScope())
 			await scope.ServiceProvider.GetRequiredService<ILicenseService>().RemoveLicenseFromDB();
+	}
+
+	[Fact]
+	public async Task FeaturePacksOfADeviceAreRefusedByTheLicenseServer()
+	{
+		var response = await _program.Client.PostAsJsonAsync("api/device/featurepacks", new { deviceIds = new[] { CBSerial } });
+		Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+		Assert.Empty(JArray.Parse(await response.Content.ReadAsStringAsync()));
+
+		response = await _program.Client.GetAsync($"api/device/{CBSerial}/featurepacks");
+		Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+		Assert.Equal((int)ApiResponseCode.ActionFailed, (int)JObject.Parse(await response.Content.ReadAsStringAsync())["code"]);
 	}
 }

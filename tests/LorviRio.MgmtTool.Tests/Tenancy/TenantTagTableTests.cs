@@ -94,7 +94,15 @@ public class TenantTagTableTests : IAsyncLifetime
 		Assert.Equal(HttpStatusCode.OK, (await _program.Client.PutAsJsonAsync($"api/tenant/{id}", new { id, name = "Lab 2" })).StatusCode);
 		Assert.Equal("Lab 2", (string)(await GetAsync(_program.Client, $"api/tenant/{id}"))["name"]);
 
-		// in use by a role, the user's own tenant
+		// in use by a row the admin's tenants don't show, by a role, the user's own tenant
+		var task = AddScheduledTask(id);
+		Assert.Equal(HttpStatusCode.BadRequest, (await _program.Client.DeleteAsync($"api/tenant/{id}")).StatusCode);
+		using (var scope = _program.CreateScope())
+		{
+			var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
+			unitOfWork.GetDbSetRaw<ScheduledTask>().Remove(unitOfWork.GetDbSetRaw<ScheduledTask>().Find(task));
+			unitOfWork.SaveChanges();
+		}
 		Assert.Equal(HttpStatusCode.BadRequest, (await _program.Client.DeleteAsync($"api/tenant/{_branchId}")).StatusCode);
 		Assert.Equal(HttpStatusCode.BadRequest, (await _bert.DeleteAsync($"api/tenant/{_branchId}")).StatusCode);
 

@@ -183,7 +183,7 @@ public class TenantController : MtBaseController
 
 
         IGenericRepository<DeviceMeta> genericDeviceRepo = _unitOfWork.GetRepository<DeviceMeta>();
-        List<DeviceMeta> devices = genericDeviceRepo.FindAll(x => x.TenantId == id).ToList();
+        List<DeviceMeta> devices = _unitOfWork.GetDbSetRaw<DeviceMeta>().IgnoreQueryFilters().Where(x => x.TenantId == id).ToList();
 
         if (devices.Any())
         {
@@ -210,10 +210,9 @@ public class TenantController : MtBaseController
     /// <returns></returns>
     private async Task<int> GetTenantReferenceCount(Type type, long tenantId)
     {
-        // Call genericRepo
-        MethodInfo? getRepoMethod = typeof(IUnitOfWork).GetMethod("GetRepository");
-        MethodInfo? getRepoMethodGeneric = getRepoMethod.MakeGenericMethod(type);
-        object? genericRepoObject = getRepoMethodGeneric.Invoke(_unitOfWork, null);
+        // All rows of the type, including those of tenants the caller can't see
+        object? unfiltered = typeof(EntityFrameworkQueryableExtensions).GetMethods().First(m => m.Name == nameof(EntityFrameworkQueryableExtensions.IgnoreQueryFilters) && m.GetParameters().Length == 1)
+            .MakeGenericMethod(type).Invoke(null, [typeof(IUnitOfWork).GetMethod(nameof(IUnitOfWork.GetDbSetRaw)).MakeGenericMethod(type).Invoke(_unitOfWork, null)]);
 
         // Build lambda expression t => t.[Property] == tenantId
         ParameterExpression parameterExpression = Expression.Parameter(type, "t");
@@ -222,14 +221,8 @@ public class TenantController : MtBaseController
         BinaryExpression equal = Expression.Equal(member, Expression.Convert(constant, member.Type));
         LambdaExpression genericLambdaExpression = Expression.Lambda(equal, parameterExpression);
 
-        MethodInfo countAsyncExpressionTask = genericRepoObject.GetType().GetMethod("CountAsync");
-        Task<int> itemsCountTask = (Task<int>)countAsyncExpressionTask.Invoke(genericRepoObject, new object[] { genericLambdaExpression });
-
-        await itemsCountTask.ConfigureAwait(false);
-
-        PropertyInfo resultProperty = itemsCountTask.GetType().GetProperty("Result");
-
-        return (resultProperty.GetValue(itemsCountTask) as int?).GetValueOrDefault();
+        MethodInfo countMethod = typeof(Queryable).GetMethods().First(m => m.Name == nameof(Queryable.Count) && m.GetParameters().Length == 2).MakeGenericMethod(type);
+        return (int)countMethod.Invoke(null, [unfiltered, genericLambdaExpression]);
     }
 
     /// <summary>

@@ -250,6 +250,11 @@ public abstract class TaskRunner : ITaskRunner
 
         var schedule = CrontabSchedule.Parse(targetCron);
         var retVal = schedule.GetNextOccurrence(refDate);
+        if (targetCron != CronInterval && (retVal.Month != refDate.Month || retVal.Year != refDate.Year))
+        {
+            // the last day of this month is past (or not scheduled): look from the next month on
+            return GetNextExecutionTime(new DateTime(refDate.Year, refDate.Month, 1).AddMonths(1));
+        }
         if (ExecutionDate == null)
         {
             return retVal;

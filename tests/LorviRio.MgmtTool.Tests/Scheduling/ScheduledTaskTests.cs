@@ -1,0 +1,225 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using LorviRio.MgmtTool.Api.Enums;
+using LorviRio.MgmtTool.Api.Interfaces;
+using LorviRio.MgmtTool.Api.Services.TaskScheduler.Runners;
+using LorviRio.MgmtTool.Dal;
+using LorviRio.MgmtTool.Dal.Enums;
+using LorviRio.MgmtTool.Dal.Models;
+using LorviRio.MgmtTool.Tests.Support;
+using LorviRio.StandIns;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace LorviRio.MgmtTool.Tests.Scheduling;
+
+/// <summary>
+/// Scheduled tasks through api/scheduledtask on the started program, run on CB stand-ins the program added (A tagged "a", B tagged "b");
+/// execution reports as pushed to the web app (OnTaskExecuted)
+/// </summary>
+[Collection(ProgramCollection.Name)]
+public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixture<ScheduledTaskTests.Fixture>
+{
+	private const int Tenant = 1;
+	private readonly TestProgram _program = fixture.Program;
+	private HttpClient Client => _program.Client;
+
+	public class Fixture : IAsyncLifetime
+	{
+		public TestProgram Program { get; private set; }
+		public DeviceStandIn A { get; private set; }
+		public DeviceStandIn B { get; private set; }
+		public Dictionary<string, int> Tags { get; } = [];
+		public ConcurrentQueue<JObject> Reports { get; } = new();
+		private HubConnection _hub;
+
+		public async Task InitializeAsync()
+		{
+			int ws = TestProgram.FreePort(), wss = TestProgram.FreePort();
+			DeviceStandInOptions Options(string address, string serial) =>
+				new() { Address = address, Serial = serial, Port = ws, SecurePort = wss, RebootSeconds = 2 };
+			A = await DeviceStandIn.StartAsync(Options("127.0.0.131", "1300131"));
+			B = await DeviceStandIn.StartAsync(Options("127.0.0.132", "1300132"));
+			Program = await TestProgram.StartAsync(new { RallaRenCommunicator = new { CBWebSocketPort = ws, CBWebSocketSecurePort = wss } });
+			var token = await Program.LoginAsync();
+			foreach (var (device, tag) in new[] { (A, "a"), (B, "b") })
+			{
+				(await Program.Client.PostAsJsonAsync("api/tag", new { name = tag })).EnsureSuccessStatusCode();
+				Tags[tag] = (int)JArray.Parse(await Program.Client.GetStringAsync("api/tag/list")).Single(t => (string)t["name"] == tag)["id"];
+				var added = await Program.Client.PostAsJsonAsync("api/device", new { address = device.Options.Address, password = "Password", tenantId = Tenant, tags = new[] { new { id = Tags[tag], name = tag } } });
+				Assert.True(added.StatusCode == HttpStatusCode.Created, await added.Content.ReadAsStringAsync());
+			}
+			_hub = new HubConnectionBuilder().WithUrl(Program.Url + "/signalr/devicedata", o => o.AccessTokenProvider = () => Task.FromResult(token)).Build();
+			_hub.On<JsonElement>("OnTaskExecuted", report => Reports.Enqueue(JObject.Parse(report.GetRawText())));
+			await _hub.StartAsync();
+		}
+
+		public async Task DisposeAsync()
+		{
+			await _hub.DisposeAsync();
+			await Program.DisposeAsync();
+			await A.DisposeAsync();
+			await B.DisposeAsync();
+		}
+	}
+
+	private object NewTask(TaskAction action, string cron, string tag = "a", TaskInterval interval = TaskInterval.Daily, int id = 0) => new
+	{
+		id, action, interval, cronInterval = cron, tenantId = Tenant,
+		tags = tag == null ? [] : new[] { new { id = fixture.Tags[tag], name = tag } }
+	};
+
+	private async Task<int> CreateAsync(object task)
+	{
+		var response = await Client.PostAsJsonAsync("api/scheduledtask", task);
+		Assert.Equal(HttpStatusCode.Created, response.StatusCode);
+		return (int)JObject.Parse(await response.Content.ReadAsStringAsync())["id"];
+	}
+
+	private async Task<JObject> GetAsync(int id) => JObject.Parse(await Client.GetStringAsync($"api/scheduledtask/{id}"));
+
+	private async Task<JObject> WaitForReportAsync(int taskId, TimeSpan timeout)
+	{
+		var until = DateTime.UtcNow + timeout;
+		while (DateTime.UtcNow < until)
+		{
+			var report = fixture.Reports.FirstOrDefault(r => (int)r["scheduledTaskId"] == taskId && !(bool)r["preview"]);
+			if (report != null)
+				return report;
+			await Task.Delay(200);
+		}
+		throw new TimeoutException($"no execution report of task {taskId}");
+	}
+
+	private List<EventLog> SchedulerEvents(UserAction action)
+	{
+		using var scope = _program.CreateScope();
+		using var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
+		return unitOfWork.GetDbSetRaw<EventLog>().Include(e => e.DeviceLogs).Where(e => e.Trigger == EventTrigger.Scheduler && e.UserAction == action).ToList();
+	}
+
+	private ITaskRunner Runner(int id) => _program.App.Services.GetRequiredService<ITaskPlanner>().GetTaskRunner(id);
+
+	[Fact]
+	public async Task CreatesListsAndGetsATaskWithItsPreview()
+	{
+		var id = await CreateAsync(NewTask(TaskAction.Reboot, "0 3 * * *"));
+		Assert.Contains(JArray.Parse(await Client.GetStringAsync("api/scheduledtask")), t => (int)t["id"] == id);
+		var task = await GetAsync(id);
+		Assert.Equal("0 3 * * *", (string)task["cronInterval"]);
+		Assert.Equal(["a"], task["tags"].Select(t => (string)t["name"]));
+		// the planner made its runner and the preview of the devices it will run on
+		Assert.IsType<RebootTaskRunner>(Runner(id));
+		Assert.True((bool)task["executionReport"]["preview"]);
+		Assert.Equal(["1300131"], task["executionReport"]["items"].Select(i => (string)i["deviceId"]));
+	}
+
+	[Fact]
+	public async Task UpdatesATask()
+	{
+		var id = await CreateAsync(NewTask(TaskAction.Reboot, "0 3 * * *"));
+		var response = await Client.PutAsJsonAsync($"api/scheduledtask/{id}", NewTask(TaskAction.PowerDown, "30 4 * * 1", "b", TaskInterval.Weekly, id));
+		Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+		var task = await GetAsync(id);
+		Assert.Equal(((int)TaskAction.PowerDown, (int)TaskInterval.Weekly, "30 4 * * 1"), ((int)task["action"], (int)task["interval"], (string)task["cronInterval"]));
+		Assert.Equal(["b"], task["tags"].Select(t => (string)t["name"]));
+		// the planner took the new settings
+		var runner = Runner(id);
+		Assert.IsType<PowerDownTaskRunner>(runner);
+		Assert.Equal("30 4 * * 1", runner.CronInterval);
+		Assert.Equal([fixture.Tags["b"]], runner.TagIds);
+	}
+
+	[Fact]
+	public async Task DeletesOneTaskAndTasksInBulk()
+	{
+		var ids = new[] { await CreateAsync(NewTask(TaskAction.Reboot, "0 3 * * *")), await CreateAsync(NewTask(TaskAction.Reboot, "0 4 * * *")), await CreateAsync(NewTask(TaskAction.Reboot, "0 5 * * *")) };
+		Assert.Equal(HttpStatusCode.OK, (await Client.DeleteAsync($"api/scheduledtask/{ids[0]}")).StatusCode);
+		Assert.Equal(HttpStatusCode.OK, (await Client.DeleteAsync($"api/scheduledtask/bulk?id={ids[1]}&id={ids[2]}")).StatusCode);
+		Assert.DoesNotContain(JArray.Parse(await Client.GetStringAsync("api/scheduledtask")), t => ids.Contains((int)t["id"]));
+		Assert.All(ids, id => Assert.Null(Runner(id)));
+	}
+
+	[Fact]
+	public async Task RefusesATemplateTaskWithoutTemplate()
+	{
+		var before = JArray.Parse(await Client.GetStringAsync("api/scheduledtask")).Count;
+		var response = await Client.PostAsJsonAsync("api/scheduledtask", NewTask(TaskAction.ApplySettingsTemplate, "0 3 * * *"));
+		Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+		Assert.Equal((int)ApiResponseCode.TemplateRequired, (int)JObject.Parse(await response.Content.ReadAsStringAsync())["code"]);
+		Assert.Equal(before, JArray.Parse(await Client.GetStringAsync("api/scheduledtask")).Count);
+	}
+
+	/// <summary>
+	/// A task due at the next minute runs on its devices, saves and pushes its report, writes the event log; one deleted before stays still
+	/// </summary>
+	[Fact]
+	public async Task ADueTaskRunsAndADeletedOneDoesNot()
+	{
+		var deleted = await CreateAsync(NewTask(TaskAction.Reboot, "* * * * *"));
+		Assert.Equal(HttpStatusCode.OK, (await Client.DeleteAsync($"api/scheduledtask/{deleted}")).StatusCode);
+		var id = await CreateAsync(NewTask(TaskAction.PowerDown, "* * * * *"));
+		try
+		{
+			var report = await WaitForReportAsync(id, TimeSpan.FromSeconds(90));
+			Assert.True((bool)report["success"], report.ToString());
+			Assert.Equal([("1300131", (int)TaskExecutionResult.SuccessTriggered)], report["items"].Select(i => ((string)i["deviceId"], (int)i["result"])));
+			Assert.False(fixture.A.State.Power);
+			Assert.True(fixture.B.State.Power);
+			Assert.False((bool)(await GetAsync(id))["executionReport"]["preview"]);
+			var events = SchedulerEvents(UserAction.PowerDown);
+			Assert.Equal(["1300131"], events.SelectMany(e => e.DeviceLogs).Select(d => d.SerialNumber).Distinct());
+
+			// the deleted task would have run at the same minute
+			await Task.Delay(TimeSpan.FromSeconds(10));
+			Assert.DoesNotContain(fixture.A.State.Log, line => line.Contains("reboot"));
+			Assert.DoesNotContain(fixture.Reports, r => (int)r["scheduledTaskId"] == deleted);
+		}
+		finally
+		{
+			await Client.DeleteAsync($"api/scheduledtask/{id}");
+			fixture.A.State.Power = true;
+		}
+	}
+
+	[Fact]
+	public async Task ATaskTriggeredByHandRunsAtOnce()
+	{
+		var id = await CreateAsync(NewTask(TaskAction.Reboot, "0 3 1 1 *", "b"));
+		var response = await Client.PostAsJsonAsync("api/deviceaction/TriggerTask", new { taskId = id });
+		Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+		var report = await WaitForReportAsync(id, TimeSpan.FromSeconds(10));
+		Assert.Equal([("1300132", (int)TaskExecutionResult.SuccessTriggered)], report["items"].Select(i => ((string)i["deviceId"], (int)i["result"])));
+		Assert.Contains(fixture.B.State.Log, line => line.Contains("reboot"));
+		Assert.Contains("1300132", SchedulerEvents(UserAction.Reboot).SelectMany(e => e.DeviceLogs).Select(d => d.SerialNumber));
+	}
+
+	/// <summary>
+	/// "999" in the day field is the last day of the (next scheduled) month, as the runner computes the next run
+	/// </summary>
+	[Fact]
+	public async Task ACronTaskRunsNextOnTheLastDayOfTheMonth()
+	{
+		var monthly = (TaskRunner)Runner(await CreateAsync(NewTask(TaskAction.Reboot, "0 3 999 * *", interval: TaskInterval.Monthly)));
+		Assert.Equal(new DateTime(2024, 2, 29, 3, 0, 0), monthly.GetNextExecutionTime(new DateTime(2024, 2, 10)));
+		Assert.Equal(new DateTime(2023, 2, 28, 3, 0, 0), monthly.GetNextExecutionTime(new DateTime(2023, 2, 10)));
+		// after this month's run: the next month's last day
+		Assert.Equal(new DateTime(2024, 2, 29, 3, 0, 0), monthly.GetNextExecutionTime(new DateTime(2024, 1, 31, 3, 0, 5)));
+		Assert.Equal(new DateTime(2024, 5, 31, 3, 0, 0), monthly.GetNextExecutionTime(new DateTime(2024, 4, 30, 3, 0, 5)));
+
+		var someMonths = (TaskRunner)Runner(await CreateAsync(NewTask(TaskAction.Reboot, "30 22 999 2,4 *", interval: TaskInterval.Monthly)));
+		Assert.Equal(new DateTime(2024, 4, 30, 22, 30, 0), someMonths.GetNextExecutionTime(new DateTime(2024, 3, 5)));
+		Assert.Equal(new DateTime(2025, 2, 28, 22, 30, 0), someMonths.GetNextExecutionTime(new DateTime(2024, 4, 30, 23, 0, 0)));
+		Assert.Equal(new DateTime(2025, 2, 28, 22, 30, 0), someMonths.GetNextExecutionTime(new DateTime(2024, 11, 15)));
+
+		// a task for one date runs on that date at the cron's time, and never once the date is past
+		async Task<TaskRunner> Once(DateTime date) => (TaskRunner)Runner(await CreateAsync(new { action = TaskAction.Reboot, interval = TaskInterval.NoRepeat, cronInterval = "15 6 * * *", executionDate = date, tenantId = Tenant, tags = Array.Empty<object>() }));
+		Assert.Equal(DateTime.Today.AddDays(2).AddHours(6.25), (await Once(DateTime.Today.AddDays(2))).GetNextExecutionTime(DateTime.Now));
+		Assert.Equal(DateTime.MaxValue, (await Once(DateTime.Today.AddDays(-1))).GetNextExecutionTime(DateTime.Now));
+	}
+}

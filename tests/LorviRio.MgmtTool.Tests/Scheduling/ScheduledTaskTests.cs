@@ -19,7 +19,7 @@ using Xunit;
 namespace LorviRio.MgmtTool.Tests.Scheduling;
 
 /// <summary>
-/// Scheduled tasks through api/scheduledtask on the started program, run on CB stand-ins the program added (A tagged "a", B tagged "b");
+/// Scheduled tasks through api/scheduledtask on the started program, run on CB stand-ins the program added (A tagged "a", B "b", C "c");
 /// execution reports as pushed to the web app (OnTaskExecuted)
 /// </summary>
 [Collection(ProgramCollection.Name)]
@@ -34,6 +34,7 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 		public TestProgram Program { get; private set; }
 		public DeviceStandIn A { get; private set; }
 		public DeviceStandIn B { get; private set; }
+		public DeviceStandIn C { get; private set; }
 		public Dictionary<string, int> Tags { get; } = [];
 		public ConcurrentQueue<JObject> Reports { get; } = new();
 		private HubConnection _hub;
@@ -45,15 +46,27 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 				new() { Address = address, Serial = serial, Port = ws, SecurePort = wss, RebootSeconds = 2 };
 			A = await DeviceStandIn.StartAsync(Options("127.0.0.131", "1300131"));
 			B = await DeviceStandIn.StartAsync(Options("127.0.0.132", "1300132"));
-			Program = await TestProgram.StartAsync(new { RallaRenCommunicator = new { CBWebSocketPort = ws, CBWebSocketSecurePort = wss } });
+			C = await DeviceStandIn.StartAsync(Options("127.0.0.133", "1300133"));
+			Program = await TestProgram.StartAsync(new
+			{
+				DeviceManagement = new { PollCycleSeconds = 3, StatusConnectedThreshold = 15, DeviceDiscoveryOptions = new { Broadcast = false, Multicast = false } },
+				RallaRenCommunicator = new { CBWebSocketPort = ws, CBWebSocketSecurePort = wss }
+			});
 			var token = await Program.LoginAsync();
-			foreach (var (device, tag) in new[] { (A, "a"), (B, "b") })
+			foreach (var (device, tag) in new[] { (A, "a"), (B, "b"), (C, "c") })
 			{
 				(await Program.Client.PostAsJsonAsync("api/tag", new { name = tag })).EnsureSuccessStatusCode();
 				Tags[tag] = (int)JArray.Parse(await Program.Client.GetStringAsync("api/tag/list")).Single(t => (string)t["name"] == tag)["id"];
 				var added = await Program.Client.PostAsJsonAsync("api/device", new { address = device.Options.Address, password = "Password", tenantId = Tenant, tags = new[] { new { id = Tags[tag], name = tag } } });
 				Assert.True(added.StatusCode == HttpStatusCode.Created, await added.Content.ReadAsStringAsync());
 			}
+			// then discovery (direct only: the devices added) polls their states and keeps them online, as the settings file says once
+			// changed; a task skips offline devices. (Switched on before, its poll may take a device the program is still adding.)
+			var settings = Path.Combine(Program.DataPath, "appsettings.json");
+			var json = JObject.Parse(File.ReadAllText(settings));
+			json["DeviceManagement"]["DeviceDiscoveryEnabled"] = true;
+			File.WriteAllText(settings, json.ToString());
+			await WaitUntil(() => new[] { A, B, C }.All(d => ConnectionOf(d) == ConnectionState.Online), TimeSpan.FromSeconds(20));
 			_hub = new HubConnectionBuilder().WithUrl(Program.Url + "/signalr/devicedata", o => o.AccessTokenProvider = () => Task.FromResult(token)).Build();
 			_hub.On<JsonElement>("OnTaskExecuted", report => Reports.Enqueue(JObject.Parse(report.GetRawText())));
 			await _hub.StartAsync();
@@ -65,7 +78,18 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 			await Program.DisposeAsync();
 			await A.DisposeAsync();
 			await B.DisposeAsync();
+			await C.DisposeAsync();
 		}
+
+		public ConnectionState? ConnectionOf(DeviceStandIn device) =>
+			Program.App.Services.GetRequiredService<IDeviceService>().Get(device.State.Serial)?.CurrentStates.ConnectionState;
+	}
+
+	private static async Task WaitUntil(Func<bool> condition, TimeSpan timeout)
+	{
+		for (var until = DateTime.UtcNow + timeout; DateTime.UtcNow < until && !condition();)
+			await Task.Delay(200);
+		Assert.True(condition());
 	}
 
 	private object NewTask(TaskAction action, string cron, string tag = "a", TaskInterval interval = TaskInterval.Daily, int id = 0) => new
@@ -96,11 +120,20 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 		throw new TimeoutException($"no execution report of task {taskId}");
 	}
 
-	private List<EventLog> SchedulerEvents(UserAction action)
+	/// <summary>
+	/// The device's entry in the event log of a scheduled run of the action (written from a queue, so waited for)
+	/// </summary>
+	private async Task<EventLogDevice> SchedulerEventAsync(UserAction action, string serial)
 	{
-		using var scope = _program.CreateScope();
-		using var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
-		return unitOfWork.GetDbSetRaw<EventLog>().Include(e => e.DeviceLogs).Where(e => e.Trigger == EventTrigger.Scheduler && e.UserAction == action).ToList();
+		EventLogDevice found = null;
+		await WaitUntil(() =>
+		{
+			using var scope = _program.CreateScope();
+			using var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
+			found = unitOfWork.GetDbSetRaw<EventLogDevice>().FirstOrDefault(d => d.SerialNumber == serial && d.EventLog.Trigger == EventTrigger.Scheduler && d.EventLog.UserAction == action);
+			return found != null;
+		}, TimeSpan.FromSeconds(15));
+		return found;
 	}
 
 	private ITaskRunner Runner(int id) => _program.App.Services.GetRequiredService<ITaskPlanner>().GetTaskRunner(id);
@@ -139,10 +172,13 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 	public async Task DeletesOneTaskAndTasksInBulk()
 	{
 		var ids = new[] { await CreateAsync(NewTask(TaskAction.Reboot, "0 3 * * *")), await CreateAsync(NewTask(TaskAction.Reboot, "0 4 * * *")), await CreateAsync(NewTask(TaskAction.Reboot, "0 5 * * *")) };
+		var runners = ids.Select(Runner).ToList();
 		Assert.Equal(HttpStatusCode.OK, (await Client.DeleteAsync($"api/scheduledtask/{ids[0]}")).StatusCode);
 		Assert.Equal(HttpStatusCode.OK, (await Client.DeleteAsync($"api/scheduledtask/bulk?id={ids[1]}&id={ids[2]}")).StatusCode);
 		Assert.DoesNotContain(JArray.Parse(await Client.GetStringAsync("api/scheduledtask")), t => ids.Contains((int)t["id"]));
 		Assert.All(ids, id => Assert.Null(Runner(id)));
+		// their runners stopped
+		Assert.All(runners, r => Assert.True(r.CancellationToken.IsCancellationRequested));
 	}
 
 	[Fact]
@@ -156,13 +192,11 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 	}
 
 	/// <summary>
-	/// A task due at the next minute runs on its devices, saves and pushes its report, writes the event log; one deleted before stays still
+	/// A task due at the next minute runs on its devices, saves and pushes its report and writes the event log
 	/// </summary>
 	[Fact]
-	public async Task ADueTaskRunsAndADeletedOneDoesNot()
+	public async Task ADueTaskRunsOnItsDevices()
 	{
-		var deleted = await CreateAsync(NewTask(TaskAction.Reboot, "* * * * *"));
-		Assert.Equal(HttpStatusCode.OK, (await Client.DeleteAsync($"api/scheduledtask/{deleted}")).StatusCode);
 		var id = await CreateAsync(NewTask(TaskAction.PowerDown, "* * * * *"));
 		try
 		{
@@ -172,18 +206,36 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 			Assert.False(fixture.A.State.Power);
 			Assert.True(fixture.B.State.Power);
 			Assert.False((bool)(await GetAsync(id))["executionReport"]["preview"]);
-			var events = SchedulerEvents(UserAction.PowerDown);
-			Assert.Equal(["1300131"], events.SelectMany(e => e.DeviceLogs).Select(d => d.SerialNumber).Distinct());
-
-			// the deleted task would have run at the same minute
-			await Task.Delay(TimeSpan.FromSeconds(10));
-			Assert.DoesNotContain(fixture.A.State.Log, line => line.Contains("reboot"));
-			Assert.DoesNotContain(fixture.Reports, r => (int)r["scheduledTaskId"] == deleted);
+			Assert.Equal(EventResult.Succeeded, (await SchedulerEventAsync(UserAction.PowerDown, "1300131")).State);
 		}
 		finally
 		{
 			await Client.DeleteAsync($"api/scheduledtask/{id}");
 			fixture.A.State.Power = true;
+		}
+	}
+
+	/// <summary>
+	/// A device gone offline is not touched; the report and the event log say so
+	/// </summary>
+	[Fact]
+	public async Task AnOfflineDeviceIsSkippedAndReportedOffline()
+	{
+		await fixture.C.StopAsync();
+		try
+		{
+			await WaitUntil(() => fixture.ConnectionOf(fixture.C) == ConnectionState.Offline, TimeSpan.FromSeconds(30));
+			var id = await CreateAsync(NewTask(TaskAction.Reboot, "0 3 1 1 *", "c"));
+			Assert.Equal(HttpStatusCode.OK, (await Client.PostAsJsonAsync("api/deviceaction/TriggerTask", new { taskId = id })).StatusCode);
+			var report = await WaitForReportAsync(id, TimeSpan.FromSeconds(10));
+			Assert.False((bool)report["success"]);
+			Assert.Equal([("1300133", (int)TaskExecutionResult.CommunicationIssue)], report["items"].Select(i => ((string)i["deviceId"], (int)i["result"])));
+			var logged = await SchedulerEventAsync(UserAction.Reboot, "1300133");
+			Assert.Equal((EventResult.Failed, "Offline"), (logged.State, logged.ErrorMessage));
+		}
+		finally
+		{
+			await fixture.C.StartAsync();
 		}
 	}
 
@@ -196,7 +248,7 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 		var report = await WaitForReportAsync(id, TimeSpan.FromSeconds(10));
 		Assert.Equal([("1300132", (int)TaskExecutionResult.SuccessTriggered)], report["items"].Select(i => ((string)i["deviceId"], (int)i["result"])));
 		Assert.Contains(fixture.B.State.Log, line => line.Contains("reboot"));
-		Assert.Contains("1300132", SchedulerEvents(UserAction.Reboot).SelectMany(e => e.DeviceLogs).Select(d => d.SerialNumber));
+		Assert.Equal(EventResult.Succeeded, (await SchedulerEventAsync(UserAction.Reboot, "1300132")).State);
 	}
 
 	/// <summary>

@@ -40,7 +40,7 @@ public enum DeviceFamily { CB, VZ2, VZ1 }
 /// <summary>
 /// Options of a device (command line: --Name value)
 /// </summary>
-public class DeviceStandInOptions
+public partial class DeviceStandInOptions
 {
 	public string Address { get; set; } = "127.0.0.2";
 	public DeviceFamily Type { get; set; } = DeviceFamily.CB;

@@ -63,10 +63,13 @@ public class OnboardingService : MtBaseService, IOnboardingService
       {
         _logger.LogInformation("/S={serial}/SC={socketId} Device onboarded", serialNumber, socketId);
         var device = _deviceService.GetUnfiltered(serialNumber);
-        _deviceService.ReportNextSubjects(new Dictionary<string, DeviceChangedModel>
+        var changedList = new Dictionary<string, DeviceChangedModel>
         {
           { serialNumber, new DeviceChangedModel(DeviceMutationCode.Onboarded, device) }
-        });
+        };
+        // connected over the hub (the periodic state update leaves out devices connected to the hub)
+        _deviceService.UpdateStates([device], changedList);
+        _deviceService.ReportNextSubjects(changedList);
       }
       return onboarded;
     }

@@ -459,7 +459,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator
 			var result = timeout.HasValue ? await SendCmdToDeviceAsync(cancellationToken, cmdName, cmd, timeout.Value, isRetry: false) : await SendCmdToDeviceAsync(cancellationToken, cmdName, cmd, _timeout, isRetry: false);
 			if (result.CommResult == CommResults.Success)
 			{
-				if (result.Reply!.ParamLength != 0)
+				if (result.Reply != null && result.Reply.ParamLength != 0)
 				{
 					_logger.LogError($"{functionName}: {cmdName} failed, invalid parameter length received ({result.Reply.ParamLength} <> 0)");
 					return CommResults.CommunicationError;

@@ -52,7 +52,7 @@ public class HubTests(HubTests.Hub hub) : IClassFixture<HubTests.Hub>
 		{
 			var device = new DeviceStandIn(new DeviceStandInOptions
 			{
-				Address = $"127.0.0.{n}", Serial = $"17000{n}", Port = TestProgram.FreePort(), SecurePort = 0, DiscoveryPort = TestProgram.FreePort(),
+				Address = $"127.0.0.{n}", Serial = $"1700{n}", Port = TestProgram.FreePort(), SecurePort = 0, DiscoveryPort = TestProgram.FreePort(),
 				BroadcastAddress = "", Hub = Program.Url.Replace("http", "ws") + "/mgmt", Secret = secret
 			});
 			var registered = register ? await Program.Client.PostAsJsonAsync("api/deviceregistration",
@@ -78,12 +78,12 @@ public class HubTests(HubTests.Hub hub) : IClassFixture<HubTests.Hub>
 	[Fact]
 	public async Task RegisteredDeviceLogsInIsOnboardedAndTheUiIsTold()
 	{
-		await using var device = await hub.CallInAsync(41, hub.Secret);
-		await WaitUntil(() => device.State.Log.Any(l => l.Contains("hub login accepted")));
+		await using var device = await hub.CallInAsync(111, hub.Secret);
+		await WaitUntil(() => Logged(device, "hub login accepted"));
 		// onboarded with what it reported over the hub, connected
-		await WaitUntil(async () => (await hub.GetStatesAsync(device))?["connectionState"].Value<int>() == (int)ConnectionState.Online);
+		await WaitUntilOnline(device);
 		var dto = JObject.Parse(await hub.Program.Client.GetStringAsync("api/device/" + device.State.Serial));
-		Assert.Equal(("1.60a", "127.0.0.41", true), (dto["fwVersion"].ToString(), dto["address"].ToString(), dto["isMgmtHubDevice"].Value<bool>()));
+		Assert.Equal(("1.60a", "127.0.0.111", true), (dto["fwVersion"].ToString(), dto["address"].ToString(), dto["isMgmtHubDevice"].Value<bool>()));
 		await WaitUntil(() => UiEvent("OnDeviceStateUpdated", device, s => s.GetProperty("connectionState").GetInt32() == (int)ConnectionState.Online));
 		Assert.True(UiEvent("OnDeviceDataUpdated", device, d => d.GetProperty("isMgmtHubDevice").GetBoolean()));
 	}
@@ -91,8 +91,8 @@ public class HubTests(HubTests.Hub hub) : IClassFixture<HubTests.Hub>
 	[Fact]
 	public async Task UnknownDeviceWaitsForAccessAndIsOnboardedWhenGranted()
 	{
-		await using var device = await hub.CallInAsync(45, hub.Secret, register: false);
-		await WaitUntil(() => device.State.Log.Any(l => l.Contains("hub login accepted")));
+		await using var device = await hub.CallInAsync(115, hub.Secret, register: false);
+		await WaitUntil(() => Logged(device, "hub login accepted"));
 		JToken registration = null;
 		await WaitUntil(async () => (registration = JArray.Parse(await hub.Program.Client.GetStringAsync("api/deviceregistration"))
 			.FirstOrDefault(r => r["serialNumber"].ToString() == device.State.Serial)) != null);
@@ -104,23 +104,23 @@ public class HubTests(HubTests.Hub hub) : IClassFixture<HubTests.Hub>
 		registration["accessPermission"] = (int)DeviceAccessPermission.Granted;
 		var granted = await hub.Program.Client.PutAsJsonAsync("api/deviceregistration/" + registration["id"], JsonDocument.Parse(registration.ToString()).RootElement);
 		Assert.Equal(HttpStatusCode.OK, granted.StatusCode);
-		await WaitUntil(async () => (await hub.GetStatesAsync(device))?["connectionState"].Value<int>() == (int)ConnectionState.Online);
+		await WaitUntilOnline(device);
 	}
 
 	[Fact]
 	public async Task DeviceWithAWrongSecretIsRefused()
 	{
-		await using var device = await hub.CallInAsync(42, "wrong");
-		await WaitUntil(() => device.State.Log.Any(l => l.Contains("hub login refused")));
-		Assert.DoesNotContain(device.State.Log, l => l.Contains("hub login accepted"));
+		await using var device = await hub.CallInAsync(112, "wrong");
+		await WaitUntil(() => Logged(device, "hub login refused"));
+		Assert.False(Logged(device, "hub login accepted"));
 		Assert.Null(hub.Program.App.Services.GetRequiredService<IDeviceService>().Get(device.State.Serial));
 	}
 
 	[Fact]
 	public async Task StateIsReadAndSetThroughTheHub()
 	{
-		await using var device = await hub.CallInAsync(43, hub.Secret);
-		await WaitUntil(async () => (await hub.GetStatesAsync(device))?["connectionState"].Value<int>() == (int)ConnectionState.Online);
+		await using var device = await hub.CallInAsync(113, hub.Secret);
+		await WaitUntilOnline(device);
 		var cmds = hub.Program.App.Services.GetRequiredService<Commands>();
 		var dev = hub.Program.App.Services.GetRequiredService<IDeviceService>().Get(device.State.Serial);
 		Assert.Equal(CBPower.On, (await cmds.GetCBPower(_ct, dev)).Value);
@@ -134,16 +134,25 @@ public class HubTests(HubTests.Hub hub) : IClassFixture<HubTests.Hub>
 	[Fact]
 	public async Task PushUpdatesTheStateAndADisconnectedDeviceGoesOffline()
 	{
-		await using var device = await hub.CallInAsync(44, hub.Secret);
-		await WaitUntil(async () => (await hub.GetStatesAsync(device))?["connectionState"].Value<int>() == (int)ConnectionState.Online);
+		await using var device = await hub.CallInAsync(114, hub.Secret);
+		await WaitUntilOnline(device);
 		// switched off at the device: pushed, and the program takes a CB off without power saving as potentially offline
 		device.State.Power = false;
 		await WaitUntil(async () => (await hub.GetStatesAsync(device))["operatingState"].Value<int>() == (int)OperatingState.PotentiallyOffline);
-		Assert.Contains(device.State.Log, l => l.Contains("push 0xCB0C 00"));
+		Assert.True(Logged(device, "push 0xCB0C 00"));
 
 		await device.StopAsync();
 		await WaitUntil(async () => (await hub.GetStatesAsync(device))["connectionState"].Value<int>() == (int)ConnectionState.Offline);
 		await WaitUntil(() => UiEvent("OnDeviceStateUpdated", device, s => s.GetProperty("connectionState").GetInt32() == (int)ConnectionState.Offline));
+	}
+
+	private Task WaitUntilOnline(DeviceStandIn device) =>
+		WaitUntil(async () => (await hub.GetStatesAsync(device))?["connectionState"].Value<int>() == (int)ConnectionState.Online);
+
+	private static bool Logged(DeviceStandIn device, string text)
+	{
+		lock (device.State.Log)
+			return device.State.Log.Any(l => l.Contains(text));
 	}
 
 	private bool UiEvent(string method, DeviceStandIn device, Func<JsonElement, bool> match)

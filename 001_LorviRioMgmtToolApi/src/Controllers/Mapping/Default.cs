@@ -23,6 +23,9 @@ namespace LorviRio.MgmtTool.Api.Mappings
 
             mapper.CreateMap<TableSetting, TableSettingDto>(MemberList.None);
             mapper.CreateMap<TableFilter, TableFilterDto>(MemberList.None).ReverseMap();
+
+            mapper.CreateMap<EventLog, EventLogDto>(MemberList.None);
+            mapper.CreateMap<EventLogDevice, EventLogDeviceDto>(MemberList.None);
         }
     }
 }

@@ -10,6 +10,7 @@ using LorviRio.MgmtTool.Dal.Enums;
 using LorviRio.MgmtTool.Dal.Helpers;
 using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Tests.Support;
+using LorviRio.StandIns;
 using Xunit;
 
 namespace LorviRio.MgmtTool.Tests.EventLogging;
@@ -26,6 +27,7 @@ public class EventLogTests : IClassFixture<EventLogTests.Program>
 	/// </summary>
 	public sealed class Program : IAsyncLifetime
 	{
+		public static readonly int WsPort = TestProgram.FreePort(), WssPort = TestProgram.FreePort();
 		public SimpleSmtpServer Smtp;
 		public TestProgram Started;
 
@@ -34,7 +36,8 @@ public class EventLogTests : IClassFixture<EventLogTests.Program>
 			Smtp = Configuration.Configure().WithAddress(IPAddress.Loopback).WithPort(TestProgram.FreePort()).Build();
 			Started = await TestProgram.StartAsync(new
 			{
-				DeviceManagement = new { DiscoveryTimeout = 300 },
+				DeviceManagement = new { DiscoveryTimeout = 300, PollCycleSeconds = 3, DeviceDiscoveryEnabled = true },
+				RallaRenCommunicator = new { CBWebSocketPort = WsPort, CBWebSocketSecurePort = WssPort },
 				MailServer = new { MailPort = Smtp.Configuration.Port, UseAuthentication = false },
 				DataExport = new { CSVDelimiter = "|" },
 			});
@@ -113,6 +116,26 @@ public class EventLogTests : IClassFixture<EventLogTests.Program>
 		Assert.Equal((int)second["id"], (int)page.Single()["id"]);
 		var next = await Page(new { pageSize = 1, latestValue = (DateTime)page[0]["executionDate"] });
 		Assert.Equal((int)first["id"], (int)next.Single()["id"]);
+	}
+
+	[Fact]
+	public async Task AddingAndRenamingADeviceLeaveEntries()
+	{
+		await using var device = await DeviceStandIn.StartAsync(new DeviceStandInOptions { Address = "127.0.0.85", Serial = "1700085", Port = Program.WsPort, SecurePort = Program.WssPort, VZPort = 0 });
+		var added = await _program.Client.PostAsJsonAsync("api/device", new { address = "127.0.0.85", password = "Password" });
+		Assert.True(added.StatusCode == HttpStatusCode.Created, await added.Content.ReadAsStringAsync());
+		// the action waits for the device's first poll (offline before: 409)
+		HttpResponseMessage renamed = null;
+		for (var i = 0; i < 50 && renamed?.StatusCode is null or HttpStatusCode.Conflict; i++, await Task.Delay(200))
+			renamed = await _program.Client.PostAsJsonAsync("api/deviceaction/RenameDevice", new { deviceIds = new[] { "1700085" }, newName = "Room 85" });
+		Assert.True(renamed.IsSuccessStatusCode, await renamed.Content.ReadAsStringAsync());
+		Assert.Equal("Room 85", device.State.Name);
+
+		JToken entries = null;
+		for (var i = 0; i < 50 && entries?.Count() != 2; i++, await Task.Delay(100))
+			entries = await Page(new { pageSize = 10, filter = new { searchTerm = "1700085" } });
+		Assert.Equal([((int)UserAction.RenameDevice, "Room 85"), ((int)UserAction.CreateDevice, "")], entries.Select(e => ((int)e["userAction"], (string)e["triggerInfo"])));
+		Assert.All(entries, e => Assert.Equal(((int)EventResult.Succeeded, "1700085"), ((int)e["result"], (string)e["target"])));
 	}
 
 	[Fact]

@@ -50,7 +50,7 @@ public class EventLogTests : IClassFixture<EventLogTests.Program>
 					var user = await users.FindByNameAsync(name);
 					user.Email = name + "@test.local";
 					user.EventLogNotification = notify;
-					var r = await users.UpdateAsync(user); Assert.True(r.Succeeded, string.Join(",", r.Errors.Select(e => e.Description)));
+					Assert.True((await users.UpdateAsync(user)).Succeeded);
 				}
 			}
 			await Started.LoginAsync();

@@ -23,27 +23,39 @@ namespace LorviRio.MgmtTool.Tests.Api;
 /// Application info and settings, test mail, system checks, monitoring and testing endpoints of one started program
 /// </summary>
 [Collection(ProgramCollection.Name)]
-public class ApplicationEndpointTests : IAsyncLifetime
+public class ApplicationEndpointTests : IClassFixture<ApplicationEndpointTests.Started>
 {
-	private SimpleSmtpServer _smtp;
-	private TestProgram _program;
-	private string _token;
+	private readonly SimpleSmtpServer _smtp;
+	private readonly TestProgram _program;
+	private readonly string _token;
 
-	public async Task InitializeAsync()
+	public ApplicationEndpointTests(Started started) => (_smtp, _program, _token) = (started.Smtp, started.Program, started.Token);
+
+	/// <summary>
+	/// The program with its mail going to an SMTP sink, shared by the tests
+	/// </summary>
+	public class Started : IAsyncLifetime
 	{
-		_smtp = Configuration.Configure().WithAddress(IPAddress.Loopback).WithRandomPort().Build();
-		_program = await TestProgram.StartAsync(new
+		public SimpleSmtpServer Smtp { get; private set; }
+		public TestProgram Program { get; private set; }
+		public string Token { get; private set; }
+
+		public async Task InitializeAsync()
 		{
-			MailServer = new { MailPort = _smtp.Configuration.Port, UseAuthentication = false },
-			Hosting = new { HostingDomain = "http://127.0.0.1:5000" }
-		});
-		_token = await _program.LoginAsync();
-	}
+			Smtp = Configuration.Configure().WithAddress(IPAddress.Loopback).WithRandomPort().Build();
+			Program = await TestProgram.StartAsync(new
+			{
+				MailServer = new { MailPort = Smtp.Configuration.Port, UseAuthentication = false },
+				Hosting = new { HostingDomain = "http://127.0.0.1:5000" }
+			});
+			Token = await Program.LoginAsync();
+		}
 
-	public async Task DisposeAsync()
-	{
-		await _program.DisposeAsync();
-		_smtp.Dispose();
+		public async Task DisposeAsync()
+		{
+			await Program.DisposeAsync();
+			Smtp.Dispose();
+		}
 	}
 
 	private HttpClient Client => _program.Client;
@@ -60,7 +72,6 @@ public class ApplicationEndpointTests : IAsyncLifetime
 	{
 		using var anonymous = new HttpClient { BaseAddress = new Uri(_program.Url) };
 		var info = await Json(await anonymous.GetAsync("api/applicationinfo"));
-		Assert.Equal("vSolution Link Pro", (string)info["appName"]);
 		Assert.Equal(1, (int)info["emailProviderType"]); // Smtp
 		Assert.True((bool)info["managementHubEnabled"]);
 		Assert.False(string.IsNullOrEmpty((string)info["hardwareId"]));

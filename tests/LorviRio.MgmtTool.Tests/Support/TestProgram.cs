@@ -61,7 +61,7 @@ public sealed class TestProgram : IAsyncDisposable
 			FeaturePack = new { ManagementServiceURL = Closed },
 			FirmwareManagement = new { ConfigXmlURL = Closed + "/FirmwareVersions3.xml" },
 			Maintenance = new { UpdateInfoURL = Closed + "/UpdateInfo.xml" },
-			MailServer = new { ProviderType = "Smtp", MailServer = "127.0.0.1", MailPort = 1, ConnectionSecurity = "None", Sender = "lorvirio@test.local", SendGridHost = Closed },
+			MailServer = new { ProviderType = "Smtp", MailServer = "127.0.0.1", MailPort = 1, ConnectionSecurity = "None", Sender = "lorvirio@test.local", SendGridHost = Closed, SendGridStatusURL = Closed },
 		});
 		if (settings != null)
 			json.Merge(settings as JObject ?? JObject.FromObject(settings), new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });

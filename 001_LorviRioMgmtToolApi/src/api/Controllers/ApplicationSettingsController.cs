@@ -163,7 +163,7 @@ namespace LorviRio.MgmtTool.Api.Controllers
                         {
                             var httpFactory = _scopeFactory.CreateScope().ServiceProvider.GetRequiredService<ICommunicationFactory>();
                             var httpClient = httpFactory.CreateHttpClient();
-                            var response = await httpClient.GetFromJsonAsync<SendGridStatusResponse>("https://status.sendgrid.com/api/v2/status.json", cancellationToken);
+                            var response = await httpClient.GetFromJsonAsync<SendGridStatusResponse>(_mailServerConfig.SendGridStatusURL, cancellationToken);
                             var success = response.Status.Indicator == "none";
                             _logger.LogInformation("Testing SendGrid Api-status completed: " + response.Status.Description);
 

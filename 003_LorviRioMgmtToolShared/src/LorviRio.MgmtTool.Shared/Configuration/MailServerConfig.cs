@@ -36,6 +36,11 @@ public class MailServerConfig
 	/// </summary>
 	public string SendGridHost { get; set; } = "https://api.sendgrid.com";
 
+	/// <summary>
+	/// SendGrid's status page, asked by the e-mail test of the default provider
+	/// </summary>
+	public string SendGridStatusURL { get; set; } = "https://status.sendgrid.com/api/v2/status.json";
+
 	[AppSetting("Sender", validation: AppSettingValidation.Email)]
 	public string Sender { get; set; } = "";
 

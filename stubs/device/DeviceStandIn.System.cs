@@ -20,7 +20,8 @@ public partial class DeviceStandIn
 		Value(Cmd.CB_RemoteAdminPinOnlyWhilePresenting, () => [0], auth: false);
 		Value(Cmd.CB_FWVersion, VersionJson);
 		Value(Cmd.CB_RaucFWVersion, VersionJson);
-		Value(Cmd.CB_Serialnumber, SerialBytes);
+		// the serial number needs no login: the program checks the address of a device calling home with it
+		Value(Cmd.CB_Serialnumber, SerialBytes, auth: false);
 		Value(Cmd.CB_Model, () => Ascii(State.Model));
 		Value(Cmd.CB_BoxName, () => Ascii(State.Name), p => Rename(Encoding.ASCII.GetString(p)));
 		Value(Cmd.CB_Power, () => [(byte)(State.Power ? 1 : 0)], p => SetScreensaver(p[0] == (byte)CBPower.On ? 0 : 1));
@@ -43,7 +44,7 @@ public partial class DeviceStandIn
 		On(Cmd.VZ2_LoginLevel, (session, cmd) => Login(session, cmd, Encoding.UTF8.GetString(cmd.Param, 1, cmd.Param.Length - 1) == State.Password), auth: false);
 		Value(Cmd.VZ2_FWVersion, () => Ascii(State.FirmwareVersion));
 		Value(Cmd.VZ2_BuildNumber, () => Ascii(State.BuildNumber));
-		Value(Cmd.VZ2_SerialNumber, SerialBytes);
+		Value(Cmd.VZ2_SerialNumber, SerialBytes, auth: false);
 		Value(Cmd.VZ2_Description, () => Ascii(State.Name), p => Rename(Encoding.ASCII.GetString(p)));
 		Value(Cmd.VZ2_LAN0_MAC, () => Ascii(State.Mac));
 		Value(Cmd.VZ2_LAN1_MAC, () => Ascii(State.Mac2));

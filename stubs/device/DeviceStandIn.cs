@@ -230,13 +230,16 @@ public partial class DeviceStandIn : IAsyncDisposable
 			_web.UseWebSockets();
 			_web.Run(async context =>
 			{
-				if (!context.WebSockets.IsWebSocketRequest || context.Request.Path != Options.Path)
+				// a VZ connected to a CB is reached at /vz (DeviceStandIn.Home.cs)
+				var vz = context.Request.Path == "/vz" && ConnectedVZ != null;
+				if (!context.WebSockets.IsWebSocketRequest || context.Request.Path != Options.Path && !vz)
 				{
 					context.Response.StatusCode = StatusCodes.Status404NotFound;
 					return;
 				}
 				using var socket = await context.WebSockets.AcceptWebSocketAsync();
-				await ServeAsync(socket, $"{context.Connection.RemoteIpAddress}:{context.Connection.RemotePort}", cts.Token);
+				var remote = $"{context.Connection.RemoteIpAddress}:{context.Connection.RemotePort}";
+				await (vz ? ServeConnectedVZAsync(socket, remote, cts.Token) : ServeAsync(socket, remote, cts.Token));
 			});
 			await _web.StartAsync();
 		}

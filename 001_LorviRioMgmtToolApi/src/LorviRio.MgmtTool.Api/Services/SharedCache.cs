@@ -66,6 +66,7 @@ namespace LorviRio.MgmtTool.Api.Services
             devices.ForEach(x =>
             {
                 deviceDict.TryAdd(x.Key, x);
+                x.DeviceType = deviceTypes.First(t => t.Id == x.DeviceTypeId);
                 if (Devices != null && Devices.TryGetValue(x.Key, out var prevDevice))
                 {
                     x.DevTransient = prevDevice.DevTransient;

@@ -35,7 +35,8 @@ public class DeviceActionTests : IClassFixture<DeviceActionTests.Setup>
 	/// </summary>
 	public class Setup : IAsyncLifetime
 	{
-		public static readonly int WsPort = TestProgram.FreePort(), WssPort = TestProgram.FreePort(), VZPort = TestProgram.FreePort(), WolPort = TestProgram.FreePort();
+		public static readonly int WsPort = TestProgram.FreePort(), WssPort = TestProgram.FreePort(), VZPort = TestProgram.FreePort(), WolPort = TestProgram.FreePort(),
+			DiscoveryPort = TestProgram.FreePort();
 		private readonly string _settingsPath = Path.Combine(Path.GetTempPath(), "lorvirio-settings-" + Guid.NewGuid().ToString("N"));
 		private WebApplication _licenceServer;
 		public ConcurrentQueue<string> LicenceRequests { get; } = new();
@@ -49,7 +50,7 @@ public class DeviceActionTests : IClassFixture<DeviceActionTests.Setup>
 			DeviceStandIn.StartAsync(new DeviceStandInOptions
 			{
 				Address = $"127.0.0.{address}", Type = type, Serial = $"17000{address}", Model = model, Firmware = firmware,
-				Port = WsPort, SecurePort = WssPort, VZPort = VZPort, RebootSeconds = 2
+				Port = WsPort, SecurePort = WssPort, VZPort = VZPort, DiscoveryPort = DiscoveryPort, RebootSeconds = 2
 			});
 
 		public async Task InitializeAsync()
@@ -77,6 +78,7 @@ public class DeviceActionTests : IClassFixture<DeviceActionTests.Setup>
 			Program = await TestProgram.StartAsync(new
 			{
 				RallaRenCommunicator = new { CBWebSocketPort = WsPort, CBWebSocketSecurePort = WssPort, VZPort },
+				CommunicationOptions = new { DeviceDiscoveryPort = DiscoveryPort },
 				DeviceManagement = new
 				{
 					DeviceDiscoveryEnabled = true, PollCycleSeconds = 3, DiscoveryTimeout = 1000, StatusConnectedThreshold = 8,

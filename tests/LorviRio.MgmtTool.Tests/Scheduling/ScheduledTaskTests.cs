@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 using LorviRio.MgmtTool.Api.Enums;
 using LorviRio.MgmtTool.Api.Interfaces;
@@ -8,6 +9,8 @@ using LorviRio.MgmtTool.Api.Services.TaskScheduler.Runners;
 using LorviRio.MgmtTool.Dal;
 using LorviRio.MgmtTool.Dal.Enums;
 using LorviRio.MgmtTool.Dal.Models;
+using LorviRio.MgmtTool.Shared.Interfaces;
+using LorviRio.MgmtTool.Shared.Services;
 using LorviRio.MgmtTool.Tests.Support;
 using LorviRio.StandIns;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -49,14 +52,21 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 			C = await DeviceStandIn.StartAsync(Options("127.0.0.133", "1300133"));
 			Program = await TestProgram.StartAsync(new
 			{
-				DeviceManagement = new { PollCycleSeconds = 3, StatusConnectedThreshold = 15, DeviceDiscoveryOptions = new { Broadcast = false, Multicast = false } },
+				DeviceManagement = new
+				{
+					PollCycleSeconds = 3, StatusConnectedThreshold = 15, DeviceDiscoveryOptions = new { Broadcast = false, Multicast = false },
+					ManagementHub = new { Enabled = true }
+				},
 				RallaRenCommunicator = new { CBWebSocketPort = ws, CBWebSocketSecurePort = wss }
 			});
 			var token = await Program.LoginAsync();
-			foreach (var (device, tag) in new[] { (A, "a"), (B, "b"), (C, "c") })
+			foreach (var tag in new[] { "a", "b", "c", "d" })
 			{
 				(await Program.Client.PostAsJsonAsync("api/tag", new { name = tag })).EnsureSuccessStatusCode();
 				Tags[tag] = (int)JArray.Parse(await Program.Client.GetStringAsync("api/tag/list")).Single(t => (string)t["name"] == tag)["id"];
+			}
+			foreach (var (device, tag) in new[] { (A, "a"), (B, "b"), (C, "c") })
+			{
 				var added = await Program.Client.PostAsJsonAsync("api/device", new { address = device.Options.Address, password = "Password", tenantId = Tenant, tags = new[] { new { id = Tags[tag], name = tag } } });
 				Assert.True(added.StatusCode == HttpStatusCode.Created, await added.Content.ReadAsStringAsync());
 			}
@@ -249,6 +259,43 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 		Assert.Equal([("1300132", (int)TaskExecutionResult.SuccessTriggered)], report["items"].Select(i => ((string)i["deviceId"], (int)i["result"])));
 		Assert.Contains(fixture.B.State.Log, line => line.Contains("reboot"));
 		Assert.Equal(EventResult.Succeeded, (await SchedulerEventAsync(UserAction.Reboot, "1300132")).State);
+	}
+
+	/// <summary>
+	/// An onboarding task runs on a device that calls in to the management hub and is onboarded (registered, granted, tagged "d");
+	/// an onboarding task deleted before does not
+	/// </summary>
+	[Fact]
+	public async Task AnOnboardingTaskRunsWhenADeviceIsOnboarded()
+	{
+		var deleted = await CreateAsync(NewTask(TaskAction.Reboot, null, "d", TaskInterval.OnOnboarding));
+		Assert.Equal(HttpStatusCode.OK, (await Client.DeleteAsync($"api/scheduledtask/{deleted}")).StatusCode);
+		var id = await CreateAsync(NewTask(TaskAction.PowerDown, null, "d", TaskInterval.OnOnboarding));
+
+		var secret = Encoding.UTF8.GetString(_program.App.Services.GetRequiredService<ICryptoService>().GetDecryptedKey(EncryptionTarget.MgmtHub));
+		await using var device = new DeviceStandIn(new DeviceStandInOptions
+		{
+			Address = "127.0.0.134", Serial = "1300134", Port = TestProgram.FreePort(), SecurePort = 0, DiscoveryPort = TestProgram.FreePort(),
+			BroadcastAddress = "", Hub = _program.Url.Replace("http", "ws") + "/mgmt", Secret = secret
+		});
+		var registered = await Client.PostAsJsonAsync("api/deviceregistration", new
+		{
+			macAddress = device.State.Mac, serialNumber = device.State.Serial, tenantId = Tenant,
+			accessPermission = DeviceAccessPermission.Granted, tags = new[] { new { id = fixture.Tags["d"], name = "d" } }
+		});
+		Assert.Equal(HttpStatusCode.Created, registered.StatusCode);
+		await device.StartAsync();
+		var onboarded = DateTime.UtcNow;
+
+		// it runs 5 s after the onboarding, at the next poll (10 s)
+		var report = await WaitForReportAsync(id, TimeSpan.FromSeconds(30));
+		Assert.Equal([("1300134", (int)TaskExecutionResult.SuccessTriggered)], report["items"].Select(i => ((string)i["deviceId"], (int)i["result"])));
+		Assert.True((bool)report["success"]);
+		Assert.False(device.State.Power);
+
+		// the deleted task would have run by now
+		await Task.Delay(onboarded.AddSeconds(16) - DateTime.UtcNow is { Ticks: > 0 } rest ? rest : TimeSpan.Zero);
+		Assert.DoesNotContain(device.State.Log, line => line.Contains("reboot"));
 	}
 
 	/// <summary>

@@ -115,8 +115,9 @@ public class OnboardingService : MtBaseService, IOnboardingService
     var ipResult = await _cmds.GetCBIpAddress(cts.Token, hubDevice);
 
     using var scope = _scopeFactory.CreateScope();
+    // the tags stay those the registration gave the device's meta (the registration info in memory holds none)
     var deviceMeta = scope.ServiceProvider.GetRequiredService<IDeviceMetaService>()
-      .GetOrCreateMetaData(serialNumber, registration.TenantId, registration.Tags ?? [], true);
+      .GetOrCreateMetaData(serialNumber, registration.TenantId, null, true);
 
     await _deviceService.UpdateFlatDeviceAsync(serialNumber, d =>
     {

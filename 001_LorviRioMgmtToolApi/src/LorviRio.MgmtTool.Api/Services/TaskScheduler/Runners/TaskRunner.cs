@@ -524,6 +524,16 @@ public abstract class TaskRunner : ITaskRunner
             _logger.LogInformation("Executing " + GetTaskDescription() + "...");
             actionResult = await TriggerActionDelegator(actionDelegator, deviceIds);
             _logger.LogInformation("Executed " + GetTaskDescription());
+            // as in Run: a device the action was triggered on counts as success (else it is retried)
+            foreach (var i in report.Items.Where(i => i.Result is TaskExecutionResult.Success or TaskExecutionResult.ForceExecution))
+            {
+                var taskResult = actionResult.Results?.FirstOrDefault(r => r.DeviceId == i.DeviceId);
+                if (taskResult != null)
+                {
+                    i.Result = taskResult.Success ? (i.Result == TaskExecutionResult.Success ? TaskExecutionResult.SuccessTriggered : TaskExecutionResult.ForceExecutionTriggered) : TaskExecutionResult.Exception;
+                    i.ResultMessage = taskResult.ResponseMessage;
+                }
+            }
         }
         else
         {
@@ -656,7 +666,7 @@ public abstract class TaskRunner : ITaskRunner
     private void Handle_DeviceChanged(IEnumerable<DeviceChangedModel> obj)
     {
         // Realy only take care of onboarded devices.
-        var anyOnboardedDevice = obj.Where(x => x.MutationCode == DeviceMutationCode.Onboarded && x.Device.IsMgmtHubDevice).Select(x => x.Device).Where(DeviceFilterCondition(DateTime.MinValue).Compile()).ToList();
+        var anyOnboardedDevice = obj.Where(x => x.MutationCode.HasFlag(DeviceMutationCode.Onboarded) && x.Device.IsMgmtHubDevice).Select(x => x.Device).Where(DeviceFilterCondition(DateTime.MinValue).Compile()).ToList();
         if (!anyOnboardedDevice.Any())
         {
             return;

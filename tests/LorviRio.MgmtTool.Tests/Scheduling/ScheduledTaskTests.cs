@@ -60,7 +60,7 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 				RallaRenCommunicator = new { CBWebSocketPort = ws, CBWebSocketSecurePort = wss }
 			});
 			var token = await Program.LoginAsync();
-			foreach (var tag in new[] { "a", "b", "c", "d" })
+			foreach (var tag in new[] { "a", "b", "c", "d", "e" })
 			{
 				(await Program.Client.PostAsJsonAsync("api/tag", new { name = tag })).EnsureSuccessStatusCode();
 				Tags[tag] = (int)JArray.Parse(await Program.Client.GetStringAsync("api/tag/list")).Single(t => (string)t["name"] == tag)["id"];
@@ -263,39 +263,45 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 
 	/// <summary>
 	/// An onboarding task runs on a device that calls in to the management hub and is onboarded (registered, granted, tagged "d");
-	/// an onboarding task deleted before does not
+	/// one deleted before (for tag "e") does not run on its device
 	/// </summary>
 	[Fact]
 	public async Task AnOnboardingTaskRunsWhenADeviceIsOnboarded()
 	{
-		var deleted = await CreateAsync(NewTask(TaskAction.Reboot, null, "d", TaskInterval.OnOnboarding));
+		var deleted = await CreateAsync(NewTask(TaskAction.PowerDown, null, "e", TaskInterval.OnOnboarding));
 		Assert.Equal(HttpStatusCode.OK, (await Client.DeleteAsync($"api/scheduledtask/{deleted}")).StatusCode);
 		var id = await CreateAsync(NewTask(TaskAction.PowerDown, null, "d", TaskInterval.OnOnboarding));
 
 		var secret = Encoding.UTF8.GetString(_program.App.Services.GetRequiredService<ICryptoService>().GetDecryptedKey(EncryptionTarget.MgmtHub));
-		await using var device = new DeviceStandIn(new DeviceStandInOptions
+		async Task<DeviceStandIn> CallInAsync(int n, string tag)
 		{
-			Address = "127.0.0.134", Serial = "1300134", Port = TestProgram.FreePort(), SecurePort = 0, DiscoveryPort = TestProgram.FreePort(),
-			BroadcastAddress = "", Hub = _program.Url.Replace("http", "ws") + "/mgmt", Secret = secret
-		});
-		var registered = await Client.PostAsJsonAsync("api/deviceregistration", new
-		{
-			macAddress = device.State.Mac, serialNumber = device.State.Serial, tenantId = Tenant,
-			accessPermission = DeviceAccessPermission.Granted, tags = new[] { new { id = fixture.Tags["d"], name = "d" } }
-		});
-		Assert.Equal(HttpStatusCode.Created, registered.StatusCode);
-		await device.StartAsync();
+			var device = new DeviceStandIn(new DeviceStandInOptions
+			{
+				Address = $"127.0.0.{n}", Serial = $"1300{n}", Port = TestProgram.FreePort(), SecurePort = 0, DiscoveryPort = TestProgram.FreePort(),
+				BroadcastAddress = "", Hub = _program.Url.Replace("http", "ws") + "/mgmt", Secret = secret
+			});
+			var registered = await Client.PostAsJsonAsync("api/deviceregistration", new
+			{
+				macAddress = device.State.Mac, serialNumber = device.State.Serial, tenantId = Tenant,
+				accessPermission = DeviceAccessPermission.Granted, tags = new[] { new { id = fixture.Tags[tag], name = tag } }
+			});
+			Assert.Equal(HttpStatusCode.Created, registered.StatusCode);
+			await device.StartAsync();
+			return device;
+		}
+		await using var d = await CallInAsync(134, "d");
+		await using var e = await CallInAsync(135, "e");
 		var onboarded = DateTime.UtcNow;
 
 		// it runs 5 s after the onboarding, at the next poll (10 s)
 		var report = await WaitForReportAsync(id, TimeSpan.FromSeconds(30));
 		Assert.Equal([("1300134", (int)TaskExecutionResult.SuccessTriggered)], report["items"].Select(i => ((string)i["deviceId"], (int)i["result"])));
 		Assert.True((bool)report["success"]);
-		Assert.False(device.State.Power);
+		Assert.False(d.State.Power);
 
 		// the deleted task would have run by now
 		await Task.Delay(onboarded.AddSeconds(16) - DateTime.UtcNow is { Ticks: > 0 } rest ? rest : TimeSpan.Zero);
-		Assert.DoesNotContain(device.State.Log, line => line.Contains("reboot"));
+		Assert.True(e.State.Power);
 	}
 
 	/// <summary>

@@ -6,15 +6,12 @@ using System.Text.Json;
 using LorviRio.MgmtTool.Api.Enums;
 using LorviRio.MgmtTool.Api.Interfaces;
 using LorviRio.MgmtTool.Api.Services.TaskScheduler.Runners;
-using LorviRio.MgmtTool.Dal;
 using LorviRio.MgmtTool.Dal.Enums;
-using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Shared.Interfaces;
 using LorviRio.MgmtTool.Shared.Services;
 using LorviRio.MgmtTool.Tests.Support;
 using LorviRio.StandIns;
 using Microsoft.AspNetCore.SignalR.Client;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -105,7 +102,7 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 	private object NewTask(TaskAction action, string cron, string tag = "a", TaskInterval interval = TaskInterval.Daily, int id = 0) => new
 	{
 		id, action, interval, cronInterval = cron, tenantId = Tenant,
-		tags = tag == null ? [] : new[] { new { id = fixture.Tags[tag], name = tag } }
+		tags = new[] { new { id = fixture.Tags[tag], name = tag } }
 	};
 
 	private async Task<int> CreateAsync(object task)
@@ -119,31 +116,24 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 
 	private async Task<JObject> WaitForReportAsync(int taskId, TimeSpan timeout)
 	{
-		var until = DateTime.UtcNow + timeout;
-		while (DateTime.UtcNow < until)
-		{
-			var report = fixture.Reports.FirstOrDefault(r => (int)r["scheduledTaskId"] == taskId && !(bool)r["preview"]);
-			if (report != null)
-				return report;
-			await Task.Delay(200);
-		}
-		throw new TimeoutException($"no execution report of task {taskId}");
+		JObject report = null;
+		await WaitUntil(() => (report = fixture.Reports.FirstOrDefault(r => (int)r["scheduledTaskId"] == taskId && !(bool)r["preview"])) != null, timeout);
+		return report;
 	}
 
 	/// <summary>
-	/// The device's entry in the event log of a scheduled run of the action (written from a queue, so waited for)
+	/// The device's entry in the event log (api/eventlog/page) of a scheduled run of the action; written from a queue, so waited for
 	/// </summary>
-	private async Task<EventLogDevice> SchedulerEventAsync(UserAction action, string serial)
+	private async Task<JToken> SchedulerEventAsync(UserAction action, string serial)
 	{
-		EventLogDevice found = null;
-		await WaitUntil(() =>
+		for (var until = DateTime.UtcNow.AddSeconds(15); DateTime.UtcNow < until; await Task.Delay(200))
 		{
-			using var scope = _program.CreateScope();
-			using var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
-			found = unitOfWork.GetDbSetRaw<EventLogDevice>().FirstOrDefault(d => d.SerialNumber == serial && d.EventLog.Trigger == EventTrigger.Scheduler && d.EventLog.UserAction == action);
-			return found != null;
-		}, TimeSpan.FromSeconds(15));
-		return found;
+			var request = new { pageSize = 100, filter = new { searchTerm = serial, eventTriggers = new[] { EventTrigger.Scheduler }, userActions = new[] { action } } };
+			var page = JArray.Parse(await (await Client.PostAsJsonAsync("api/eventlog/page", request)).Content.ReadAsStringAsync());
+			if (page.SelectMany(e => e["deviceLogs"]).FirstOrDefault(d => (string)d["serialNumber"] == serial) is { } found)
+				return found;
+		}
+		throw new TimeoutException($"no event-log entry of {action} on {serial}");
 	}
 
 	private ITaskRunner Runner(int id) => _program.App.Services.GetRequiredService<ITaskPlanner>().GetTaskRunner(id);
@@ -216,7 +206,7 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 			Assert.False(fixture.A.State.Power);
 			Assert.True(fixture.B.State.Power);
 			Assert.False((bool)(await GetAsync(id))["executionReport"]["preview"]);
-			Assert.Equal(EventResult.Succeeded, (await SchedulerEventAsync(UserAction.PowerDown, "1300131")).State);
+			Assert.Equal((int)EventResult.Succeeded, (int)(await SchedulerEventAsync(UserAction.PowerDown, "1300131"))["state"]);
 		}
 		finally
 		{
@@ -241,7 +231,7 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 			Assert.False((bool)report["success"]);
 			Assert.Equal([("1300133", (int)TaskExecutionResult.CommunicationIssue)], report["items"].Select(i => ((string)i["deviceId"], (int)i["result"])));
 			var logged = await SchedulerEventAsync(UserAction.Reboot, "1300133");
-			Assert.Equal((EventResult.Failed, "Offline"), (logged.State, logged.ErrorMessage));
+			Assert.Equal(((int)EventResult.Failed, "Offline"), ((int)logged["state"], (string)logged["errorMessage"]));
 		}
 		finally
 		{
@@ -258,7 +248,7 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 		var report = await WaitForReportAsync(id, TimeSpan.FromSeconds(10));
 		Assert.Equal([("1300132", (int)TaskExecutionResult.SuccessTriggered)], report["items"].Select(i => ((string)i["deviceId"], (int)i["result"])));
 		Assert.Contains(fixture.B.State.Log, line => line.Contains("reboot"));
-		Assert.Equal(EventResult.Succeeded, (await SchedulerEventAsync(UserAction.Reboot, "1300132")).State);
+		Assert.Equal((int)EventResult.Succeeded, (int)(await SchedulerEventAsync(UserAction.Reboot, "1300132"))["state"]);
 	}
 
 	/// <summary>

@@ -1,5 +1,5 @@
 // Stand-in for a RallaRen device: what the user actions write to a CB besides the system file: feature-pack and support keys
-// (kept as written, an empty key refused) and a settings restore (kept, then the device restarts). See DeviceStandIn.cs.
+// (kept as written, an empty key refused); a GET of the feature packs is answered from the state. See DeviceStandIn.cs.
 using System.Text;
 using LorviRio.MgmtTool.Shared.RallaRen;
 
@@ -9,7 +9,6 @@ public partial class DeviceState
 {
 	public List<string> FeaturePackKeys { get; } = [];
 	public List<string> SupportKeys { get; } = [];
-	public byte[] RestoredSettings { get; set; }
 }
 
 public partial class DeviceStandIn
@@ -17,19 +16,8 @@ public partial class DeviceStandIn
 	[Feature]
 	private void RegisterActions()
 	{
-		// the SETs only (reading the feature packs and the support year is another feature's)
-		On(Cmd.CB_FeaturePacks, (_, cmd) => WriteKey(cmd, State.FeaturePackKeys, "feature pack"));
+		On(Cmd.CB_FeaturePacks, (_, cmd) => cmd.IsSetCommand ? WriteKey(cmd, State.FeaturePackKeys, "feature pack") : FeaturePacksReply(cmd));
 		On(Cmd.CB_SupportYear, (_, cmd) => WriteKey(cmd, State.SupportKeys, "support"));
-		// [CBSystemRestoreAction, settings]: the device applies the settings and restarts
-		On(Cmd.CB_SystemSettingsRestore, (session, cmd) =>
-		{
-			if (!cmd.IsSetCommand || cmd.Param == null || cmd.Param.Length < 2)
-				return Error(cmd, RallaRenErrors.InvalidParameter);
-			State.RestoredSettings = cmd.Param[1..];
-			AddLog($"settings restored ({State.RestoredSettings.Length} bytes)");
-			session.AfterReply = RebootAsync;
-			return Ack(cmd);
-		});
 	}
 
 	private RallaRenCommand WriteKey(RallaRenCommand cmd, List<string> keys, string kind)

@@ -51,13 +51,17 @@ public partial class DeviceStandIn
 			session.AfterReply = RebootAsync;
 			return Ack(cmd);
 		});
-		On(Cmd.CB_FeaturePacks, (_, cmd) =>
-		{
-			var reply = new byte[5];
-			reply[0] = cmd.Param?.FirstOrDefault() ?? 0;
-			BinaryPrimitives.WriteUInt32BigEndian(reply.AsSpan(1), State.FeaturePacks);
-			return Reply(cmd, reply);
-		});
+	}
+
+	/// <summary>
+	/// GET feature packs: [id] -> [id, feature packs as 4 bytes big-endian]
+	/// </summary>
+	private RallaRenCommand FeaturePacksReply(RallaRenCommand cmd)
+	{
+		var reply = new byte[5];
+		reply[0] = cmd.Param?.FirstOrDefault() ?? 0;
+		BinaryPrimitives.WriteUInt32BigEndian(reply.AsSpan(1), State.FeaturePacks);
+		return Reply(cmd, reply);
 	}
 
 	/// <summary>
@@ -78,7 +82,9 @@ public partial class DeviceStandIn
 	private RallaRenCommand RestoreSettings(Session session, RallaRenCommand cmd)
 	{
 		var archive = cmd.Param.AsSpan(1, cmd.Param.Length - 1 - (cmd.Param[0] == (byte)CBSystemRestoreAction.RestoreWithRollback ? 6 : 0)).ToArray();
-		var files = UnpackSettings(archive);
+		Dictionary<string, string> files;
+		try { files = UnpackSettings(archive); }
+		catch (Exception) { return Error(cmd, RallaRenErrors.InvalidParameter); } // not an archive of this device's key
 		State.Settings = archive;
 		AddLog($"settings restored ({cmd.Param[0]}): {string.Join(", ", files.Keys)}");
 		session.AfterReply = RebootAsync;

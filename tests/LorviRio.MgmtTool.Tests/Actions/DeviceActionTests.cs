@@ -1,3 +1,5 @@
+using LorviRio.MgmtTool.Shared.Services;
+using LorviRio.MgmtTool.Shared.Interfaces;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Json;
@@ -38,6 +40,7 @@ public class DeviceActionTests : IClassFixture<DeviceActionTests.Setup>
 		public static readonly int WsPort = TestProgram.FreePort(), WssPort = TestProgram.FreePort(), VZPort = TestProgram.FreePort(), WolPort = TestProgram.FreePort(),
 			DiscoveryPort = TestProgram.FreePort();
 		private readonly string _settingsPath = Path.Combine(Path.GetTempPath(), "lorvirio-settings-" + Guid.NewGuid().ToString("N"));
+		public string BackupFile { get; private set; }
 		private WebApplication _licenceServer;
 		public ConcurrentQueue<string> LicenceRequests { get; } = new();
 		public TestProgram Program { get; private set; }
@@ -64,7 +67,8 @@ public class DeviceActionTests : IClassFixture<DeviceActionTests.Setup>
 			Named = await StartDeviceAsync(37, DeviceFamily.CB, "CB1", "1.60a");
 			Moved = await StartDeviceAsync(38, DeviceFamily.VZ2, "VZ2-UHD", "1.52a");
 			var backup = Directory.CreateDirectory(Path.Combine(_settingsPath, Gone.State.Serial));
-			File.WriteAllBytes(Path.Combine(backup.FullName, "settings_1.60a_2026-01-02_03-04-05.enc"), [1, 2, 3, 4]);
+			BackupFile = Path.Combine(backup.FullName, "settings_1.60a_2026-01-02_03-04-05.enc");
+			File.WriteAllBytes(BackupFile, [0]);
 
 			var licenceUrl = $"http://127.0.0.1:{TestProgram.FreePort()}";
 			_licenceServer = FpMgmtStandIn.Create(["--urls", licenceUrl, "--Root", _settingsPath]);
@@ -89,6 +93,9 @@ public class DeviceActionTests : IClassFixture<DeviceActionTests.Setup>
 				SettingsManagement = new { LocalDirectory = _settingsPath },
 			});
 			var token = await Program.LoginAsync();
+			// the old device's backup, encrypted with the settings key the devices share with the program
+			Gone.State.SettingsKey = Spare.State.SettingsKey = Convert.ToHexString(Program.App.Services.GetRequiredService<ICryptoService>().GetDecryptedKey(EncryptionTarget.Customer));
+			File.WriteAllBytes(BackupFile, Gone.GetSettings());
 			foreach (var device in All)
 			{
 				var added = await Program.Client.PostAsJsonAsync("api/device", new { address = device.Options.Address, password = "Password" });
@@ -292,7 +299,7 @@ public class DeviceActionTests : IClassFixture<DeviceActionTests.Setup>
 		await _s.WaitState(OperatingState.Online, _s.Spare);
 		Succeeded(await RunAsync("ReplaceDevice", new { deviceIds = Ids(_s.Spare), deviceIdSource = _s.Gone.State.Serial, deviceIdTarget = _s.Spare.State.Serial, featurePackKey = "FP-OLD" }));
 		Assert.Contains("FP-OLD", _s.Spare.State.FeaturePackKeys);
-		Assert.Equal([1, 2, 3, 4], _s.Spare.State.RestoredSettings);
+		Assert.Equal(_s.Gone.GetSettings(), _s.Spare.State.Settings);
 		await _s.WaitState(OperatingState.Online, _s.Spare);
 		Assert.Equal("Devices not found", Failed(await RunAsync("ReplaceDevice", new { deviceIds = Ids(_s.Spare), deviceIdSource = "404", deviceIdTarget = _s.Spare.State.Serial, featurePackKey = "FP-OLD" })));
 	}

@@ -20,6 +20,7 @@ namespace LorviRio.MgmtTool.Api.Extensions
                     new AdminMessageMapping(cfg);
                     new DeviceActionMapping(cfg);
                     new DeviceMapping(cfg, scopeFactory);
+                    new FirmwareMapping(cfg);
                     new ScheduledTaskMapping(cfg);
                     new SettingsFileMapping(cfg);
                     new SettingsGroupMapping(cfg);

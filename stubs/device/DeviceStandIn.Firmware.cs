@@ -120,7 +120,8 @@ public partial class DeviceStandIn
 	/// </summary>
 	private async Task DownloadAsync(string url)
 	{
-		State.RaucUpdateState = (byte)CBRaucFWUpdateState.Uploading;
+		var raucb = new Uri(url).AbsolutePath.EndsWith(".raucb");
+		SetUpdateState(raucb, CBFWUpdateState.Uploading, CBRaucFWUpdateState.Uploading);
 		State.FWUpdateProgress = 0;
 		AddLog($"firmware download from {url}");
 		try
@@ -139,50 +140,53 @@ public partial class DeviceStandIn
 				await response.EnsureSuccessStatusCode().Content.CopyToAsync(image);
 				State.FWUpdateProgress = (byte)(image.Length * 100 / total);
 			}
-			await InstallAsync(image.ToArray(), true);
+			await InstallAsync(image.ToArray(), raucb);
 		}
 		catch (Exception e)
 		{
-			State.RaucUpdateState = (byte)CBRaucFWUpdateState.Failed;
+			SetUpdateState(raucb, CBFWUpdateState.Failed, CBRaucFWUpdateState.Failed);
 			AddLog($"firmware download failed: {e.Message}");
 		}
 	}
 
 	/// <summary>
-	/// Checks the image, programs it in steps, reports finished and reboots with its version
+	/// Checks the image, programs it in steps, reports finished and reboots with its version (raucb: in the raucb state)
 	/// </summary>
-	private async Task InstallAsync(byte[] image, bool downloaded)
+	private async Task InstallAsync(byte[] image, bool raucb)
 	{
-		void SetState(CBFWUpdateState pushed, CBRaucFWUpdateState rauc)
-		{
-			if (downloaded)
-				State.RaucUpdateState = (byte)rauc;
-			else
-				State.FWUpdateState = (byte)pushed;
-		}
-
 		var version = ReadImageVersion(image);
 		if (version == null)
 		{
-			SetState(CBFWUpdateState.Failed, CBRaucFWUpdateState.Failed);
+			SetUpdateState(raucb, CBFWUpdateState.Failed, CBRaucFWUpdateState.Failed);
 			AddLog("firmware image invalid");
 			return;
 		}
 
 		AddLog($"programming firmware {version.Value.Version} ({version.Value.Build})");
-		SetState(CBFWUpdateState.Updating, CBRaucFWUpdateState.Updating);
+		SetUpdateState(raucb, CBFWUpdateState.Updating, CBRaucFWUpdateState.Updating);
 		for (var progress = 0; progress < 100; progress += 10)
 		{
 			State.FWUpdateProgress = (byte)progress;
 			await Task.Delay(300);
 		}
 		State.FWUpdateProgress = 100;
-		SetState(CBFWUpdateState.Finished, CBRaucFWUpdateState.Finished);
+		SetUpdateState(raucb, CBFWUpdateState.Finished, CBRaucFWUpdateState.Finished);
 		(State.FirmwareVersion, State.BuildNumber) = version.Value;
 		AddLog($"firmware {State.FirmwareVersion} installed");
 		await Task.Delay(1500);
 		(State.FWUpdateState, State.RaucUpdateState, State.FWUpdateProgress) = (0, 0, 0);
 		await RebootAsync();
+	}
+
+	/// <summary>
+	/// A downloaded .raucb reports its state with 0xCD67, a .wgz or a pushed image with 0xCB2E (VZ2: 0x401D)
+	/// </summary>
+	private void SetUpdateState(bool raucb, CBFWUpdateState wgzState, CBRaucFWUpdateState raucbState)
+	{
+		if (raucb)
+			State.RaucUpdateState = (byte)raucbState;
+		else
+			State.FWUpdateState = (byte)wgzState;
 	}
 
 	private static (string Version, string Build)? ReadImageVersion(byte[] image)

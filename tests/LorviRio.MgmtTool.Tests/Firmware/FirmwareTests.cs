@@ -50,14 +50,6 @@ public class FirmwareTests : IClassFixture<FirmwareTests.Setup>
 
 		public async Task InitializeAsync()
 		{
-			// the raucb download of a device needs the HTTPS certificate the program serves with (as the setup makes it)
-			try { if (!CertificateHelper.ValidateCertificate().IsValid) throw new FileNotFoundException(); }
-			catch (FileNotFoundException)
-			{
-				CertificateHelper.EnsureDevCertificateExistence(new SimpleLogger(NullLogger.Instance), "127.0.0.1");
-				_certificate = DevCertificate()?.Thumbprint;
-			}
-
 			ServerUrl = $"http://127.0.0.1:{TestProgram.FreePort()}";
 			Directory.CreateDirectory(Path.Combine(Root, "fw"));
 			File.WriteAllBytes(Path.Combine(Root, "fw", "CB1_V1.62a.wgz"), FirmwareFiles.Wgz(23, 1, "1.62a"));
@@ -127,6 +119,17 @@ public class FirmwareTests : IClassFixture<FirmwareTests.Setup>
 				store.Open(OpenFlags.ReadWrite);
 				store.Remove(created);
 			}
+		}
+
+		/// <summary>
+		/// The HTTPS certificate the program serves with, which a device's raucb download needs, made as the setup makes it
+		/// </summary>
+		public void EnsureCertificate()
+		{
+			try { if (CertificateHelper.ValidateCertificate().IsValid) return; }
+			catch (FileNotFoundException) { }
+			CertificateHelper.EnsureDevCertificateExistence(new SimpleLogger(NullLogger.Instance), "127.0.0.1");
+			_certificate = DevCertificate()?.Thumbprint;
 		}
 
 		private static X509Certificate2 DevCertificate()
@@ -250,7 +253,11 @@ public class FirmwareTests : IClassFixture<FirmwareTests.Setup>
 	public Task UpdatesACBByPush() => UpdatesAsync(_s.CbPush, FirmwareFiles.Wgz(23, 1, "1.61a"), "CB1_V1.61a.wgz", "1.61a");
 
 	[Fact]
-	public Task UpdatesACBByDownload() => UpdatesAsync(_s.CbDownload, FirmwareFiles.Raucb("cb1", "V1.65a").File, "cb1_1.65a.raucb", "1.65a");
+	public Task UpdatesACBByDownload()
+	{
+		_s.EnsureCertificate();
+		return UpdatesAsync(_s.CbDownload, FirmwareFiles.Raucb("cb1", "V1.65a").File, "cb1_1.65a.raucb", "1.65a");
+	}
 
 	[Fact]
 	public Task UpdatesAVZ2() => UpdatesAsync(_s.VZ2, FirmwareFiles.Wgz(38, 0, "1.54a", deviceTypes: "VZ2-UHD"), "VZ2UHD_V1.54a.wgz", "1.54a");

@@ -30,6 +30,14 @@ public partial class DeviceState
 	public string SettingsKey { get; set; }
 }
 
+public partial class DeviceStandInOptions
+{
+	/// <summary>
+	/// --SettingsKey: the program's settings key (hex), for a device run as a program
+	/// </summary>
+	public string SettingsKey { get; set; }
+}
+
 public partial class DeviceStandIn
 {
 	private const string SettingsXml = "data/settings/settings.xml";
@@ -38,6 +46,7 @@ public partial class DeviceStandIn
 	[Feature]
 	private void RegisterSettings()
 	{
+		State.SettingsKey ??= Options.SettingsKey;
 		Value(Cmd.CB_SystemSettingsBackup, () => [0, .. GetSettings()]);
 		Value(Cmd.VZ2_WPC_SYSTEM_BACKUP, () => [0, .. GetSettings()]);
 		On(Cmd.CB_SystemSettingsRestore, RestoreSettings);

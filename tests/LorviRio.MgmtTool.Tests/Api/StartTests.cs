@@ -10,7 +10,8 @@ public class StartTests
 	[Fact]
 	public async Task ProgramStartsLogsInAndListsDevices()
 	{
-		await using var program = await TestProgram.StartAsync();
+		// in Development the service provider is validated when it is built (every registration resolvable, scopes kept)
+		await using var program = await TestProgram.StartAsync(args: ["--environment", "Development"]);
 		await program.LoginAsync();
 
 		var response = await program.Client.GetAsync("api/device/list");

@@ -45,8 +45,9 @@ public sealed class TestProgram : IAsyncDisposable
 	}
 
 	/// <param name="settings">Settings merged over the loopback defaults (anonymous object or JObject, as appsettings.json)</param>
+	/// <param name="args">More command line arguments</param>
 	/// <param name="dataPath">A data folder to start on (kept at the end), or null for a new one (deleted at the end)</param>
-	public static async Task<TestProgram> StartAsync(object settings = null, string dataPath = null)
+	public static async Task<TestProgram> StartAsync(object settings = null, string dataPath = null, params string[] args)
 	{
 		var port = FreePort();
 		var ownsDataPath = dataPath == null;
@@ -70,7 +71,7 @@ public sealed class TestProgram : IAsyncDisposable
 		File.WriteAllText(Path.Combine(dataPath, "appsettings.linux.json"), json.ToString());
 
 		var program = new TestProgram { DataPath = dataPath, _ownsDataPath = ownsDataPath };
-		program.App = Program.CreateWebApiApplication(["--DataPath", dataPath]);
+		program.App = Program.CreateWebApiApplication(["--DataPath", dataPath, .. args]);
 		await program.App.StartAsync();
 		// on a data folder started before, the port of its appsettings.json wins over the one given here
 		program.Url = program.App.Urls.First();

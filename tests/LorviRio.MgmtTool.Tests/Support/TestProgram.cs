@@ -71,7 +71,7 @@ public sealed class TestProgram : IAsyncDisposable
 		File.WriteAllText(Path.Combine(dataPath, "appsettings.linux.json"), json.ToString());
 
 		var program = new TestProgram { DataPath = dataPath, _ownsDataPath = ownsDataPath };
-		program.App = Program.CreateWebApiApplication(["--DataPath", dataPath, .. args]);
+		program.App = Program.CreateWebApiApplication(["--DataPath", dataPath, "--environment", "Production", .. args]); // the environment stays for later starts
 		await program.App.StartAsync();
 		// on a data folder started before, the port of its appsettings.json wins over the one given here
 		program.Url = program.App.Urls.First();

@@ -137,14 +137,14 @@ public class GenericRepository<TEntity> : IGenericRepository<TEntity> where TEnt
 
     public void AddRange(params TEntity[] entities) => _dbSet.AddRange(entities);
 
-    public TEntity? Update(TEntity updated, long id)
+    public TEntity? Update(TEntity updated, long id) => CopyValues(_dbSet.Find((int)id), updated);
+
+    /// <summary>
+    /// Copies the values of <paramref name="updated"/> onto the tracked entity <paramref name="existing"/> (if any)
+    /// </summary>
+    private TEntity? CopyValues(TEntity? existing, TEntity updated)
     {
-        var existing = _dbSet.Find((int)id);
-        if (existing == null)
-        {
-            return null;
-        }
-        if (!ReferenceEquals(existing, updated))
+        if (existing != null && !ReferenceEquals(existing, updated))
         {
             _context.Entry(existing).CurrentValues.SetValues(updated);
         }
@@ -165,15 +165,7 @@ public class GenericRepository<TEntity> : IGenericRepository<TEntity> where TEnt
     public async Task<TEntity?> UpdateAsync(TEntity updated, long id, Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? include = null)
     {
         var existing = _dbSet.Local.FirstOrDefault(x => x.Id == id) ?? await Query(false, include).FirstOrDefaultAsync(x => x.Id == id);
-        if (existing == null)
-        {
-            return null;
-        }
-        if (!ReferenceEquals(existing, updated))
-        {
-            _context.Entry(existing).CurrentValues.SetValues(updated);
-        }
-        return existing;
+        return CopyValues(existing, updated);
     }
 
     public async Task<TEntity?> UpdateFromAsync<TDto>(TDto dto, IMapper mapper, Expression<Func<TEntity, bool>> idExpression, Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? include = null)

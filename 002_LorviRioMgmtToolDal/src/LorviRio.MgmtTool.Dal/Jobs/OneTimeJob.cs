@@ -46,17 +46,10 @@ public abstract class OneTimeJob
                 continue;
             }
 
-            group.SupportedDeviceTypes.Add(new DeviceSettingsGroupDeviceType
-            {
-                Group = group,
-                Type = target,
-                RequiredFWVersion = requiredFWVersion ?? sourceSupport.RequiredFWVersion,
-                ObsoleteSinceFWVersion = sourceSupport.ObsoleteSinceFWVersion,
-                RequiredFeaturePack = sourceSupport.RequiredFeaturePack,
-                FeaturePackRequiredSinceFWVersion = sourceSupport.FeaturePackRequiredSinceFWVersion,
-                FeaturePackObsoletSinceFWVersion = sourceSupport.FeaturePackObsoletSinceFWVersion,
-                RequiredModels = sourceSupport.RequiredModels
-            });
+            var copy = CopySupport(sourceSupport, group);
+            copy.Type = target;
+            copy.RequiredFWVersion = requiredFWVersion ?? sourceSupport.RequiredFWVersion;
+            group.SupportedDeviceTypes.Add(copy);
         }
         _logger.LogInformation("Copied settings groups of device type {source} to {target}", source.Type, target.Type);
     }
@@ -95,17 +88,9 @@ public abstract class OneTimeJob
             {
                 if (!target.SupportedDeviceTypes.Any(x => x.TypeId == support.TypeId))
                 {
-                    target.SupportedDeviceTypes.Add(new DeviceSettingsGroupDeviceType
-                    {
-                        Group = target,
-                        TypeId = support.TypeId,
-                        RequiredFWVersion = support.RequiredFWVersion,
-                        ObsoleteSinceFWVersion = support.ObsoleteSinceFWVersion,
-                        RequiredFeaturePack = support.RequiredFeaturePack,
-                        FeaturePackRequiredSinceFWVersion = support.FeaturePackRequiredSinceFWVersion,
-                        FeaturePackObsoletSinceFWVersion = support.FeaturePackObsoletSinceFWVersion,
-                        RequiredModels = support.RequiredModels
-                    });
+                    var copy = CopySupport(support, target);
+                    copy.TypeId = support.TypeId;
+                    target.SupportedDeviceTypes.Add(copy);
                 }
             }
 
@@ -113,4 +98,18 @@ public abstract class OneTimeJob
         }
         _logger.LogInformation("Merged settings groups {from} into {to}", string.Join(", ", fromGroups), toGroup);
     }
+
+    /// <summary>
+    /// A device type's support of another group, with the same restrictions (device type left to the caller)
+    /// </summary>
+    private static DeviceSettingsGroupDeviceType CopySupport(DeviceSettingsGroupDeviceType support, DeviceSettingsGroup group) => new()
+    {
+        Group = group,
+        RequiredFWVersion = support.RequiredFWVersion,
+        ObsoleteSinceFWVersion = support.ObsoleteSinceFWVersion,
+        RequiredFeaturePack = support.RequiredFeaturePack,
+        FeaturePackRequiredSinceFWVersion = support.FeaturePackRequiredSinceFWVersion,
+        FeaturePackObsoletSinceFWVersion = support.FeaturePackObsoletSinceFWVersion,
+        RequiredModels = support.RequiredModels
+    };
 }

@@ -31,36 +31,49 @@ public class TaskPlanner : ITaskPlanner
 
     public async Task Init()
     {
-        List<int> taskIds;
+        List<ScheduledTask> tasks;
         using (var scope = _scopeFactory.CreateScope())
         using (var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>())
         {
-            taskIds = unitOfWork.GetRepository<ScheduledTask>().GetAll(true).Select(t => t.Id).ToList();
+            tasks = unitOfWork.GetRepository<ScheduledTask>().GetAll(true, src => src.Include(t => t.ScheduledTaskTags)).ToList();
         }
-        _logger.LogInformation("Loading <{count}> scheduled tasks ...", taskIds.Count);
-        foreach (var taskId in taskIds)
+        _logger.LogInformation("Loading <{count}> scheduled tasks ...", tasks.Count);
+        foreach (var task in tasks)
         {
-            await AddOrUpdateTask(taskId, false);
+            await PlanTask(task, false);
         }
     }
 
     public async Task AddOrUpdateTask(long taskId, bool startImmediate = true)
     {
         RemoveTask(taskId);
+        ScheduledTask task;
         try
         {
-            ScheduledTask task;
-            using (var scope = _scopeFactory.CreateScope())
-            using (var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>())
-            {
-                task = await unitOfWork.GetRepository<ScheduledTask>().FindAsync(t => t.Id == taskId, true, src => src.Include(t => t.ScheduledTaskTags));
-            }
-            if (task == null)
-            {
-                _logger.LogWarning("Scheduled task <{taskId}> not found", taskId);
-                return;
-            }
+            using var scope = _scopeFactory.CreateScope();
+            using var unitOfWork = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
+            task = await unitOfWork.GetRepository<ScheduledTask>().FindAsync(t => t.Id == taskId, true, src => src.Include(t => t.ScheduledTaskTags));
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to plan scheduled task <{taskId}>", taskId);
+            return;
+        }
+        if (task == null)
+        {
+            _logger.LogWarning("Scheduled task <{taskId}> not found", taskId);
+            return;
+        }
+        await PlanTask(task, startImmediate);
+    }
 
+    /// <summary>
+    /// Makes the runner the task's action asks for, hands it the task's fields and creates the report preview
+    /// </summary>
+    private async Task PlanTask(ScheduledTask task, bool startImmediate)
+    {
+        try
+        {
             var runner = CreateRunner(task.Action);
             runner.ScheduledTaskId = task.Id;
             runner.TenantId = task.TenantId;
@@ -71,7 +84,7 @@ public class TaskPlanner : ITaskPlanner
             runner.Payload = task.Payload;
             runner.Interval = task.Interval;
             runner.Password = DecryptPassword(task);
-            _runners[taskId] = runner;
+            _runners[task.Id] = runner;
 
             await runner.CreateExecutionReportPreview();
             if (startImmediate)
@@ -81,7 +94,7 @@ public class TaskPlanner : ITaskPlanner
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, "Failed to plan scheduled task <{taskId}>", taskId);
+            _logger.LogError(ex, "Failed to plan scheduled task <{taskId}>", task.Id);
         }
     }
 

@@ -247,6 +247,8 @@ public class DeviceActionTests : IClassFixture<DeviceActionTests.Setup>
 			received.Add(Convert.ToHexString((await wol.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(20))).Buffer));
 		var macs = new[] { _s.Gone.State.Mac, _s.Gone.State.Mac2, _s.Gone.State.MacWlan };
 		Assert.Equal(macs.Select(m => "FFFFFFFFFFFF" + string.Concat(Enumerable.Repeat(m.Replace(":", ""), 16))).Order(), received.Order());
+		// the device starts later than the communication timeout (5 s)
+		await Task.Delay(TimeSpan.FromSeconds(7));
 		await _s.Gone.StartAsync();
 		Succeeded(await wake);
 	}

@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json.Linq;
+using LorviRio.MgmtTool.Dal.Enums;
 using LorviRio.MgmtTool.Tests.Support;
 using LorviRio.StandIns;
 using Xunit;
@@ -90,6 +91,14 @@ public class AdminMessageTests : IAsyncLifetime
 		Assert.Equal("Meeting moved to room 4", _cb.State.AdminMessage);
 		Assert.Equal(1, _cb.State.AdminMessageType); // a text line
 		Assert.Null(_oldCb.State.AdminMessage);
+		// the event-log entry gives each device its own result, whatever the order of the report
+		JToken entry = null;
+		for (var i = 0; i < 50 && entry == null; i++, await Task.Delay(200))
+			entry = JArray.Parse(await (await _program.Client.PostAsJsonAsync("api/eventlog/page", new { pageSize = 10 })).Content.ReadAsStringAsync())
+				.FirstOrDefault(e => (int)e["userAction"] == (int)UserAction.AdminMessageActivated);
+		var logs = JObject.Parse(await _program.Client.GetStringAsync($"api/eventlog/{(int)entry["id"]}"))["deviceLogs"];
+		Assert.Equal([("1500151", (int)EventResult.Succeeded, ""), ("1500152", (int)EventResult.Failed, "FW version invalid")],
+			logs.Select(l => ((string)l["serialNumber"], (int)l["state"], (string)l["errorMessage"])).Order());
 		var stored = JArray.Parse(await _program.Client.GetStringAsync("api/adminmessage")).Single();
 		Assert.Equal(1, (int)stored["broadcastReport"]["items"].Single(i => (string)i["deviceDescription"] == _cb.State.Name)["state"]);
 

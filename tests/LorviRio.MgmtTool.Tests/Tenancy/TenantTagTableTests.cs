@@ -8,6 +8,7 @@ using LorviRio.MgmtTool.Dal.Enums;
 using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Shared.Enums;
 using LorviRio.MgmtTool.Tests.Support;
+using LorviRio.StandIns;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -22,10 +23,11 @@ public class TenantTagTableTests : IAsyncLifetime
 	private TestProgram _program;
 	private HttpClient _bert;
 	private int _branchId;
+	private readonly int _wsPort = TestProgram.FreePort(), _wssPort = TestProgram.FreePort();
 
 	public async Task InitializeAsync()
 	{
-		_program = await TestProgram.StartAsync();
+		_program = await TestProgram.StartAsync(new { RallaRenCommunicator = new { CBWebSocketPort = _wsPort, CBWebSocketSecurePort = _wssPort } });
 		await _program.LoginAsync();
 		_branchId = await CreateTenantAsync("Branch");
 
@@ -84,6 +86,19 @@ public class TenantTagTableTests : IAsyncLifetime
 		Assert.Equal([branchTask], (await GetAsync(_bert, "api/scheduledtask")).Select(t => (int)t["id"]));
 		Assert.Equal(["Branch"], (await GetAsync(_bert, "api/tenant")).Select(t => (string)t["name"]));
 		Assert.Contains("Branch", (await GetAsync(_program.Client, "api/tenant")).Select(t => (string)t["name"]));
+	}
+
+	[Fact]
+	public async Task DeviceMovedIntoATenantOfAnotherUserIsSeenByThatUser()
+	{
+		await using var cb = await DeviceStandIn.StartAsync(new DeviceStandInOptions { Address = "127.0.0.161", Serial = "1600161", Port = _wsPort, SecurePort = _wssPort, VZPort = 0 });
+		Assert.Equal(HttpStatusCode.Created, (await _program.Client.PostAsJsonAsync("api/device", new { address = "127.0.0.161", password = "Password" })).StatusCode);
+		Assert.Empty(await GetAsync(_bert, "api/device/list"));
+
+		// the admin's token was made before "Branch" existed
+		var moved = await _program.Client.PostAsJsonAsync("api/deviceaction/SetTenant", new { deviceIds = new[] { "1600161" }, tenantId = _branchId });
+		Assert.True((bool)JArray.Parse(await moved.Content.ReadAsStringAsync()).Single()["success"]);
+		Assert.Equal(["1600161"], (await GetAsync(_bert, "api/device/list")).Select(d => (string)d["serialNumber"]));
 	}
 
 	[Fact]

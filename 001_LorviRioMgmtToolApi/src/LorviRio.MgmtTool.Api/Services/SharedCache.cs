@@ -141,15 +141,13 @@ namespace LorviRio.MgmtTool.Api.Services
 
         private List<Device> UpdateDevices(List<string> serials, Dictionary<string, DeviceChangedModel> changedDict, IUnitOfWork unitOfWork)
         {
-            var dmRepo = unitOfWork.GetRepository<DeviceMeta>();
-
             var cacheEntries = new List<Device>();
 
-            var modifiedDevices = dmRepo.FindAll(
-                        x => serials.Contains(x.SerialNumber),
-                        true,
-                        t => t.Include(x => x.Device).Include(x => x.DeviceMetaTags).ThenInclude(x => x.Tag))
-                .Select(x => x.Device).ToList();
+            // the cache serves every user: read without the tenant filter of a request that may run this
+            var modifiedDevices = unitOfWork.GetDbSetRaw<DeviceMeta>().IgnoreQueryFilters().AsNoTracking()
+                        .Where(x => serials.Contains(x.SerialNumber))
+                        .Include(x => x.Device).Include(x => x.DeviceMetaTags).ThenInclude(x => x.Tag)
+                .ToList().Select(x => x.Device).ToList();
             //add or update devices
 
             var oldDevicesDict = GetClonedDevices(serials, DeviceReadOptions.AllProperties);

@@ -120,7 +120,8 @@ public class EventLogger : IEventLogger
             UserName = userName,
             Target = target,
             AffectedDevices = deviceIds.Length,
-            DeviceLogs = devices.Select((device, index) => new EventLogDevice
+            // each device with the index of its own id and result (the device service returns them sorted)
+            DeviceLogs = devices.Zip(devices.Select(d => Array.IndexOf(deviceIds, d.DeviceId)), (device, index) => new EventLogDevice
             {
                 SerialNumber = device.SerialNumber,
                 IpAddress = device.IpAddress,

@@ -22,6 +22,7 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing
 
         public override bool IsBusyDuringAction => false;
         public override bool IsOnlineRequired => false;
+        public override int TotalTimeoutMilliseconds => _config.WakeOnLanWaitSeconds * 1000;
 
         public WakeOnLanProcessor(
             ILogger<WakeOnLanProcessor> logger,

@@ -7,6 +7,14 @@ using LorviRio.MgmtTool.Shared.RallaRen;
 
 namespace LorviRio.StandIns;
 
+public partial class DeviceStandInOptions
+{
+	/// <summary>
+	/// The options of a VZ connected to this CB (command line: --ConnectedVZ:Serial 1000007 ...), or null
+	/// </summary>
+	public DeviceStandInOptions ConnectedVZ { get; set; }
+}
+
 public partial class DeviceStandIn
 {
 	/// <summary>

@@ -3,6 +3,7 @@
 //   further options (defaults): --Name <Model>-<Serial> --Firmware 1.60a --Build 1 --Mac 00:0B:5D:<from serial> --Port 80
 //   --SecurePort 443 --Path /xxx --VZPort 50915 --DiscoveryPort 50913 --BroadcastAddress 127.255.255.255 --RebootSeconds 5
 //   --SettingsKey <hex> (the program's settings key, for backups and restores) --Hub <ws url> --Secret <hub secret>
+//   --ConnectedVZ:<option> <value> (a CB's VZ behind it, with the options above, e.g. --ConnectedVZ:Type VZ1)
 //   (--Type CB, VZ2 or VZ1; a port 0 is not opened)
 namespace LorviRio.StandIns;
 
@@ -12,6 +13,8 @@ public partial class DeviceStandIn
 	{
 		var options = new ConfigurationBuilder().AddCommandLine(args).Build().Get<DeviceStandInOptions>() ?? new DeviceStandInOptions();
 		var device = new DeviceStandIn(options);
+		if (options.ConnectedVZ != null)
+			device.ConnectedVZ = new DeviceStandIn(options.ConnectedVZ);
 		device.Logged += Console.WriteLine;
 		await device.StartAsync();
 

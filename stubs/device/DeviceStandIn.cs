@@ -328,7 +328,7 @@ public partial class DeviceStandIn : IAsyncDisposable
 	private string DiscoveryReply()
 	{
 		var lan1 = BinaryPrimitives.ReadInt32BigEndian(IPAddress.Parse(Options.Address).GetAddressBytes());
-		return $"?{DISCOVERY_STRING}?{State.Serial}&{State.FirmwareVersion}&{State.Model}&0&ETH={State.EthernetMode}&0&{State.Name}&0&0&0&0&0&LAN1={lan1}&LAN2=0&WLAN=0";
+		return $"?{DISCOVERY_STRING}?{State.Serial}&{State.FirmwareVersion}&{State.Model}&0&ETH={State.EthernetMode}&0&{State.Name}&{(ConnectedVZ != null ? 1 : 0)}&0&0&0&0&LAN1={lan1}&LAN2=0&WLAN=0";
 	}
 
 	private async Task AnswerDiscoveryAsync(UdpClient listener, UdpClient sender, CancellationToken ct)

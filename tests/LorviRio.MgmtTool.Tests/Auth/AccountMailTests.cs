@@ -7,13 +7,15 @@ using MimeKit;
 using netDumbster.smtp;
 using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Tests.Support;
+using LorviRio.StandIns;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace LorviRio.MgmtTool.Tests.Auth;
 
 /// <summary>
-/// Account confirmation, two-factor login and password reset with Hosting.Enable2FA, the mails caught by an SMTP sink on loopback
+/// Account confirmation, two-factor login and password reset with Hosting.Enable2FA, the mails caught by an SMTP sink on loopback;
+/// the test mail through the SendGrid stand-in
 /// </summary>
 [Collection(ProgramCollection.Name)]
 public class AccountMailTests : IAsyncLifetime
@@ -107,5 +109,26 @@ public class AccountMailTests : IAsyncLifetime
 
 		Assert.Equal(HttpStatusCode.BadRequest, (await PostAsync("api/auth/login", new { userName = "anna", password = "Old-Passw0rd" })).Item1);
 		Assert.Equal(HttpStatusCode.OK, (await PostAsync("api/auth/login", new { userName = "anna", password = "New-Passw0rd" })).Item1);
+	}
+
+	[Fact]
+	public async Task TestMailGoesThroughSendGrid()
+	{
+		var root = Directory.CreateTempSubdirectory("lorvirio-sendgrid-").FullName;
+		var url = "http://127.0.0.1:" + TestProgram.FreePort();
+		await using var sendGrid = SendGridStandIn.Create(["--urls", url, "--ApiKey", "SG.test-key", "--Root", root]);
+		await sendGrid.StartAsync();
+		// the program as started with the SendGrid provider
+		await _program.DisposeAsync();
+		_program = await TestProgram.StartAsync(new { MailServer = new { ProviderType = "SendGrid", SendGridHost = url, SendGridApiKey = "SG.test-key" } });
+		await _program.LoginAsync();
+		await SetUserAsync("admin", "admin@lorvirio.test", null);
+
+		var (status, result) = await PostAsync("api/applicationsettings/trigger", new { action = 0 });
+		Assert.True(status == HttpStatusCode.OK && (bool)result["success"], result.ToString());
+		var mail = File.ReadAllText(Directory.GetFiles(root).Single());
+		Assert.Contains("To: admin@lorvirio.test\nSubject: vSolution Link Pro - Test", mail);
+		Assert.Contains("This email was sent to your account for testing purposes.", mail);
+		Directory.Delete(root, true);
 	}
 }

@@ -193,7 +193,13 @@ public class DeviceActionTests : IClassFixture<DeviceActionTests.Setup>
 		Succeeded(await RunAsync("PowerDown", new { deviceIds = Ids(all) }));
 		Assert.All(all, d => Assert.False(d.State.Power));
 
-		// in standby a device takes no power-up (the web-app wakes it by Wake-on-LAN)
+		// a VZ in standby is powered up again
+		await _s.WaitState(OperatingState.Standby, _s.VZ2, _s.VZ1);
+		Succeeded(await RunAsync("PowerUp", new { deviceIds = Ids(_s.VZ2, _s.VZ1) }));
+		Assert.All(new[] { _s.VZ2, _s.VZ1 }, d => Assert.True(d.State.Power));
+
+		// a CB powered off, once it is going off the network, takes no power-up (the web-app wakes it by Wake-on-LAN)
+		await _s.WaitState(OperatingState.OfflinePending, _s.CB);
 		Refused(await RunAsync("PowerUp", new { deviceIds = Ids(_s.CB) }), ApiResponseCode.DevicesBusy);
 
 		// switched on at the device, the CB with its screensaver on

@@ -45,8 +45,6 @@ public enum UserAction
     LogoOFF,
     ShowLogo,
     CanvasContentOFF,
-    HideScreen,
-    ShowScreen,
 
     SettingsBackup = BackupSettings,
     ChangePassword = SetPassword,
@@ -62,5 +60,7 @@ public enum UserAction
     StateScreenOff = StateTransitionScreenOff,
     StateAdminMessage = StateTransitionAdminMessage,
     StateStandby = StateTransitionStandby,
-    StateRestarting = StateTransitionRestarting
+    StateRestarting = StateTransitionRestarting,
+    HideScreen = PowerDown,
+    ShowScreen = PowerUp
 }

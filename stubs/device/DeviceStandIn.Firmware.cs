@@ -9,7 +9,10 @@
 // - Log file: generate 0xCC96 (SET starts, GET/0xCC97 tell the CBGenerateLogfileStatus), download 0xCD4D start
 //   [file type, 0, size (4)], 0xCD4E chunk [offset (4), length (2)], 0xCD4F stop; VZ2 0x444D/0x444E, 0x444A-0x444C.
 //   The file is made from the device's state and log when generated.
+// - Web UI (a CB's, downloaded by the program over the hub): 0xCD59 start, 0xCD5A chunk, 0xCD5B stop as the log file; a zip
+//   with an index.html made from the device's state.
 using System.Buffers.Binary;
+using System.IO.Compression;
 using System.Net.Http.Headers;
 using System.Security.Cryptography.Pkcs;
 using System.Text;
@@ -69,16 +72,36 @@ public partial class DeviceStandIn
 		{
 			Value(generate, () => [State.LogfileStatus], _ => GenerateLogfile());
 			Value(status, () => [State.LogfileStatus]);
-			On(start, (_, cmd) => State.Logfile == null ? Error(cmd, RallaRenErrors.WPE_NOT_EXECUTED)
-				: Reply(cmd, [cmd.Param?[0] ?? 0, 0, .. BinaryHelper.Int2Be(State.Logfile.Length)]));
-			On(chunk, (_, cmd) =>
-			{
-				var offset = (int)BinaryPrimitives.ReadUInt32BigEndian(cmd.Param);
-				var length = BinaryPrimitives.ReadUInt16BigEndian(cmd.Param.AsSpan(4));
-				return Reply(cmd, State.Logfile.AsSpan(offset, Math.Min(length, State.Logfile.Length - offset)).ToArray());
-			});
-			On(stop, (_, cmd) => Ack(cmd));
+			Download(start, chunk, stop, () => State.Logfile);
 		}
+		Download(Cmd.CB_WebUIDownloadStart, Cmd.CB_WebUIDownloadChunk, Cmd.CB_WebUIDownloadStop, WebUi);
+	}
+
+	/// <summary>
+	/// A file handed out in chunks: start [file type] -> [file type, 0, size (4)], chunk [offset (4), length (2)], stop
+	/// </summary>
+	private void Download(Cmd start, Cmd chunk, Cmd stop, Func<byte[]> file)
+	{
+		byte[] data = null;
+		On(start, (_, cmd) => (data = file()) == null ? Error(cmd, RallaRenErrors.WPE_NOT_EXECUTED)
+			: Reply(cmd, [cmd.Param?[0] ?? 0, 0, .. BinaryHelper.Int2Be(data.Length)]));
+		On(chunk, (_, cmd) =>
+		{
+			var offset = (int)BinaryPrimitives.ReadUInt32BigEndian(cmd.Param);
+			var length = BinaryPrimitives.ReadUInt16BigEndian(cmd.Param.AsSpan(4));
+			return Reply(cmd, data.AsSpan(offset, Math.Min(length, data.Length - offset)).ToArray());
+		});
+		On(stop, (_, cmd) => Ack(cmd));
+	}
+
+	private byte[] WebUi()
+	{
+		using var zip = new MemoryStream();
+		using (var archive = new ZipArchive(zip, ZipArchiveMode.Create))
+		using (var page = new StreamWriter(archive.CreateEntry("index.html").Open()))
+			page.Write($"<!DOCTYPE html><html><head><title>{State.Name}</title></head><body><h1>{State.Name}</h1>" +
+				$"<p>{State.Model} {State.Serial}, firmware {State.FirmwareVersion} ({State.BuildNumber})</p></body></html>");
+		return zip.ToArray();
 	}
 
 	private RallaRenCommand StartUpload(RallaRenCommand cmd)

@@ -146,6 +146,20 @@ public class HubTests(HubTests.Hub hub) : IClassFixture<HubTests.Hub>
 		await WaitUntil(() => UiEvent("OnDeviceStateUpdated", device, s => s.GetProperty("connectionState").GetInt32() == (int)ConnectionState.Offline));
 	}
 
+	[Fact]
+	public async Task RebootedDeviceIsOnlineAndIdleOnceItCalledInAnew()
+	{
+		await using var device = await hub.CallInAsync(116, hub.Secret);
+		await WaitUntilOnline(device);
+		var reboot = await hub.Program.Client.PostAsJsonAsync("api/deviceaction/Reboot", new { deviceIds = new[] { device.State.Serial } });
+		Assert.Equal(HttpStatusCode.OK, reboot.StatusCode);
+		Assert.True(Logged(device, " reboot"));
+		await WaitUntil(async () => (await hub.GetStatesAsync(device)) is var states
+			&& (states["connectionState"].Value<int>(), states["operatingState"].Value<int>()) == ((int)ConnectionState.Online, (int)OperatingState.Idle));
+		lock (device.State.Log)
+			Assert.Equal(2, device.State.Log.Count(l => l.Contains("hub login accepted")));
+	}
+
 	private Task WaitUntilOnline(DeviceStandIn device) =>
 		WaitUntil(async () => (await hub.GetStatesAsync(device))?["connectionState"].Value<int>() == (int)ConnectionState.Online);
 

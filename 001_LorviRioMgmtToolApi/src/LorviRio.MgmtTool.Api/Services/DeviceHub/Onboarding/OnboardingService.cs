@@ -19,13 +19,14 @@ public class OnboardingService : MtBaseService, IOnboardingService
   private readonly IDeviceRegistrationManager _registrationManager;
   private readonly IDeviceService _deviceService;
   private readonly IDeviceTypeService _deviceTypeService;
+  private readonly IDeviceStateService _deviceStateService;
   private readonly IServiceScopeFactory _scopeFactory;
   private readonly Commands _cmds;
   private readonly IOptionsMonitor<DeviceManagementConfig> _config;
 
   public OnboardingService(ILogger<OnboardingService> logger, IWebSocketConnectionManager connectionManager,
     IDeviceRegistrationManager registrationManager, IDeviceService deviceService, IDeviceTypeService deviceTypeService,
-    IServiceScopeFactory scopeFactory, Commands cmds, IOptionsMonitor<DeviceManagementConfig> config) : base(logger)
+    IServiceScopeFactory scopeFactory, Commands cmds, IOptionsMonitor<DeviceManagementConfig> config, IDeviceStateService deviceStateService) : base(logger)
   {
     _connectionManager = connectionManager;
     _registrationManager = registrationManager;
@@ -34,6 +35,7 @@ public class OnboardingService : MtBaseService, IOnboardingService
     _scopeFactory = scopeFactory;
     _cmds = cmds;
     _config = config;
+    _deviceStateService = deviceStateService;
   }
 
   public async Task<bool> EnsureDeviceOnboarded(string serialNumber, string macAddress)
@@ -54,14 +56,16 @@ public class OnboardingService : MtBaseService, IOnboardingService
     _connectionManager.UpdateOnboardingState(socketId, OnboardingState.Onboarding);
     try
     {
-      var onboarded = _deviceService.GetUnfiltered(serialNumber, DeviceReadOptions.Flat) != null
-        ? await UpdateDevice(serialNumber)
-        : await CreateDevice(serialNumber, registration);
+      // a device the program knows keeps its meta; what it is, its version and name are read at each login
+      var onboarded = await ReadDevice(serialNumber, _deviceService.GetUnfiltered(serialNumber, DeviceReadOptions.Flat) == null ? registration : null);
 
       _connectionManager.UpdateOnboardingState(socketId, onboarded ? OnboardingState.Onboarded : OnboardingState.Pending);
       if (onboarded)
       {
         _logger.LogInformation("/S={serial}/SC={socketId} Device onboarded", serialNumber, socketId);
+        // its states, read and evaluated as the discovery poll does for a device it found (e.g. back from a restart)
+        using (var cts = new CancellationTokenSource(_config.CurrentValue.CommunicationTimeout))
+          await _deviceStateService.UpdateCBDeviceStates(cts.Token, _deviceService.GetUnfiltered(serialNumber));
         var device = _deviceService.GetUnfiltered(serialNumber);
         var changedList = new Dictionary<string, DeviceChangedModel>
         {
@@ -81,13 +85,8 @@ public class OnboardingService : MtBaseService, IOnboardingService
     }
   }
 
-  private async Task<bool> UpdateDevice(string serialNumber)
-  {
-    await _deviceService.UpdateFlatDeviceAsync(serialNumber, d => d.IsMgmtHubDevice = true);
-    return true;
-  }
-
-  private async Task<bool> CreateDevice(string serialNumber, DeviceRegistrationInfo registration)
+  /// <param name="registration">The registration of a device to add, null for a device the program knows</param>
+  private async Task<bool> ReadDevice(string serialNumber, DeviceRegistrationInfo registration)
   {
     // read what the device is, over its hub connection
     var hubDevice = new Device
@@ -113,22 +112,25 @@ public class OnboardingService : MtBaseService, IOnboardingService
     }
 
     var ipResult = await _cmds.GetCBIpAddress(cts.Token, hubDevice);
+    var nameResult = await _cmds.GetCBBoxname(cts.Token, hubDevice);
 
     using var scope = _scopeFactory.CreateScope();
     // the tags stay those the registration gave the device's meta (the registration info in memory holds none)
-    var deviceMeta = scope.ServiceProvider.GetRequiredService<IDeviceMetaService>()
+    var deviceMeta = registration == null ? null : scope.ServiceProvider.GetRequiredService<IDeviceMetaService>()
       .GetOrCreateMetaData(serialNumber, registration.TenantId, null, true);
 
     await _deviceService.UpdateFlatDeviceAsync(serialNumber, d =>
     {
       d.SerialNumber = serialNumber;
-      d.DeviceMeta = deviceMeta;
+      if (deviceMeta != null)
+        d.DeviceMeta = deviceMeta;
       d.DeviceType = deviceType;
       d.DeviceTypeId = deviceType.Id;
       d.FWVersion = version.Version;
       d.BuildNumber = version.Buildnumber;
       d.IsRaucSupported = version.Rauc_supported;
-      d.Address = ipResult.CommResult == CommResults.OK ? ipResult.Value?.ToString() : null;
+      d.Address = ipResult.CommResult == CommResults.OK ? ipResult.Value?.ToString() : d.Address;
+      d.Description = nameResult.CommResult == CommResults.OK ? nameResult.Value : d.Description;
       d.IsMgmtHubDevice = true;
     });
 

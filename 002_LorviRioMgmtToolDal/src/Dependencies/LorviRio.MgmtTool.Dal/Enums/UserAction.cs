@@ -45,6 +45,8 @@ public enum UserAction
     LogoOFF,
     ShowLogo,
     CanvasContentOFF,
+    HideScreen,
+    ShowScreen,
 
     SettingsBackup = BackupSettings,
     ChangePassword = SetPassword,
@@ -60,7 +62,5 @@ public enum UserAction
     StateScreenOff = StateTransitionScreenOff,
     StateAdminMessage = StateTransitionAdminMessage,
     StateStandby = StateTransitionStandby,
-    StateRestarting = StateTransitionRestarting,
-    HideScreen = PowerDown,
-    ShowScreen = PowerUp
+    StateRestarting = StateTransitionRestarting
 }

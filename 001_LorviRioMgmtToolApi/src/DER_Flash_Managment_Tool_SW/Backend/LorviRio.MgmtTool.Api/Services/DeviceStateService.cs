@@ -316,8 +316,8 @@ public class DeviceStateService : MtBaseService, IDeviceStateService
             case UserAction.LogoON:
             case UserAction.LogoOFF:
                 return device.CurrentStates.ConnectionState == ConnectionState.Established;
-            case UserAction.HideScreen:
-            case UserAction.ShowScreen:
+            case UserAction.PowerDown:
+            case UserAction.PowerUp:
                 return true;
             default:
                 return false;
@@ -326,7 +326,7 @@ public class DeviceStateService : MtBaseService, IDeviceStateService
 
     public bool IsUserActionPermitted(Device device, UserAction action, bool forceExecution)
     {
-        if (action is UserAction.HideScreen or UserAction.ShowScreen)
+        if (action is UserAction.PowerDown or UserAction.PowerUp)
             return true;
 
         return device.CurrentStates.ConnectionState == ConnectionState.Established;

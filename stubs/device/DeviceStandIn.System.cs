@@ -23,7 +23,15 @@ public partial class DeviceStandIn
 		// the serial number needs no login: the program checks the address of a device calling home with it
 		Value(Cmd.CB_Serialnumber, SerialBytes, auth: false);
 		Value(Cmd.CB_Model, () => Ascii(State.Model));
-		Value(Cmd.CB_BoxName, () => Ascii(State.Name), p => Rename(Encoding.ASCII.GetString(p)));
+		// a CB restarts after a new box name (the program waits for it to go off and come back)
+		On(Cmd.CB_BoxName, (session, cmd) =>
+		{
+			if (!cmd.IsSetCommand)
+				return Reply(cmd, Ascii(State.Name));
+			Rename(Encoding.ASCII.GetString(cmd.Param ?? []));
+			session.AfterReply = RebootAsync;
+			return Ack(cmd);
+		});
 		Value(Cmd.CB_Power, () => [(byte)(State.Power ? 1 : 0)], p => SetScreensaver(p[0] == (byte)CBPower.On ? 0 : 1));
 		Value(Cmd.CB_PowerDownMode, () => [State.PowerDownMode]);
 		Value(Cmd.CB_ScreensaverState, () => [State.Screensaver], p => SetScreensaver(p[0]));

@@ -4,7 +4,8 @@
 // - the command protocol: CB and VZ2 as websocket server (ws on Port, wss with a self-signed certificate on SecurePort, at Path:
 //   the program's RallaRenCommunicator:CBWebSocket* settings), VZ1 over TCP on VZPort (RallaRenCommunicator:VZPort);
 // - it asks for the password (commands before a login are answered AuthRequired) and answers from the state it keeps (State);
-// - reboot: it closes its listeners for RebootSeconds, then answers again with its state kept.
+// - reboot (on CB_SystemReboot, and a CB after a new box name): it closes its listeners for RebootSeconds, then answers again
+//   with its state kept.
 // This file is the core: options, state, listeners, framing, login check, the table of command handlers, replies, reboot.
 // A feature goes into a file of its own, DeviceStandIn.<Feature>.cs: a method there marked [Feature] registers the feature's
 // handlers with On(command, handler) or Value(command, get, set); the constructor calls every [Feature] method. State the

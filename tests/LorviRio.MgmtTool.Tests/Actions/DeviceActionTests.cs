@@ -212,7 +212,7 @@ public class DeviceActionTests : IClassFixture<DeviceActionTests.Setup>
 	}
 
 	/// <summary>
-	/// A CB renamed goes on to wait for its restart (the stand-in does not restart), so it has a device of its own
+	/// A CB renamed restarts (the program takes it as restarting until it has gone off), so it has a device of its own
 	/// </summary>
 	[Fact]
 	public async Task Renames()

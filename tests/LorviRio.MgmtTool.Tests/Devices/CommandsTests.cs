@@ -111,6 +111,9 @@ public class CommandsTests : IClassFixture<CommandsTests.Devices>
 	public async Task Renames()
 	{
 		Assert.Equal(CommResults.Success, await _cmds.SetCBBoxname(_ct, Device(_cb), "Room 1"));
+		// a CB restarts after a new box name
+		await WaitUntil(() => !_cb.Online);
+		await WaitUntil(() => _cb.Online);
 		Assert.Equal("Room 1", (await _cmds.GetCBBoxname(_ct, Device(_cb))).Value);
 		Assert.Equal(CommResults.Success, await _cmds.SetVZ2Description(_ct, Device(_vz2), "Room 2"));
 		Assert.Equal(CommResults.Success, await _cmds.SetVZDescription(_ct, Device(_vz1), "Room 3"));

@@ -1,6 +1,10 @@
 // Stand-in for a RallaRen device: login, identity (firmware version, build, serial, model, MAC), name, power, screensaver,
 // region and reboot, for the three families: CB (codes 0xCBxx-0xCDxx), VZ2 (0x40xx-0x44xx, and the VZ1 power code) and
-// VZ1 (codes below 256). See DeviceStandIn.cs.
+// VZ1 (codes below 256). A CB powered off in a power-down mode other than power saving goes off the network as at a reboot;
+// a Wake-on-LAN magic packet (6 x 0xFF, 16 x the MAC) with one of its MACs on <BroadcastAddress, or Address>:<WakeOnLanPort>
+// powers it on again. See DeviceStandIn.cs.
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -9,8 +13,15 @@ using LorviRio.MgmtTool.Shared.RallaRen;
 
 namespace LorviRio.StandIns;
 
+public partial class DeviceStandInOptions
+{
+	public int WakeOnLanPort { get; set; } = 9;
+}
+
 public partial class DeviceStandIn
 {
+	private UdpClient _wakeOnLan;
+
 	[Feature]
 	private void RegisterSystem()
 	{
@@ -71,6 +82,13 @@ public partial class DeviceStandIn
 		Value(Cmd.VZ_Description, () => Ascii(State.Name), p => Rename(Encoding.ASCII.GetString(p)));
 		Value(Cmd.VZ_Power, () => [(byte)(State.Power ? 1 : 0)], p => SetPower(p[0]));
 		Value(Cmd.VZ_PowerDownMode, () => [State.PowerDownMode]);
+
+		// started again otherwise (e.g. switched on at the device), it no longer waits for the magic packet
+		Started += () =>
+		{
+			_wakeOnLan?.Dispose();
+			_wakeOnLan = null;
+		};
 	}
 
 	private RallaRenCommand Login(Session session, RallaRenCommand cmd, bool passwordMatches)
@@ -138,5 +156,43 @@ public partial class DeviceStandIn
 		State.Screensaver = (byte)state;
 		State.Power = state != (byte)CBScreensaverState.Standby;
 		AddLog($"power {(State.Power ? "on" : "off")}, screensaver {state}");
+		if (Options.Type == DeviceFamily.CB && !State.Power && State.PowerDownMode != (byte)CBPowerDownMode.PowerSaving)
+			_ = Task.Run(async () =>
+			{
+				// once the reply has left
+				await Task.Delay(200);
+				await GoOffUntilWokenAsync();
+			});
+	}
+
+	/// <summary>
+	/// Closes its listeners (as a reboot does) and waits for a magic packet with one of its MACs, then powers on and starts again
+	/// </summary>
+	private async Task GoOffUntilWokenAsync()
+	{
+		if (State.Power || !Online)
+			return;
+		var wol = new UdpClient();
+		wol.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+		var address = string.IsNullOrEmpty(Options.BroadcastAddress) ? Options.Address : Options.BroadcastAddress;
+		wol.Client.Bind(new IPEndPoint(IPAddress.Parse(address), Options.WakeOnLanPort));
+		_wakeOnLan = wol;
+		await StopAsync();
+		AddLog($"off the network, Wake-on-LAN on {address}:{Options.WakeOnLanPort}");
+		var packets = new[] { State.Mac, State.Mac2, State.MacWlan }
+			.Select(mac => "FFFFFFFFFFFF" + string.Concat(Enumerable.Repeat(mac.Replace(":", "").ToUpperInvariant(), 16))).ToList();
+		try
+		{
+			string packet;
+			do packet = Convert.ToHexString((await wol.ReceiveAsync()).Buffer);
+			while (!packets.Contains(packet));
+		}
+		catch (Exception e) when (e is ObjectDisposedException or SocketException)
+		{
+			return;
+		}
+		AddLog("woken by Wake-on-LAN");
+		SetScreensaver((byte)CBScreensaverState.Off);
+		await StartAsync();
 	}
 }

@@ -5,7 +5,9 @@
 //   the program's RallaRenCommunicator:CBWebSocket* settings), VZ1 over TCP on VZPort (RallaRenCommunicator:VZPort);
 // - it asks for the password (commands before a login are answered AuthRequired) and answers from the state it keeps (State);
 // - reboot (on CB_SystemReboot, and a CB after a new box name): it closes its listeners for RebootSeconds, then answers again
-//   with its state kept.
+//   with its state kept;
+// - power off (a CB in a power-down mode other than power saving): it goes off the network as at a reboot until a Wake-on-LAN
+//   magic packet with one of its MACs reaches it on WakeOnLanPort (DeviceStandIn.System.cs).
 // This file is the core: options, state, listeners, framing, login check, the table of command handlers, replies, reboot.
 // A feature goes into a file of its own, DeviceStandIn.<Feature>.cs: a method there marked [Feature] registers the feature's
 // handlers with On(command, handler) or Value(command, get, set); the constructor calls every [Feature] method. State the
@@ -289,6 +291,7 @@ public partial class DeviceStandIn : IAsyncDisposable
 	public async ValueTask DisposeAsync()
 	{
 		_disposed = true;
+		_wakeOnLan?.Dispose();
 		await StopAsync();
 	}
 

@@ -198,13 +198,15 @@ public class DeviceActionTests : IClassFixture<DeviceActionTests.Setup>
 		Succeeded(await RunAsync("PowerUp", new { deviceIds = Ids(_s.VZ2, _s.VZ1) }));
 		Assert.All(new[] { _s.VZ2, _s.VZ1 }, d => Assert.True(d.State.Power));
 
-		// a CB powered off, once it is going off the network, takes no power-up (the web-app wakes it by Wake-on-LAN)
-		await _s.WaitState(OperatingState.OfflinePending, _s.CB);
-		Refused(await RunAsync("PowerUp", new { deviceIds = Ids(_s.CB) }), ApiResponseCode.DevicesBusy);
+		// a CB powered off goes off the network and takes no power-up (the web-app wakes it by Wake-on-LAN)
+		for (var i = 0; i < 300 && _s.Device(_s.CB).CurrentStates.ConnectionState != ConnectionState.Offline; i++)
+			await Task.Delay(100);
+		Refused(await RunAsync("PowerUp", new { deviceIds = Ids(_s.CB) }), ApiResponseCode.DeviceNotReachable);
 
-		// switched on at the device, the CB with its screensaver on
+		// switched on at the device (the CB back on the network), the CB with its screensaver on
 		foreach (var device in all)
 			device.State.Power = true;
+		await _s.CB.StartAsync();
 		_s.CB.State.Screensaver = (byte)CBScreensaverState.Screensaver;
 		await _s.WaitState(OperatingState.Online, all);
 		Succeeded(await RunAsync("PowerUp", new { deviceIds = Ids(all) }));

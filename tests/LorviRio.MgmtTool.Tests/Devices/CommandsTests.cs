@@ -124,6 +124,8 @@ public class CommandsTests : IClassFixture<CommandsTests.Devices>
 	public async Task PowersOffAndOn()
 	{
 		var cb = Device(_cb);
+		// in power saving a CB powered off stays on the network
+		_cb.State.PowerDownMode = (byte)CBPowerDownMode.PowerSaving;
 		Assert.Equal(CommResults.Success, await _cmds.SetCBPower(_ct, cb, CBPower.Off));
 		Assert.Equal(CBPower.Off, (await _cmds.GetCBPower(_ct, cb)).Value);
 		Assert.Equal(CommResults.Success, await _cmds.SetCBPower(_ct, cb, CBPower.On));

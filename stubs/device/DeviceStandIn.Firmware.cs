@@ -1,6 +1,8 @@
 // Stand-in for a RallaRen device: firmware update and log file. See DeviceStandIn.cs.
 // - CB push: start 0xCB2F (size), data 0xCB30, stop 0xCB31, state 0xCB2E [CBFWUpdateState, progress];
 //   VZ2 push: 16392-16394, state 0x401D [VZ2FWUpdateState], progress 0x401E.
+// - VZ1 push: start 177 (size), data 178, stop 179; downgrade 180 (allows an older image); erase flash 176: a SET programs the
+//   image, a GET answers the time left in percent (above 0 from the SET until the programming is done).
 // - CB download: 0xCD56 with a URL; the device fetches the file over HTTP in ranges; state 0xCD67
 //   [source status, version length, version, CBRaucFWUpdateState, progress].
 // An image is checked as the device would: a .wgz by its header (magic "WGZ1", FWType, FWGroup, then version and build as
@@ -38,6 +40,8 @@ public partial class DeviceStandIn
 {
 	private MemoryStream _upload;
 	private uint _uploadSize;
+	private byte[] _image;
+	private bool _downgrade;
 
 	[Feature]
 	private void RegisterFirmware()
@@ -60,6 +64,13 @@ public partial class DeviceStandIn
 		On(Cmd.VZ2_FWUpdateEnd, (_, cmd) => StopUpload(cmd));
 		Value(Cmd.VZ2_FWUpdateStatus, () => [State.FWUpdateState]);
 		Value(Cmd.VZ2_FWUpdateProgress, () => [State.FWUpdateProgress]);
+
+		On(Cmd.VZ_FWUploadDataStart, (_, cmd) => StartUpload(cmd));
+		On(Cmd.VZ_FWUploadData, (_, cmd) => AddUploadData(cmd));
+		On(Cmd.VZ_FWUploadDataStop, (_, cmd) => StopUpload(cmd, false));
+		Value(Cmd.VZ_FWDowngrade, null, _ => _downgrade = true);
+		On(Cmd.VZ_FWUploadEraseFlash, (_, cmd) => cmd.IsSetCommand ? EraseFlash(cmd)
+			: Reply(cmd, [(byte)(State.FWUpdateState == (byte)CBFWUpdateState.Updating ? 100 - State.FWUpdateProgress : 0)]));
 
 		foreach (var (generate, status, start, chunk, stop) in new[]
 		{
@@ -99,7 +110,10 @@ public partial class DeviceStandIn
 		return Ack(cmd);
 	}
 
-	private RallaRenCommand StopUpload(RallaRenCommand cmd)
+	/// <summary>
+	/// The upload's end: the image is programmed now or (install false, VZ1) kept for the erase flash command
+	/// </summary>
+	private RallaRenCommand StopUpload(RallaRenCommand cmd, bool install = true)
 	{
 		if (_upload == null)
 			return Error(cmd, RallaRenErrors.WPE_NOT_EXECUTED);
@@ -110,8 +124,24 @@ public partial class DeviceStandIn
 			State.FWUpdateState = (byte)CBFWUpdateState.Failed;
 			AddLog($"firmware upload incomplete ({image.Length} of {_uploadSize} bytes)");
 		}
-		else
+		else if (install)
 			_ = Task.Run(() => InstallAsync(image, false));
+		else
+			_image = image;
+		return Ack(cmd);
+	}
+
+	/// <summary>
+	/// VZ1: programs the uploaded image, an older version only after the downgrade command; refused without a valid image
+	/// </summary>
+	private RallaRenCommand EraseFlash(RallaRenCommand cmd)
+	{
+		var (image, downgrade) = (_image, _downgrade);
+		(_image, _downgrade) = (null, false);
+		if (image == null || ReadImageVersion(image) is not { } version || string.CompareOrdinal(version.Version, State.FirmwareVersion) < 0 && !downgrade)
+			return Error(cmd, RallaRenErrors.WPE_NOT_EXECUTED);
+		// runs here up to its first wait: the time left is above 0 when the SET is answered
+		_ = InstallAsync(image, false);
 		return Ack(cmd);
 	}
 

@@ -1,5 +1,7 @@
-// Stand-in for a RallaRen device: a VZ connected to a CB (the CB passes the websocket at /vz on to it, no login asked), the VZ's IP address,
-// and calling home (PUT api/registration/hello with the discovery reply, from the device's own address). See DeviceStandIn.cs.
+// Stand-in for a RallaRen device: a VZ connected to a CB (the CB passes the websocket at /vz on to it, no login asked), the VZ's IP address
+// (VZ1 113, VZ2 0x4301: 4 bytes), the CB's state of its VZ (0xCB68 [CBVZState, CBVZMode, RC features (8), address (4), power, auto focus,
+// freeze]: state and mode Standby while the VZ reboots), and calling home (PUT api/registration/hello with the discovery reply, from the
+// device's own address). See DeviceStandIn.cs.
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -26,6 +28,10 @@ public partial class DeviceStandIn
 	private void RegisterHome()
 	{
 		Value(Cmd.VZ_IPAddress, () => IPAddress.Parse(Options.Address).GetAddressBytes());
+		Value(Cmd.VZ2_LAN0_IP, () => IPAddress.Parse(Options.Address).GetAddressBytes());
+		Value(Cmd.CB_VisualizerState, () => ConnectedVZ is not { } vz ? new byte[17] : [
+			(byte)(vz.Rebooting ? CBVZState.Standby : CBVZState.ConnectedWithFullSupport), (byte)(vz.Rebooting ? CBVZMode.Standby : CBVZMode.ConnectedWithFullSupport),
+			.. new byte[8], .. IPAddress.Parse(vz.Options.Address).GetAddressBytes(), (byte)(vz.State.Power ? 1 : 0), 0, 0]);
 	}
 
 	/// <summary>

@@ -46,6 +46,7 @@ public partial class DeviceStandIn
 		Value(Cmd.VZ2_BuildNumber, () => Ascii(State.BuildNumber));
 		Value(Cmd.VZ2_SerialNumber, SerialBytes, auth: false);
 		Value(Cmd.VZ2_Description, () => Ascii(State.Name), p => Rename(Encoding.ASCII.GetString(p)));
+		Value(Cmd.VZ2_DisplayName, () => Ascii(State.Name));
 		Value(Cmd.VZ2_LAN0_MAC, () => Ascii(State.Mac));
 		Value(Cmd.VZ2_LAN1_MAC, () => Ascii(State.Mac2));
 		Value(Cmd.VZ2_PowerOff, null, p => SetPower(p[0]));

@@ -4,7 +4,8 @@
 // - the command protocol: CB and VZ2 as websocket server (ws on Port, wss with a self-signed certificate on SecurePort, at Path:
 //   the program's RallaRenCommunicator:CBWebSocket* settings), VZ1 over TCP on VZPort (RallaRenCommunicator:VZPort);
 // - it asks for the password (commands before a login are answered AuthRequired) and answers from the state it keeps (State);
-// - reboot: it closes its listeners for RebootSeconds, then answers again with its state kept.
+// - reboot: it closes its listeners for RebootSeconds, then answers again with its state kept (a VZ behind a CB: its
+//   connections close and the CB does not reach it meanwhile).
 // This file is the core: options, state, listeners, framing, login check, the table of command handlers, replies, reboot.
 // A feature goes into a file of its own, DeviceStandIn.<Feature>.cs: a method there marked [Feature] registers the feature's
 // handlers with On(command, handler) or Value(command, get, set); the constructor calls every [Feature] method. State the
@@ -142,6 +143,7 @@ public partial class DeviceStandIn : IAsyncDisposable
 	public DeviceStandInOptions Options { get; }
 	public DeviceState State { get; }
 	public bool Online => _cts != null;
+	public bool Rebooting { get; private set; }
 
 	/// <summary>
 	/// The commands received (the last 1000), in order: what the program sent
@@ -231,7 +233,7 @@ public partial class DeviceStandIn : IAsyncDisposable
 			_web.Run(async context =>
 			{
 				// a VZ connected to a CB is reached at /vz (DeviceStandIn.Home.cs)
-				var vz = context.Request.Path == "/vz" && ConnectedVZ != null;
+				var vz = context.Request.Path == "/vz" && ConnectedVZ is { Rebooting: false };
 				if (!context.WebSockets.IsWebSocketRequest || context.Request.Path != Options.Path && !vz)
 				{
 					context.Response.StatusCode = StatusCodes.Status404NotFound;
@@ -253,12 +255,12 @@ public partial class DeviceStandIn : IAsyncDisposable
 	/// </summary>
 	public async Task StopAsync()
 	{
+		foreach (var session in _sessions.Keys)
+			session.Close();
 		if (_cts == null)
 			return;
 		_cts.Cancel();
 		_cts = null;
-		foreach (var session in _sessions.Keys)
-			session.Close();
 		foreach (var udp in _udp)
 			udp.Dispose();
 		_udp.Clear();
@@ -274,14 +276,17 @@ public partial class DeviceStandIn : IAsyncDisposable
 	}
 
 	/// <summary>
-	/// Goes away for RebootSeconds and comes back with its state
+	/// Goes away for RebootSeconds and comes back with its state (a VZ behind a CB, not started itself: Rebooting meanwhile)
 	/// </summary>
 	public async Task RebootAsync()
 	{
 		AddLog("reboot");
+		var started = Online;
+		Rebooting = true;
 		await StopAsync();
 		await Task.Delay(TimeSpan.FromSeconds(Options.RebootSeconds));
-		if (!_disposed)
+		Rebooting = false;
+		if (!_disposed && started)
 			await StartAsync();
 	}
 

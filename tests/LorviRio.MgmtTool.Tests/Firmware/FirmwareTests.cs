@@ -31,8 +31,8 @@ public class FirmwareTests : IClassFixture<FirmwareTests.Setup>
 	public FirmwareTests(Setup setup) => _s = setup;
 
 	/// <summary>
-	/// The program with three devices (CB for the push, CB for the download, VZ2), the server offering a CB1 wgz (1.62a) and a
-	/// cb1 raucb (1.63a) and an update info (9.9.0), and a web-app hub connection that keeps what was pushed
+	/// The program with four devices (CB for the push, CB for the download, VZ2, CB with a VZ1 behind it), the server offering a
+	/// CB1 wgz (1.62a) and a cb1 raucb (1.63a) and an update info (9.9.0), and a web-app hub connection that keeps what was pushed
 	/// </summary>
 	public class Setup : IAsyncLifetime
 	{
@@ -40,6 +40,7 @@ public class FirmwareTests : IClassFixture<FirmwareTests.Setup>
 		public DeviceStandIn CbPush { get; private set; }
 		public DeviceStandIn CbDownload { get; private set; }
 		public DeviceStandIn VZ2 { get; private set; }
+		public DeviceStandIn CbWithVZ { get; private set; }
 		public string ServerUrl { get; private set; }
 		public string Root { get; } = Directory.CreateTempSubdirectory("lorvirio-fw-server").FullName;
 		public ConcurrentQueue<JObject> States { get; } = new();
@@ -79,6 +80,8 @@ public class FirmwareTests : IClassFixture<FirmwareTests.Setup>
 			CbPush = await Start("127.0.0.171", DeviceFamily.CB, "1700171", "CB1", "1.60a");
 			CbDownload = await Start("127.0.0.172", DeviceFamily.CB, "1700172", "CB1", "1.60a");
 			VZ2 = await Start("127.0.0.173", DeviceFamily.VZ2, "1700173", "VZ2-UHD", "1.52a");
+			CbWithVZ = await Start("127.0.0.174", DeviceFamily.CB, "1700174", "CB1", "1.60a");
+			CbWithVZ.ConnectedVZ = new DeviceStandIn(new DeviceStandInOptions { Address = "127.0.0.175", Type = DeviceFamily.VZ1, Serial = "1700175", Model = "VZ-C6", Firmware = "1.20a", RebootSeconds = 3 });
 			Program = await TestProgram.StartAsync(new
 			{
 				RallaRenCommunicator = new { CBWebSocketPort = wsPort, CBWebSocketSecurePort = wssPort },
@@ -89,12 +92,12 @@ public class FirmwareTests : IClassFixture<FirmwareTests.Setup>
 				Maintenance = new { UpdateInfoURL = ServerUrl + "/UpdateInfo.xml", UpdateCheckFrequency = 1 }
 			});
 			var token = await Program.LoginAsync();
-			foreach (var device in new[] { CbPush, CbDownload, VZ2 })
+			foreach (var device in new[] { CbPush, CbDownload, VZ2, CbWithVZ })
 			{
 				var added = await Program.Client.PostAsJsonAsync("api/device", new { address = device.Options.Address, password = "Password" });
 				Assert.True(added.StatusCode == HttpStatusCode.Created, await added.Content.ReadAsStringAsync());
 			}
-			foreach (var device in new[] { CbPush, CbDownload, VZ2 })
+			foreach (var device in new[] { CbPush, CbDownload, VZ2, CbWithVZ })
 				await WaitUntil(async () => IsOnline(await DeviceAsync(Program.Client, device)));
 			Hub = new HubConnectionBuilder().WithUrl(Program.Url + "/signalr/devicedata", o => o.AccessTokenProvider = () => Task.FromResult(token)).Build();
 			Hub.On<JsonElement>("OnDeviceStateUpdated", states => { foreach (var state in JArray.Parse(states.GetRawText())) States.Enqueue((JObject)state); });
@@ -108,7 +111,7 @@ public class FirmwareTests : IClassFixture<FirmwareTests.Setup>
 				await Hub.DisposeAsync();
 			if (Program != null)
 				await Program.DisposeAsync();
-			foreach (var device in new[] { CbPush, CbDownload, VZ2 }.Where(d => d != null))
+			foreach (var device in new[] { CbPush, CbDownload, VZ2, CbWithVZ }.Where(d => d != null))
 				await device.DisposeAsync();
 			if (_server != null)
 				await _server.DisposeAsync();
@@ -261,6 +264,18 @@ public class FirmwareTests : IClassFixture<FirmwareTests.Setup>
 
 	[Fact]
 	public Task UpdatesAVZ2() => UpdatesAsync(_s.VZ2, FirmwareFiles.Wgz(38, 0, "1.54a", deviceTypes: "VZ2-UHD"), "VZ2UHD_V1.54a.wgz", "1.54a");
+
+	[Fact]
+	public async Task UpdatesAVZBehindACB()
+	{
+		Assert.True((await UploadAsync(FirmwareFiles.Wgz(19, 0, "1.21a", deviceTypes: "VZ-C6"), "VZC6_V1.21a.wgz")).IsSuccessStatusCode);
+		var cbId = await DeviceIdAsync(_s.CbWithVZ);
+		var vz = JsonDocument.Parse(await Client.GetStringAsync($"api/device/{cbId}/connected")).RootElement;
+		var results = await RunActionAsync("UpdateFirmwareConnectedDevice", new[] { new { deviceIds = new[] { cbId }, firmwareVersion = new { version = "1.21a" }, connectedDevice = vz } });
+		Assert.True((bool)results.Single()["success"], results.ToString());
+		await WaitUntil(async () => await Client.GetAsync($"api/device/{cbId}/connected") is { IsSuccessStatusCode: true } connected
+			&& (string)JObject.Parse(await connected.Content.ReadAsStringAsync())["fwVersion"] == "1.21a");
+	}
 
 	[Fact]
 	public async Task GeneratesAndServesADeviceLogFile()

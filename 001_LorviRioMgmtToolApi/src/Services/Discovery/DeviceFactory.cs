@@ -174,6 +174,7 @@ public class DeviceFactory : MtBaseService, IDeviceFactory
             d.EthernetMode = device.EthernetMode;
             d.Description = device.Description;
             d.VZConnected = device.VZConnected;
+            d.VZConnectionState = device.VZConnectionState;
             d.PresentationMode = device.PresentationMode;
             d.MirroringOn = device.MirroringOn;
             

@@ -5,7 +5,7 @@
 //   the program's RallaRenCommunicator:CBWebSocket* settings), VZ1 over TCP on VZPort (RallaRenCommunicator:VZPort);
 // - it asks for the password (commands before a login are answered AuthRequired) and answers from the state it keeps (State);
 // - reboot (on CB_SystemReboot, and a CB after a new box name): it closes its listeners for RebootSeconds, then answers again
-//   with its state kept;
+//   with its state kept (a VZ behind a CB: its connections close and the CB does not reach it meanwhile);
 // - power off (a CB in a power-down mode other than power saving): it goes off the network as at a reboot until a Wake-on-LAN
 //   magic packet with one of its MACs reaches it on WakeOnLanPort (DeviceStandIn.System.cs).
 // This file is the core: options, state, listeners, framing, login check, the table of command handlers, replies, reboot.
@@ -145,6 +145,7 @@ public partial class DeviceStandIn : IAsyncDisposable
 	public DeviceStandInOptions Options { get; }
 	public DeviceState State { get; }
 	public bool Online => _cts != null;
+	public bool Rebooting { get; private set; }
 
 	/// <summary>
 	/// The commands received (the last 1000), in order: what the program sent
@@ -234,7 +235,7 @@ public partial class DeviceStandIn : IAsyncDisposable
 			_web.Run(async context =>
 			{
 				// a VZ connected to a CB is reached at /vz (DeviceStandIn.Home.cs)
-				var vz = context.Request.Path == "/vz" && ConnectedVZ != null;
+				var vz = context.Request.Path == "/vz" && ConnectedVZ is { Rebooting: false };
 				if (!context.WebSockets.IsWebSocketRequest || context.Request.Path != Options.Path && !vz)
 				{
 					context.Response.StatusCode = StatusCodes.Status404NotFound;
@@ -256,12 +257,12 @@ public partial class DeviceStandIn : IAsyncDisposable
 	/// </summary>
 	public async Task StopAsync()
 	{
+		foreach (var session in _sessions.Keys)
+			session.Close();
 		if (_cts == null)
 			return;
 		_cts.Cancel();
 		_cts = null;
-		foreach (var session in _sessions.Keys)
-			session.Close();
 		foreach (var udp in _udp)
 			udp.Dispose();
 		_udp.Clear();
@@ -277,14 +278,17 @@ public partial class DeviceStandIn : IAsyncDisposable
 	}
 
 	/// <summary>
-	/// Goes away for RebootSeconds and comes back with its state
+	/// Goes away for RebootSeconds and comes back with its state (a VZ behind a CB, not started itself: Rebooting meanwhile)
 	/// </summary>
 	public async Task RebootAsync()
 	{
 		AddLog("reboot");
+		var started = Online;
+		Rebooting = true;
 		await StopAsync();
 		await Task.Delay(TimeSpan.FromSeconds(Options.RebootSeconds));
-		if (!_disposed)
+		Rebooting = false;
+		if (!_disposed && started)
 			await StartAsync();
 	}
 

@@ -2,8 +2,7 @@
 // After each start it opens a websocket to Hub and sends the reverse login (CB_RemoteLogin: hash of the client nonce, client
 // nonce, serial as big-endian int, MAC text); it takes the hub's answer [hash of both nonces, server nonce] when the hash
 // matches, and then answers the hub's tagged requests as any session and pushes its state changes untagged (what a GET of
-// power, power-down mode, presenting state, admin message, firmware and download progress answers, when it changes; a change
-// while it was off the hub, e.g. powered off and woken, goes out after its next login).
+// power, power-down mode, presenting state, admin message, firmware and download progress answers, when it changes).
 // Refused (error reply or ERRORS), or disconnected, it calls in again after HubRetrySeconds.
 // The hash is computed here as CryptoService does: the first 16 bytes of HMAC-SHA256(UTF-8 secret, nonce).
 using System.Buffers.Binary;
@@ -33,7 +32,6 @@ public partial class DeviceStandIn
 		Cmd.CB_FWUpdateStatus, Cmd.CB_RaucUpdateStatus, Cmd.CB_WebUpdate];
 	private byte[] _hubNonce;
 	private CancellationToken _hubToken;
-	private Dictionary<Cmd, byte[]> _hubSent;
 
 	[Feature]
 	private void RegisterHub()
@@ -104,11 +102,11 @@ public partial class DeviceStandIn
 	}
 
 	/// <summary>
-	/// Sends what a GET of a push command answers whenever it differs from what was sent last (to this hub, over its logins)
+	/// Sends what a GET of a push command answers whenever it differs from what was sent last
 	/// </summary>
 	private async Task PushChangesAsync(Session session, CancellationToken ct)
 	{
-		var sent = _hubSent ??= PushCommands.ToDictionary(c => c, c => PushValue(session, c)?.Param);
+		var sent = PushCommands.ToDictionary(c => c, c => PushValue(session, c)?.Param);
 		while (!ct.IsCancellationRequested && _sessions.ContainsKey(session))
 		{
 			await Task.Delay(200);

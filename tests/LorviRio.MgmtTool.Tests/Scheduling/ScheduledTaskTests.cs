@@ -7,6 +7,7 @@ using LorviRio.MgmtTool.Api.Enums;
 using LorviRio.MgmtTool.Api.Interfaces;
 using LorviRio.MgmtTool.Api.Services.TaskScheduler.Runners;
 using LorviRio.MgmtTool.Dal.Enums;
+using LorviRio.MgmtTool.Dal.Models;
 using LorviRio.MgmtTool.Shared.Interfaces;
 using LorviRio.MgmtTool.Shared.Services;
 using LorviRio.MgmtTool.Tests.Support;
@@ -19,7 +20,8 @@ using Xunit;
 namespace LorviRio.MgmtTool.Tests.Scheduling;
 
 /// <summary>
-/// Scheduled tasks through api/scheduledtask on the started program, run on CB stand-ins the program added (A tagged "a", B "b", C "c");
+/// Scheduled tasks through api/scheduledtask on the started program, run on CB stand-ins the program added (A tagged "a", B "b", C "c",
+/// D with the VZ2 stand-in V "f");
 /// execution reports as pushed to the web app (OnTaskExecuted)
 /// </summary>
 [Collection(ProgramCollection.Name)]
@@ -35,34 +37,42 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 		public DeviceStandIn A { get; private set; }
 		public DeviceStandIn B { get; private set; }
 		public DeviceStandIn C { get; private set; }
+		public DeviceStandIn D { get; private set; }
+		public DeviceStandIn V { get; private set; }
 		public Dictionary<string, int> Tags { get; } = [];
 		public ConcurrentQueue<JObject> Reports { get; } = new();
 		private HubConnection _hub;
 
 		public async Task InitializeAsync()
 		{
-			int ws = TestProgram.FreePort(), wss = TestProgram.FreePort();
+			int ws = TestProgram.FreePort(), wss = TestProgram.FreePort(), wol = TestProgram.FreePort();
 			DeviceStandInOptions Options(string address, string serial) =>
 				new() { Address = address, Serial = serial, Port = ws, SecurePort = wss, RebootSeconds = 2 };
 			A = await DeviceStandIn.StartAsync(Options("127.0.0.131", "1300131"));
 			B = await DeviceStandIn.StartAsync(Options("127.0.0.132", "1300132"));
 			C = await DeviceStandIn.StartAsync(Options("127.0.0.133", "1300133"));
+			var d = Options("127.0.0.136", "1300136");
+			d.WakeOnLanPort = wol;
+			D = await DeviceStandIn.StartAsync(d);
+			var v = Options("127.0.0.137", "1300137");
+			(v.Type, v.Model, v.Firmware) = (DeviceFamily.VZ2, "VZ2-UHD", "1.52a");
+			V = await DeviceStandIn.StartAsync(v);
 			Program = await TestProgram.StartAsync(new
 			{
 				DeviceManagement = new
 				{
 					PollCycleSeconds = 3, StatusConnectedThreshold = 15, DeviceDiscoveryOptions = new { Broadcast = false, Multicast = false },
-					ManagementHub = new { Enabled = true }
+					ManagementHub = new { Enabled = true }, WakeOnLanAddress = "127.255.255.255", WakeOnLanPort = wol
 				},
 				RallaRenCommunicator = new { CBWebSocketPort = ws, CBWebSocketSecurePort = wss }
 			});
 			var token = await Program.LoginAsync();
-			foreach (var tag in new[] { "a", "b", "c", "d", "e" })
+			foreach (var tag in new[] { "a", "b", "c", "d", "e", "f" })
 			{
 				(await Program.Client.PostAsJsonAsync("api/tag", new { name = tag })).EnsureSuccessStatusCode();
 				Tags[tag] = (int)JArray.Parse(await Program.Client.GetStringAsync("api/tag/list")).Single(t => (string)t["name"] == tag)["id"];
 			}
-			foreach (var (device, tag) in new[] { (A, "a"), (B, "b"), (C, "c") })
+			foreach (var (device, tag) in new[] { (A, "a"), (B, "b"), (C, "c"), (D, "f"), (V, "f") })
 			{
 				var added = await Program.Client.PostAsJsonAsync("api/device", new { address = device.Options.Address, password = "Password", tenantId = Tenant, tags = new[] { new { id = Tags[tag], name = tag } } });
 				Assert.True(added.StatusCode == HttpStatusCode.Created, await added.Content.ReadAsStringAsync());
@@ -73,7 +83,7 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 			var json = JObject.Parse(File.ReadAllText(settings));
 			json["DeviceManagement"]["DeviceDiscoveryEnabled"] = true;
 			File.WriteAllText(settings, json.ToString());
-			await WaitUntil(() => new[] { A, B, C }.All(d => ConnectionOf(d) == ConnectionState.Online), TimeSpan.FromSeconds(20));
+			await WaitUntil(() => new[] { A, B, C, D, V }.All(d => ConnectionOf(d) == ConnectionState.Online), TimeSpan.FromSeconds(20));
 			_hub = new HubConnectionBuilder().WithUrl(Program.Url + "/signalr/devicedata", o => o.AccessTokenProvider = () => Task.FromResult(token)).Build();
 			_hub.On<JsonElement>("OnTaskExecuted", report => Reports.Enqueue(JObject.Parse(report.GetRawText())));
 			await _hub.StartAsync();
@@ -86,10 +96,13 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 			await A.DisposeAsync();
 			await B.DisposeAsync();
 			await C.DisposeAsync();
+			await D.DisposeAsync();
+			await V.DisposeAsync();
 		}
 
-		public ConnectionState? ConnectionOf(DeviceStandIn device) =>
-			Program.App.Services.GetRequiredService<IDeviceService>().Get(device.State.Serial)?.CurrentStates.ConnectionState;
+		public ConnectionState? ConnectionOf(DeviceStandIn device) => DeviceOf(device)?.CurrentStates.ConnectionState;
+
+		public Device DeviceOf(DeviceStandIn device) => Program.App.Services.GetRequiredService<IDeviceService>().Get(device.State.Serial);
 	}
 
 	private static async Task WaitUntil(Func<bool> condition, TimeSpan timeout)
@@ -237,6 +250,34 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 		{
 			await fixture.C.StartAsync();
 		}
+	}
+
+	/// <summary>
+	/// The morning PowerUp after a night's PowerDown: the CB went off the network (in Standby), the VZ stayed in Standby;
+	/// the VZ is powered up and the CB woken by Wake-on-LAN
+	/// </summary>
+	[Fact]
+	public async Task APowerUpTaskWakesACBOffTheNetworkAndPowersUpAVZInStandby()
+	{
+		var (cb, vz) = (fixture.D, fixture.V);
+		bool Is(DeviceStandIn device, ConnectionState connection, OperatingState operating) =>
+			fixture.DeviceOf(device).CurrentStates is var states && states.ConnectionState == connection && states.OperatingState == operating;
+		// Wake-on-LAN needs the MACs, which the program reads after the device is added; the poll right after may still count it offline
+		await WaitUntil(() => fixture.DeviceOf(cb).Mac1 != null && fixture.DeviceOf(vz).Mac1 != null, TimeSpan.FromSeconds(20));
+		await Task.Delay(TimeSpan.FromSeconds(4));
+		await WaitUntil(() => Is(cb, ConnectionState.Online, OperatingState.Idle) && Is(vz, ConnectionState.Online, OperatingState.Idle), TimeSpan.FromSeconds(20));
+		var down = await CreateAsync(NewTask(TaskAction.PowerDown, "0 3 1 1 *", "f"));
+		Assert.Equal(HttpStatusCode.OK, (await Client.PostAsJsonAsync("api/deviceaction/TriggerTask", new { taskId = down })).StatusCode);
+		await WaitForReportAsync(down, TimeSpan.FromSeconds(20));
+		await WaitUntil(() => Is(cb, ConnectionState.Offline, OperatingState.Standby) && Is(vz, ConnectionState.Online, OperatingState.Standby), TimeSpan.FromSeconds(40));
+
+		var up = await CreateAsync(NewTask(TaskAction.PowerUp, "0 3 1 1 *", "f"));
+		Assert.Equal(HttpStatusCode.OK, (await Client.PostAsJsonAsync("api/deviceaction/TriggerTask", new { taskId = up })).StatusCode);
+		var report = await WaitForReportAsync(up, TimeSpan.FromSeconds(20));
+		Assert.Equal([(cb.State.Serial, (int)TaskExecutionResult.SuccessTriggered), (vz.State.Serial, (int)TaskExecutionResult.SuccessTriggered)],
+			report["items"].Select(i => ((string)i["deviceId"], (int)i["result"])).Order());
+		await WaitUntil(() => vz.State.Power && Is(vz, ConnectionState.Online, OperatingState.Idle), TimeSpan.FromSeconds(20));
+		await WaitUntil(() => cb.State.Power && Is(cb, ConnectionState.Online, OperatingState.Idle), TimeSpan.FromSeconds(30));
 	}
 
 	[Fact]

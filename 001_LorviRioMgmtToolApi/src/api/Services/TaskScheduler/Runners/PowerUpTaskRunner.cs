@@ -77,7 +77,8 @@ namespace LorviRio.MgmtTool.Api.Services.TaskScheduler.Runners
             var devices = _deviceService.Get(deviceIds, DeviceReadOptions.AllProperties);
 
             var standByDeviceIds = devices.Where(d => d.CurrentStates.OperatingState == OperatingState.Standby 
-                                                || d.CurrentStates.OperatingState == OperatingState.Unknown).Select(d => d.DeviceId).ToList();
+                                                || d.CurrentStates.OperatingState == OperatingState.Unknown)
+                                                .Where(d => d.CurrentStates.ConnectionState != ConnectionState.Offline).Select(d => d.DeviceId).ToList();
 
             //powerup standby devices
             if (standByDeviceIds.Count > 0)

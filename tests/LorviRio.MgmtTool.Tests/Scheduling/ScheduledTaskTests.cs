@@ -268,8 +268,9 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 		await WaitUntil(() => Is(cb, ConnectionState.Online, OperatingState.Idle) && Is(vz, ConnectionState.Online, OperatingState.Idle), TimeSpan.FromSeconds(20));
 		var down = await CreateAsync(NewTask(TaskAction.PowerDown, "0 3 1 1 *", "f"));
 		Assert.Equal(HttpStatusCode.OK, (await Client.PostAsJsonAsync("api/deviceaction/TriggerTask", new { taskId = down })).StatusCode);
-		await WaitForReportAsync(down, TimeSpan.FromSeconds(20));
-		await WaitUntil(() => Is(cb, ConnectionState.Offline, OperatingState.Standby) && Is(vz, ConnectionState.Online, OperatingState.Standby), TimeSpan.FromSeconds(40));
+		Assert.All((await WaitForReportAsync(down, TimeSpan.FromSeconds(20)))["items"], i => Assert.Equal((int)TaskExecutionResult.SuccessTriggered, (int)i["result"]));
+		// the CB stays in Standby as the power-down left it (OfflinePending where a poll read its power before it left)
+		await WaitUntil(() => fixture.ConnectionOf(cb) == ConnectionState.Offline && Is(vz, ConnectionState.Online, OperatingState.Standby), TimeSpan.FromSeconds(40));
 
 		var up = await CreateAsync(NewTask(TaskAction.PowerUp, "0 3 1 1 *", "f"));
 		Assert.Equal(HttpStatusCode.OK, (await Client.PostAsJsonAsync("api/deviceaction/TriggerTask", new { taskId = up })).StatusCode);

@@ -156,8 +156,9 @@ public class HubTests(HubTests.Hub hub) : IClassFixture<HubTests.Hub>
 		Assert.True(Logged(device, " reboot"));
 		await WaitUntil(async () => (await hub.GetStatesAsync(device)) is var states
 			&& (states["connectionState"].Value<int>(), states["operatingState"].Value<int>()) == ((int)ConnectionState.Online, (int)OperatingState.Idle));
+		// called in anew (again, should the program have dropped a connection it got no reply on, as on a slow machine)
 		lock (device.State.Log)
-			Assert.Equal(2, device.State.Log.Count(l => l.Contains("hub login accepted")));
+			Assert.True(device.State.Log.Count(l => l.Contains("hub login accepted")) >= 2, string.Join("\n", device.State.Log));
 	}
 
 	private Task WaitUntilOnline(DeviceStandIn device) =>

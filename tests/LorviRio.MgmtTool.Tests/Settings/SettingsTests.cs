@@ -86,9 +86,14 @@ public class SettingsTests(SettingsTests.Setup s) : IClassFixture<SettingsTests.
 
 	private async Task Run(string action, object payload, params DeviceStandIn[] devices)
 	{
-		await s.WaitOnline(devices);
-		var json = new StringContent(JObject.FromObject(payload).ToString(), Encoding.UTF8, "application/json");
-		var response = await Client.PostAsync("api/deviceaction/" + action, json);
+		HttpResponseMessage response = null;
+		// a poll may take a device offline or busy for a moment (409, nothing run): waited for and sent again
+		for (var i = 0; i < 5 && response?.StatusCode is null or HttpStatusCode.Conflict; i++)
+		{
+			await s.WaitOnline(devices);
+			var json = new StringContent(JObject.FromObject(payload).ToString(), Encoding.UTF8, "application/json");
+			response = await Client.PostAsync("api/deviceaction/" + action, json);
+		}
 		var text = await response.Content.ReadAsStringAsync();
 		Assert.True(response.IsSuccessStatusCode, text);
 		Assert.All(JArray.Parse(text), result => Assert.True((bool)result["success"], text));

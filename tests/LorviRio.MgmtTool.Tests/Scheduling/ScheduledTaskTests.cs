@@ -269,7 +269,7 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 		var down = await CreateAsync(NewTask(TaskAction.PowerDown, "0 3 1 1 *", "f"));
 		Assert.Equal(HttpStatusCode.OK, (await Client.PostAsJsonAsync("api/deviceaction/TriggerTask", new { taskId = down })).StatusCode);
 		Assert.All((await WaitForReportAsync(down, TimeSpan.FromSeconds(20)))["items"], i => Assert.Equal((int)TaskExecutionResult.SuccessTriggered, (int)i["result"]));
-		// the CB stays in Standby as the power-down left it (OfflinePending where a poll read its power before it left)
+		// the CB goes off the network in Standby (OfflinePending where a poll read its power before it left), the VZ in Standby
 		await WaitUntil(() => fixture.ConnectionOf(cb) == ConnectionState.Offline && Is(vz, ConnectionState.Online, OperatingState.Standby), TimeSpan.FromSeconds(40));
 
 		var up = await CreateAsync(NewTask(TaskAction.PowerUp, "0 3 1 1 *", "f"));

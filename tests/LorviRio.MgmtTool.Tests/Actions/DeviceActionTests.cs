@@ -283,10 +283,12 @@ public class DeviceActionTests : IClassFixture<DeviceActionTests.Setup>
 	[Fact]
 	public async Task AddsTagsSetsTheTenantAndTriggersATaskOnThem()
 	{
-		await _s.WaitState(OperatingState.Online, _s.Moved);
-		Succeeded(await RunAsync("AddTags", new { deviceIds = Ids(_s.Moved), addedTags = new[] { new { name = "Hall" } } }));
+		await _s.WaitState(OperatingState.Online, _s.Moved, _s.Named);
+		// a new tag name given to two devices at once: one tag, both devices carry it
+		Succeeded(await RunAsync("AddTags", new { deviceIds = Ids(_s.Moved, _s.Named), addedTags = new[] { new { name = "Hall" } } }));
 		var tag = (await GetAsync($"api/device/{_s.Moved.State.Serial}"))["tags"].Single();
 		Assert.Equal("Hall", (string)tag["name"]);
+		Assert.Equal((int)tag["id"], (int)(await GetAsync($"api/device/{_s.Named.State.Serial}"))["tags"].Single()["id"]);
 		// from the unassigned devices to the tenant Default
 		const int tenantId = 1;
 		Assert.NotEqual(tenantId, (int)(await GetAsync($"api/device/{_s.Moved.State.Serial}"))["tenantId"]);

@@ -113,7 +113,7 @@ namespace LorviRio.MgmtTool.Api.Services
                 var existing = deviceMeta.DeviceMetaTags.FirstOrDefault(x => x.Tag.Name.Equals(dto.Name));
                 if (existing is null) // Add tag
                 {
-                    var tag = toBeAdded.FirstOrDefault(x => x.Name.Equals(dto.Name));
+                    var tag = toBeAdded.FirstOrDefault(x => x.Name.Equals(dto.Name)) ?? repo.GetAll(useLocal: true).FirstOrDefault(x => x.Name.Equals(dto.Name));
                     if (tag is null)
                     {
                         tag = new Tag { Name = dto.Name };

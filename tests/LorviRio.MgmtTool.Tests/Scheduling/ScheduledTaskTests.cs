@@ -269,8 +269,17 @@ public class ScheduledTaskTests(ScheduledTaskTests.Fixture fixture) : IClassFixt
 		var down = await CreateAsync(NewTask(TaskAction.PowerDown, "0 3 1 1 *", "f"));
 		Assert.Equal(HttpStatusCode.OK, (await Client.PostAsJsonAsync("api/deviceaction/TriggerTask", new { taskId = down })).StatusCode);
 		Assert.All((await WaitForReportAsync(down, TimeSpan.FromSeconds(20)))["items"], i => Assert.Equal((int)TaskExecutionResult.SuccessTriggered, (int)i["result"]));
-		// the CB goes off the network in Standby (OfflinePending where a poll read its power before it left), the VZ in Standby
-		await WaitUntil(() => fixture.ConnectionOf(cb) == ConnectionState.Offline && Is(vz, ConnectionState.Online, OperatingState.Standby), TimeSpan.FromSeconds(40));
+		// the CB goes off the network in Standby, the VZ in Standby; a poll that read the CB's state in the moment around the power-down
+		// takes it to OfflinePending (which a PowerUp skips) or Idle instead: then the CB is woken and powered down anew (twice at most)
+		for (var attempt = 0; ; attempt++)
+		{
+			await WaitUntil(() => fixture.ConnectionOf(cb) == ConnectionState.Offline && Is(vz, ConnectionState.Online, OperatingState.Standby), TimeSpan.FromSeconds(40));
+			if (attempt == 2 || Is(cb, ConnectionState.Offline, OperatingState.Standby))
+				break;
+			Assert.Equal(HttpStatusCode.OK, (await Client.PostAsJsonAsync("api/deviceaction/WakeOnLan", new { deviceIds = new[] { cb.State.Serial } })).StatusCode);
+			await WaitUntil(() => Is(cb, ConnectionState.Online, OperatingState.Idle), TimeSpan.FromSeconds(30));
+			Assert.Equal(HttpStatusCode.OK, (await Client.PostAsJsonAsync("api/deviceaction/PowerDown", new { deviceIds = new[] { cb.State.Serial } })).StatusCode);
+		}
 
 		var up = await CreateAsync(NewTask(TaskAction.PowerUp, "0 3 1 1 *", "f"));
 		Assert.Equal(HttpStatusCode.OK, (await Client.PostAsJsonAsync("api/deviceaction/TriggerTask", new { taskId = up })).StatusCode);

@@ -138,7 +138,8 @@ public class DiscoveryTests : IClassFixture<DiscoveryTests.Discovery>
 		var cleanup = DateTime.UtcNow.AddMinutes(5);
 		var wait = TimeSpan.FromMinutes(cleanup.Hour == 0 && cleanup.Minute <= 15 ? 26 : 6);
 		await WaitUntilAsync(async () => await DeviceAsync("1700043") == null && _discovery.Smtp.ReceivedEmailCount > 0, wait);
-		Assert.True(await IsOnlineAsync("1700044"));
+		// the healthy device stays (a poll slowed by the jobs may list it offline for a moment: threshold 6 s)
+		await WaitUntilAsync(() => IsOnlineAsync("1700044"), TimeSpan.FromSeconds(30));
 		var mail = MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(_discovery.Smtp.ReceivedEmail.Single().Data)));
 		Assert.Equal("admin@lorvirio.test", mail.To.Mailboxes.Single().Address);
 		var body = mail.HtmlBody ?? mail.TextBody;

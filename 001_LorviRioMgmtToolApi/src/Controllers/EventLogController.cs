@@ -242,6 +242,8 @@ namespace LorviRio.MgmtTool.Api.Controllers
                 {
                     return src.Include(e => e.DeviceLogs.Where(dl => permittedTenantIds.Contains(dl.TenantId)));
                 }, disableChangeTracking: false);
+                if (entity != null && entity.DeviceLogs?.Any() != true)
+                    entity = null;
             }
             var response = _mapper.Map<EventLogDto>(entity);
             return Ok(response);
@@ -348,6 +350,13 @@ namespace LorviRio.MgmtTool.Api.Controllers
                         PageSize = int.MaxValue
                     }, includeDeviceLogs: true) :
                     _unitOfWork.GetDbSetRaw<EventLog>().Where(e => filter.Ids.Contains(e.Id)).Include(e => e.DeviceLogs);
+
+                if (exportSelectedItemsOnly && !_tenantService.OrganizationManagement)
+                {
+                    //only include event-logs from permitted tenants:
+                    var permittedTenantIds = _tenantService.VisibleTenantIds;
+                    query = query.Where(el => el.DeviceLogs.Any(t => permittedTenantIds.Contains(t.TenantId)));
+                }
 
                 query = AppendColumnFilters(query, filter?.ColumnFilters);
 

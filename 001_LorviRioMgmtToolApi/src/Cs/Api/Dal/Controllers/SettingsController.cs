@@ -133,6 +133,11 @@ public class SettingsController : MtBaseController
             foreach (var templateId in ids)
             {
                 id = templateId;
+                if (!CanDeleteSettingsTemplate(templateId))
+                {
+                    return BadRequest(CreateApiResponse(ApiResponseCode.TemplateUsedInScheduledTask));
+                }
+
                 DeleteTemplate(templateId);
             }
 

@@ -531,7 +531,10 @@ public class DeviceStateService : MtBaseService, IDeviceStateService
 
         if (state == Trigger.Evaluate)
         {
-            stateMachine.Fire(_evaluateTrigger, dev);
+            lock (GetDeviceTriggerLock(dev.DeviceId))
+            {
+                stateMachine.Fire(_evaluateTrigger, dev);
+            }
         }
         else
         {
@@ -597,7 +600,10 @@ public class DeviceStateService : MtBaseService, IDeviceStateService
 
             // If allready in correct state, evaluation has to be forced to PublishChange()
             var stateMachine = GetStateMachine(dev);
-            stateMachine.Fire(_evaluateTrigger, dev);
+            lock (GetDeviceTriggerLock(dev.DeviceId))
+            {
+                stateMachine.Fire(_evaluateTrigger, dev);
+            }
             return true;
         }
         catch (Exception ex)

@@ -183,7 +183,8 @@ public class ApplicationEndpointTests : IClassFixture<ApplicationEndpointTests.S
 	public async Task MonitoringCollectsLogsAClientLineAndDownloadsTheLog()
 	{
 		using var anonymous = new HttpClient { BaseAddress = new Uri(_program.Url) };
-		Assert.Equal(HttpStatusCode.OK, (await anonymous.GetAsync("api/monitoring/gc")).StatusCode);
+		Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("api/monitoring/gc")).StatusCode);
+		Assert.Equal(HttpStatusCode.OK, (await Client.GetAsync("api/monitoring/gc")).StatusCode);
 		Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("api/monitoring/download")).StatusCode);
 
 		var line = "client line " + Guid.NewGuid();

@@ -25,7 +25,7 @@ public class MonitoringController : MtBaseController
     }
 
     [HttpGet("gc")]
-    [AllowAnonymous]
+    [Authorize]
     public void Collect()
     {
         _logger.LogDebug("Collecting garbage ...");

@@ -389,7 +389,7 @@ namespace LorviRio.MgmtTool.Api.Helpers
 
             var sectionPath = key.Split(":")[0];
 
-            if (!string.IsNullOrEmpty(sectionPath))
+            if (!string.IsNullOrEmpty(sectionPath) && key.Contains(":"))
             {
                 var keyPath = key.Split(":")[1];
                 jsonObj[sectionPath][keyPath] = value;

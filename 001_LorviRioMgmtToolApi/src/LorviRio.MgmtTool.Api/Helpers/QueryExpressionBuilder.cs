@@ -151,15 +151,15 @@ namespace LorviRio.MgmtTool.Api.Helpers
                 case QueryOperation.Equals:
                     return Expression.Equal(member, Expression.Convert(constant, member.Type)); // Convert is used to handle nullable types.
                 case QueryOperation.NotEquals:
-                    return Expression.NotEqual(member, constant);
+                    return Expression.NotEqual(member, Expression.Convert(constant, member.Type)); // Convert is used to handle nullable types.
                 case QueryOperation.GreaterThan:
                     return GreaterThan(member, constant);
                 case QueryOperation.GreaterThanOrEqual:
-                    return Expression.GreaterThanOrEqual(member, constant);
+                    return Expression.GreaterThanOrEqual(member, Expression.Convert(constant, member.Type)); // Convert is used to handle nullable types.
                 case QueryOperation.LessThan:
                     return LessThan(member, constant);
                 case QueryOperation.LessThanOrEqual:
-                    return Expression.LessThanOrEqual(member, constant);
+                    return Expression.LessThanOrEqual(member, Expression.Convert(constant, member.Type)); // Convert is used to handle nullable types.
                 case QueryOperation.Contains:
                     return Expression.Call(member, ContainsMethod, constant);
                 case QueryOperation.StartsWith:

@@ -32,7 +32,7 @@ public class FirmwareUpdateProcessor : ActionProcessorBase, IFirmwareUpdateProce
 
     protected override async Task<List<ProcessorResult>> Start()
     {
-        var fwUpdateTasks = new Dictionary<string, Task<ProcessorResult>>();
+        var fwUpdateTasks = new List<KeyValuePair<string, Task<ProcessorResult>>>();
         var results = new List<ProcessorResult>();
         var payload = GetPayload<FirmwareActionPayloadDto[]>();
 
@@ -63,17 +63,17 @@ public class FirmwareUpdateProcessor : ActionProcessorBase, IFirmwareUpdateProce
                 {
                     var fwUpdateWorker = _fwUpdateFactory.Create(device.DeviceType);
                     var task = fwUpdateWorker.ExecuteFWUpdate(_totalCancToken, updatePayload, device, selectedDevice);
-                    fwUpdateTasks.Add(selectedDevice.DeviceId, task);
+                    fwUpdateTasks.Add(new KeyValuePair<string, Task<ProcessorResult>>(selectedDevice.DeviceId, task));
                 }
                 else
                 {
                     var task = _fwUpdateWorker.ExecuteFWUpdate(_totalCancToken, updatePayload, device, selectedDevice);
-                    fwUpdateTasks.Add(selectedDevice.DeviceId, task);
+                    fwUpdateTasks.Add(new KeyValuePair<string, Task<ProcessorResult>>(selectedDevice.DeviceId, task));
                 }
             });
         });
 
-        await Task.WhenAll(fwUpdateTasks.Values.ToArray());
+        await Task.WhenAll(fwUpdateTasks.Select(t => t.Value).ToArray());
 
         foreach (var task in fwUpdateTasks)
         {

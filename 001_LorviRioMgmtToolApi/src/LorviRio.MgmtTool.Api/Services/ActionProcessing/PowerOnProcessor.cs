@@ -154,7 +154,7 @@ public class PowerOnProcessor : ActionProcessorBase, IPowerOnProcessor
             _logger.LogDebug("/S={serial} Request state transition with trigger {trigger}", dev.Key, stateTrigger);
             _deviceStateService.RequestStateTransition(stateTrigger, dev);
 
-            return operationResult;
+            return operationResult ?? ProcessorResult.Failed(dev.DeviceId, "Reading power state failed");
         }
         catch (Exception ex)
         {

@@ -675,7 +675,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
                 if (cmdResult != CommResults.OK)
                 {
                     _logger.LogError($"{functionName}: Failed to send 'Start FW Update' command ({cmdResult})");
-                    return CancelFwUpdate(targetDevice, ApiResponseCode.ActionFailed, $"Failed to Start FW Update");
+                    return CancelFwUpdate(dev, ApiResponseCode.ActionFailed, $"Failed to Start FW Update");
                 }
 
                 var actFilePosition = 0;
@@ -704,7 +704,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
                     if (cmdResult != CommResults.OK)
                     {
                         _logger.LogError($"{functionName}: Failed to send 'FW Update Data' command ({cmdResult})");
-                        return CancelFwUpdate(targetDevice, ApiResponseCode.ActionFailed, $"Failed to update data");
+                        return CancelFwUpdate(dev, ApiResponseCode.ActionFailed, $"Failed to update data");
                     }
 
                     actFilePosition += readBytes;
@@ -727,7 +727,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
             if (cmdResult != CommResults.OK)
             {
                 _logger.LogError($"{functionName}: Failed to send 'Stop FW Update' command ({cmdResult})");
-                return CancelFwUpdate(targetDevice, ApiResponseCode.ActionFailed, $"Failed to stop update");
+                return CancelFwUpdate(dev, ApiResponseCode.ActionFailed, $"Failed to stop update");
             }
 
             var programmingTimeout = _options.ProgrammingFWTimeoutInSec * 1000;
@@ -745,7 +745,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
                     if (cmdResultState.CommResult != CommResults.OK)
                     {
                         _logger.LogError($"{functionName}: Failed to get FW update state ({cmdResultState.CommResult})");
-                        return CancelFwUpdate(targetDevice, ApiResponseCode.ActionFailed, $"Failed to get update state");
+                        return CancelFwUpdate(dev, ApiResponseCode.ActionFailed, $"Failed to get update state");
                     }
 
                     vz2State = cmdResultState.Value;
@@ -765,7 +765,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
             swProgrammingFW.Start();
 
             // Wait for programming to finish (target 100% and state = 'FirmwareUpdated')
-            while (progress < 100 && vz2State != VZ2FWUpdateState.PackageInstalled && swProgrammingFW.ElapsedMilliseconds < programmingTimeout)
+            while (progress < 100 && vz2State != VZ2FWUpdateState.AbortIntegrityCheck && swProgrammingFW.ElapsedMilliseconds < programmingTimeout)
             {
                 _cancellationToken.ThrowIfCancellationRequested();
 
@@ -796,7 +796,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
                     else if (cmdResultState.CommResult != CommResults.OK)
                     {
                         _logger.LogError($"{functionName}: Failed to get FW update state ({cmdResultState.CommResult})");
-                        return CancelFwUpdate(targetDevice, ApiResponseCode.ActionFailed, $"Failed to get update state");
+                        return CancelFwUpdate(dev, ApiResponseCode.ActionFailed, $"Failed to get update state");
                     }
                     else
                     {
@@ -824,7 +824,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
             if (progress != 100)
             {
                 _logger.LogError($"{functionName}: Programming FW timed out after {programmingTimeout / 1000}s, progress={progress}");
-                return CancelFwUpdate(targetDevice, ApiResponseCode.ActionFailed, $"Programming timeout");
+                return CancelFwUpdate(dev, ApiResponseCode.ActionFailed, $"Programming timeout");
             }
             #endregion
 
@@ -907,7 +907,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
 
             _logger.LogError(exc, functionName + ": Unexpected exception occurred");
 
-            return CancelFwUpdate(targetDevice, ApiResponseCode.ActionFailed, "Unexpected error occurred");
+            return CancelFwUpdate(dev, ApiResponseCode.ActionFailed, "Unexpected error occurred");
         }
         finally
         {
@@ -983,7 +983,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
 
             if (!result)
             {
-                return CancelFwUpdate(dev, ApiResponseCode.ActionFailed, $"Download failed");
+                return CancelFwUpdate(stateUpdateDevice, ApiResponseCode.ActionFailed, $"Download failed");
             }
 
 
@@ -1059,7 +1059,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
         {
             _logger.LogError(exc, $"{functionName}: Unexpected exception occurred");
 
-            return CancelFwUpdate(dev, ApiResponseCode.ActionFailed, "Unexpected error occurred");
+            return CancelFwUpdate(stateUpdateDevice, ApiResponseCode.ActionFailed, "Unexpected error occurred");
         }
         finally
         {

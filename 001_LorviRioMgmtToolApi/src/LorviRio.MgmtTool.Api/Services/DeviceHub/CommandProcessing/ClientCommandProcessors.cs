@@ -52,19 +52,11 @@ namespace LorviRio.MgmtTool.Api.Services.DeviceHub.CommandProcessing
     public override Task<bool> Process(RawResult result, RallaRenCommand cmd, int socketId, string deviceId)
     {
       var id = GetResponseId(deviceId, cmd.GetTag());
-      var found = _responseQueue.TryGetValue(id, out var item);
+      var item = _responseQueue.GetOrAdd(id, _ => new ResponseQueueItem { Signal = new AutoResetEvent(false) });
 
-      if (!found)
-      {
-        item = new ResponseQueueItem { Signal = new AutoResetEvent(true) , Result = result };
-        _responseQueue.TryAdd(id, item);
-      }
-      else
-      {
-        //Store the op result in the queue.
-        item.Result = result;
-        item.Signal.Set();
-      }
+      //Store the op result in the queue.
+      item.Result = result;
+      item.Signal.Set();
       return Task.FromResult(true);
     }
 
@@ -73,12 +65,7 @@ namespace LorviRio.MgmtTool.Api.Services.DeviceHub.CommandProcessing
       RawResult result = null;
       var queueItemId = GetResponseId(deviceId, sessionId);
 
-      var found = _responseQueue.TryGetValue(queueItemId, out var queueItem);
-      if (!found)
-      {
-        queueItem = new ResponseQueueItem { Signal = new AutoResetEvent(false)};
-        _responseQueue.TryAdd(queueItemId, queueItem);
-      }
+      var queueItem = _responseQueue.GetOrAdd(queueItemId, _ => new ResponseQueueItem { Signal = new AutoResetEvent(false)});
       var success = await queueItem.Signal.WaitOneAsync(cancellationToken);
       if (success)
         result = queueItem.Result;

@@ -11,12 +11,15 @@ namespace LorviRio.MgmtTool.Api.Services.EventLogging;
 public class EventLogService : BackgroundService
 {
     private const int WAIT_TIMEOUT = 60000;
+    private const int MAX_WRITE_ATTEMPTS = 10;
     private static readonly TimeSpan RETENTION_INTERVAL = TimeSpan.FromHours(1);
     private readonly ILogger<EventLogService> _logger;
     private readonly IEventQueue _eventQueue;
     private readonly IEventCounter _eventCounter;
     private readonly IServiceScopeFactory _scopeFactory;
     private readonly IOptionsMonitor<DataRetentionConfig> _retentionConfig;
+    private readonly List<EventLog> _pendingItems = new();
+    private int _failedWrites;
 
     public EventLogService(ILogger<EventLogService> logger, IEventQueue eventQueue, IEventCounter eventCounter,
         IServiceScopeFactory scopeFactory, IOptionsMonitor<DataRetentionConfig> retentionConfig)
@@ -53,7 +56,8 @@ public class EventLogService : BackgroundService
 
     private async Task WriteQueuedItems()
     {
-        var items = new List<EventLog>();
+        var items = new List<EventLog>(_pendingItems);
+        _pendingItems.Clear();
         while (_eventQueue.TryDequeue(out var item))
         {
             items.Add(item);
@@ -72,8 +76,14 @@ public class EventLogService : BackgroundService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Writing {count} event-log items failed", items.Count);
+            // kept for the next runs, until a write succeeds or they failed too often
+            if (++_failedWrites < MAX_WRITE_ATTEMPTS)
+                _pendingItems.AddRange(items);
+            else
+                _failedWrites = 0;
             return;
         }
+        _failedWrites = 0;
 
         foreach (var item in items)
         {

@@ -140,7 +140,10 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 
             if (result == CommResults.Success && addToHistory)
             {
-                AddToHistory(dev, typeof(CommandResult<VZPower>), new CommandResult<VZPower>(result, param == VZPowerParam.On ? VZPower.On : VZPower.Off));
+                if (param == VZPowerParam.Toggle)
+                    await GetVZPower(cancellationToken, dev); // records the state the toggle left
+                else
+                    AddToHistory(dev, typeof(CommandResult<VZPower>), new CommandResult<VZPower>(result, param == VZPowerParam.On ? VZPower.On : VZPower.Off));
             }
             return result;
         }

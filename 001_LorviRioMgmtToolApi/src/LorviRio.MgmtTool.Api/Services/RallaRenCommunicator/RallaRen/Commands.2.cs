@@ -88,16 +88,17 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
         public async Task<CommResults> SetAdminMessage(CancellationToken cancellationToken, Device dev, CBAdminMessageType type, CBAdminMessageAction action, string messageContent)
         {
             byte payloadLength = (byte)(messageContent.Length + 8);
+            int messageByteCount = System.Text.Encoding.UTF8.GetByteCount(messageContent);
             List<byte> payload = new()
             {
                 (byte)'S',  // start flag
                 (byte)'T',  // start flag
                 (byte)type,
                 (byte)action,
-                (byte)(messageContent.Length >> 24),
-                (byte)(messageContent.Length >> 16),
-                (byte)(messageContent.Length >> 8),
-                (byte)messageContent.Length,
+                (byte)(messageByteCount >> 24),
+                (byte)(messageByteCount >> 16),
+                (byte)(messageByteCount >> 8),
+                (byte)messageByteCount,
             };
             payload.AddRange(System.Text.Encoding.UTF8.GetBytes(messageContent));
 

@@ -31,11 +31,19 @@ namespace LorviRio.MgmtTool.Api.Net
 
         public bool IsBypassed(Uri host)
         {
-            var resolvedHost = Dns.GetHostEntry(host.Host);
+            IPAddress[] resolvedHost;
+            try
+            {
+                resolvedHost = Dns.GetHostAddresses(host.Host);
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
             if (resolvedHost == null)
                 return false;
 
-            var addresses = resolvedHost.AddressList.Where(x => x.AddressFamily == AddressFamily.InterNetwork);
+            var addresses = resolvedHost.Where(x => x.AddressFamily == AddressFamily.InterNetwork);
             if (!addresses.Any())
                 return false;
 

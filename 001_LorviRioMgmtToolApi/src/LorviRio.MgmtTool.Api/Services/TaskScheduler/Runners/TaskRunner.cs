@@ -541,7 +541,7 @@ public abstract class TaskRunner : ITaskRunner
         }
         var successDevices = report.Items.Where(x => x.Success).Select(x => x.DeviceId);
         report.Success = report.Items.Any() && report.Items.All(i => i.Success);
-        var failedDevices = deviceIds!.Except(successDevices);
+        var failedDevices = report.Items.Select(x => x.DeviceId).Except(successDevices).ToList();
         if (failedDevices.Any() && _config.CurrentValue.ManagementHub.RetryOnboardingTasks)
         {
             var refDate = DateTime.Now.AddMinutes(RETRY_IN_MINUTES);

@@ -124,6 +124,12 @@ public class UpdateService : MtBaseService, IUpdateService, ITriggeredService
         _logger.LogDebug("Download UpdateInfo from <" + url + ">");
         if (Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out var uri))
         {
+            if (!uri.IsAbsoluteUri || uri.IsFile)
+            {
+                var fileContent = await File.ReadAllBytesAsync(url);
+                await ms.WriteAsync(fileContent);
+                return ms;
+            }
             using var client = _communicationFactory.CreateHttpClient();
             var response = await client.GetAsync(uri);
             var content = await response.Content.ReadAsByteArrayAsync();

@@ -507,7 +507,7 @@ namespace LorviRio.MgmtTool.Api.Services.Firmware
                     await wh.WaitOneAsync(cts.Token);
                     var diff = DateTime.UtcNow - startedWaiting;
                     task = GetFirstDownloadTask();
-                    alreadyWaitedSeconds += diff.Seconds;
+                    alreadyWaitedSeconds += (int)diff.TotalMilliseconds;
                 }
                 _logger.LogTrace("Wait ...");
                 await Task.Delay(2000);
@@ -757,7 +757,7 @@ namespace LorviRio.MgmtTool.Api.Services.Firmware
                     // download new config xml
                     using (var client = _communicationFactory.CreateHttpClient())
                     using (var response = await client.GetAsync(fwManagementConfig.ConfigXmlURL, HttpCompletionOption.ResponseHeadersRead))
-                    using (Stream streamToReadFrom = await response.Content.ReadAsStreamAsync())
+                    using (Stream streamToReadFrom = await response.EnsureSuccessStatusCode().Content.ReadAsStreamAsync())
                     {
                         var tempFile = Path.GetTempFileName();
                         using (Stream streamToWriteTo = File.Open(tempPath, FileMode.Create))
@@ -885,10 +885,15 @@ namespace LorviRio.MgmtTool.Api.Services.Firmware
                         else
                         {
                             _logger.LogWarning($"Raucb-Downloading FW file {file2download.Url} did not complete");
+                            if (retry++ >= maxRetry)
+                            {
+                                break;
+                            }
                         }
                     }
                     catch (Exception e)
                     {
+                        rs = null;
                         var tryAgain = retry++ < maxRetry; // max 3 retry
                         _logger.LogError(e, $"Raucb-Downloading FW file <{file2download.Url}> with error. TryAgain: {tryAgain}, Retry {retry}. ");
                         if (!tryAgain)
@@ -973,6 +978,10 @@ namespace LorviRio.MgmtTool.Api.Services.Firmware
                         else
                         {
                             _logger.LogWarning($"Downloading FW file {wrp.FWType} did not complete");
+                            if (retry++ >= maxRetry)
+                            {
+                                break;
+                            }
                         }
                     }
                     catch (Exception e)
@@ -1006,7 +1015,7 @@ namespace LorviRio.MgmtTool.Api.Services.Firmware
                 }
                 else
                 {
-                    key = new FWKey(file.FWType, file.FWGroup, file.Url);
+                    key = new FWKey(file.FWType, file.FWGroup, file.Version);
                 }
                 _currentlyDownloading.TryGetValue(key, out waitingTask);
                 _currentlyDownloading.Remove(key);

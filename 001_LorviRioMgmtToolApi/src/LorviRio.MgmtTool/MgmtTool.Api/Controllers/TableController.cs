@@ -124,6 +124,9 @@ public class TableController : MtBaseController
                 return f.Name ==  tableFilterDto.Name && f.ApplicationUserId == userId;
             });
 
+          if (persistedFilter is not null && string.IsNullOrEmpty(persistedFilter.Name) && persistedFilter.ApplicationUserId != userId)
+            return Forbid();
+
           if (persistedFilter is null)
           {
             tableFilterRepo.Attach(tableFilter, EntityState.Added);
@@ -208,6 +211,12 @@ public class TableController : MtBaseController
         }
 
         IGenericRepository<TableFilter> tableFilterRepo = _unitOfWork.GetRepository<TableFilter>();
+        Guid userId = UserId();
+        TableFilter? existingFilter = await tableFilterRepo.FindAsync(f => f.Id == id, true);
+
+        if (existingFilter is not null && string.IsNullOrEmpty(existingFilter.Name) && existingFilter.ApplicationUserId != userId)
+          return Forbid();
+
         await tableFilterRepo.DeleteAsync(id);
         await _unitOfWork.SaveChangesAsync();
 

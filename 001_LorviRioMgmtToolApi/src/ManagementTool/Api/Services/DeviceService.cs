@@ -604,6 +604,9 @@ public class DeviceService : MtBaseService, IDeviceService, IDisposable
 		catch (Exception ex)
 		{
 			_logger.LogError(ex, $"Error upading internal cache -> refresh totally");
+			_sharedCache.InitCache();
+			var fwVersionChanges = SetFWVersionInfo(deviceCache.Values.ToArray());
+			ReportNextSubjects(fwVersionChanges);
 			return;
 		}
 	}

@@ -88,6 +88,7 @@ namespace LorviRio.MgmtTool.Api.Services.AdminMessages
                             if (message == null)
                             {
                                 _logger.LogInformation($"No reset required for inactive (deleted) message: {messageId}");
+                                _activeMessages.TryRemove(messageId, out AdminMessage _);
                             }
                             else if (!message.Active)
                             {
@@ -225,7 +226,7 @@ namespace LorviRio.MgmtTool.Api.Services.AdminMessages
             var messages = await repository.FindAllAsync(msg => msg.Id == messageId, true, src => src.Include(a => a.AdminMessageTags));
             AdminMessage message = messages.FirstOrDefault();
 
-            if (message == null && _activeMessages.TryGetValue(messageId, out AdminMessage activeMessage))
+            if (message == null && _activeMessages.TryGetValue(messageId, out AdminMessage activeMessage) && activeMessage != null)
             {
                 activeMessage.Active = false;
                 return activeMessage;

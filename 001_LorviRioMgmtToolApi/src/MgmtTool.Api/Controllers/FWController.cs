@@ -272,6 +272,8 @@ public class FWController : MtBaseController
         var response = new FWFileUploadResponseDto();
         try
         {
+            // a file stored before this upload stays stored when the upload is refused
+            var storedFileNames = _fWFileService.GetAll().Select(f => f.FileName).ToList();
             // 2. move to target
             var model = _fWFileService.AddNewFWFile(tmpFileName, dto.File.FileName);
             response.Version = model.Version;
@@ -283,6 +285,8 @@ public class FWController : MtBaseController
             {
                 if (!string.IsNullOrEmpty(dto.Compatibility) && !model.Models.Contains(dto.Compatibility))
                 {
+                    if (!storedFileNames.Contains(model.FileName))
+                        _fWFileService.RemoveByFileName(model.FileName);
                     return BadRequest(CreateApiResponse(ApiResponseCode.FWGroupDoesNotMatch));
                 }
 
@@ -292,11 +296,15 @@ public class FWController : MtBaseController
             // legacy check
             if (dto.FWGroup != null && dto.FWGroup != model.FWGroup)
             {
+                if (!storedFileNames.Contains(model.FileName))
+                    _fWFileService.RemoveByFileName(model.FileName);
                 return BadRequest(CreateApiResponse(ApiResponseCode.FWGroupDoesNotMatch));
             }
 
             if (dto.FWType != null && dto.FWType != model.FWType)
             {
+                if (!storedFileNames.Contains(model.FileName))
+                    _fWFileService.RemoveByFileName(model.FileName);
                 return BadRequest(CreateApiResponse(ApiResponseCode.FWGroupDoesNotMatch));
             }
 

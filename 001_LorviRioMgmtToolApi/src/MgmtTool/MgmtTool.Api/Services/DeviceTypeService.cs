@@ -78,7 +78,7 @@ public class DeviceTypeService : MtBaseService, IDeviceTypeService
             }
         }
 
-        if (deviceTypeDefinition == null)
+        if (deviceTypeDefinition == null && useFallback)
         {
             _logger.LogWarning("DeviceType-pattern {pattern} does not match. Use Unknown.", pattern);
             deviceTypeDefinition = _fallback;

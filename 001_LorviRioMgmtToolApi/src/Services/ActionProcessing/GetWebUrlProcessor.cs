@@ -62,6 +62,10 @@ public class GetWebUrlProcessor : ActionProcessorBase, IGetWebUrlProcessor
         catch (Exception ex)
         {
             _logger.LogError(ex, $"Cannot get web url for >{string.Join(", ", GetDevices().Select(x => x.Key))}>");
+            foreach (var dev in GetDevices().Skip(results.Count))
+            {
+                results.Add(ProcessorResult.Failed(dev.DeviceId, "URL retrieval failed"));
+            }
         }
         finally
         {

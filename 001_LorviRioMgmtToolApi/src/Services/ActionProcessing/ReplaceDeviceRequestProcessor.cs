@@ -54,7 +54,7 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing
             {
                 var payload = GetPayload<ReplaceDeviceRequestActionPayloadDto>();
 
-                string eOnlyParagraphs = Regex.Replace(payload.ErrorDescription, @"\r\n?|\n", "<br>");
+                string eOnlyParagraphs = Regex.Replace(System.Net.WebUtility.HtmlEncode(payload.ErrorDescription), @"\r\n?|\n", "<br>");
                 string customerName = payload.ContactFirstName + " " + payload.ContactLastName;
 
                 var devSource = _deviceService.Get(payload.SerialNumberSource, DeviceReadOptions.AllProperties);

@@ -98,7 +98,7 @@ public class DeviceDiscoveryMock : MtBaseService, IDeviceDiscovery
                 {
                     c++;
                 }
-                else if (numberNeedingNull < 100)
+                else if (numberNeedingNull < 99)
                 {
                     numberNeedingNull++;
                     c = 'a';
@@ -110,7 +110,7 @@ public class DeviceDiscoveryMock : MtBaseService, IDeviceDiscovery
                     c = 'a';
                 }
 
-                deviceCache[0].FWVersion = $"{mainVersionNumber}.{numberNeedingNull}{c}";
+                deviceCache[0].FWVersion = $"{mainVersionNumber}.{numberNeedingNull:D2}{c}";
             }
             else
             {

@@ -102,7 +102,12 @@ public class AdAuthService : IAdAuthService
                 Origin = UserProvisioningType.AD,
                 ADObjectGUID = adUser.ObjectGuid,
             };
-            await _userManager.CreateAsync(newUser);
+            var createResult = await _userManager.CreateAsync(newUser);
+            if (!createResult.Succeeded)
+            {
+                _logger.LogError("TryRegister({username}) user creation failed: {errors}", userName, string.Join(";", createResult.Errors.Select(x => x.Description)));
+                return null;
+            }
             foreach (var item in adRoles)
             {
                 await _userManager.AddToRoleAsync(newUser, item.Name);

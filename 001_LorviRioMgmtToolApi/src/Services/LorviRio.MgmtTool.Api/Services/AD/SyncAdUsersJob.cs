@@ -25,7 +25,14 @@ public class SyncAdUsersJob : CronJobBase
 
     protected override async void Execute()
     {
-        await ExecuteAsync();
+        try
+        {
+            await ExecuteAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Cannot sync users.");
+        }
     }
 
     protected async Task ExecuteAsync()

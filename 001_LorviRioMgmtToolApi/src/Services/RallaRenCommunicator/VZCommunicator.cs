@@ -104,9 +104,10 @@ public class VZCommunicator : DeviceCommunicatorBase<Socket>
 
     protected override async Task SendAsync(byte[] arr, CancellationToken cancellationToken)
     {
+        if (!await _connectionWaitHandle.WaitOneAsync(cancellationToken))
+            throw new OperationCanceledException(cancellationToken);
         try
         {
-            await _connectionWaitHandle.WaitOneAsync(cancellationToken);
             await _connection.SendAsync(arr, SocketFlags.None, cancellationToken);
         }
         finally
@@ -118,9 +119,10 @@ public class VZCommunicator : DeviceCommunicatorBase<Socket>
     protected override async Task<int> ReceiveAsync(ArraySegment<byte> arr, CancellationToken cancellationToken,
         Socket socket, RallaRenReceiveContext dummy)
     {
+        if (!await _connectionWaitHandle.WaitOneAsync(cancellationToken))
+            throw new OperationCanceledException(cancellationToken);
         try
         {
-            await _connectionWaitHandle.WaitOneAsync(cancellationToken);
             var bytesExptected = arr.Count;
             var bytesReceivedTotal = 0;
             var rcvSegment = arr;
@@ -137,6 +139,8 @@ public class VZCommunicator : DeviceCommunicatorBase<Socket>
                 var oldTotal = bytesReceivedTotal;
                 var bytesReceivedOnce =
                     await socket.ReceiveAsync(rcvSegment.AsMemory(), SocketFlags.None, cancellationToken);
+                if (bytesReceivedOnce == 0)
+                    return -1; // connection closed by the device
                 bytesReceivedTotal = oldTotal + bytesReceivedOnce;
                 cancellationToken.ThrowIfCancellationRequested();
             }

@@ -119,7 +119,7 @@ public class SearchUserResult
             CommonName = CommonName,
             Username = Username ?? String.Empty,
             UPN = UPN ?? String.Empty,
-            ObjectGuid = new Guid(ObjectGuid ?? new byte[0]),
+            ObjectGuid = ObjectGuid != null ? new Guid(ObjectGuid) : Guid.Empty,
             Company = Company,
             Sid = Sid,
             Userdescription = Userdescription,
@@ -140,7 +140,7 @@ public class SearchUserResult
         orig.CommonName = CommonName;
         orig.Username = Username ?? String.Empty;
         orig.UPN = UPN ?? String.Empty;
-        orig.ObjectGuid = new Guid(ObjectGuid ?? new byte[0]);
+        orig.ObjectGuid = ObjectGuid != null ? new Guid(ObjectGuid) : Guid.Empty;
         orig.Company = Company;
         orig.Sid = Sid;
         orig.Userdescription = Userdescription;
@@ -162,8 +162,6 @@ public class SearchUserResult
         UserAccountControls[] systemAccountControls = {
             UserAccountControls.SCRIPT
             ,
-            UserAccountControls.NORMAL_ACCOUNT
-            ,
             UserAccountControls.TEMP_DUPLICATE_ACCOUNT
             ,
             UserAccountControls.WORKSTATION_TRUST_ACCOUNT
@@ -174,7 +172,7 @@ public class SearchUserResult
             ,
             UserAccountControls.SERVER_TRUST_ACCOUNT,
         };
-        return systemAccountControls.Any(a => a == UserAccountControl);
+        return systemAccountControls.Any(a => UserAccountControl.HasFlag(a));
     }
 
 }

@@ -78,6 +78,11 @@ public class TenantController : MtBaseController
     [ProducesResponseType(typeof(TenantDto), 200)]
     public async Task<IActionResult> Get(long id)
     {
+        if (!_tenantService.OrganizationManagement && !_tenantService.VisibleTenantIds.Any(t => t == id))
+        {
+            return NotFound();
+        }
+
         IGenericRepository<Tenant> genericRepo = _unitOfWork.GetRepository<Tenant>();
         Tenant result = await genericRepo.GetByIdAsync(id);
         TenantDto tenant = _mapper.Map<TenantDto>(result);
@@ -120,6 +125,11 @@ public class TenantController : MtBaseController
     [ProducesResponseType(200)]
     public async Task<ActionResult<TenantDto>> Update(long id, [FromBody] TenantDto tenant)
     {
+        if (!_tenantService.OrganizationManagement && !_tenantService.VisibleTenantIds.Any(t => t == id))
+        {
+            return NotFound();
+        }
+
         IGenericRepository<Tenant> genericRepo = _unitOfWork.GetRepository<Tenant>();
 
         Tenant updatedTenant = genericRepo.Update(_mapper.Map<Tenant>(tenant), id)!;

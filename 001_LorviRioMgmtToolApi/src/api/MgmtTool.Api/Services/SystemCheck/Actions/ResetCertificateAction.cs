@@ -83,7 +83,7 @@ public class ResetCertificateAction : ISystemCheckAction
         if (!string.IsNullOrEmpty(oldURL))
         {
             Uri uri = new Uri(oldURL);
-            if (Regex.IsMatch(oldURL, ".*[0-9]:")) // https://123.123.123.123:8080
+            if (!uri.IsDefaultPort) // https://123.123.123.123:8080
             {
                 ipPort = $":{uri.Port}";
             }

@@ -85,7 +85,7 @@ public class ActionRequirementRetriever : StaticInfoRetriever.InfoRetrieverBase,
 
     private async Task<DeviceActionRequirement> DetectSetRegionalSettingsRequirement(CancellationToken cancellationToken, Device dev)
     {
-        if (Helpers.FWHelper.NeedsWlanRegion(dev))
+        if (!Helpers.FWHelper.NeedsWlanRegion(dev))
         {
             return DeviceActionRequirement.None;
         }

@@ -295,7 +295,11 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
             passwordArray.CopyTo(byteArray, 20);
 
             byte[] addressArray = new byte[4];
-            IPAddress.TryParse(dev.Address, out IPAddress? ipAddress);
+            if (!IPAddress.TryParse(dev.Address, out IPAddress? ipAddress))
+            {
+                _logger.LogError(functionName + ": Failed to login (Address is not an IP address)");
+                return new CommandResult<RallaRenCommand>(CommResults.QueryFailed, null);
+            }
             addressArray = ipAddress.GetAddressBytes();
             addressArray.CopyTo(byteArray, 30);
 

@@ -26,7 +26,7 @@ public class SettingsFileService : MtBaseService, ISettingsFileService
     #region Private 
 
     private readonly SettingsManagementConfig _options;
-    private List<SettingsFile>? _fileCache;
+    private List<SettingsFile>? _fileCache = new List<SettingsFile>();
 
 
     //
@@ -46,7 +46,14 @@ public class SettingsFileService : MtBaseService, ISettingsFileService
     #region Public 
     public void Init()
     {
-        Task.Factory.StartNew(() => _fileCache = GetLocalSettingsFiles());
+        Task.Factory.StartNew(() =>
+        {
+            var files = GetLocalSettingsFiles();
+            lock (((ICollection)_fileCache).SyncRoot)
+            {
+                _fileCache.AddRange(files.Where(f => !_fileCache.Any(c => c.Path == f.Path)));
+            }
+        });
     }
 
     public List<SettingsFile> GetBackups(string? deviceId)

@@ -593,7 +593,9 @@ namespace LorviRio.MgmtTool.Api
                         app.UseHsts();
                     }
 
-                    app.UseHttpsRedirection();
+                    app.UseWhen(
+                        context => !context.Request.Path.StartsWithSegments(ManagementHubConst.WEBSOCKET_PATH),
+                        redirectBuilder => redirectBuilder.UseHttpsRedirection());
                 }
 
                 // map the WebSocket handler to be invoked on certain routes
@@ -645,9 +647,9 @@ namespace LorviRio.MgmtTool.Api
                     },
                 });
 
-                app.UseAuthorization();
-
                 app.UseAuthentication();
+
+                app.UseAuthorization();
                 
 
                 // Requests always hit UseAuthentication the first time. If the user is authenticated,

@@ -18,7 +18,7 @@ namespace LorviRio.MgmtTool.Dal.Models.Unmapped
                 if (_ConnectionState != value)
                 {
                     _ConnectionState = value;
-                    MutationCode = DeviceMutationCode.ConnectionState;
+                    MutationCode |= DeviceMutationCode.ConnectionState;
                 }
             }
         }
@@ -32,7 +32,7 @@ namespace LorviRio.MgmtTool.Dal.Models.Unmapped
                 if (_OperatingState != value)
                 {
                     _OperatingState = value;
-                    MutationCode = DeviceMutationCode.OperatingState;
+                    MutationCode |= DeviceMutationCode.OperatingState;
                 }
             }
         }
@@ -46,7 +46,7 @@ namespace LorviRio.MgmtTool.Dal.Models.Unmapped
                 if (_CurrentAction != value)
                 {
                     _CurrentAction = value;
-                    MutationCode = DeviceMutationCode.OperatingState;
+                    MutationCode |= DeviceMutationCode.OperatingState;
                 }
             }
         }

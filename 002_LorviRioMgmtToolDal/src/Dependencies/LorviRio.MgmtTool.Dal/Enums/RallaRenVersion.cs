@@ -8,5 +8,5 @@ public enum RallaRenVersion
     VZ2,
     V2 = CB,
     RallaRen3 = CB,
-    IPC
+    IPC = VZ2 + 1
 }

@@ -391,7 +391,7 @@ namespace LorviRio.MgmtTool.Shared.RallaRen
 
         public RallaRenCommand CreateErrorReply(byte errorCode)
         {
-            return new RallaRenCommand(_logger, (ushort)(Header + 0x80), Command, 0, errorCode, null);
+            return new RallaRenCommand(_logger, (ushort)(Is2ByteHeader ? Header | (ERROR << 8) : Header | ERROR), Command, 0, errorCode, null);
         }
 
         public R GetParam<R>()

@@ -213,9 +213,10 @@ public class CBCommunicator : DeviceCommunicatorBase<WebSocket>
 
     protected override async Task<int> ReceiveAsync(ArraySegment<byte> arr, CancellationToken cancellationToken, WebSocket clientWebSocket, RallaRenReceiveContext context)
     {
+        if (!await _connectionWaitHandle.WaitOneAsync(cancellationToken))
+            return -1;
         try
         {
-            await _connectionWaitHandle.WaitOneAsync(cancellationToken);
             var result = await clientWebSocket.ReceiveAsync(arr, cancellationToken);
             context.EndOfMessage = result.EndOfMessage;
             context.MessageType = result.MessageType;
@@ -238,10 +239,10 @@ public class CBCommunicator : DeviceCommunicatorBase<WebSocket>
 
     protected override async Task SendAsync(byte[] arr, CancellationToken cancellationToken)
     {
+        if (!await _connectionWaitHandle.WaitOneAsync(cancellationToken))
+            throw new OperationCanceledException(cancellationToken);
         try
         {
-            await _connectionWaitHandle.WaitOneAsync(cancellationToken);
-
             if (_loggingOptionsMonitor.CurrentValue.Rallaren)
             {
                 var maxBytes = 20;

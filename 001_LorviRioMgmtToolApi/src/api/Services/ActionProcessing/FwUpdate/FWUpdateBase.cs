@@ -125,7 +125,7 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing.FwUpdate
                 if (!finishedSuccessfull)
                 {
                     _logger.LogWarning(functionName + " Transfer update failed");
-                    return CancelFwUpdate(targetDevice, ApiResponseCode.DownloadFailed, "Transfer update failed");
+                    return CancelFwUpdate(stateUpdateDevice, ApiResponseCode.DownloadFailed, "Transfer update failed");
                 }
 
                 // prepare flash procedure on device
@@ -163,7 +163,7 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing.FwUpdate
                 if (!finishedSuccessfull)
                 {
                     _logger.LogWarning(functionName + " Update failed");
-                    return CancelFwUpdate(targetDevice, ApiResponseCode.UpdateFailed, "Update failed");
+                    return CancelFwUpdate(stateUpdateDevice, ApiResponseCode.UpdateFailed, "Update failed");
                 }
 
                 travelTimeoutInSec = _fwMgmtOptions.Value.WaitForRestartTimeoutInSec;
@@ -197,17 +197,17 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing.FwUpdate
             catch (FWUpdateCancelledException e)
             {
                 _logger.LogWarning(e, functionName + ": Finish FW-Update with fw-timeout: " + e.Message);
-                return CancelFwUpdate(targetDevice, e.ResponseCode, e.Message);
+                return CancelFwUpdate(stateUpdateDevice, e.ResponseCode, e.Message);
             }
             catch (OperationCanceledException e)
             {
                 _logger.LogWarning(e, functionName + ": Finish FW-Update with timeout: " + e.Message);
-                return CancelFwUpdate(targetDevice, ApiResponseCode.TimeoutError, e.Message);
+                return CancelFwUpdate(stateUpdateDevice, ApiResponseCode.TimeoutError, e.Message);
             }
             catch (Exception e)
             {
                 _logger.LogError(e, functionName + ": Unexpected error");
-                return CancelFwUpdate(targetDevice, ApiResponseCode.UnexpectedError, e.Message);
+                return CancelFwUpdate(stateUpdateDevice, ApiResponseCode.UnexpectedError, e.Message);
             }
             finally
             {

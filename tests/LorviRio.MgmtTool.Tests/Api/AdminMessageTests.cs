@@ -80,7 +80,7 @@ public class AdminMessageTests : IAsyncLifetime
 			devices = JArray.Parse(await _program.Client.GetStringAsync("api/device/list"));
 		}
 		var tenantId = (int)devices.First()["tenantId"];
-		var created = await _program.Client.PostAsJsonAsync("api/adminmessage", new { type = 1, content = "Meeting moved to room 4", active = true, tenantId });
+		var created = await _program.Client.PostAsJsonAsync("api/adminmessage", new { type = 1, content = "Meeting moved to room 4 – Müller", active = true, tenantId });
 		var id = (int)JObject.Parse(await created.Content.ReadAsStringAsync())["id"];
 
 		var report = NextReport(id, true);
@@ -88,7 +88,7 @@ public class AdminMessageTests : IAsyncLifetime
 		Assert.Equal(4, State(report, _oldCb)); // firmware without admin messages
 		Assert.False((bool)report["success"]);
 		Assert.True(_cb.State.AdminMessageActive);
-		Assert.Equal("Meeting moved to room 4", _cb.State.AdminMessage);
+		Assert.Equal("Meeting moved to room 4 – Müller", _cb.State.AdminMessage);
 		Assert.Equal(1, _cb.State.AdminMessageType); // a text line
 		Assert.Null(_oldCb.State.AdminMessage);
 		// the event-log entry gives each device its own result, whatever the order of the report

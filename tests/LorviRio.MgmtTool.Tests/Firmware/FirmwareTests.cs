@@ -153,9 +153,11 @@ public class FirmwareTests : IClassFixture<FirmwareTests.Setup>
 
 	private async Task<JArray> ListAsync() => JArray.Parse(await Client.GetStringAsync("api/fw/list"));
 
-	private async Task<HttpResponseMessage> UploadAsync(byte[] file, string fileName)
+	private async Task<HttpResponseMessage> UploadAsync(byte[] file, string fileName, int? fwGroup = null)
 	{
 		using var form = new MultipartFormDataContent { { new ByteArrayContent(file), "File", fileName } };
+		if (fwGroup != null)
+			form.Add(new StringContent(fwGroup.ToString()), "FWGroup");
 		return await Client.PostAsync("api/fw/upload", form);
 	}
 
@@ -202,8 +204,12 @@ public class FirmwareTests : IClassFixture<FirmwareTests.Setup>
 		var raucb = await UploadAsync(FirmwareFiles.Raucb("cb1", "1.64a").File, "cb1_1.64a.raucb");
 		Assert.True(raucb.IsSuccessStatusCode, await raucb.Content.ReadAsStringAsync());
 		Assert.Equal(HttpStatusCode.BadRequest, (await UploadAsync(Encoding.UTF8.GetBytes("no firmware at all"), "notes.wgz")).StatusCode);
+		// a file of another group than the one asked for is not stored; the same file stored before stays
+		Assert.Equal(HttpStatusCode.BadRequest, (await UploadAsync(FirmwareFiles.Wgz(38, 0, "1.55a", deviceTypes: "VZ2-UHD"), "VZ2UHD_V1.55a.wgz", fwGroup: 5)).StatusCode);
+		Assert.Equal(HttpStatusCode.BadRequest, (await UploadAsync(FirmwareFiles.Wgz(38, 0, "1.53a", deviceTypes: "VZ2-UHD"), "VZ2UHD_V1.53a.wgz", fwGroup: 5)).StatusCode);
 
 		var files = await ListAsync();
+		Assert.DoesNotContain(files, f => (string)f["version"] == "1.55a");
 		var names = new[] { "1.53a", "1.64a" }.Select(v => (string)files.Single(f => (string)f["version"] == v)["fileName"]).ToArray();
 		Assert.DoesNotContain(files, f => ((string)f["fileName"]).Contains("notes"));
 		var got = JObject.Parse(await Client.GetStringAsync("api/fw/" + Uri.EscapeDataString(names[1])));

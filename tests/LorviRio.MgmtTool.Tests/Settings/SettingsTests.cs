@@ -227,6 +227,7 @@ public class SettingsTests(SettingsTests.Setup s) : IClassFixture<SettingsTests.
 		var task = await Client.PostAsJsonAsync("api/scheduledtask", new { action = TaskAction.UploadSettingsTemplate, interval = TaskInterval.Once, executionDate = DateTime.UtcNow.AddYears(1), settingsTemplateId = id, tenantId = -1, tags = Array.Empty<object>() });
 		Assert.Equal(HttpStatusCode.Created, task.StatusCode);
 		Assert.Equal(HttpStatusCode.BadRequest, (await Client.DeleteAsync($"api/settings/{id}")).StatusCode);
+		Assert.Equal(HttpStatusCode.BadRequest, (await Client.DeleteAsync($"api/settings/bulk?id={id}")).StatusCode);
 		await Client.DeleteAsync(task.Headers.Location);
 		Assert.Equal(HttpStatusCode.OK, (await Client.DeleteAsync($"api/settings/{id}")).StatusCode);
 		Assert.Equal(HttpStatusCode.NotFound, (await Client.GetAsync($"api/settings/{id}")).StatusCode);

@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.DependencyInjection;
+using LorviRio.MgmtTool.Api.Services.EventLogging;
 using LorviRio.MgmtTool.Dal;
 using LorviRio.MgmtTool.Dal.Enums;
 using LorviRio.MgmtTool.Dal.Models;
@@ -71,6 +72,22 @@ public class TenantTagTableTests : IAsyncLifetime
 
 	private static async Task<JToken> GetAsync(HttpClient client, string url) => JToken.Parse(await client.GetStringAsync(url));
 
+	/// <summary>
+	/// Logs an event of one device in the tenant; returns the entry's id once it is written
+	/// </summary>
+	private async Task<int> AddEventLogAsync(int tenantId, string serial)
+	{
+		using (var scope = _program.CreateScope())
+			scope.ServiceProvider.GetRequiredService<IEventLogger>().AddDeviceLogs(UserAction.Reboot, EventTrigger.User, [new EventLogDevice { SerialNumber = serial, TenantId = tenantId, State = EventResult.Success }]);
+		for (var i = 0; i < 50; i++, await Task.Delay(100))
+		{
+			var entry = (await _program.Client.PostAsJsonAsync("api/eventlog/page", new { pageSize = 1, filter = new { searchTerm = serial } })).Content;
+			if (JArray.Parse(await entry.ReadAsStringAsync()).FirstOrDefault() is { } found)
+				return (int)found["id"];
+		}
+		throw new TimeoutException("no event-log entry for " + serial);
+	}
+
 	[Fact]
 	public async Task EachUserSeesOnlyTheRowsOfItsTenants()
 	{
@@ -86,6 +103,15 @@ public class TenantTagTableTests : IAsyncLifetime
 		Assert.Equal([branchTask], (await GetAsync(_bert, "api/scheduledtask")).Select(t => (int)t["id"]));
 		Assert.Equal(["Branch"], (await GetAsync(_bert, "api/tenant")).Select(t => (string)t["name"]));
 		Assert.Contains("Branch", (await GetAsync(_program.Client, "api/tenant")).Select(t => (string)t["name"]));
+
+		// a tenant, and an event-log entry of another tenant, asked for by id
+		Assert.Equal(HttpStatusCode.NotFound, (await _bert.GetAsync("api/tenant/1")).StatusCode);
+		Assert.Equal(HttpStatusCode.NotFound, (await _bert.PutAsJsonAsync("api/tenant/1", new { id = 1, name = "Taken" })).StatusCode);
+		var (defaultLog, branchLog) = (await AddEventLogAsync(1, "SN-DEFAULT"), await AddEventLogAsync(_branchId, "SN-BRANCH"));
+		Assert.Equal(HttpStatusCode.NoContent, (await _bert.GetAsync($"api/eventlog/{defaultLog}")).StatusCode);
+		var export = await (await _bert.PostAsJsonAsync("api/eventlog/export", new { ids = new[] { defaultLog, branchLog } })).Content.ReadAsStringAsync();
+		Assert.Contains("SN-BRANCH", export);
+		Assert.DoesNotContain("SN-DEFAULT", export);
 	}
 
 	[Fact]
@@ -157,6 +183,10 @@ public class TenantTagTableTests : IAsyncLifetime
 		Assert.True((bool)adminFilters.Single(f => (int)f["id"] == shared)["isActive"]);
 		Assert.Equal(["{\"name\":\"b\"}", "{\"state\":\"online\"}"], (await Filters(_bert)).Select(f => (string)f["columnFilterJson"]).Order());
 		Assert.DoesNotContain(await Filters(_bert), f => (bool)f["isActive"]);
+
+		// another user's own filter is neither overwritten nor deleted
+		Assert.Equal(HttpStatusCode.Forbidden, (await _bert.PostAsJsonAsync("api/table/filter/devices", new { id = own, name = "", columnFilterJson = "x" })).StatusCode);
+		Assert.Equal(HttpStatusCode.Forbidden, (await _bert.DeleteAsync($"api/table/filter/{own}")).StatusCode);
 
 		// a selected filter stays
 		Assert.Equal(HttpStatusCode.BadRequest, (await _bert.DeleteAsync($"api/table/filter/{shared}")).StatusCode);

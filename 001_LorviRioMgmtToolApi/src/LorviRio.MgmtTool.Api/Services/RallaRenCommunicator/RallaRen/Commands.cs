@@ -1,681 +1,347 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using LorviRio.MgmtTool.Api.Interfaces;
-using LorviRio.MgmtTool.Dal;
-using LorviRio.MgmtTool.Dal.Enums;
-using LorviRio.MgmtTool.Dal.Models;
-using LorviRio.MgmtTool.Shared.RallaRen;
 using System;
-using System.Text;
+using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using LorviRio.MgmtTool.Shared;
-using AutoMapper;
-using Microsoft.AspNetCore.Http;
-using System.Net.Sockets;
-using LorviRio.MgmtTool.Api.Helpers;
-using System.Reactive;
-using Newtonsoft.Json;
-using System.Xml.Linq;
-using Microsoft.AspNetCore.SignalR;
-using System.Data;
-using System.Reactive.Subjects;
-using Stateless;
-using LorviRio.MgmtTool.Api.Hubs;
+using LorviRio.MgmtTool.Shared.Configuration;
+using LorviRio.MgmtTool.Shared.RallaRen;
+using LorviRio.MgmtTool.Api.Interfaces;
+using System.Text;
+using System.Security.Cryptography;
+using System.Collections.Concurrent;
 
 namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 {
     public partial class Commands
     {
-        public async Task<CommandResult<CBScreensaverSettings>> GetCBScreensaverSettings(
-            // input values   
-            CancellationToken cancellationToken,
-            Device dev)
+        private readonly ILogger<Commands> _logger;
+        private readonly IRallaRenCommunicator _rallaRenComm;
+        private readonly IRallaRenCommandFactory _rallaRenCmdFactory;
+        private readonly IOptionsMonitor<RallaRenCommunicatorConfig> _rallaRenOptionsMonitor;
+        private readonly ConcurrentDictionary<string, Dal.Models.Unmapped.CommandHistory> _commandHistory = new();
+
+        public Commands(ILogger<Commands> logger, IRallaRenCommunicator rallaRenComm, IRallaRenCommandFactory rallaRenCmdFactory, IOptionsMonitor<RallaRenCommunicatorConfig> optionsMonitor)
         {
-            var functionName = "GetCBScreensaverSettings";
-            CBScreensaverSettings? result = default;
+            _logger = logger;
+            _rallaRenComm = rallaRenComm;
+            _rallaRenCmdFactory = rallaRenCmdFactory;
+            _rallaRenOptionsMonitor = optionsMonitor;
+        }
 
-            var resultSub = await _rallaRenComm.SendCmdAsync<byte[]>(
-                cancellationToken, dev,
-                0x0008, (ushort)Cmd.Screensaver,
-                "Get_" + Cmd.Screensaver.ToString());
-
-            if (resultSub.CommResult == CommResults.OK)
+        public void AddToHistory(Dal.Models.Device device, Type t, object? cmdResult)
+        {
+            if (!_commandHistory.TryGetValue(device.DeviceId, out var history))
             {
-                if (resultSub.Result.Length >= 13)
+                history = new Dal.Models.Unmapped.CommandHistory();
+                _commandHistory.AddOrUpdate(device.DeviceId, history, (key, oldHistoryItem) => history);
+            }
+
+            history.Push(t, cmdResult);
+        }
+
+        public T? GetHistoryResponse<T>(Dal.Models.Device device)
+        {
+            if (!_commandHistory.TryGetValue(device.DeviceId, out var history))
+            {
+                return default;
+            }
+
+            return history.Get<T>();
+        }
+
+        public async Task<CommandResult<string>> GetVZModel(CancellationToken cancellationToken, Dal.Models.Device dev)
+        {
+            WPResult<string> cmdResult = await _rallaRenComm.SendCmdAsync<string>(cancellationToken, dev, 0x00, (ushort)Cmd.VZModel, $"Get_{Enum.GetName(typeof(Cmd), Cmd.VZModel)}");
+
+            if (cmdResult.CommResult == CommResults.Success)
+            {
+                return new CommandResult<string>(cmdResult.CommResult, cmdResult.Result);
+            }
+
+            return new CommandResult<string>(cmdResult.CommResult, string.Empty);
+        }
+
+        public async Task<CommandResult<string>> GetVZModelDisplay(CancellationToken cancellationToken, Dal.Models.Device dev)
+        {
+            WPResult<string> cmdResult = await _rallaRenComm.SendCmdAsync<string>(cancellationToken, dev, 0x00, (ushort)Cmd.VZModelDisplay, $"Get_{Enum.GetName(typeof(Cmd), Cmd.VZModelDisplay)}");
+
+            if (cmdResult.CommResult == CommResults.Success)
+            {
+                return new CommandResult<string>(cmdResult.CommResult, cmdResult.Result);
+            }
+
+            return new CommandResult<string>(cmdResult.CommResult, string.Empty);
+        }
+
+        public async Task<CommandResult<string>> GetVZDescription(CancellationToken cancellationToken, Dal.Models.Device dev)
+        {
+            WPResult<string> cmdResult = await _rallaRenComm.SendCmdAsync<string>(cancellationToken, dev, 0x00, (ushort)Cmd.VZDescription, $"Get_{Enum.GetName(typeof(Cmd), Cmd.VZDescription)}");
+
+            if (cmdResult.CommResult == CommResults.Success)
+            {
+                return new CommandResult<string>(cmdResult.CommResult, cmdResult.Result);
+            }
+
+            return new CommandResult<string>(cmdResult.CommResult, string.Empty);
+        }
+
+        public async Task<CommandResult<string>> GetVZBuildnumber(CancellationToken cancellationToken, Dal.Models.Device dev)
+        {
+            WPResult<string> cmdResult = await _rallaRenComm.SendCmdAsync<string>(cancellationToken, dev, 0x00, (ushort)Cmd.VZBuildnumber, $"Get_{Enum.GetName(typeof(Cmd), Cmd.VZBuildnumber)}");
+
+            if (cmdResult.CommResult == CommResults.Success)
+            {
+                return new CommandResult<string>(cmdResult.CommResult, cmdResult.Result);
+            }
+
+            return new CommandResult<string>(cmdResult.CommResult, string.Empty);
+        }
+
+        public async Task<CommandResult<IPAddress>> GetVZIpAddress(CancellationToken cancellationToken, Dal.Models.Device dev)
+        {
+            WPResult<byte[]> cmdResult = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken, dev, 0x00, (ushort)Cmd.VZIpAddress, $"Get_{Enum.GetName(typeof(Cmd), Cmd.VZIpAddress)}");
+
+            if (cmdResult.CommResult == CommResults.Success)
+            {
+                return new CommandResult<IPAddress>(cmdResult.CommResult, new IPAddress(cmdResult.Result));
+            }
+
+            return new CommandResult<IPAddress>(cmdResult.CommResult, IPAddress.None);
+        }
+
+        public async Task<CommandResult<uint>> GetVZSerialNumber(CancellationToken cancellationToken, Dal.Models.Device dev)
+        {
+            WPResult<byte[]> cmdResult = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken, dev, 0x00, (ushort)Cmd.VZSerial, $"Get_{Enum.GetName(typeof(Cmd), Cmd.VZSerial)}");
+
+            if (cmdResult.CommResult == CommResults.Success)
+            {
+                Array.Reverse(cmdResult.Result);
+                return new CommandResult<uint>(cmdResult.CommResult, BitConverter.ToUInt32(cmdResult.Result));
+            }
+
+            return new CommandResult<uint>(cmdResult.CommResult, 0);
+        }
+
+        public async Task<CommandResult<string>> GetVZFWVersion(CancellationToken cancellationToken, Dal.Models.Device dev)
+        {
+            WPResult<string> cmdResult = await _rallaRenComm.SendCmdAsync<string>(cancellationToken, dev, 0x00, (ushort)Cmd.VZFirmware, $"Get_{Enum.GetName(typeof(Cmd), Cmd.VZFirmware)}");
+
+            if (cmdResult.CommResult == CommResults.Success)
+            {
+                return new CommandResult<string>(cmdResult.CommResult, cmdResult.Result);
+            }
+
+            return new CommandResult<string>(cmdResult.CommResult, string.Empty);
+        }
+
+        public async Task<CommandResult<VZSIPAccessLevel, bool>> GetVZSIPLoginState(CancellationToken cancellationToken, Dal.Models.Device dev)
+        {
+            VZSIPAccessLevel accessLevel = VZSIPAccessLevel.Undefined;
+            bool loggedIn = false;
+
+            WPResult<byte> cmdResult = await _rallaRenComm.SendCmdAsync<byte>(cancellationToken, dev, 0x00, (ushort)Cmd.VZSIPLoginState, $"Get_{Enum.GetName(typeof(Cmd), Cmd.VZSIPLoginState)}");
+            if (cmdResult.CommResult == CommResults.Success)
+            {
+                if ((cmdResult.Result & 1) != 0)
                 {
-                    result = new CBScreensaverSettings
-                    {
-                        //bool0=Standby   bool1=ScreenOff   bool2=Screensaver
-                        Standby = resultSub.Result[0] == 0x01,
-                        ScreenOff = resultSub.Result[1] == 0x01,
-                        Screensaver = resultSub.Result[2] == 0x01,
-                        //16b0=StandbyDelay    16b1=ScreenOffDelay
-                        StandbyDelay = (Convert.ToUInt16(resultSub.Result[3]) << 8) + resultSub.Result[4],
-                        ScreenOffDelay = (Convert.ToUInt16(resultSub.Result[5]) << 8) + resultSub.Result[6],
-                    };
+                    loggedIn = true;
+                }
 
-                    var resultStringIndex = 9;
-                    var resultStringLength = (Convert.ToUInt16(resultSub.Result[7]) << 8) + resultSub.Result[8];
-
-                    var minLength = resultStringIndex + resultStringLength + 4;
-                    if (resultSub.Result.Length >= minLength)
-                    {
-                        if (resultStringLength > 0)
-                        {
-                            var resultString = new byte[resultStringLength];
-                            Array.Copy(resultSub.Result, resultStringIndex, resultString, 0, resultStringLength);
-
-                            result.ScreensaverURL = Encoding.ASCII.GetString(resultString);
-                            resultStringIndex += resultStringLength;
-                        }
-                        result.Autostart = resultSub.Result[resultStringIndex] == 0x01;
-                        result.KeepFiles = resultSub.Result[resultStringIndex + 1] == 0x01;
-                        result.AutostartDelay = (Convert.ToUInt16(resultSub.Result[resultStringIndex + 2]) << 8) + resultSub.Result[resultStringIndex + 3];
-                    }
-                    else
-                    {
-                        _logger.LogError($"{functionName}: Reply must have at least {minLength} bytes but has {resultSub.Result.Length} bytes");
-                        resultSub.CommResult = CommResults.ErrorInvalidReply;
-                        result = default;
-                    }
-
+                int access = (cmdResult.Result & 0x06) >> 1;
+                if (Enum.IsDefined(typeof(VZSIPAccessLevel), access))
+                {
+                    accessLevel = (VZSIPAccessLevel)(byte)access;
                 }
                 else
                 {
-                    _logger.LogError($"{functionName}: Reply must have at least 12 bytes but has {resultSub.Result.Length} bytes");
-                    resultSub.CommResult = CommResults.ErrorInvalidReply;
-                    result = default;
+                    _logger.LogWarning("/S={serial} {method} Received unexpected response-value '{response}'", dev.SerialNumber, "GetVZSIPLoginState", cmdResult.Result);
+                    cmdResult.CommResult = CommResults.QueryFailed;
                 }
             }
 
-            return new CommandResult<CBScreensaverSettings>(resultSub.CommResult, result);
+            return new CommandResult<VZSIPAccessLevel, bool>(cmdResult.CommResult, accessLevel, loggedIn);
         }
 
-        public async Task<CommandResult<PF1FeaturePack>> GetPF1FeaturePacks(
-            // input values   
-            CancellationToken cancellationToken,
-            Device dev)
+        public async Task<CommandResult<VZPower>> GetVZPower(CancellationToken cancellationToken, Dal.Models.Device dev, bool addToHistory = true)
         {
-            var functionName = "GetPF1FeaturePacks";
+            var cmdResult = await _rallaRenComm.SendCmdAsync<uint>(cancellationToken, dev, 0x00, (ushort)Cmd.VZPower, $"Get_{Enum.GetName(typeof(Cmd), Cmd.VZPower)}");
 
-            var requestID = (byte)0x01;
-            var result = PF1FeaturePack.None;
+            bool res = cmdResult.CommResult == CommResults.Success && cmdResult.Result == (uint)VZPower.PowerOn;
+            var retVal = new CommandResult<VZPower>(cmdResult.CommResult, res ? VZPower.PowerOn : VZPower.PowerOff);
 
-            var resultSub = await _rallaRenComm.SendCmdAsync<byte, byte[]>(
-                cancellationToken, dev,
-                0x0000, (ushort)Cmd.NewReplyCode, 
-                "Get_" + Cmd.NewReplyCode.ToString(),
-                requestID);
-
-            if (resultSub.CommResult == CommResults.OK)
-            {
-                if (resultSub.Result.Length >= 8)
-                {
-                    result = (PF1FeaturePack)Convert.ToUInt32( Encoding.ASCII.GetString(resultSub.Result[^8..]), 16);
-                }
-                else
-                {
-                    _logger.LogError($"{functionName}: Reply must have at least 8 bytes but has {resultSub.Result.Length} bytes");
-                    resultSub.CommResult = CommResults.ErrorInvalidReply;
-                }
-            }
-
-            return new CommandResult<PF1FeaturePack>(resultSub.CommResult, result);
-        }
-
-        public async Task<CommResults> SetPF1FeaturePacks(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev,
-            string featurePackKey)
-        {
-            var cmdBytes = Encoding.ASCII.GetBytes(featurePackKey);
-            var result = await _rallaRenComm.SendCmdAsync<byte[]>(
-                cancellationToken, dev,
-                0x0001, (ushort)Cmd.NewReplyCode, 
-                "Set_" + Cmd.NewReplyCode.ToString(),
-                cmdBytes);
-
-            return result;
-        }
-
-        public async Task<CommandResult<CBFeaturePack>> GetCBFeaturePacks(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev)
-        {
-            var functionName = "GetCBFeaturePacks";
-
-            var requestID = (byte)0x02;
-            var result = CBFeaturePack.None;
-
-            var resultSub = await _rallaRenComm.SendCmdAsync<byte, byte[]>(
-                cancellationToken, dev,
-                0x0008, (ushort)Cmd.Features, 
-                "Get_" + Cmd.Features.ToString(),
-                requestID);
-
-            if (resultSub.CommResult == CommResults.OK)
-            {
-                if (resultSub.Result.Length >= 5)  //reqID + 4 bytes
-                {
-                    if (resultSub.Result[0] == requestID)
-                    {
-                        resultSub.Result[1] &= 0b_0111_1111;  // mask package count(1bit), left over 7bit for device id
-                        result = (CBFeaturePack)((resultSub.Result[1] << 24) + (resultSub.Result[2] << 16) + (resultSub.Result[3] << 8) + resultSub.Result[4]);
-                    }
-                    else
-                    {
-                        _logger.LogError($"{functionName}: Received request ID does not match required request ID ({resultSub.Result[0]} != {requestID}");
-                        resultSub.CommResult = CommResults.ErrorInvalidReply;
-                    }
-                }
-                else
-                {
-                    _logger.LogError($"{functionName}: Reply must have at least 5 bytes but has {resultSub.Result.Length} bytes");
-                    resultSub.CommResult = CommResults.ErrorInvalidReply;
-                }
-            }
-
-            return new CommandResult<CBFeaturePack>(resultSub.CommResult, result);
-        }
-
-        public async Task<CommResults> SetCBFeaturePacks(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev,
-            string featurePackKey)
-        {
-            var cmdBytes = Encoding.ASCII.GetBytes(featurePackKey);
-            var result = await _rallaRenComm.SendCmdAsync<byte[]>(
-                cancellationToken, dev,
-                0x0009, (ushort)Cmd.Features, 
-                "Set_" + Cmd.Features.ToString(),
-                cmdBytes);
-
-            return result;
-        }
-
-        public async Task<CommandResult<string>> GetCBSupportYear(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev)
-        {
-            var functionName = "GetCBSupportYear";
-
-            var requestID = (byte)0x02;
-            var result = "-";
-
-            var resultSub = await _rallaRenComm.SendCmdAsync<byte, byte[]>(
-                cancellationToken, dev,
-                0x0008, (ushort)Cmd.Supportyear, 
-                "Get_" + Cmd.Supportyear.ToString(),
-                (byte)0x02);
-
-            if (resultSub.CommResult == CommResults.OK)
-            {
-                if (resultSub.Result.Length == 3)  //reqID + 2 bytes
-                {
-                    if (resultSub.Result[0] == requestID)
-                    {
-                        var year = (resultSub.Result[2] + (resultSub.Result[1] << 8)).ToString();
-                        return new CommandResult<string>(resultSub.CommResult, year);
-                    }
-                    else
-                    {
-                        _logger.LogError($"{functionName}: Received request ID does not match required request ID ({resultSub.Result[0]} != {requestID}");
-                        resultSub.CommResult = CommResults.ErrorInvalidReply;
-                    }
-                }
-                else
-                {
-                    _logger.LogError($"{functionName}: Reply must have at least 5 bytes but has {resultSub.Result.Length} bytes");
-                    resultSub.CommResult = CommResults.ErrorInvalidReply;
-                }
-            }
-
-            return new CommandResult<string>(resultSub.CommResult, result);
-        }
-
-        public async Task<CommResults> SetCBSupportYear(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev,
-            string supportYear)
-        {
-            var cmdBytes = Encoding.ASCII.GetBytes(supportYear);
-
-            var result = await _rallaRenComm.SendCmdAsync<byte[]>(
-                cancellationToken, dev,
-                0x0009, (ushort)Cmd.Supportyear, 
-                "Set_" + Cmd.Supportyear.ToString(),
-                cmdBytes);
-            return result;
-        }
-
-        public async Task<CommResults> SetCBFactoryReset(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev)
-        {
-            var result = await _rallaRenComm.SendCmdAsync<byte>(
-                cancellationToken, dev,
-                0x0009, (ushort)Cmd.FactoryReset,
-                "Set_" + Cmd.FactoryReset.ToString(),
-                0x00);
-
-            return result;
-        }
-
-        public async Task<CommResults> SetCBBoxname(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev,
-            string boxName)
-        {
-            var cmdBytes = Encoding.ASCII.GetBytes(boxName);
-            var result = await _rallaRenComm.SendCmdAsync<byte[]>(
-                cancellationToken, dev,
-                0x0009, (ushort)Cmd.Boxname,
-                "Set_" + Cmd.Boxname.ToString(),
-                cmdBytes);
-
-            return result;
-        }
-
-        public async Task<CommandResult<string>> GetCBBoxname(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev)
-        {
-
-            string result = "";
-            var resultSub = await _rallaRenComm.SendCmdAsync<string>(
-                cancellationToken, dev,
-                0x0008, (ushort)Cmd.Boxname,
-                "Get_" + Cmd.Boxname.ToString());
-
-            if (resultSub.CommResult == CommResults.OK)
-            {
-                result = resultSub.Result;
-                if (string.IsNullOrEmpty(result))
-                {
-                    _logger.LogWarning("/S={serial} {method} Received unexpected response-value '{response}'", dev.SerialNumber, nameof(GetCBBoxname), result);
-                    resultSub.CommResult = CommResults.ErrorReplyVerification;
-                }
-            }
-            return new CommandResult<string>(resultSub.CommResult, result);
-        }
-        public async Task<CommandResult<string>> GetCBAccessToken(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev)
-        {
-            var result = "";
-
-            var resultSub = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken, dev, 0x0008, (ushort)Cmd.AccessToken, "Get_" + Cmd.AccessToken.ToString());
-
-            if (resultSub.CommResult == CommResults.OK)
-            {
-                result = Encoding.ASCII.GetString(resultSub.Result);
-            }
-
-            return new CommandResult<string>(resultSub.CommResult, result);
-        }
-
-        public async Task<CommandResult<string>> GetCBModel(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev)
-        {
-            string result = "";
-
-            var resultSub = await _rallaRenComm.SendCmdAsync<string>(
-                cancellationToken, dev,
-                0x0008, (ushort)Cmd.Model,
-                "Get_" + Cmd.Model.ToString());
-
-            if (resultSub.CommResult == CommResults.OK)
-            {
-                result = resultSub.Result;
-                if (string.IsNullOrEmpty(result))
-                {
-                    resultSub.CommResult = CommResults.ErrorReplyVerification;
-                }
-            }
-            return new CommandResult<string>(resultSub.CommResult, result);
-        }
-
-        public async Task<CommandResult<CBScreensaverState>> GetCBScreensaverState(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev,
-            bool addToHistory = true)
-        {
-
-            var functionName = "GetCBScreensaverState";
-
-            CBScreensaverState result = CBScreensaverState.unknown;
-
-            var resultSub = await _rallaRenComm.SendCmdAsync<byte>(
-                cancellationToken, dev,
-                0x0008, (ushort)Cmd.ScreensaverState,
-                "Get_" + Cmd.ScreensaverState.ToString());
-
-            if (resultSub.CommResult == CommResults.OK)
-            {
-                var stateFound = false;
-
-                foreach (var it in Enum.GetValues<CBScreensaverState>())
-                {
-                    if (it == (CBScreensaverState)resultSub.Result)
-                    {
-                        result = (CBScreensaverState)Enum.ToObject(typeof(CBScreensaverState), resultSub.Result);
-                        stateFound = true;
-                    }
-                }
-
-                if (!stateFound)
-                {
-                    resultSub.CommResult = CommResults.ErrorInvalidReply;
-                    _logger.LogError($"{functionName}: Received data does not match any known state for 'CBScreensaverState' (0x{resultSub.Result:X})");
-                }
-            }
-
-            var ret = new CommandResult<CBScreensaverState>(resultSub.CommResult, result);
             if (addToHistory)
-                AddToHistory(dev, ret.GetType(), ret);
-            return ret;
+            {
+                AddToHistory(dev, typeof(CommandResult<VZPower>), retVal);
+            }
+
+            return retVal;
         }
 
-        public async Task<CommandResult<bool>> GetCBFirmwareSignatureCheck(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev)
+        public async Task<CommandResult<uint>> GetVZEthernetMode(CancellationToken cancellationToken, Dal.Models.Device dev)
         {
-            var resultSub = await _rallaRenComm.SendCmdAsync<uint>(
-                cancellationToken, dev,
-                0x0008, (ushort)Cmd.FirmwareSigCheck,
-                "Get_" + Cmd.FirmwareSigCheck.ToString());
+            uint result = 0;
+            WPResult<uint> cmdResult = await _rallaRenComm.SendCmdAsync<uint>(cancellationToken, dev, 0x00, (ushort)Cmd.VZNetworkLANMode, $"Get_{Enum.GetName(typeof(Cmd), Cmd.VZNetworkLANMode)}");
 
-            if (resultSub.CommResult == CommResults.OK)
+            if (cmdResult.CommResult == CommResults.Success)
             {
-                return new CommandResult<bool>(resultSub.CommResult, resultSub.Result == 1);
+                if (cmdResult.Result <= 8u)
+                {
+                    result = cmdResult.Result;
+                }
+                else
+                {
+                    _logger.LogWarning("/S={serial} {method} Received unexpected response-value '{response}'", dev.SerialNumber, "GetVZEthernetMode", cmdResult.Result);
+                    cmdResult.CommResult = CommResults.QueryFailed;
+                }
+            }
+
+            return new CommandResult<uint>(cmdResult.CommResult, result);
+        }
+
+        public async Task<CommandResult<uint>> GetVZFWUploadEraseFlash(CancellationToken cancellationToken, Dal.Models.Device dev)
+        {
+            WPResult<uint> cmdResult = await _rallaRenComm.SendCmdAsync<uint>(cancellationToken, dev, 0x00, (ushort)Cmd.VZFWUploadEraseFlash, $"Get_{Enum.GetName(typeof(Cmd), Cmd.VZFWUploadEraseFlash)}");
+
+            if (cmdResult.CommResult == CommResults.Success)
+            {
+                return new CommandResult<uint>(cmdResult.CommResult, cmdResult.Result);
+            }
+
+            return new CommandResult<uint>(cmdResult.CommResult, 0);
+        }
+
+        public async Task<CommResults> SetVZFWUploadEraseFlash(CancellationToken cancellationToken, Dal.Models.Device dev)
+        {
+            CommResults result = await _rallaRenComm.SendCmdAsync<byte>(cancellationToken, dev, 0x01, (ushort)Cmd.VZFWUploadEraseFlash, $"Set_{Enum.GetName(typeof(Cmd), Cmd.VZFWUploadEraseFlash)}", 0x00);
+            return result;
+        }
+
+        public async Task<CommResults> SetVZFWUploadDataStart(CancellationToken cancellationToken, Dal.Models.Device dev, uint filesize)
+        {
+            CommResults result = await _rallaRenComm.SendCmdAsync<uint>(cancellationToken, dev, 0x01, (ushort)Cmd.VZFWUploadDataStart, $"Set_{Enum.GetName(typeof(Cmd), Cmd.VZFWUploadDataStart)}", filesize);
+            return result;
+        }
+
+        public async Task<CommResults> SetVZFWUploadData(CancellationToken cancellationToken, Dal.Models.Device dev, byte[] data, int? timeout = null)
+        {
+            CommResults result = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken, dev, 0x05, (ushort)Cmd.VZFWUploadData, $"Set_{Enum.GetName(typeof(Cmd), Cmd.VZFWUploadData)}", data, timeout);
+            return result;
+        }
+
+        public async Task<CommResults> SetVZFWUploadDataStop(CancellationToken cancellationToken, Dal.Models.Device dev)
+        {
+            CommResults result = await _rallaRenComm.SendCmdAsync<byte>(cancellationToken, dev, 0x01, (ushort)Cmd.VZFWUploadDataStop, $"Set_{Enum.GetName(typeof(Cmd), Cmd.VZFWUploadDataStop)}", 0x00);
+            return result;
+        }
+        
+        public async Task<CommResults> SetVZFWDowngrade(CancellationToken cancellationToken, Dal.Models.Device dev)
+        {
+            CommResults result = await _rallaRenComm.SendCmdAsync<byte>(cancellationToken, dev, 0x01, (ushort)Cmd.VZFWDowngrade, $"Set_{Enum.GetName(typeof(Cmd), Cmd.VZFWDowngrade)}", 0x00);
+            return result;
+        }
+
+        public async Task<CommandResult<uint>> GetVZSessionID(CancellationToken cancellationToken, Dal.Models.Device dev)
+        {
+            WPResult<uint> cmdResult = await _rallaRenComm.SendCmdAsync<uint>(cancellationToken, dev, 0x00, (ushort)Cmd.VZSessionID, $"Get_{Enum.GetName(typeof(Cmd), Cmd.VZSessionID)}");
+
+            if (cmdResult.CommResult == CommResults.Success)
+            {
+                return new CommandResult<uint>(cmdResult.CommResult, cmdResult.Result);
+            }
+
+            return new CommandResult<uint>(cmdResult.CommResult, 0);
+        }
+
+        public async Task<CommResults> SetVZFFactoryReset(CancellationToken cancellationToken, Dal.Models.Device dev, bool includeMemoryAndXmlFiles = true)
+        {
+            CommResults result = await _rallaRenComm.SendCmdAsync<byte>(cancellationToken, dev, 0x01, (ushort)Cmd.VZFactoryReset, $"Set_{Enum.GetName(typeof(Cmd), Cmd.VZFactoryReset)}", (byte)(includeMemoryAndXmlFiles ? 0x01 : 0x00));
+            return result;
+        }
+
+        public async Task<CommResults> SetVZDescription(CancellationToken cancellationToken, Dal.Models.Device dev, string description)
+        {
+            byte[] ByteArray = Encoding.ASCII.GetBytes(description);
+
+            CommResults result = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken, dev, 0x01, (ushort)Cmd.VZDescription, $"Set_{Enum.GetName(typeof(Cmd), Cmd.VZDescription)}", ByteArray);
+            return result;
+        }
+
+        public async Task<CommandResult<RallaRenCommand>> VZLogin(CancellationToken cancellationToken, Dal.Models.Device dev, string password)
+        {
+            string functionName = "VZLogin";
+            byte[] param = new byte[36];
+            byte[] sessionIdBytes = new byte[4];
+
+            CommandResult<uint> sessionResult = await GetVZSessionID(cancellationToken, dev);
+            if (sessionResult.CommResult != CommResults.Success)
+            {
+                return new CommandResult<RallaRenCommand>(sessionResult.CommResult, null);
+            }
+
+            uint sessionId = sessionResult.Value;
+            sessionIdBytes[0] = (byte)((sessionId & 0xff000000) >> 24);
+            sessionIdBytes[1] = (byte)((sessionId & 0x00ff0000) >> 16);
+            sessionIdBytes[2] = (byte)((sessionId & 0x0000ff00) >> 8);
+            sessionIdBytes[3] = (byte)((sessionId & 0x000000ff) >> 0);
+
+            byte[] byteArray = new byte[34];
+            sessionIdBytes.CopyTo(byteArray, 0);
+
+            byte[] usernameArray = Encoding.ASCII.GetBytes("admin");
+            usernameArray.CopyTo(byteArray, 4);
+
+            byte[] passwordArray = Encoding.ASCII.GetBytes(password);
+            passwordArray.CopyTo(byteArray, 20);
+
+            byte[] addressArray = new byte[4];
+            if (!IPAddress.TryParse(dev.Address, out IPAddress? ipAddress))
+            {
+                _logger.LogError(functionName + ": Failed to login (Address is not an IP address)");
+                return new CommandResult<RallaRenCommand>(CommResults.QueryFailed, null);
+            }
+            addressArray = ipAddress.GetAddressBytes();
+            addressArray.CopyTo(byteArray, 30);
+
+            MD5 md5Hasher = MD5.Create();
+            byte[] md5Hash = md5Hasher.ComputeHash(byteArray);
+            md5Hash.CopyTo(param, 0);
+            usernameArray.CopyTo(param, 16);
+            addressArray.CopyTo(param, 32);
+
+            RallaRenCommand? loginCmd = null;
+            CommResults commResult = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken, dev, 0x01, (ushort)Cmd.VZLogin, $"Set_{Enum.GetName(typeof(Cmd), Cmd.VZLogin)}", param);
+            if (commResult == CommResults.Success)
+            {
+                loginCmd = _rallaRenCmdFactory.Create(0x01, (ushort)Cmd.VZLogin, param, null);
+                _logger.LogInformation(functionName + ": Login successful");
             }
             else
             {
-                return new CommandResult<bool>(resultSub.CommResult, false);
+                loginCmd = null;
+                if (commResult == CommResults.NoConnection)
+                {
+                    _logger.LogError(functionName + ": Failed to login (Connection Error)");
+                }
+                else
+                {
+                    _logger.LogWarning(functionName + ": Login failed (Wrong password?)");
+                }
             }
+
+            return new CommandResult<RallaRenCommand>(commResult, loginCmd);
         }
 
-        public async Task<CommandResult<bool>> GetCBWebbrowserViewerSupport(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev)
+        public async Task<CommResults> SetVZ2Power(CancellationToken cancellationToken, Dal.Models.Device dev, VZPowerParam param)
         {
-            var resultSub = await _rallaRenComm.SendCmdAsync<uint>(
-                cancellationToken, dev,
-                0x0008, (ushort)Cmd.BrowserSupport,
-                "Get_" + Cmd.BrowserSupport.ToString());
-
-            if (resultSub.CommResult == CommResults.OK)
+            if (param < VZPowerParam.PowerOff || param > VZPowerParam.PowerToggle)
             {
-                return new CommandResult<bool>(resultSub.CommResult, resultSub.Result == 1);
-            }
-            else
-            {
-                return new CommandResult<bool>(resultSub.CommResult, false);
-            }
-        }
-
-        public async Task<CommResults> SetCBScreensaverOff(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev,
-            bool addToHistory = true)
-        {
-
-            var result = await _rallaRenComm.SendCmdAsync<byte>(
-                cancellationToken, dev,
-                0x0009, (ushort)Cmd.ScreensaverState,
-                "Set_" + Cmd.ScreensaverState.ToString(),
-                0x00);
-            if (result == CommResults.OK && addToHistory)
-                AddToHistory(dev, typeof(CommandResult<CBScreensaverState>), new CommandResult<CBScreensaverState>(result, CBScreensaverState.Off));
-            return result;
-        }
-
-        public async Task<CommandResult<CBSystemRestoreStatus>> GetRestoreCBSystemSettingsStatus(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev)
-        {
-            var resultStatus = CBSystemRestoreStatus.ERROR;
-            var result = await _rallaRenComm.SendCmdAsync<byte>(
-                cancellationToken, dev,
-                0x0008, (ushort)Cmd.RestoreStatus,
-                "Get_" + Cmd.RestoreStatus.ToString());
-
-            if (result.CommResult == CommResults.OK)
-            {
-                var stateFound = false;
-
-                foreach (var it in Enum.GetValues<CBSystemRestoreStatus>())
-                {
-                    if (it == (CBSystemRestoreStatus)result.Result)
-                    {
-                        resultStatus = (CBSystemRestoreStatus)result.Result;
-                        stateFound = true;
-                    }
-                }
-
-                if (!stateFound)
-                {
-                    result.CommResult = CommResults.ErrorInvalidReply;
-                    _logger.LogError($"GetCBGenerateLogfileStatus(): Received data '{result.Result}' does not match any known state for 'CBSystemRestoreStatus'");
-                }
+                _logger.LogDebug(nameof(SetVZ2Power) + $": Invalid Power command parameter ({param})");
+                return CommResults.QueryFailed;
             }
 
-            return new CommandResult<CBSystemRestoreStatus>(result.CommResult, resultStatus);
-        }
-
-        public async Task<CommResults> SetCBGenerateLogfile(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev,
-            CBGenerateLogfileAction action)
-        {
-            var param = new byte[] { (byte)action };
-            var result = await _rallaRenComm.SendCmdAsync<byte[]>(
-                cancellationToken, dev,
-                0x0009, (ushort)Cmd.GenerateLogfile,
-                "Set_" + Cmd.GenerateLogfile.ToString(),
-                param);
-
+            CommResults result = await _rallaRenComm.SendCmdAsync<byte>(cancellationToken, dev, 0x09, (ushort)Cmd.VZ2Power, $"Set_{Enum.GetName(typeof(Cmd), Cmd.VZ2Power)}", (byte)param);
             return result;
-
-        }
-
-        public async Task<CommResults> SetVZ2GenerateLogfile(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev,
-            CBGenerateLogfileAction action)
-        {
-            var param = new byte[] { (byte)action };
-            var result = await _rallaRenComm.SendCmdAsync<byte[]>(
-                cancellationToken, dev,
-                0x0009, (ushort)Cmd.VZ2GenerateLogfile,
-                "Set_" + Cmd.VZ2GenerateLogfile.ToString(),
-                param);
-
-            return result;
-
-        }
-
-        public async Task<CommandResult<CBGenerateLogfileStatus>> GetCBGenerateLogfileStatus(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev)
-        {
-            var result = await GetGenerateLogfileStatus(dev, Cmd.GenerateLogfile, cancellationToken);
-
-            return result;
-        }
-
-        public async Task<CommandResult<CBGenerateLogfileStatus>> GetVZ2GenerateLogfileStatus(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev)
-        {
-            var result = await GetGenerateLogfileStatus(dev, Cmd.VZ2GenerateLogfile, cancellationToken);
-
-            return result;
-        }
-
-
-        private async Task<CommandResult<CBGenerateLogfileStatus>> GetGenerateLogfileStatus(
-            // input values
-            Device dev,
-            Cmd cmd,
-            CancellationToken cancellationToken)
-        {
-            var resultStatus = CBGenerateLogfileStatus.ERROR;
-            var result = await _rallaRenComm.SendCmdAsync<byte>(cancellationToken, dev,
-                0x0008, (ushort)cmd,
-                "Get_" + cmd.ToString());
-
-            if (result.CommResult == CommResults.OK)
-            {
-                var stateFound = false;
-
-                foreach (var it in Enum.GetValues<CBGenerateLogfileStatus>())
-                {
-                    if (it == (CBGenerateLogfileStatus)result.Result)
-                    {
-                        resultStatus = (CBGenerateLogfileStatus)result.Result;
-                        stateFound = true;
-                    }
-                }
-
-                if (!stateFound)
-                {
-                    result.CommResult = CommResults.ErrorInvalidReply;
-                    _logger.LogError($"{nameof(GetGenerateLogfileStatus)}(): Received data '{result.Result}' does not match any known state for 'CBGenerateLogfileStatus'");
-                }
-            }
-
-            return new CommandResult<CBGenerateLogfileStatus>(result.CommResult, resultStatus);
-        }
-
-        public async Task<CommResults> SetCBSystemReboot(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev,
-            CBRebootAction action)
-        {
-            var result = await _rallaRenComm.SendCmdAsync<byte>(cancellationToken, dev,
-                0x0009, (ushort)Cmd.Reboot,
-                "Set_" + Cmd.Reboot.ToString(),
-                (byte)action);
-
-            return result;
-        }
-
-        public async Task<CommResults> SetCBPower(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev,
-            CBPower power,
-            bool addToHistory = true)
-        {
-            var result = await _rallaRenComm.SendCmdAsync<byte>(cancellationToken, dev,
-                0x0009, (ushort)Cmd.Power,
-                "Set_" + Cmd.Power.ToString(),
-                (byte)power);
-
-            if (result == CommResults.OK && addToHistory)
-                AddToHistory(dev, typeof(CommandResult<CBPower>), new CommandResult<CBPower>(result, power));
-            return result;
-        }
-
-        public async Task<CommandResult<CBPower>> GetCBPower(
-           // input values
-           CancellationToken cancellationToken,
-           Device dev,
-           bool addToHistory = true)
-        {
-            CBPower result = CBPower.unknown;
-
-            var resultSub = await _rallaRenComm.SendCmdAsync<byte>(cancellationToken, dev,
-                0x0008, (ushort)Cmd.Power,
-                "Get_" + Cmd.Power.ToString());
-
-            if (resultSub.CommResult == CommResults.OK)
-            {
-                var stateFound = false;
-                foreach (var it in Enum.GetValues<CBPower>())
-                {
-                    if (it == (CBPower)resultSub.Result)
-                    {
-                        result = (CBPower)Enum.ToObject(typeof(CBPower), resultSub.Result);
-                        stateFound = true;
-                    }
-                }
-
-                if (!stateFound)
-                {
-                    resultSub.CommResult = CommResults.ErrorInvalidReply;
-                    _logger.LogWarning($"{nameof(GetCBPower)}: Received data does not match any known state for 'Power' (0x{resultSub.Result:X})");
-                }
-
-            }
-
-            var ret = new CommandResult<CBPower>(resultSub.CommResult, result);
-            if (addToHistory)
-                AddToHistory(dev, ret.GetType(), ret);
-            return ret;
-
-        }
-
-        public async Task<CommandResult<CBPowerDownMode>> GetCBPowerDownMode(
-            // input values
-            CancellationToken cancellationToken,
-            Device dev,
-            bool addToHistory = true)
-        {
-
-            var result = CBPowerDownMode.unknown;
-
-            var resultSub = await _rallaRenComm.SendCmdAsync<byte>(cancellationToken, dev,
-                0x0008, (ushort)Cmd.PowerDown,
-                "Get_" + Cmd.PowerDown.ToString());
-
-            if (resultSub.CommResult == CommResults.OK)
-            {
-                var stateFound = false;
-                foreach (var it in Enum.GetValues<CBPowerDownMode>())
-                {
-                    if (it == (CBPowerDownMode)resultSub.Result)
-                    {
-                        result = (CBPowerDownMode)Enum.ToObject(typeof(CBPowerDownMode), resultSub.Result);
-                        stateFound = true;
-                    }
-                }
-
-                if (!stateFound)
-                {
-                    resultSub.CommResult = CommResults.ErrorInvalidReply;
-                    _logger.LogWarning($"{nameof(GetCBPowerDownMode)}: Received data does not match any known state for 'PowerDown' (0x{resultSub.Result:X})");
-                }
-
-            }
-
-            var ret = new CommandResult<CBPowerDownMode>(resultSub.CommResult, result);
-            if (addToHistory)
-                AddToHistory(dev, ret.GetType(), ret);
-            return ret;
         }
     }
 }

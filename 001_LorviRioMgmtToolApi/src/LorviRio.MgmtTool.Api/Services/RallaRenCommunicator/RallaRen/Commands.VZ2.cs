@@ -24,7 +24,7 @@ public partial class Commands
 		var progress = 0;
 
 		WPResult<uint> result = await _rallaRenComm.SendCmdAsync<uint>(cancellationToken: cancellationToken, dev: dev,
-			destAddr: (ushort)8, cmd: (ushort)Cmd.GetVZ2FWUpdateProgress, "Get_" + Enum.GetName(typeof(Cmd), Cmd.GetVZ2FWUpdateProgress));
+			header: 8, cmd: (ushort)Cmd.GetVZ2FWUpdateProgress, "Get_" + Enum.GetName(typeof(Cmd), Cmd.GetVZ2FWUpdateProgress));
 
 		if (result.CommResult == CommResults.Successful)
 		{
@@ -44,7 +44,7 @@ public partial class Commands
 	/// <returns></returns>
 	public async Task<CommResults> SetVZ2FWUpdateStart(CancellationToken cancellationToken, Device dev, UInt32 filesize)
 	{
-		return await _rallaRenComm.SendCmdAsync<uint>(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)9,
+		return await _rallaRenComm.SendCmdAsync<uint>(cancellationToken: cancellationToken, dev: dev, header: 9,
 			cmd: (ushort)Cmd.SetVZ2FWUpdateStart, "Set_" + Enum.GetName(typeof(Cmd), Cmd.SetVZ2FWUpdateStart), filesize);
 	}
 
@@ -59,14 +59,14 @@ public partial class Commands
 	/// <returns></returns>
 	public async Task<CommResults> SetVZ2FWUpdateData(CancellationToken cancellationToken, Device dev, byte[] data, int? timeout = null)
 	{
-		return await _rallaRenComm.SendCmdAsync(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)13,
+		return await _rallaRenComm.SendCmdAsync(cancellationToken: cancellationToken, dev: dev, header: 13,
 			cmd: (ushort)Cmd.SetVZ2FWUpdateData, "Set_" + Enum.GetName(typeof(Cmd), Cmd.SetVZ2FWUpdateData), payload: data, timeout);
 	}
 
 
 	public async Task<CommResults> SetVZ2FWUpdateStop(CancellationToken cancellationToken, Device dev)
 	{
-		return await _rallaRenComm.SendCmdAsync(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)9,
+		return await _rallaRenComm.SendCmdAsync(cancellationToken: cancellationToken, dev: dev, header: 9,
 			cmd: (ushort)Cmd.SetVZ2FWUpdateStop, "Set_" + Enum.GetName(typeof(Cmd), Cmd.SetCBFWSendFileEnd));
 	}
 
@@ -84,7 +84,7 @@ public partial class Commands
 		var payload = new byte[1];
 		payload[0] = (byte)desiredMac;
 		
-		WPResult<byte[]> result = await _rallaRenComm.SendCmdAsync<byte[], byte[]>(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)DeviceAddress.VZ2IP,
+		WPResult<byte[]> result = await _rallaRenComm.SendCmdAsync<byte[], byte[]>(cancellationToken: cancellationToken, dev: dev, header: (ushort)DeviceAddress.VZ2IP,
 			cmd: (ushort)Cmd.GetVZ2IpInfo, "Get_" + Enum.GetName(typeof(Cmd), Cmd.GetVZ2IpInfo), payload);
 
 		if(result.CommResult == CommResults.Successful)
@@ -97,7 +97,7 @@ public partial class Commands
 
 	public async Task<CommandResult<IPAddress>> GetVZ2StatusIpAddress(CancellationToken cancellationToken, Device dev, VZ2InterfaceType desiredMac = VZ2InterfaceType.LAN)
 	{
-		WPResult<byte[]> result = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)8,
+		WPResult<byte[]> result = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken: cancellationToken, dev: dev, header: 8,
 			cmd: (ushort)Cmd.GetVZ2DhcpIpaddress, "Get_" + Enum.GetName(typeof(Cmd), Cmd.GetVZ2DhcpIpaddress));
 
 		if (result.CommResult == CommResults.Successful)
@@ -116,7 +116,7 @@ public partial class Commands
 	/// <returns></returns>
 	public async Task<CommandResult<string>> GetVZ2DisplayName(CancellationToken cancellationToken, Device dev)
 	{
-		WPResult<string> result = await _rallaRenComm.SendCmdAsync<string>(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)8,
+		WPResult<string> result = await _rallaRenComm.SendCmdAsync<string>(cancellationToken: cancellationToken, dev: dev, header: 8,
 			cmd: (ushort)Cmd.GetVZ2DisplayName, "Get_" + Enum.GetName(typeof(Cmd), Cmd.GetVZ2DisplayName));
 
 		if (result.CommResult == CommResults.Successful)
@@ -130,7 +130,7 @@ public partial class Commands
 
 	public async Task<CommandResult<string>> GetVZ2Description(CancellationToken cancellationToken, Device dev)
 	{
-		WPResult<string> result = await _rallaRenComm.SendCmdAsync<string>(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)8,
+		WPResult<string> result = await _rallaRenComm.SendCmdAsync<string>(cancellationToken: cancellationToken, dev: dev, header: 8,
 			cmd: (ushort)Cmd.GetVZ2Description, "Get_" + Enum.GetName(typeof(Cmd), Cmd.GetVZ2Description));
 
 		if (result.CommResult == CommResults.Successful)
@@ -150,7 +150,7 @@ public partial class Commands
 	/// <returns></returns>
 	public async Task<CommandResult<string>> GetVZ2FWVersion(CancellationToken cancellationToken, Device dev)
 	{
-		WPResult<string> result = await _rallaRenComm.SendCmdAsync<string>(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)8,
+		WPResult<string> result = await _rallaRenComm.SendCmdAsync<string>(cancellationToken: cancellationToken, dev: dev, header: 8,
 			cmd: (ushort)Cmd.GetVZ2FWVersion, "Get_" + Enum.GetName(typeof(Cmd), Cmd.GetVZ2FWVersion));
 
 		if (result.CommResult == CommResults.Successful)
@@ -169,7 +169,7 @@ public partial class Commands
 	/// <returns></returns>
 	public async Task<CommandResult<string>> GetVZ2BuildNumber(CancellationToken cancellationToken, Device dev)
 	{
-		WPResult<string> result = await _rallaRenComm.SendCmdAsync<string>(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)8,
+		WPResult<string> result = await _rallaRenComm.SendCmdAsync<string>(cancellationToken: cancellationToken, dev: dev, header: 8,
 			cmd: (ushort)Cmd.GetVZ2BuildNumber, "Get_" + Enum.GetName(typeof(Cmd), Cmd.GetVZ2BuildNumber));
 
 		if (result.CommResult == CommResults.Successful)
@@ -189,7 +189,7 @@ public partial class Commands
 	public async Task<CommandResult<uint>> GetVZ2SerialNumber(CancellationToken cancellationToken, Device dev)
 	{
 		var serialnumber = 0u;
-		WPResult<byte[]> result = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)8,
+		WPResult<byte[]> result = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken: cancellationToken, dev: dev, header: 8,
 			cmd: (ushort)Cmd.GetVZ2SerialNumber, "Get_" + Enum.GetName(typeof(Cmd), Cmd.GetVZ2SerialNumber));
 
 		if (result.CommResult == CommResults.Successful)
@@ -208,7 +208,7 @@ public partial class Commands
 	/// <param name="dev">The dev.</param>
 	public async Task<CommResults> SetVZ2FactoryReset(CancellationToken cancellationToken, Device dev)
 	{
-		return await _rallaRenComm.SendCmdAsync(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)9,
+		return await _rallaRenComm.SendCmdAsync(cancellationToken: cancellationToken, dev: dev, header: 9,
 			cmd: (ushort)Cmd.SetVZ2FactoryReset, "Set_" + Enum.GetName(typeof(Cmd), Cmd.SetVZ2FactoryReset));
 	}
 
@@ -222,7 +222,7 @@ public partial class Commands
 	{
 		var desc = Encoding.ASCII.GetBytes(description);
 		
-		return await _rallaRenComm.SendCmdAsync(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)9,
+		return await _rallaRenComm.SendCmdAsync(cancellationToken: cancellationToken, dev: dev, header: 9,
 			cmd: (ushort)Cmd.SetVZ2Description, "Set_" + Enum.GetName(typeof(Cmd), Cmd.SetVZ2Description), desc);
 	}
 
@@ -234,7 +234,7 @@ public partial class Commands
 		const Cmd wpCmd = Cmd.SVCLegacyPresentationApplication;
 		var param = new byte[0];
 		
-		WPResult<byte[]> result = await _rallaRenComm.SendCmdAsync<byte[], byte[]>(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)0, cmd: (ushort)wpCmd,
+		WPResult<byte[]> result = await _rallaRenComm.SendCmdAsync<byte[], byte[]>(cancellationToken: cancellationToken, dev: dev, header: 0, cmd: (ushort)wpCmd,
 			"Get_" + Enum.GetName(wpCmd.GetType(), wpCmd), param);
 
 		return new CommandResult<byte[]>(result.CommResult, result.Result);
@@ -248,7 +248,7 @@ public partial class Commands
 		const Cmd wpCmd = Cmd.SVCLegacyPresentationApplication;
 		byte subCmd = 0x05;
 		
-		return await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)subCmd, cmd: (ushort)wpCmd,
+		return await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken: cancellationToken, dev: dev, header: (ushort)subCmd, cmd: (ushort)wpCmd,
 			"Set_" + Enum.GetName(wpCmd.GetType(), wpCmd), param);
 	}
 
@@ -282,7 +282,7 @@ public partial class Commands
 
 		var loginCmd = _rallaRenCmdFactory.Create(9, (ushort)Cmd.CBLogin, loginData, null);
 
-		var result = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken: cancellationToken, dev: dev, destAddr: 9, cmd: (ushort)Cmd.CBLogin, "Set_" + Enum.GetName(typeof(Cmd), Cmd.CBLogin),
+		var result = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken: cancellationToken, dev: dev, header: 9, cmd: (ushort)Cmd.CBLogin, "Set_" + Enum.GetName(typeof(Cmd), Cmd.CBLogin),
 			loginData);
 			
 		return new CommandResult<RallaRenCommand>(result, loginCmd); 
@@ -297,7 +297,7 @@ public partial class Commands
 		param[1] = (byte)(deleteSnapshots == true ? 1 : 0);
 		param[2] = (byte)powerOffMode;
 
-		return await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken: cancellationToken, dev: dev, destAddr: 9, cmd: (ushort)Cmd.CBEndPresentation,
+		return await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken: cancellationToken, dev: dev, header: 9, cmd: (ushort)Cmd.CBEndPresentation,
 			"Set_" + Enum.GetName(typeof(Cmd), Cmd.CBEndPresentation), param);
 	}
 
@@ -311,7 +311,7 @@ public partial class Commands
 	{
 		var data = new byte(); //Placeholder. For a full response the response should be ignored
 		WPResult<CBFWUpdateState, int> result = await _rallaRenComm.SendCmdAsync<byte, CBFWUpdateState, int>(cancellationToken: cancellationToken, dev: dev,
-			destAddr: 8, cmd: (ushort)Cmd.GetCBFWStatus, "Get_" + Enum.GetName(typeof(Cmd), Cmd.GetCBFWStatus), data);
+			header: 8, cmd: (ushort)Cmd.GetCBFWStatus, "Get_" + Enum.GetName(typeof(Cmd), Cmd.GetCBFWStatus), data);
 		
 		return new CommandResult<CBFWUpdateState, int>(result.CommResult, result.Result, result.ExtraResult);
 	}
@@ -328,7 +328,7 @@ public partial class Commands
 		CBRaucFWUpdateStatusResponse response = null;
 		const byte data = (byte)CBRaucFWUpdateStatusRequest.ComponentName;
 		
-		var result = await _rallaRenComm.SendCmdAsync<byte, byte[]>(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)8, cmd: (ushort)Cmd.GetCBRaucFWStatus,
+		var result = await _rallaRenComm.SendCmdAsync<byte, byte[]>(cancellationToken: cancellationToken, dev: dev, header: 8, cmd: (ushort)Cmd.GetCBRaucFWStatus,
 			$"Get_{Cmd.GetCBRaucFWStatus}", data);
 		
 		if((result.CommResult != CommResults.Successful) || (!CBRaucFWUpdateStatusResponse.TryParse(result.Result, out response)))
@@ -353,7 +353,7 @@ public partial class Commands
 	/// <returns></returns>
 	public async Task<CommResults> SetCBFWUpdateStart(CancellationToken cancellationToken, Device dev, uint filesize)
 	{
-		return await _rallaRenComm.SendCmdAsync<uint>(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)9, cmd: (ushort)Cmd.SetCBFWSendFile,
+		return await _rallaRenComm.SendCmdAsync<uint>(cancellationToken: cancellationToken, dev: dev, header: 9, cmd: (ushort)Cmd.SetCBFWSendFile,
 			"Set_" + Enum.GetName(typeof(Cmd), Cmd.SetCBFWSendFile), filesize);
 	}
 
@@ -368,14 +368,14 @@ public partial class Commands
 	/// <returns></returns>
 	public async Task<CommResults> SetCBFWUpdateData(CancellationToken cancellationToken, Device dev, byte[] data, int? timeout = null)
 	{
-		return await _rallaRenComm.SendCmdAsync(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)0x000D, cmd: (ushort)Cmd.SetCBFWSendFileData,
+		return await _rallaRenComm.SendCmdAsync(cancellationToken: cancellationToken, dev: dev, header: 0x000D, cmd: (ushort)Cmd.SetCBFWSendFileData,
 			"Set_" + Enum.GetName(typeof(Cmd), Cmd.SetCBFWSendFileData), payload: data, timeout);
 	}
 
 
 	public async Task<CommResults> SetCBFWUpdateDataStop(CancellationToken cancellationToken, Device dev)
 	{
-		return await _rallaRenComm.SendCmdAsync(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)9, cmd: (ushort)Cmd.SetCBFWSendFileEnd,
+		return await _rallaRenComm.SendCmdAsync(cancellationToken: cancellationToken, dev: dev, header: 9, cmd: (ushort)Cmd.SetCBFWSendFileEnd,
 			"Set_" + Enum.GetName(typeof(Cmd), Cmd.SetCBFWSendFileEnd));
 	}
 
@@ -389,7 +389,7 @@ public partial class Commands
 	{
 		var pin = new byte[4];
 		var result = 0;
-		var result1 =  await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)8,
+		var result1 =  await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken: cancellationToken, dev: dev, header: 8,
 			cmd: (ushort)Cmd.CBPINStatusLocal, "Get_" + Enum.GetName(typeof(Cmd), Cmd.CBPINStatusLocal));
 		
 		if(result1.CommResult == CommResults.Successful)
@@ -428,7 +428,7 @@ public partial class Commands
 	public async Task<CommandResult<int>> GetCBSerialnumber(CancellationToken cancellationToken, Device dev)
 	{
 		var serialnumber = 0;
-		WPResult<byte[]> result = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)8,
+		WPResult<byte[]> result = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken: cancellationToken, dev: dev, header: 8,
 			cmd: (ushort)Cmd.CBSerialNumber, "Get_" + Enum.GetName(typeof(Cmd), Cmd.CBSerialNumber));
 
 		if (result.CommResult == CommResults.Successful)
@@ -458,7 +458,7 @@ public partial class Commands
 	{
 		var serialnumber = 0;
 		
-		WPResult<byte[]> result = await _rallaRenComm.SendCmdAsync<byte[], byte[]>(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)24, (ushort)Cmd.CBSerialNumber, "Get_" + Enum.GetName(typeof(Cmd), Cmd.CBSerialNumber),
+		WPResult<byte[]> result = await _rallaRenComm.SendCmdAsync<byte[], byte[]>(cancellationToken: cancellationToken, dev: dev, header: 24, (ushort)Cmd.CBSerialNumber, "Get_" + Enum.GetName(typeof(Cmd), Cmd.CBSerialNumber),
 			payload: BitConverter.GetBytes(session));
 
 		if (result.CommResult == CommResults.Successful)
@@ -485,7 +485,7 @@ public partial class Commands
 	/// <returns></returns>
 	public async Task<CommandResult<CBVisualizerState>> GetCBVisualizerState(CancellationToken cancellationToken, Device dev, bool addToHistory = true)
 	{
-		WPResult<byte[]> result = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken: cancellationToken, dev: dev, destAddr: (ushort)8, cmd: (ushort)Cmd.GetCBVisualizerStatus,
+		WPResult<byte[]> result = await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken: cancellationToken, dev: dev, header: 8, cmd: (ushort)Cmd.GetCBVisualizerStatus,
 			"Get_" + Enum.GetName(typeof(Cmd), Cmd.GetCBVisualizerStatus));
 		
 		if (result.CommResult != CommResults.Successful)

@@ -30,7 +30,7 @@ namespace LorviRio.MgmtTool.Api.Services;
 public class DeviceService : MtBaseService, IDeviceService, IDisposable
 {
 	// operating states in which a device counts as responding
-	private const OperatingState RespondingStates = (OperatingState)163790;
+	private const OperatingState RespondingStates = OperatingState.Mask_Responding;
 
 	private readonly DeviceManagementConfig _config;
 	private readonly Dictionary<string, IDisposable> _subscribers;

@@ -55,7 +55,7 @@ namespace LorviRio.MgmtTool.Dal.Jobs
             }
 
             var appRoleIdsWithUnassignedTenant = unitOfWork.GetDbSetRaw<ApplicationRoleTenant>()
-                .Where(art => art.TenantId == -1)
+                .Where(art => art.TenantId == TenantConst.UNASSIGNED_TENANT_ID)
                 .Select(art => art.ApplicationRoleId)
                 .ToHashSet()
             ;
@@ -66,7 +66,7 @@ namespace LorviRio.MgmtTool.Dal.Jobs
                 var ar = new ApplicationRoleTenant
                 {
                     ApplicationRoleId = appRoleId,
-                    TenantId = -1,
+                    TenantId = TenantConst.UNASSIGNED_TENANT_ID,
                     AccessLevel = TenantAccessLevel.AdministrationCollecting
                 };
 

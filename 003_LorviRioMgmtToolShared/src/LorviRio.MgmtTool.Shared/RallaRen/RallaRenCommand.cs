@@ -107,22 +107,22 @@ namespace LorviRio.MgmtTool.Shared.RallaRen
             {
                 Is2ByteHeader = true;
 
-                if ((MSB & 0x80) != 0x00)
+                if ((MSB & ERROR) != 0x00)
                     IsErrorReply = true;
 
-                if ((MSB & 0x01) != 0x00)
+                if ((MSB & SET) != 0x00)
                     IsSetCommand = true;
 
-                if ((LSB & 0x01) != 0x00) //EXT Length = 4 Bytes
+                if ((LSB & EXT_LENGTH_4BYTES) != 0x00) //EXT Length = 4 Bytes
                     Is4ByteParamLength = true;
 
-                if ((MSB & 0x04) != 0x00)
+                if ((MSB & LENGTH_2BYTES) != 0x00)
                     Is2ByteParamLength = true;
 
-                if ((MSB & 0x08) != 0x00)
+                if ((MSB & CMD_2BYTES) != 0x00)
                     Is2ByteCommand = true;
 
-                if ((MSB & 0x10) != 0x00)
+                if ((MSB & HEADER_TAGGED) != 0x00)
                     HasTaggedHeader = true;
             }
             else
@@ -130,19 +130,19 @@ namespace LorviRio.MgmtTool.Shared.RallaRen
                 Is2ByteHeader = false;
                 Is4ByteParamLength = false;
 
-                if ((Header & 0x80) != 0x00)
+                if ((Header & ERROR) != 0x00)
                     IsErrorReply = true;
 
-                if ((Header & 0x01) != 0x00)
+                if ((Header & SET) != 0x00)
                     IsSetCommand = true;
 
-                if ((Header & 0x04) != 0x00)
+                if ((Header & LENGTH_2BYTES) != 0x00)
                     Is2ByteParamLength = true;
 
-                if ((Header & 0x08) != 0x00)
+                if ((Header & CMD_2BYTES) != 0x00)
                     Is2ByteCommand = true;
 
-                if ((Header & 0x10) != 0x00)
+                if ((Header & HEADER_TAGGED) != 0x00)
                     HasTaggedHeader = true;
             }
 

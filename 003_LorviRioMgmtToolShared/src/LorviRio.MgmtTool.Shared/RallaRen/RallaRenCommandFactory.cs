@@ -107,13 +107,13 @@ namespace LorviRio.MgmtTool.Shared.RallaRen
                 throw new ArgumentException($"At least 2 bytes must be read to determine length of whole header", nameof(first2Bytes));
             }
 
-            if ((first2Bytes[0] & 0x80) != 0x00) //error message
+            if ((first2Bytes[0] & RallaRenCommand.ERROR) != 0x00) //error message
                 result.IsErrorReply = true;
 
-            if ((first2Bytes[0] & 0x01) != 0x00)//set command
+            if ((first2Bytes[0] & RallaRenCommand.SET) != 0x00)//set command
                 result.IsSetCommand = true;
 
-            if ((first2Bytes[0] & 0x02) != 0x00)//additional byte in header -> 2-byte header
+            if ((first2Bytes[0] & RallaRenCommand.HEADER_2BYTES) != 0x00)//additional byte in header -> 2-byte header
             {
                 result.Is2ByteHeader = true;
                 len += 1;
@@ -125,19 +125,19 @@ namespace LorviRio.MgmtTool.Shared.RallaRen
                 }
             }
 
-            if ((first2Bytes[0] & 0x04) != 0x00)
+            if ((first2Bytes[0] & RallaRenCommand.LENGTH_2BYTES) != 0x00)
             {
                 result.Is2ByteParamLength = true;
                 len += 1; //2-byte Length field
             }
 
-            if ((first2Bytes[0] & 0x08) != 0x00)
+            if ((first2Bytes[0] & RallaRenCommand.CMD_2BYTES) != 0x00)
             {
                 result.Is2ByteCommand = true;
                 len += 1; //2-byte Command
             }
 
-            if ((first2Bytes[0] & 0x10) != 0x00)
+            if ((first2Bytes[0] & RallaRenCommand.HEADER_TAGGED) != 0x00)
             {
                 len += 4; //4-Byte UUID
                 result.HasTaggedHeader = true;

@@ -177,7 +177,7 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing
                 };
             }
 
-            var firstError = results.FirstOrDefault(r => r.ResponseCode != 0)?.ResponseCode;
+            var firstError = results.FirstOrDefault(r => r.ResponseCode != ApiResponseCode.None)?.ResponseCode;
             ApiResponseCode responseCode = failures.Any() ? firstError ?? ApiResponseCode.ActionFailed : firstError ?? ApiResponseCode.ActionCompleted;
             return new ApiResponse(responseCode, results.Select(r => r.DeviceId).ToArray());
         }

@@ -439,8 +439,8 @@ namespace LorviRio.MgmtTool.Api.Services.Discovery
             {
                 SocketException socketEx = ex as SocketException ?? (ex as AggregateException)?.InnerExceptions.FirstOrDefault(x => x is SocketException) as SocketException;
 
-                if (socketEx != null && (socketEx.ErrorCode == 10051 //SocketError.NetworkUnreachable
-                    || socketEx.ErrorCode == 10049)) //SocketError.AddressNotAvailable
+                if (socketEx != null && (socketEx.ErrorCode == (int)SocketError.NetworkUnreachable
+                    || socketEx.ErrorCode == (int)SocketError.AddressNotAvailable))
                 {
                     Add2Blacklist(nwInterface.Address, ip2discover);
                 }

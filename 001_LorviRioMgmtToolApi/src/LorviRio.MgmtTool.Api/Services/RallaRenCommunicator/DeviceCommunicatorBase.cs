@@ -89,7 +89,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator
 		private readonly ICryptoService _cryptoService;
 
 		protected RallaRenCommand? _loginCmd;
-		private readonly HashSet<ushort> _fireAndForgetCommands = new() { 0xCD58 };
+		private readonly HashSet<ushort> _fireAndForgetCommands = new() { (ushort)Cmd.CB_RemoteLogin };
 
 		protected int _retryCounter = 1;
 
@@ -104,9 +104,9 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator
 			if (header > 255)
 			{
 				var error = (byte)((header & 0xFF00) >> 8);
-				return (error & 0x80) != 0; // In tagged commands, the error code is in the upper 8 bits
+				return (error & RallaRenCommand.ERROR) != 0; // In tagged commands, the error code is in the upper 8 bits
 			}
-			return (header & 0x80) != 0; // In untagged commands, the error code is in the lower 8 bits
+			return (header & RallaRenCommand.ERROR) != 0; // In untagged commands, the error code is in the lower 8 bits
 		}
 
 		/// <summary>
@@ -262,7 +262,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator
 
 					case RallaRenErrors.WPE_NO_AUTH:
 						//Execute Login
-						var commandForLoginErr = DeviceData.IsCB ? (ushort)0xCB42 : (ushort)0xD4;
+						var commandForLoginErr = DeviceData.IsCB ? (ushort)Cmd.CB_Login : (ushort)Cmd.VZ_Login;
 						if (cmdResult.Reply.Command == commandForLoginErr)
 						{
 							_logger.LogWarning($"{functionName}: Login command failed -> {cmdResult.Reply.ErrorCode}");
@@ -317,7 +317,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator
 					case RallaRenErrors.WPE_NOT_ALLOWED:
 						_logger.LogWarning($"{functionName}: {cmdResult.Reply.ErrorCode}");
 						var cmd = (ushort)(cmdResult.Reply.Command);
-						if (cmd != 0xCB42 && cmd != 0x400B)
+						if (cmd != (ushort)Cmd.CB_Login && cmd != (ushort)Cmd.VZ2_LoginLevel)
 						{
 							//not login error but fallback retry login
 

@@ -48,7 +48,7 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing
             var tenantId = payload.TenantId;
             var serialNumbers = devices.Select(d => d.SerialNumber).ToList();
 
-            //CBPF-437 no need to check for return value since we are just updating the metadata
+            // no need to check for return value since we are just updating the metadata
             _deviceMetaService.GetOrCreateMetaDatas(serialNumbers, tenantId, null, true, true);
             var processorResults = serialNumbers.Select(serialNumber => new ProcessorResult(serialNumber, true)).ToList();
             return Task.FromResult(processorResults);

@@ -241,8 +241,7 @@ public class DeviceSettingsService : MtBaseService, IDeviceSettingsService
         RemoveUselessSettings(selectedSettings!, dev);
         RemoveUnsupportedSettings(selectedSettings!, dev);
 
-        // Workaround until SETTINGS-56 is resolved
-        // Remove unselected custom commands from download
+        // Workaround: remove unselected custom commands from download
         for (int i = 1; i < 5; i++)
         {
             var checkKey = "customCommandButtons__button1__commandIndex".Replace("1", $"{i}");

@@ -201,7 +201,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
                     //Upload data
                     readBytes = fwFileStream.Read(dataBlock);
 
-                    // Fix ticket 4550  RAM Problem when updateting multible Devices
+                    // Fixes the RAM problem when updating multiple devices
                     if (readBytes < dataBlock.Length)
                     {
                         Array.Resize(ref dataBlock, readBytes);
@@ -776,14 +776,13 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
 
                     // Apparently, after a successfull update with a reboot the progress is at 84% at startup and delivers a false postive of a successfull update and a reboot
                     //  the update is still running and we proceed to the shutdown which 
-                    //  problem solved with S3D-377: Firmware-Update für VZ verändern : Modifikation 
+                    //  problem solved by a modified firmware update of the VZ
                     if ((cmdResultState.CommResult == CommResults.OK)
                         && cmdResultState.Value == VZ2FWUpdateState.Reboot)
                     {
                         _logger.LogInformation($"{functionName}: Proceed after 'Reboot' response with progress '100' after '{currentPercentage}' ...");
                         progress = 100;
                     }
-                    // S3D-377 S3D-511
                     // Bad Or Missing Firmware Package exists, because B1 sent 89% but did not send => ask me only for reboot
                     else if (cmdResultState.CommResult != CommResults.OK
                         && progress > 90)
@@ -792,7 +791,6 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
                         progress = 100;
                     }
                     // SPB sends a progess < B1 in updtate a new Firmware with SPB. So we must set B1-Firmware on progress = 100
-                    // S3D-377 S3D-511
                     else if (cmdResultState.CommResult != CommResults.OK)
                     {
                         _logger.LogError($"{functionName}: Failed to get FW update state ({cmdResultState.CommResult})");
@@ -879,7 +877,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
                                 else
                                     _logger.LogDebug(functionName + ": Power state restored after restart");
                             }
-                            // Fixes S3D-716: stale connection issue 
+                            // Fixes a stale connection issue
                             if (isConnectedVZ)
                             {
                                 _rallaRenCommunicator.RemoveCommunicator(targetDevice);
@@ -914,7 +912,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
             // Final cleanup
             if (result)
             {
-                // S3D-376: Fallback ... and now?
+                // Fallback ... and now?
 
                 if (powerOn)
                     _deviceStateService.RequestStateTransition(Trigger.Evaluate, dev, progress: 0);
@@ -1066,7 +1064,7 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
             // Final cleanup
             if (result)
             {
-                // S3D-376: Fallback ... and now?
+                // Fallback ... and now?
 
                 if (powerOn)
                     _deviceStateService.RequestStateTransition(Trigger.Evaluate, stateUpdateDevice, progress: 0);

@@ -169,7 +169,7 @@ public class MgmtToolDbContext:IdentityDbContext<ApplicationUser,ApplicationRole
             .WithMany(eld => eld.DeviceLogs)
             .HasForeignKey(el => el.EventLogId);
 
-        builder.Entity<TableSetting>().HasIndex(eld => eld.TableKey).IsUnique();
+        builder.Entity<TableSetting>().HasIndex(ts => ts.TableKey).IsUnique();
 
         builder.Entity<TableSettingUser>().HasKey(tsu => new { tsu.ApplicationUserId, tsu.TableSettingId });
 

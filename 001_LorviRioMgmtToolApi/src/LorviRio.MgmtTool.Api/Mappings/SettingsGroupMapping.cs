@@ -10,11 +10,11 @@ public class SettingsGroupMapping(IMapperConfigurationExpression mapper) : Mappe
     protected override void CreateMaps(IMapperConfigurationExpression mapper)
     {
         mapper.CreateMap<SettingsGroup, DeviceSettingsGroupDto>(MemberList.None)
-        .ForMember(dto => dto.Type, otp => otp.MapFrom(model => model.Name))
-        .ForMember(dto => dto.ChildGroups, otp => otp.MapFrom(model => model.Groups))
-        .ForMember(dto => dto.Expanded, otp => otp.MapFrom(model => model.Name == "All"));
+        .ForMember(dto => dto.Type, opt => opt.MapFrom(model => model.Name))
+        .ForMember(dto => dto.ChildGroups, opt => opt.MapFrom(model => model.Groups))
+        .ForMember(dto => dto.Expanded, opt => opt.MapFrom(model => model.Name == "All"));
 
         mapper.CreateMap<DeviceSettingsGroup, DeviceSettingsGroupDto>(MemberList.None)
-        .ForMember(dto => dto.Translation, otp => otp.MapFrom(model => model.TypeStringValueTranslated));
+        .ForMember(dto => dto.Translation, opt => opt.MapFrom(model => model.TypeStringValueTranslated));
     }
 }

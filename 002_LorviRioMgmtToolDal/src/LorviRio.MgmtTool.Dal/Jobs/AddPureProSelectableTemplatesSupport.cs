@@ -25,18 +25,18 @@ namespace LorviRio.MgmtTool.Dal.Jobs
             var allGroups = repoDSG.GetAll(false, src => src
                 .Include(s => s.ChildGroups)
                 .Include(s => s.SupportedDeviceTypes).ThenInclude(s => s.Type), false);
-            var cyanpProGroups = new List<DeviceSettingsGroup>();
+            var cynapProGroups = new List<DeviceSettingsGroup>();
             foreach (var group in allGroups)
             {
                 foreach (var t in group.SupportedDeviceTypes)
                 {
                     if (t.Type.Type == "CBC")
                     {
-                        cyanpProGroups.Add(group);
+                        cynapProGroups.Add(group);
                     }
                 }
             }
-            foreach (var group in cyanpProGroups)
+            foreach (var group in cynapProGroups)
             {
                 if(group.Type != DeviceSettingsGroupType.LogLevel_Groupwork)
                 {

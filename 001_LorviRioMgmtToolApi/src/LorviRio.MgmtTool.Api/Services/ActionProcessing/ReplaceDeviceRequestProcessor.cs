@@ -54,7 +54,7 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing
             {
                 var payload = GetPayload<ReplaceDeviceRequestActionPayloadDto>();
 
-                string eOnlyParagraphs = Regex.Replace(System.Net.WebUtility.HtmlEncode(payload.ErrorDescription), @"\r\n?|\n", "<br>");
+                string htmlErrorDescription = Regex.Replace(System.Net.WebUtility.HtmlEncode(payload.ErrorDescription), @"\r\n?|\n", "<br>");
                 string customerName = payload.ContactFirstName + " " + payload.ContactLastName;
 
                 var devSource = _deviceService.Get(payload.SerialNumberSource, DeviceReadOptions.AllProperties);
@@ -76,7 +76,7 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing
                     MacAddressOld = devSource.Mac1,
                     SerialNumberNew = int.Parse(devTarget.SerialNumber),
                     MacAddressNew = devTarget.Mac1,
-                    Reason = eOnlyParagraphs,
+                    Reason = htmlErrorDescription,
                     CustomerName = customerName,
                     CustomerEmail = payload.ContactEmail,
                     CustomerPhone = payload.ContactPhone,

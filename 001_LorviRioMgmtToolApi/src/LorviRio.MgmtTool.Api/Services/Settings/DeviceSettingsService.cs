@@ -1564,8 +1564,8 @@ public class DeviceSettingsService : MtBaseService, IDeviceSettingsService
         foreach (var file in archive.Metadata.Files)
         {
             Dictionary<string, string> parsedSettings = null;
-            var dafile = archive.Files.FirstOrDefault(x => x.Name == file.Path);
-            if (dafile == null)
+            var archiveFile = archive.Files.FirstOrDefault(x => x.Name == file.Path);
+            if (archiveFile == null)
             {
                 _logger.LogDebug("File <" + file.Path + "> does not exist in archive -> skip");
                 continue;
@@ -1573,11 +1573,11 @@ public class DeviceSettingsService : MtBaseService, IDeviceSettingsService
 
             if (file.Type == SettingsFileType.JsonSettings)
             {
-                parsedSettings = ParseJsonSettings(Encoding.UTF8.GetString(dafile.Content), file.Path);
+                parsedSettings = ParseJsonSettings(Encoding.UTF8.GetString(archiveFile.Content), file.Path);
             }
             else if (file.Type == SettingsFileType.XmlSettings)
             {
-                parsedSettings = ParseXmlSettings(Encoding.UTF8.GetString(dafile.Content), file.Path);
+                parsedSettings = ParseXmlSettings(Encoding.UTF8.GetString(archiveFile.Content), file.Path);
             }
 
             if (parsedSettings?.Any() == true)

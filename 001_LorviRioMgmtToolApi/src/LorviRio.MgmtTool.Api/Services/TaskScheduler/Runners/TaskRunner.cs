@@ -218,8 +218,8 @@ public abstract class TaskRunner : ITaskRunner
 
     public int GetLastDayOfScheduledMonth(DateTime refDate)
     {
-        var acronSchedule = CronInterval!.Split(" ")[3];
-        var targetMonths = acronSchedule == "*" ? (new int[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12}).AsEnumerable() : acronSchedule.Split(',').Select(value => int.Parse(value));
+        var monthsField = CronInterval!.Split(" ")[3];
+        var targetMonths = monthsField == "*" ? (new int[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12}).AsEnumerable() : monthsField.Split(',').Select(value => int.Parse(value));
         var curMonth = refDate.Month;
         for (int i = 0; i < 12; i++)
         {

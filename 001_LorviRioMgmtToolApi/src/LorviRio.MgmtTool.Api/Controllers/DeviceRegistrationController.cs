@@ -50,7 +50,6 @@ public class DeviceRegistrationController : MtBaseController
     public async Task<IActionResult> Get()
     {
         var repo = _unitOfWork.GetRepository<DeviceRegistration>();
-        var tenantRepo = _unitOfWork.GetRepository<Tenant>();
         var registrations = (await repo.GetAllAsync(true,
             // NOTE:    A real filter is not posssible as the child layers of TenantIds are not available at the moment
             //          therefore only a post table filter is possible

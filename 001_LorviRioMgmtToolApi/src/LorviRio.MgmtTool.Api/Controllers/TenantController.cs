@@ -192,7 +192,6 @@ public class TenantController : MtBaseController
         }
 
 
-        IGenericRepository<DeviceMeta> genericDeviceRepo = _unitOfWork.GetRepository<DeviceMeta>();
         List<DeviceMeta> devices = _unitOfWork.GetDbSetRaw<DeviceMeta>().IgnoreQueryFilters().Where(x => x.TenantId == id).ToList();
 
         if (devices.Any())

@@ -791,7 +791,6 @@ public class DeviceStateService : MtBaseService, IDeviceStateService
     {
         var result = false;
 
-        string logClassProp = $"RequestShutdownStateTransition({device?.DeviceId})";
         try
         {
             RequestStateTransition(Trigger.PowerTurningOff, device);

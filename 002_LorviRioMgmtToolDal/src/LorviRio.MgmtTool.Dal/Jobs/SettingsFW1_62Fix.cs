@@ -36,7 +36,6 @@ public class SettingsFW1_62Fix : OneTimeJob
         MoveSetting(unitOfWork, DeviceSettingsGroupType.Output_HDMI1Resolution, DeviceSettingType.control_screen_resolution);
         
         // Split "Audio_HDMIOutVolume" into "Audio_HDMIOut1Volume" and "Audio_HDMIOut2Volume"
-        List<DeviceSetting> newDeviceSettings = new List<DeviceSetting>();
         SplitAudioGroup(unitOfWork, allDeviceTypes);
     }
 

@@ -51,7 +51,6 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing
 
 		protected override Task<List<ProcessorResult>> Start()
 		{
-			var entryTasks = new List<Task>();
 			var devices = GetDevices();
 			var payload = GetPayload<AddTagsActionPayloadDto>();
 

@@ -675,13 +675,11 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing.FwUpdate
             if (CanDeviceDownload && !EnvironmentHelper.IISHosted)
             {
                 ApiResponseCode? certErr = null;
-                string certErrMsg = "";
                 try
                 {
                     var certResult = CertificateHelper.ValidateCertificate();
                     if (!certResult.IsValid)
                     {
-                        certErrMsg = certResult.ValidationError!;
                         certErr = ApiResponseCode.HttpsCertificateInvalid;
                     }
                 }

@@ -628,7 +628,6 @@ public class FWUpdateWorker : IFWUpdateWorkerDeprecated
         int currentPercentage = 0;
         var result = false;
         var powerOn = false;
-        var panelId = dev.DeviceId;
 
         var isConnectedVZ = payload.ConnectedDevice != null;
 

@@ -87,7 +87,6 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 
         public async Task<CommResults> SetAdminMessage(CancellationToken cancellationToken, Device dev, CBAdminMessageType type, CBAdminMessageAction action, string messageContent)
         {
-            byte payloadLength = (byte)(messageContent.Length + 8);
             int messageByteCount = System.Text.Encoding.UTF8.GetByteCount(messageContent);
             List<byte> payload = new()
             {
@@ -288,11 +287,9 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 
         public async Task<CommandResult<bool>> SetErrorResponse(CancellationToken cancellationToken, Device dev, Cmd command, RallaRenErrors error, ushort? waitTime = null)
         {
-            byte payloadCount;
             byte[] payload;
             if (waitTime == null)
             {
-                payloadCount = 3;
                 payload = [
                     (byte)(((ushort)command) >> 8),
                     (byte)((ushort)command),
@@ -301,7 +298,6 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
             }
             else
             {
-                payloadCount = 5;
                 payload = [
                     (byte)(((ushort)command) >> 8),
                     (byte)((ushort)command),

@@ -38,7 +38,7 @@ namespace LorviRio.MgmtTool.Api.Controllers
             IServiceScopeFactory scopeFactory,
             IOptionsSnapshot<MailServerConfig> mailServerConfig,
             ILicenseProvider licenseProvider,
-            Microsoft.Extensions.Logging.ILogger<UpdateController> logger)
+            Microsoft.Extensions.Logging.ILogger<ApplicationSettingsController> logger)
             : base(logger)
         {
             _emailClient = emailClientResolver();

@@ -21,7 +21,7 @@ namespace LorviRio.MgmtTool.Api.Controllers
     {
         private readonly IDeviceService _deviceService;
         private readonly IMapper _mapper;
-        public PublicApiController(ILogger<DeviceController> logger,
+        public PublicApiController(ILogger<PublicApiController> logger,
             IDeviceService deviceService,
             IMapper mapper) : base(logger)
         {

@@ -23,7 +23,7 @@ namespace LorviRio.MgmtTool.Dal.Jobs
 
         public override DateTime DateOfCoding => new DateTime(2021, 2, 11, 10, 51, 0);
 
-        public AddCoreProSelectableTemplatesSupport(ILogger<AddVZUHDandCynapPureProDeviceTypes> logger) : base(logger)
+        public AddCoreProSelectableTemplatesSupport(ILogger<AddCoreProSelectableTemplatesSupport> logger) : base(logger)
         {
 
         }

@@ -11,7 +11,7 @@ namespace LorviRio.MgmtTool.Dal.Jobs
     /// </summary>
     public class AddPF1SelectableTemplatesSupport : OneTimeJob
     {
-        public AddPF1SelectableTemplatesSupport(ILogger<AddVZUHDandCynapPureProDeviceTypes> logger) : base (logger)
+        public AddPF1SelectableTemplatesSupport(ILogger<AddPF1SelectableTemplatesSupport> logger) : base (logger)
         { 
         }
 

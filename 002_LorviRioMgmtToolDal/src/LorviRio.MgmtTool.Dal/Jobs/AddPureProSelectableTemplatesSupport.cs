@@ -12,7 +12,7 @@ namespace LorviRio.MgmtTool.Dal.Jobs
         public override Guid JobId => Guid.Parse("0331D157-5D24-48DF-99B0-9D5B2A784A21");
         public override DateTime DateOfCoding => new DateTime(2019, 12, 20, 10, 48, 00);
 
-        public AddPureProSelectableTemplatesSupport(ILogger<AddVZUHDandCynapPureProDeviceTypes> logger) : base(logger)
+        public AddPureProSelectableTemplatesSupport(ILogger<AddPureProSelectableTemplatesSupport> logger) : base(logger)
         {
         }
 

@@ -26,7 +26,7 @@ public class FwFileService : IFWFileService, ITriggeredService
     private readonly IFirmwareEventHub _eventHub;
     private readonly IFirmwareDownloader _downloader;
     private Task _sync = Task.CompletedTask;
-    private readonly ILogger<FWFileServiceObsolete> _logger;
+    private readonly ILogger<FwFileService> _logger;
 
     private readonly Dictionary<string, IDisposable> _subscriptions = new();
 
@@ -38,7 +38,7 @@ public class FwFileService : IFWFileService, ITriggeredService
         FirmwareCompatibilityService compatibility,
         IFirmwareEventHub eventHub,
         IFirmwareDownloader downloader,
-        ILogger<FWFileServiceObsolete> logger)
+        ILogger<FwFileService> logger)
     {
         _wgzCache = wgzCache;
         _raucbCache = raucbCache;

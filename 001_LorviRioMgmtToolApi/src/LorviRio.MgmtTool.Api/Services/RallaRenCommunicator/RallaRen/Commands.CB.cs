@@ -371,7 +371,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
                 {
                     if (it == (CBScreensaverState)resultSub.Result)
                     {
-                        result = (CBScreensaverState)Enum.ToObject(typeof(CBScreensaverState), resultSub.Result);
+                        result = (CBScreensaverState)resultSub.Result;
                         stateFound = true;
                     }
                 }
@@ -619,7 +619,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
                 {
                     if (it == (CBPower)resultSub.Result)
                     {
-                        result = (CBPower)Enum.ToObject(typeof(CBPower), resultSub.Result);
+                        result = (CBPower)resultSub.Result;
                         stateFound = true;
                     }
                 }
@@ -659,7 +659,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
                 {
                     if (it == (CBPowerDownMode)resultSub.Result)
                     {
-                        result = (CBPowerDownMode)Enum.ToObject(typeof(CBPowerDownMode), resultSub.Result);
+                        result = (CBPowerDownMode)resultSub.Result;
                         stateFound = true;
                     }
                 }

@@ -28,7 +28,7 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
     {
         public async Task<CommResults> CBAdminMessage_Set(CancellationToken cancellationToken, Device dev, CBAdminMessageType type, CBAdminMessageAction action, string messageContent)
         {
-            int messageNo = 0x0B01;
+            ushort header = 0x0B01;
 
             if (type == CBAdminMessageType.CustomContent)
             {
@@ -42,24 +42,24 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
             payload[1] = (byte)type;
             messageLenght.CopyTo(payload, 2);
             messageContendBytes.CopyTo(payload, 6);
-            return await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken, dev, (ushort)messageNo, (ushort)Cmd.CBAdminMessage, $"Set_{Enum.GetName(typeof(Cmd), Cmd.CBAdminMessage)}", payload);
+            return await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken, dev, header, (ushort)Cmd.CBAdminMessage, $"Set_{Enum.GetName(typeof(Cmd), Cmd.CBAdminMessage)}", payload);
         }
 
         #region CB_GENERATE_LOGFILE 0xCC96
         public async Task<CommResults> CBGenerateLogfile_Set(CancellationToken cancellationToken, Device dev, CBGenerateLogfileAction action)
         {
-            int messageNo = 9;
+            ushort header = 9;
             Cmd cmd = Cmd.CBGenerateLogfile;
-            return await _rallaRenComm.SendCmdAsync(cancellationToken, dev, (ushort)messageNo, (ushort)cmd, $"Set_{Enum.GetName(typeof(Cmd), cmd)}", (Byte)action);
+            return await _rallaRenComm.SendCmdAsync(cancellationToken, dev, header, (ushort)cmd, $"Set_{Enum.GetName(typeof(Cmd), cmd)}", (Byte)action);
         }
         #endregion
 
         #region CB_POWER 0xCB0C
         public async Task<CommResults> CBPower_Set(CancellationToken cancellationToken, Device dev, CBPower power, bool addToHistory = true)
         {
-            int messageNo = 9;
+            ushort header = 9;
             Cmd cmd = Cmd.CBPower;
-            CommResults result = await _rallaRenComm.SendCmdAsync(cancellationToken, dev, (ushort)messageNo, (ushort)cmd, $"Set_{Enum.GetName(typeof(Cmd), cmd)}", (Byte)power);
+            CommResults result = await _rallaRenComm.SendCmdAsync(cancellationToken, dev, header, (ushort)cmd, $"Set_{Enum.GetName(typeof(Cmd), cmd)}", (Byte)power);
 
             if (result == CommResults.Success && addToHistory)
             {
@@ -75,9 +75,9 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
         {
             CBScreensaverState param = CBScreensaverState.ScreensaverIdle;
 
-            int messageNo = 13;
+            ushort header = 13;
             Cmd cmd = Cmd.CBScreensaverState;
-            CommResults result = await _rallaRenComm.SendCmdAsync(cancellationToken, dev, (ushort)messageNo, (ushort)cmd, $"Set_{Enum.GetName(typeof(Cmd), cmd)}", (Byte)param);
+            CommResults result = await _rallaRenComm.SendCmdAsync(cancellationToken, dev, header, (ushort)cmd, $"Set_{Enum.GetName(typeof(Cmd), cmd)}", (Byte)param);
 
             if (result == CommResults.Success && addToHistory)
             {
@@ -92,9 +92,9 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
 
         public async Task<CommResults> CBUITimeoutState_Set(CancellationToken cancellationToken, Device dev, CBGenerateLogfileAction action)
         {
-            int messageNo = 9;
+            ushort header = 9;
             Cmd cmd = Cmd.CBUITimeoutState;
-            return await _rallaRenComm.SendCmdAsync(cancellationToken, dev, (ushort)messageNo, (ushort)cmd, $"Set_{Enum.GetName(typeof(Cmd), cmd)}", (Byte)action);
+            return await _rallaRenComm.SendCmdAsync(cancellationToken, dev, header, (ushort)cmd, $"Set_{Enum.GetName(typeof(Cmd), cmd)}", (Byte)action);
         }
 
         #endregion
@@ -102,9 +102,9 @@ namespace LorviRio.MgmtTool.Api.Services.RallaRenCommunicator.RallaRen
         #region CB_REBOOT 0xCCF5
         public async Task<CommResults> Reboot_Set(CancellationToken cancellationToken, Device dev, CBRebootAction action)
         {
-            int messageNo = 9;
+            ushort header = 9;
             Cmd cmd = Cmd.CBRebootAction;
-            return await _rallaRenComm.SendCmdAsync(cancellationToken, dev, (ushort)messageNo, (ushort)cmd, $"Set_{Enum.GetName(typeof(Cmd), cmd)}", (Byte)action);
+            return await _rallaRenComm.SendCmdAsync(cancellationToken, dev, header, (ushort)cmd, $"Set_{Enum.GetName(typeof(Cmd), cmd)}", (Byte)action);
         }
 
         #endregion

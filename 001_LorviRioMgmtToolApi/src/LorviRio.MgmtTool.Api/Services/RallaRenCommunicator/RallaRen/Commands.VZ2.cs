@@ -246,9 +246,9 @@ public partial class Commands
 	public async Task<CommResults> RestoreVZSystemSettings(CancellationToken cancellationToken, Device dev, byte[] param)
 	{
 		const Cmd wpCmd = Cmd.SVCLegacyPresentationApplication;
-		byte subCmd = 0x05;
+		ushort header = 0x05;
 		
-		return await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken: cancellationToken, dev: dev, header: (ushort)subCmd, cmd: (ushort)wpCmd,
+		return await _rallaRenComm.SendCmdAsync<byte[]>(cancellationToken: cancellationToken, dev: dev, header: header, cmd: (ushort)wpCmd,
 			"Set_" + Enum.GetName(wpCmd.GetType(), wpCmd), param);
 	}
 

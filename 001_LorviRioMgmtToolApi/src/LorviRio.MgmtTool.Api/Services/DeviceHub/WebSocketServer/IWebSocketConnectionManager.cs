@@ -30,7 +30,7 @@ public interface IWebSocketConnectionManager
 
     void Login(int socketId, string deviceId, string macAddress);
     Task RequestReconnect(WebSocket socket, CancellationToken cancellationToken, RallaRenErrors error);
-    void Connect(WebSocket a, WebSocket b);
+    void Connect(WebSocket uiSocket, WebSocket cbSocket);
 
     void UpdateOnboardingState(int socketId, OnboardingState onboarding = OnboardingState.Onboarded);
 

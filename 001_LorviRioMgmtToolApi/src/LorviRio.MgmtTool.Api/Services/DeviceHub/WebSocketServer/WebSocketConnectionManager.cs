@@ -150,10 +150,10 @@ public class WebSocketConnectionManager : IWebSocketConnectionManager
 		}
 	}
 
-	public void Connect(WebSocket a, WebSocket b)
+	public void Connect(WebSocket uiSocket, WebSocket cbSocket)
 	{
-		var ui = Find(a);
-		var cb = Find(b);
+		var ui = Find(uiSocket);
+		var cb = Find(cbSocket);
 		if (ui != null && cb != null)
 			ui.ConnectedCbSocketId = cb.SocketId;
 	}

@@ -524,22 +524,10 @@ public class DeviceStateService : MtBaseService, IDeviceStateService
 
     public bool UpdateCBDeviceStates(Trigger? state, Device dev)
     {
-        var stateMachine = GetStateMachine(dev);
-
         if (state == null)
             return false;
 
-        if (state == Trigger.Evaluate)
-        {
-            lock (GetDeviceTriggerLock(dev.DeviceId))
-            {
-                stateMachine.Fire(_evaluateTrigger, dev);
-            }
-        }
-        else
-        {
-            RequestStateTransition(state.Value, dev);
-        }
+        RequestStateTransition(state.Value, dev);
         return true;
     }
 
@@ -599,11 +587,7 @@ public class DeviceStateService : MtBaseService, IDeviceStateService
             await _cmds.GetVZPower(cancellationToken, dev, true);
 
             // If allready in correct state, evaluation has to be forced to PublishChange()
-            var stateMachine = GetStateMachine(dev);
-            lock (GetDeviceTriggerLock(dev.DeviceId))
-            {
-                stateMachine.Fire(_evaluateTrigger, dev);
-            }
+            RequestStateTransition(Trigger.Evaluate, dev);
             return true;
         }
         catch (Exception ex)

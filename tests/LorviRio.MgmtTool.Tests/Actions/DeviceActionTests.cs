@@ -309,7 +309,10 @@ public class DeviceActionTests : IClassFixture<DeviceActionTests.Setup>
 	public async Task ReplacesADeviceWithTheBackupOfTheOldOne()
 	{
 		await _s.WaitState(OperatingState.Online, _s.Spare);
+		// the old device belongs to the tenant Default and carries no tag
+		Succeeded(await RunAsync("SetTenant", new { deviceIds = Ids(_s.Gone), tenantId = 1 }));
 		Succeeded(await RunAsync("ReplaceDevice", new { deviceIds = Ids(_s.Spare), deviceIdSource = _s.Gone.State.Serial, deviceIdTarget = _s.Spare.State.Serial, featurePackKey = "FP-OLD" }));
+		Assert.Equal(1, (int)(await GetAsync($"api/device/{_s.Spare.State.Serial}"))["tenantId"]);
 		Assert.Contains("FP-OLD", _s.Spare.State.FeaturePackKeys);
 		Assert.Equal(_s.Gone.GetSettings(), _s.Spare.State.Settings);
 		await _s.WaitState(OperatingState.Online, _s.Spare);

@@ -138,8 +138,8 @@ namespace LorviRio.MgmtTool.Api.Services.ActionProcessing
                         {
                             tags.Add(new TagDto { Id = devTag.TagId, Name = devTag.Tag?.Name });
                         }
-                        _deviceMetaService.GetOrCreateMetaData(devTarget.SerialNumber, devSource?.DeviceMeta?.TenantId ?? TenantConst.UNASSIGNED_TENANT_ID, tags, true);
                     }
+                    _deviceMetaService.GetOrCreateMetaData(devTarget.SerialNumber, devSource?.DeviceMeta?.TenantId ?? TenantConst.UNASSIGNED_TENANT_ID, tags, true);
                 }
 
                 return true;

@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.DependencyInjection;
 using LorviRio.MgmtTool.Dal.Models;
+using LorviRio.MgmtTool.Dal.Shared.Enums;
 using LorviRio.MgmtTool.Tests.Support;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -84,6 +85,7 @@ public class AdTests : IAsyncLifetime
 	{
 		var dataPath = Path.Combine(_folder, "data");
 		var program = await TestProgram.StartAsync(Settings, dataPath);
+		Assert.Equal((int)UserProvisioningType.AD, (int)JObject.Parse(await program.Client.GetStringAsync("api/applicationinfo"))["userProvisioningType"]);
 		using (var scope = program.CreateScope())
 		{
 			// the role of the AD group, written as an administrator would type it

@@ -61,7 +61,7 @@ namespace LorviRio.MgmtTool.Api.Controllers
                     "linux" => Enums.HostingType.Linux,
                     _ => EnvironmentHelper.IISHosted ? Enums.HostingType.IIS : Enums.HostingType.WindowsService
                 };
-                Dal.Shared.Enums.UserProvisioningType userProvisioningType = default;
+                Dal.Shared.Enums.UserProvisioningType userProvisioningType = _userProvisioningConfigOptions.Value.ProvisioningType;
                 var userProvisioningConfig = _userProvisioningConfigOptions.Value;
 
                 return Ok(new ApplicationInfoDto

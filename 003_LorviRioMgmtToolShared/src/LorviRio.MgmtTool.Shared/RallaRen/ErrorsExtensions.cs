@@ -2,7 +2,7 @@ namespace LorviRio.MgmtTool.Shared.RallaRen
 {
     public static class ErrorsExtensions
     {
-        public static string ToString(this RallaRenErrors error)
+        public static string ToMessage(this RallaRenErrors error)
         {
             switch (error)
             {

@@ -138,7 +138,7 @@ public class WebSocketConnectionManager : IWebSocketConnectionManager
 			// rejecting the login makes the device log in again on a new connection
 			var reply = _commandFactory.Create(0x09, (ushort)Cmd.ReverseLoginRequest).CreateErrorReply((byte)error);
 			await socket.SendAsync(reply.ToByteArray(), WebSocketMessageType.Binary, true, cancellationToken);
-			await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, error.ToString(), cancellationToken);
+			await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, error.ToMessage(), cancellationToken);
 		}
 		catch (Exception ex)
 		{

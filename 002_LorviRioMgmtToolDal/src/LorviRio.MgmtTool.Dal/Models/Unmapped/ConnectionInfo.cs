@@ -18,7 +18,7 @@ namespace LorviRio.MgmtTool.Dal.Models.Unmapped
                 if (_ConnectionState != value)
                 {
                     _ConnectionState = value;
-                    MutationCode |= DeviceMutationCode.ConnectionState;
+                    _mutationCode |= DeviceMutationCode.ConnectionState;
                 }
             }
         }
@@ -32,7 +32,7 @@ namespace LorviRio.MgmtTool.Dal.Models.Unmapped
                 if (_OperatingState != value)
                 {
                     _OperatingState = value;
-                    MutationCode |= DeviceMutationCode.OperatingState;
+                    _mutationCode |= DeviceMutationCode.OperatingState;
                 }
             }
         }
@@ -46,16 +46,18 @@ namespace LorviRio.MgmtTool.Dal.Models.Unmapped
                 if (_CurrentAction != value)
                 {
                     _CurrentAction = value;
-                    MutationCode |= DeviceMutationCode.OperatingState;
+                    _mutationCode |= DeviceMutationCode.OperatingState;
                 }
             }
         }
 
+        DeviceMutationCode _mutationCode;
+
         [JsonIgnore]
-        public DeviceMutationCode MutationCode { get; private set; }
+        public DeviceMutationCode MutationCode => _mutationCode | (CurrentAction?.MutationCode ?? DeviceMutationCode.None);
         public void ResetMutation()
         {
-            MutationCode = DeviceMutationCode.None;
+            _mutationCode = DeviceMutationCode.None;
 
             CurrentAction?.ResetMutation();
         }

@@ -128,9 +128,9 @@ public partial class Commands
 		return new CommandResult<string>(result.CommResult, finalTokenStr);
 	}
 
-	public async Task<CommResults> Set_CBAccessToken(Device dev, CBAccessLevel accessLvl, CancellationToken cancellationToken)
+	public async Task<CommResults> Set_CBAccessToken(Device dev, CBAccessLevel accessLvl, uint adminPin, CancellationToken cancellationToken)
 	{
-		var pin = BitConverter.GetBytes((uint)1111);
+		var pin = BitConverter.GetBytes(adminPin);
 		var command = new byte[1 + pin.Length];
 
 		command[0] = (byte)accessLvl;

@@ -61,8 +61,8 @@ namespace LorviRio.MgmtTool.Api.Controllers
                     "linux" => Enums.HostingType.Linux,
                     _ => EnvironmentHelper.IISHosted ? Enums.HostingType.IIS : Enums.HostingType.WindowsService
                 };
-                Dal.Shared.Enums.UserProvisioningType userProvisioningType = _userProvisioningConfigOptions.Value.ProvisioningType;
                 var userProvisioningConfig = _userProvisioningConfigOptions.Value;
+                Dal.Shared.Enums.UserProvisioningType userProvisioningType = userProvisioningConfig.ProvisioningType;
 
                 return Ok(new ApplicationInfoDto
                 {
